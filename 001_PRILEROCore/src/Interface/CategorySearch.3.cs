@@ -1,0 +1,59 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace PRILERO.Core.Interface;
+
+public sealed class SearchableItem
+{
+    public string Prefab { get; }
+    public string Name { get; }
+    public IReadOnlyList<string> Categories { get; }
+    public SearchableItem(string prefab, string name, IEnumerable<string> categories)
+    {
+        Prefab = prefab ?? throw new ArgumentNullException(nameof(prefab));
+        // A blank name falls back to the prefab so every item has text to show and search.
+        Name = string.IsNullOrWhiteSpace(name) ? prefab : name;
+        Categories = Array.AsReadOnly((categories ?? throw new ArgumentNullException(nameof(categories)))
+            .Distinct(StringComparer.Ordinal).ToArray());
+    }
+}
+
+public sealed class ItemSearchHit
+{
+    public string Prefab { get; }
+    public string Name { get; }
+    public string Category { get; }
+    internal ItemSearchHit(string prefab, string name, string category)
+    {
+        Prefab = prefab;
+        Name = name;
+        Category = category;
+    }
+}
+
+public sealed class CategorySearchResult
+{
+    public string Query { get; }
+    public IReadOnlyList<string> Categories { get; }
+    public IReadOnlyList<ItemSearchHit> Items { get; }
+    public bool Active => Query.Length != 0;
+    /// <summary>
+    /// Names are deduplicated with culture-aware equality, unlike the ordinal category match.
+    /// </summary>
+    public IReadOnlyList<string> Names(string category) => Items.Where(x => StringComparer.Ordinal.Equals(x.Category, category))
+        .Select(x => x.Name).Distinct(StringComparer.CurrentCulture).ToArray();
+    public IReadOnlyCollection<string> Hits { get; }
+    internal CategorySearchResult(string query, IReadOnlyList<string> categories, IReadOnlyList<ItemSearchHit> items)
+    {
+        Query = query;
+        Categories = categories;
+        Items = items;
+        // Every category that either matched directly or contains a matching item.
+        Hits = new HashSet<string>(categories.Concat(items.Select(x => x.Category)), StringComparer.Ordinal);
+    }
+    /// <summary>
+    /// Shared empty result; Active is false because the query is empty.
+    /// </summary>
+    public static readonly CategorySearchResult None = new("", Array.Empty<string>(), Array.Empty<ItemSearchHit>());
+}

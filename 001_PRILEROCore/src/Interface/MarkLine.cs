@@ -1,0 +1,46 @@
+using System;
+
+namespace PRILERO.Core.Interface;
+
+/// <summary>
+/// One tooltip line and its mark.
+/// </summary>
+public sealed class MarkLine
+{
+    public string Text { get; }
+    public MarkState State { get; }
+    public MarkLine(string text, MarkState state)
+    {
+        Text = text ?? throw new ArgumentNullException(nameof(text));
+        State = state;
+    }
+}
+
+/// <summary>
+/// One integration row: its name, and the marked lines per subsystem.
+/// </summary>
+public sealed class IntegrationMark
+{
+    public string Name { get; }
+    public System.Collections.Generic.IReadOnlyList<MarkLine> Lines { get; }
+
+    /// <summary>The row's overall mark; lines may differ.</summary>
+    public MarkState State { get; }
+
+    public IntegrationMark(string name, System.Collections.Generic.IEnumerable<MarkLine> lines)
+    {
+        Name = name ?? throw new ArgumentNullException(nameof(name));
+        // The lines are copied once, so later changes to the caller's sequence do not alter the
+        // row.
+        Lines = System.Linq.Enumerable.ToList(lines ?? throw new ArgumentNullException(nameof(lines))).AsReadOnly();
+        // The worst line sets the row's mark: Broken, then Caution, Limited, Off; with no lines,
+        // or all Fine, the row is Fine.
+        State = System.Linq.Enumerable.Any(Lines, x => x.State == MarkState.Broken) ? MarkState.Broken
+            : System.Linq.Enumerable.Any(Lines, x => x.State == MarkState.Caution) ? MarkState.Caution
+            : System.Linq.Enumerable.Any(Lines, x => x.State == MarkState.Limited) ? MarkState.Limited
+            : System.Linq.Enumerable.Any(Lines, x => x.State == MarkState.Off) ? MarkState.Off : MarkState.Fine;
+    }
+
+    /// <summary>The marks panel's rows: each subsystem on its own line with its word before it.</summary>
+    public string Tooltip => string.Join("\n", System.Linq.Enumerable.Select(Lines, x => PanelMarks.Word(x.State) + x.Text));
+}
