@@ -121,7 +121,7 @@ public sealed class CatalogCache :
     // for the cancelled build to end.
     cancellation?.Cancel();
     var failure = ReleaseCapture();
-    State = active ? CatalogState.Pending : CatalogState.Ready;
+    State = active ? CatalogState.Pending : CatalogState.Dormant;
     Diagnostic = active
       ? "Loaded catalog inputs changed; facts pending."
       : "No active catalog session.";

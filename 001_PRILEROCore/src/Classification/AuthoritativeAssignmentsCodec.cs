@@ -107,7 +107,7 @@ public static class AuthoritativeAssignmentsCodec
         {
             // The taxonomy always comes from the effective policy. A taxonomy passed in by the
             // caller is only compared with it and never used in its place.
-            var effectiveTaxonomy=ClassificationRuleSet.FromSchema1(effective,null).Taxonomy;
+            var effectiveTaxonomy=ClassificationRuleSet.FromPolicy(effective,null).Taxonomy;
             if(taxonomy!=null&&taxonomy.Fingerprint!=effectiveTaxonomy.Fingerprint)
                 throw new InvalidDataException("Optional assignment taxonomy differs from the effective policy; no assignments accepted.");
             taxonomy=effectiveTaxonomy;cancellation.ThrowIfCancellationRequested();

@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 using PRILERO.Core.Catalog;
 using System.Diagnostics.CodeAnalysis;
 
-public enum LoadedSourceFactKind { RequiredSource, SpecificSource, StoreEffect, ForgeEffect, IncineratorEffect, AcceptedRule, FunctionSignal, ProfileScope, Forage, Instrument, Coverage }
+public enum LoadedSourceFactKind { RequiredSource, SpecificSource, StoreEffect, ForgeEffect, IncineratorEffect, AcceptedRule, FunctionSignal, ProfileScope, Forage, Instrument, Coverage, Acquisition, OwnerUse, ItemUse, FacetEvidence }
 public sealed class LoadedSourceFact
 {
     public LoadedSourceFactKind Kind { get; }
@@ -208,7 +208,7 @@ public sealed class LoadedSourceCache : IDisposable
     public LoadedSourceCache(LoadedSourceLimits? limits = null, Func<CatalogSnapshot, IReadOnlyList<LoadedSourceFact>, CancellationToken, Task<LoadedSourceReceipt>>? build = null, Func<double>? milliseconds = null, int retries = 0, double retrySeconds = 3)
     {
         if (retries < 0 || retries > 10 || double.IsNaN(retrySeconds) || retrySeconds < 0 || retrySeconds > 60) throw new ArgumentOutOfRangeException(nameof(retries));
-        retry = new StageRetry(retries, retrySeconds);
+        retry = new StageRetry(retries, retrySeconds, 1000d);
         this.limits = limits ?? new LoadedSourceLimits();
         this.build = build ?? ((loaded, facts, token) => Task.Run(() => LoadedSourceReceipt.Build(loaded, facts, this.limits, token), token));
         // Converts Stopwatch ticks to milliseconds.

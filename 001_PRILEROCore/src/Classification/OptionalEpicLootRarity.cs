@@ -161,7 +161,7 @@ namespace PRILERO.Core.Classification
             // A missing capability or an item without instance rarity gives no row. A capability
             // that is present but unsupported gives an unreadable row, which keeps it distinct
             // from absence.
-            if (!item.InstanceRarity || capability.State == OptionalCapabilityState.Missing) return new FacetEvidence[0];
+            if (!item.InstanceRarity || capability.State == OptionalCapabilityState.Absent) return new FacetEvidence[0];
             if (!capability.Supported) return new[] { ClassificationFilters.UnreadableRow("rarity") };
             string value;
             // Absent, null or empty data counts as a clean absence and yields no row.
@@ -219,7 +219,7 @@ namespace PRILERO.Core.Classification
         public static string MaterialRarity(CatalogFact item)
         {
             if (item == null) throw new System.ArgumentNullException("item");
-            if (item.Kind != CatalogKind.Item || item.Value("type") != "Material") return null;
+            if (item.Kind != CatalogFactKind.Item || item.Value("type") != "Material") return null;
             // ammoType must split into exactly two '|' parts: a declared rarity name in exact case
             // and a suffix ending in MagicCraftingMaterial or Runestone. Example: "Rare|Runestone"
             // gives "rare", while "Rare|ShardStone" or a three-part value gives null.

@@ -26,7 +26,7 @@ namespace PRILERO.Core.Classification
         {
             if (item == null || capability == null || shardPairs == null) throw new ArgumentNullException("item");
             if (capability.Adapter != Adapter) throw new ArgumentException("EpicLoot semantics capability required.");
-            if (!capability.Supported || item.Kind != CatalogKind.Item) return null;
+            if (!capability.Supported || item.Kind != CatalogFactKind.Item) return null;
             // Contains with an explicit comparer enumerates the whole set, so this bound also caps
             // the cost of each lookup below.
             if (shardPairs.Count > MaximumShardPairs) throw new ArgumentException("Shard definition bound exceeded.");

@@ -103,7 +103,7 @@ namespace PRILERO.Core.Interface
                 : Message.Of("prilero_where_lead_stash_key").With("key", stackKey);
             // A Chest outcome without a chosen id falls to the switch below, which has no Chest
             // case, so it is said as staying without a reason.
-            if (explanation.Outcome == PlacementOutcome.Chest && explanation.ChosenId != null)
+            if (explanation.Outcome == PlacementOutcome.Goes && explanation.ChosenId != null)
             {
                 // With no lookup, or a lookup that returns null, the chest becomes a nameless away
                 // chest and is said as nearby.

@@ -38,7 +38,7 @@ public sealed class IntegrationMark
         State = System.Linq.Enumerable.Any(Lines, x => x.State == MarkState.Broken) ? MarkState.Broken
             : System.Linq.Enumerable.Any(Lines, x => x.State == MarkState.Caution) ? MarkState.Caution
             : System.Linq.Enumerable.Any(Lines, x => x.State == MarkState.Limited) ? MarkState.Limited
-            : System.Linq.Enumerable.Any(Lines, x => x.State == MarkState.Off) ? MarkState.Off : MarkState.Fine;
+            : System.Linq.Enumerable.Any(Lines, x => x.State == MarkState.Off) ? MarkState.Off : MarkState.Working;
     }
 
     /// <summary>The marks panel's rows: each subsystem on its own line with its word before it.</summary>

@@ -217,7 +217,7 @@ namespace PRILERO.Core.Interface
    {
     ChipKind.Always => (object)Always(chip.Name),
     ChipKind.Never => Never(chip.Name),
-    _ => chip.Said ?? chip.Name,
+    _ => (object)chip.Said ?? chip.Name,
    })).WithMore(Math.Max(0, hidden.Count - foldAt));
 
    return Tooltip.Of(Message.Of("prilero_chip_more_heading"), listed);

@@ -67,7 +67,7 @@ namespace PRILERO.Core.Templates
             if (HasId(template.Id)) throw new ArgumentException(
                 "Duplicate template ID.", nameof(template));
             // Local lists put the new template first; other kinds append it last.
-            var rows = Kind == TemplateListKind.Local
+            var rows = Kind == TemplateListKind.Personal
                 ? new[] { template }.Concat(Templates)
                 : Templates.Concat(new[] { template });
             return Checked(rows, template);

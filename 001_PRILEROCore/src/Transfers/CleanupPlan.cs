@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using PRILERO.Core.Classification;
-using PRILERO.Core.Spatial;
 
 namespace PRILERO.Core.Transfers
 {
@@ -289,7 +288,7 @@ namespace PRILERO.Core.Transfers
             TransferItemIdentity identity,
             int units,
             RunReason reason,
-            string destination)
+            string destination = null)
         {
             this.SourceId = source;
             this.Handle = handle;

@@ -191,8 +191,8 @@ public static class CleanupPlanner
                     };
                     // A MUC move claims the chest id picked above, and each id takes at most one
                     // such move per run. A destination whose id is already claimed is skipped, not
-                    // filled, and any leftover is reported as FacetSourceReserved instead of
-                    // DestinationFull.
+                    // filled, and any leftover is reported as MucBusy instead of
+                    // NoCapacity.
                     if (reservedFor != null && removedFrom.Contains(reservedFor)) { facetReserved = true; continue; }
                     var into = mirrors[target.Id];
                     while (left > 0 && moves.Count < MaximumMoves
@@ -224,7 +224,7 @@ public static class CleanupPlanner
                     // a destination skipped for a reserved source may still have room for this item, so it is not
                     // reported as full
                     var about = moves.Count >= MaximumMoves ? RunReason.Budget
-                        : facetReserved ? RunReason.FacetSourceReserved : RunReason.DestinationFull;
+                        : facetReserved ? RunReason.MucBusy : RunReason.NoCapacity;
                     // resorts are only reported when the move budget ran out: their outcome is recomputed on every plan
                     if (kind != CleanupKind.Resort || about == RunReason.Budget)
                         remainders.Add(new CleanupRemainder(source.Id, stack.Handle, stack.Identity, left, about));
@@ -481,7 +481,7 @@ public static class CleanupPlanner
         // For a resort, a destination must strictly outrank the row the item already has in its
         // own chest.
         if (result.Current != null && !Better(row, result.Current))
-            { result.Destinations.Add(new(chest, row, CleanupGate.Outranked)); return; }
+            { result.Destinations.Add(new(chest, row, CleanupGate.NotBetter)); return; }
 
         long since = clock == null ? 0 : System.Diagnostics.Stopwatch.GetTimestamp();
         // The destination's rules are evaluated without its filter, which is checked on its own
@@ -489,10 +489,10 @@ public static class CleanupPlanner
         bool accepts = evaluator.Evaluate(chest.RulePayload, prefab, taxonomy, answers, facetEvidence) == ChestRuleDecision.Accept;
         if (clock != null) since = PlanClock.Lap(ref clock.Evaluate, since);
         if (!accepts)
-            { result.Destinations.Add(new(chest, row, CleanupGate.Refused)); return; }
+            { result.Destinations.Add(new(chest, row, CleanupGate.RuleMismatch)); return; }
 
         if (ContainerFilter.Refuses(chest.Filter, prefab))
-            { result.Destinations.Add(new(chest, row, CleanupGate.Filtered)); return; }
+            { result.Destinations.Add(new(chest, row, CleanupGate.Refused)); return; }
 
         // the caller may rule out a receiving chest for this item
         bool allowed = input.AzuAllows == null || input.AzuAllows(chest.Id, stack.Identity);

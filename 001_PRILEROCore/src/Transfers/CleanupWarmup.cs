@@ -51,11 +51,11 @@ public static class CleanupWarmup
             new ClassificationFilterRule(taxonomy,categories,(filters??[]).Select(x=>new KeyValuePair<string,IEnumerable<string>>(x.Dimension,x.Values)))},always,never,priority,overflow,false,null));
     }
     /// <summary>
-    /// Slot numbers follow the order of the given stacks; a non-local chest is created with
-    /// OwnerClaim instead of LocalOwner.
+    /// Slot numbers follow the order of the given stacks; a non-local chest is owned by
+    /// another peer.
     /// </summary>
     private static CleanupChest Chest(string id,string payload,double distance,int width,bool local,params (string Prefab,int Amount,int Max)[] stacks)=>new(id,payload,
-        new(new($"warmup:{id}",Guid.NewGuid(),0,0,local?OwnerCapability.LocalOwner:OwnerCapability.OwnerClaim,OwnerCapability.LocalOwner,"warmup"),width,1,
+        new(new($"warmup:{id}",Guid.NewGuid(),0,0,local?0L:1L,(ushort)0,"warmup"),width,1,
         stacks.Select((s,x)=>new TransferStack(Guid.NewGuid(),x,0,s.Amount,s.Max,Identity(s.Prefab),false,true,s.Max>1?s.Prefab:null)),[]),
         local,false,distance,OwnerMucState.Usable,null);
     private static TransferItemIdentity Identity(string prefab)=>new(prefab,"catalog",1,0,0,100,0,"",false,false,new Dictionary<string,string>(),"vanilla-v1",[]);

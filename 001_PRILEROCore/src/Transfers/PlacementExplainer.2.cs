@@ -518,7 +518,7 @@ public static class PlacementExplainer
         ContainerPolicyRead read = evaluator.Read(payload, taxonomy);
         if (read.State == ContainerPolicyReadState.Unsupported)
             return new ChestExplanation(id, ChestVerdict.RuleUnreadable, "its rule can't be read by this version", null);
-        if (read.Rules is null || read.Rules.State == ChestRuleState.Unarmed)
+        if (read.Rules is null || read.Rules.State == ChestRuleState.Unconfigured)
             return new ChestExplanation(id, ChestVerdict.RuleCleared, "its rule was cleared", null);
         if (read.Rules.Excludes.Contains(prefab, StringComparer.Ordinal))
             return new ChestExplanation(id, ChestVerdict.Never, "lists it under Never", null);
@@ -701,7 +701,7 @@ public static class PlacementExplainer
             // item by one of its own rules: name that one rather than printing neither the
             // rule nor the category.
             ClassificationFilterRule? rule = rank.Rule ?? rank.Candidate.Rules.Acceptance.Rules.FirstOrDefault(x => (x.Categories.Count == 0 && ClassificationFilters.MatchesValidated(item, x, facets, false))
-                || (rank.Match is AcceptanceMatch.FilterSubset or AcceptanceMatch.AnyCategory && x.Categories.Count != 0 && ClassificationFilters.MatchesValidated(item, x, facets, false)));
+                || (rank.Match is AcceptanceMatch.Filter or AcceptanceMatch.CategoryAndFilter && x.Categories.Count != 0 && ClassificationFilters.MatchesValidated(item, x, facets, false)));
             // If the rank names no category, the first of the rule's categories the item belongs
             // to is used, compared ordinally.
             return (rule, rank.Category ?? rule?.Categories.FirstOrDefault(c => item.Memberships.Any(m => m.Category == c)));
@@ -721,7 +721,7 @@ public static class PlacementExplainer
             (ClassificationFilterRule? rule, string? category) = Decider(rank, item, facets);
             return category is not null
                 ? (PlacementBasis.Category, (Category(category), CategoryNames.Of(taxonomy, category)))
-                : ((rank.Match == AcceptanceMatch.Any ? PlacementBasis.AcceptsAnything : PlacementBasis.Filters), null);
+                : ((rank.Match == AcceptanceMatch.InventoryWideFilter ? PlacementBasis.AcceptsAnything : PlacementBasis.Filters), null);
         }
 
         internal string Why(RankedDestination rank, ClassificationResult? item, FacetEvidence[]? facets)
@@ -737,7 +737,7 @@ public static class PlacementExplainer
                 (ClassificationFilterRule? rule, string? category) = Decider(rank, item, facets);
                 what = category is not null
                     ? "category " + Category(category)
-                    : rank.Match == AcceptanceMatch.Any ? "takes anything" : "its filters";
+                    : rank.Match == AcceptanceMatch.InventoryWideFilter ? "takes anything" : "its filters";
                 // Only non-empty filters appear. Values are joined by "/" and filters by ", ", so
                 // a mod filter of A and B reads "origin mod A/B".
                 string criteria = rule is null ? "" : string.Join(", ", rule.Filters.Where(x => x.Value.Count != 0)

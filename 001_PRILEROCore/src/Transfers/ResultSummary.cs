@@ -41,7 +41,7 @@ namespace PRILERO.Core.Transfers
     {
         private readonly Message said;
         internal ResultLine(ResultKind kind, RunReason? reason, TransferRefusal? refusal,
-            int count, Message label, IReadOnlyList<ResultItem> items, int more,
+            int count, Message label, IReadOnlyList<ResultItem> items = null, int more = 0,
             Message said = null)
         {
             Kind = kind;
@@ -49,7 +49,7 @@ namespace PRILERO.Core.Transfers
             Refusal = refusal;
             Count = count;
             Label = label;
-            Items = items;
+            Items = items ?? Array.Empty<ResultItem>();
             More = more;
             this.said = said;
         }
@@ -67,7 +67,7 @@ namespace PRILERO.Core.Transfers
         public Message Text => said ?? (Items.Count == 0 ? Label
             : Message.Of("prilero_result_line").With("label", Label)
                 .With("items", MessageList.Of(ListKind.Comma,
-                        Items.Select(x => x.Shown))).WithMore(More));
+                        Items.Select(x => x.Shown)).WithMore(More)));
     }
 
     /// The small player-facing account of a finished transfer run: what moved, what
@@ -92,7 +92,7 @@ namespace PRILERO.Core.Transfers
         public bool Empty => Lines.Count == 0;
 
         internal ResultSummary(RunKind kind, Message headline,
-            IReadOnlyList<ResultLine> lines, int more)
+            IReadOnlyList<ResultLine> lines, int more = 0)
         {
             Kind = kind;
             Headline = headline;

@@ -16,7 +16,7 @@ namespace PRILERO.Core.Transfers
             Filter = filter;
             // The id is canonicalized here, so StashInput's duplicate check compares canonical
             // ids.
-            Id = TransferCanonical.Text(id, 256, promoteHalfWidth: false);
+            Id = TransferCanonical.Text(id, 256, false);
             RulePayload = rulePayload ?? throw new ArgumentNullException(nameof(rulePayload));
             Inventory = inventory ?? throw new ArgumentNullException(nameof(inventory));
             LocallyOwned = locallyOwned;
@@ -205,9 +205,9 @@ namespace PRILERO.Core.Transfers
             // Each grid is updated by every planned move, so a later stack never counts cells an
             // earlier move already filled.
             Dictionary<string, TransferGrid> grids = chests.ToDictionary(
-                x => x.Id, x => new TransferGrid(x.Inventory, includeIncoming: true),
+                x => x.Id, x => new TransferGrid(x.Inventory, mergePlanned: true),
                 StringComparer.Ordinal);
-            TransferGrid playerGrid = new TransferGrid(input.Player, includeIncoming: false);
+            TransferGrid playerGrid = new TransferGrid(input.Player, mergePlanned: false);
 
             // Reachable chests parse once; specificities and sizes are reused below.
             (List<(StashChest Chest, DestinationCandidate Candidate)> ruled,
@@ -245,7 +245,7 @@ namespace PRILERO.Core.Transfers
                     {
                         if (remaining == 0) break;
                         // The move cap is shared by all stacks. Once it is reached, every later
-                        // stack that has a route becomes a remainder with ChangedBeforeMove.
+                        // stack that has a route becomes a remainder with Budget.
                         if (moves.Count >= MaximumMoves) break;
                         // Only the first blocked reason is kept. Later unblocked routes are still
                         // tried.
@@ -272,7 +272,7 @@ namespace PRILERO.Core.Transfers
                     // moved; a part-filled stack reports NoDestination for what is left.
                     if (remaining > 0)
                         remainders.Add(new StashRemainder(stack.Handle, stack.Identity,
-                            remaining, moves.Count >= MaximumMoves ? RunReason.ChangedBeforeMove
+                            remaining, moves.Count >= MaximumMoves ? RunReason.Budget
                                 : remaining == stack.Quantity && blocked is RunReason reason
                                     ? reason : RunReason.NoDestination));
                 }

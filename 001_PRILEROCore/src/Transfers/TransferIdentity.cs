@@ -13,14 +13,14 @@ namespace PRILERO.Core.Transfers
         /// replaced.
         /// </summary>
         internal static readonly UTF8Encoding Utf8 = new UTF8Encoding(false, true);
-        internal static string Text(string value, int maximumBytes, bool empty)
+        internal static string Text(string value, int maximumBytes, bool empty = false)
         {
             // Each character takes at least one UTF-8 byte, so the length test rejects oversized
             // text before any bytes are counted.
             if (value == null || (!empty && value.Length == 0) || value.Length > maximumBytes || Utf8.GetByteCount(value) > maximumBytes) { throw new ArgumentException("Invalid or oversized transfer text."); }
             return value;
         }
-        internal static string Hash(Action<BinaryWriter> write, int maximumBytes)
+        internal static string Hash(Action<BinaryWriter> write, int maximumBytes = 1048576)
         {
             using (var stream = new BoundedTransferStream(maximumBytes))
             {

@@ -1,0 +1,2 @@
+// Tests that load the plug-in share the stand-ins' static state, so the collection runs without parallelism.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
