@@ -243,7 +243,7 @@ public sealed class Plugin : BaseUnityPlugin
         // A mod is required only on a host that is not single player. EndWorld sets this back to
         // false.
         sync.ModRequired = net.IsServer() && !ZNet.IsSinglePlayer;
-        PolicyMode mode = net.IsServer() ? (ZNet.IsSinglePlayer ? PolicyMode.LocalSinglePlayer : PolicyMode.DedicatedServer) : PolicyMode.ExpectingServer;
+        PolicyMode mode = net.IsServer() ? PolicyMode.ManagedServer : PolicyMode.AwaitingServer;
         policy.BeginSession(mode);
         RuleWrites?.StartWorld();
         Templates?.StartWorld(net);
@@ -259,20 +259,20 @@ public sealed class Plugin : BaseUnityPlugin
         // Every host is reset to an inactive session, then the server peer, peer gate, policy mode
         // and ModRequired are cleared.
         catalog.BeginSession(false); classification.BeginSession(false); sources.BeginSession(false); assignments.BeginSession(false); stages.BeginSession(); settingsBridge.BeginSession(); StoreFilters.BeginSession();
-        activeServerPeer = null; peerGate.Clear(); policy.BeginSession(PolicyMode.None); sync.ModRequired = false;
+        activeServerPeer = null; peerGate.Clear(); policy.BeginSession(PolicyMode.Offline); sync.ModRequired = false;
     }
     /// <summary>
     /// This makes sure the world has started. Only a client meeting a new server peer restarts
     /// every session and rebinds the peer gate, so nothing from an earlier server connection is
     /// kept. The server side and a repeat of the same peer return early.
     /// </summary>
-    internal void StartConnection(ZNet net, ZNetPeer peer) { StartWorld(net); Templates?.Connected(net, peer); if (net.IsServer() || ReferenceEquals(activeServerPeer, peer)) return; activeServerPeer = peer; catalog.BeginSession(true); classification.BeginSession(true); sources.BeginSession(true); assignments.BeginSession(true); stages.BeginSession(); StoreFilters.BeginSession(); peerGate.Replace(peer.m_rpc); policy.BeginSession(PolicyMode.ExpectingServer); }
+    internal void StartConnection(ZNet net, ZNetPeer peer) { StartWorld(net); Templates?.Connected(net, peer); if (net.IsServer() || ReferenceEquals(activeServerPeer, peer)) return; activeServerPeer = peer; catalog.BeginSession(true); classification.BeginSession(true); sources.BeginSession(true); assignments.BeginSession(true); stages.BeginSession(); StoreFilters.BeginSession(); peerGate.Replace(peer.m_rpc); policy.BeginSession(PolicyMode.AwaitingServer); }
 
     internal void ServerPeerInfo(ZNet net, ZRpc rpc)
     {
         // On the host, client versions are checked only in DedicatedServer mode. The host never
         // continues on to server detection.
-        if (ReferenceEquals(activeNet, net) && net.IsServer()) { if (policy.State.Mode == PolicyMode.DedicatedServer) ClientVersions.Joined(net, rpc, policy.State.Local, Logger); return; }
+        if (ReferenceEquals(activeNet, net) && net.IsServer()) { if (policy.State.Mode == PolicyMode.ManagedServer) ClientVersions.Joined(net, rpc, policy.State.Local, Logger); return; }
         // A client acts only on the handshake from the RPC that the peer gate accepts, and only
         // after a server peer has been set.
         if (!ReferenceEquals(activeNet, net) || net.IsServer() || activeServerPeer == null || !peerGate.Accepts(rpc)) return;
@@ -281,7 +281,7 @@ public sealed class Plugin : BaseUnityPlugin
             Logger.LogInfo("Server has PRILERO: its category settings already arrived.");
             return;
         }
-        if (policy.State.Mode != PolicyMode.ExpectingServer) return;
+        if (policy.State.Mode != PolicyMode.AwaitingServer) return;
         switch (ServerDetection.AtHandshake(ServerPrileroProbe.TryVersionReceived(out bool present), present, !sync.IsSourceOfTruth))
         {
             case ServerPrilero.Present:
@@ -301,7 +301,7 @@ public sealed class Plugin : BaseUnityPlugin
 
     private void ServerPolicyPublished(CategoryPolicy served)
     {
-        if (activeNet != null && activeNet.IsServer() && policy.State.Mode == PolicyMode.DedicatedServer) ClientVersions.Changed(activeNet, served, Logger);
+        if (activeNet != null && activeNet.IsServer() && policy.State.Mode == PolicyMode.ManagedServer) ClientVersions.Changed(activeNet, served, Logger);
     }
 
     internal void AdvertiseClientVersion(ZNet net, ZNetPeer peer)
@@ -318,7 +318,7 @@ public sealed class Plugin : BaseUnityPlugin
     /// </summary>
     internal bool IsServerSender(long sender) => activeNet != null && !activeNet.IsServer() && activeServerPeer != null && activeServerPeer.m_uid != 0 && activeServerPeer.m_uid == sender && policy.IncomingRpc != null && peerGate.Accepts(policy.IncomingRpc);
     internal bool IsManagedServer => activeNet != null && activeNet.IsServer();
-    internal bool ServerWithoutPrilero => policy.State.Mode == PolicyMode.ConfirmedAbsent;
+    internal bool ServerWithoutPrilero => policy.State.Mode == PolicyMode.UnmanagedLocal;
     internal bool IsActiveServerPeer(ZNetPeer peer) => ReferenceEquals(activeServerPeer, peer);
     internal void InvalidateLoadedCatalog()
     {
@@ -381,7 +381,7 @@ public sealed class Plugin : BaseUnityPlugin
 
     internal ICategoryAnswers BaseCategoryAnswers => assignments?.Answers;
     internal bool EpicLootRarityOffered => sources?.EpicLootRarityOffered ?? false;
-    internal OptionalCapabilityState EpicLootState => sources?.EpicLootState ?? OptionalCapabilityState.NotRequested;
+    internal OptionalCapabilityState EpicLootState => sources?.EpicLootState ?? OptionalCapabilityState.Absent;
     /// <summary>
     /// A catalog failure is reported first. A managed client does not report local source or
     /// classification failures.

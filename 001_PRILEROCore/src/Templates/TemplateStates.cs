@@ -1,7 +1,7 @@
 namespace PRILERO.Core.Templates;
 
 /// <summary>The answer to a template change; the number goes on the wire.</summary>
-public enum TemplateOutcome { Done, NoRule, Full, TooLarge, ListTooLarge, NameTaken, NameInvalid, Unreadable, Changed, NotAdmin, Busy, NoAnswer, Unavailable, NotWritable }
+public enum TemplateOutcome { Done, NoRule, Full, TooLarge, ListTooLarge, NameTaken, NameInvalid, Unreadable, Changed, NotAdmin, Busy, NoAnswer, Unavailable, Invalid, DiskError }
 
 /// <summary>A server template change; Share and Update carry a template and stay lowest.</summary>
 public enum TemplateOperation { Share, Update, Rename, Delete }

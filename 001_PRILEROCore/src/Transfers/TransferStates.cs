@@ -1,7 +1,7 @@
 namespace PRILERO.Core.Transfers;
 
 /// <summary>Why a move was refused; RunReport orders refusals by value.</summary>
-public enum TransferRefusal { None, Unconfirmed, InvariantFailed, Expired, InventoryChanged, Protected, UnsupportedCapability, NoCapacity, PolicyChanged, OwnerChanged, RuleMismatch, AccessDenied, Disconnected, UnsupportedAuthority, Busy, TurnedOff }
+public enum TransferRefusal { None, Unconfirmed, InvariantFailed, Expired, InventoryChanged, Protected, UnsupportedCapability, NoCapacity, PolicyChanged, OwnerChanged, RuleMismatch, AccessDenied, Disconnected, UnsupportedAuthority, Busy, TurnedOff, AzuSlotExcludes }
 
 /// <summary>The life of one direct transfer operation.</summary>
 public enum TransferExecutionState { Planned, Applying, Verified, Refused, Unconfirmed }

@@ -169,7 +169,7 @@ internal sealed class LoadedCatalogHost : IDisposable
         // Everything below runs only when the state changes.
         if (reported == cache.State) return;
         reported = cache.State;
-        if (reported == CatalogState.Ready)
+        if (reported == CatalogState.FactsReady)
         {
             log.LogInfo($"Loaded catalog: {cache.Current.Items.Count} items, {cache.Current.Recipes.Count} recipes, " +
                 $"{cache.Current.ScalarBytes} UTF-8 scalar bytes, SHA-256 {cache.Current.Fingerprint}. " +
@@ -178,7 +178,7 @@ internal sealed class LoadedCatalogHost : IDisposable
             string restored = restarts.Finished(Time.realtimeSinceStartupAsDouble);
             if (restored != null) log.LogInfo(restored);
         }
-        else if (reported == CatalogState.Stale && !rejected)
+        else if (reported == CatalogState.Failed && !rejected)
             log.LogWarning($"Loaded catalog rejected: {cache.Diagnostic}");
     }
 
@@ -296,7 +296,7 @@ internal sealed class LoadedCatalogHost : IDisposable
                     "Null recipe requirement; complete recipe cannot be established.");
                 // The identity is the requirement index, such as "0" or "1". The recipe name goes
                 // in the values.
-                requirementsList.Add(Fact(CatalogFactKind.RecipeRequirement, j.ToString(CultureInfo.InvariantCulture),
+                requirementsList.Add(Fact(CatalogFactKind.Requirement, j.ToString(CultureInfo.InvariantCulture),
                     "recipe", recipeName, "input", ItemName(requirement.m_resItem),
                     "amount", requirement.m_amount,
                     "upgradeAmount", requirement.m_amountPerLevel,

@@ -41,7 +41,7 @@ namespace PRILERO.Classification
         {
             // Null in every state other than GaveUp, so callers can test for a diagnostic without
             // checking the state separately.
-            get { return cache.State == ClassificationState.GaveUp ? cache.Diagnostic : null; }
+            get { return cache.State == ClassificationState.Failed ? cache.Diagnostic : null; }
         }
 
         internal ClassificationHost(Action<string> info, Action<string> warning, PolicyLifecycle policy,
@@ -136,7 +136,7 @@ namespace PRILERO.Classification
 
             // Any missing precondition clears the inputs but still ticks, letting the cache settle
             // or cancel in-flight work.
-            if (!policy.PolicyReady || policy.Mode == PolicyMode.Disabled || catalog == null
+            if (!policy.PolicyReady || policy.Mode == PolicyMode.Offline || catalog == null
                 || (requireSources && sources == null))
             {
                 cache.SetInputs(null, null, null);
@@ -169,7 +169,7 @@ namespace PRILERO.Classification
                     if (skippedReported.Add(skip))
                         warning("Classification skipped " + skip + ". Only this row is affected; report it to the mod that adds the item.");
             }
-            else if (reported == ClassificationState.GaveUp)
+            else if (reported == ClassificationState.Failed)
                 warning("Classification rejected: " + cache.Diagnostic);
         }
 

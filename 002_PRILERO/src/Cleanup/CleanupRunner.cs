@@ -48,14 +48,14 @@ namespace PRILERO.Cleanup
         {
             var arrivals = Plugin.Instance?.Arrivals;
             if (arrivals == null || run.Plan == null) return;
-            foreach (var group in run.Plan.Remainders.Where(x => x.Reason is RunReason.NoMatchingChest or RunReason.BelongsHere).GroupBy(x => x.SourceId))
+            foreach (var group in run.Plan.Remainders.Where(x => x.Reason is RunReason.NoDestination or RunReason.NoCapacity).GroupBy(x => x.SourceId))
             {
                 if (!run.Chests.TryGetValue(group.Key, out var chest)) continue;
                 var first = group.First();
                 // This counts distinct prefabs besides the first one shown. Remainders of prefabs
                 // A, A and B give 1.
                 var others = group.Select(x => x.Identity.Prefab).Distinct(StringComparer.Ordinal).Count() - 1;
-                arrivals.Stayed(chest, HighlightText.Stays(Texts.Escape(GameText.ItemName(first.Identity.Prefab)), others, first.Reason == RunReason.BelongsHere));
+                arrivals.Stayed(chest, HighlightText.Stays(Texts.Escape(GameText.ItemName(first.Identity.Prefab)), others, first.Reason == RunReason.NoCapacity));
             }
         }
 
@@ -127,7 +127,7 @@ namespace PRILERO.Cleanup
             started.Plan = plan;
             // a stack refused by a chest's AzuAutoStore exclusion names that chest
             foreach (var stayed in plan.Remainders)
-                if (stayed.Reason == RunReason.NeedsOwnerSession && stayed.DestinationId != null && started.Chests.TryGetValue(stayed.DestinationId, out var excluded))
+                if (stayed.Reason == RunReason.AzuExcluded && stayed.DestinationId != null && started.Chests.TryGetValue(stayed.DestinationId, out var excluded))
                 {
                     var name = GameText.Localize(excluded.m_name);
                     started.Report.Remain(stayed.Reason, stayed.Identity.Prefab, Texts.Escape(name));
@@ -136,8 +136,8 @@ namespace PRILERO.Cleanup
                 else started.Report.Remain(stayed.Reason, stayed.Identity.Prefab);
             // Each unreadable chest and each chest over the limit adds one remainder with no item
             // named.
-            for (var i = 0; i < unreadable; i++) started.Report.Remain(RunReason.ContainerCannotBeRead);
-            for (var i = 0; i < plan.SkippedChests; i++) started.Report.Remain(RunReason.RangeLimit);
+            for (var i = 0; i < unreadable; i++) started.Report.Remain(RunReason.ChestUnreadable);
+            for (var i = 0; i < plan.SkippedChests; i++) started.Report.Remain(RunReason.ChestLimit);
             log.LogInfo($"Cleanup planned {plan.Moves.Count} moves over {gathered.Chests.Count} containers within {started.Radius:0.#} m in {started.Clock.Elapsed.TotalMilliseconds:0.0} ms" + (gathered.MucAvailable ? $"; other players' chests through {mucSource}." : "; no MultiUserChest, other players' chests are skipped."));
             active = started;
             // A plan with no moves finishes at once and returns its summary instead of a started
@@ -254,7 +254,7 @@ namespace PRILERO.Cleanup
                 }
                 var thisPlayer = Player.m_localPlayer;
                 var (chestRule, filter) = Plugin.Instance.RuleOf(container);
-                chests.Add(new CleanupChest(chestId, chestRule, captured.Snapshot, view.IsOwner(), ChestRuleStore.CleanupOptOut(container), thisPlayer ? Vector3.Distance(thisPlayer.transform.position, container.transform.position) : 0f, view.IsOwner() ? OwnerMucState.NotNeeded : MucRoute.OwnerState(z.GetOwner()), filter));
+                chests.Add(new CleanupChest(chestId, chestRule, captured.Snapshot, view.IsOwner(), ChestRuleStore.CleanupOptOut(container), thisPlayer ? Vector3.Distance(thisPlayer.transform.position, container.transform.position) : 0f, view.IsOwner() ? OwnerMucState.Usable : MucRoute.OwnerState(z.GetOwner()), filter));
                 run.Chests.Add(chestId, container);
                 // Only the chest whose inventory holds the cursor stack yields a handle, so at
                 // most one handle per chest is added.
@@ -441,33 +441,33 @@ namespace PRILERO.Cleanup
             // Any pending delegated move that touches either chest, as source or destination,
             // defers this one. Its result is still being observed through those chests' counts.
             if (run.Delegated.Any(x => x.Move.SourceId == move.SourceId || x.Move.DestinationId == move.SourceId || x.Move.SourceId == move.DestinationId || x.Move.DestinationId == move.DestinationId))
-            { run.Report.Remain(RunReason.ContainerStillChanging, move.Identity.Prefab); return; }
+            { run.Report.Remain(RunReason.MucBusy, move.Identity.Prefab); return; }
             // After a policy change, every remaining move is refused the same way.
-            if (run.PolicyChanged) { run.Report.Refuse(TransferRefusal.ConfigurationChanged, move.Identity.Prefab); return; }
+            if (run.PolicyChanged) { run.Report.Refuse(TransferRefusal.PolicyChanged, move.Identity.Prefab); return; }
             var refusal = Recheck(run, move, out var source, out var destination);
             // Marking the run makes every later move refuse at once, without rechecking, on the
             // check above.
-            if (refusal == TransferRefusal.ConfigurationChanged) { run.PolicyChanged = true; run.Report.Refuse(refusal, move.Identity.Prefab); return; }
+            if (refusal == TransferRefusal.PolicyChanged) { run.PolicyChanged = true; run.Report.Refuse(refusal, move.Identity.Prefab); return; }
             // A chest that opted out is reported as excluded rather than refused, but only while
             // it still exists.
-            if (refusal == TransferRefusal.RuleAllowsStaying && source && CleanupOptOut(source)) { run.Report.Remain(RunReason.ExcludedFromCleanup, move.Identity.Prefab); return; }
-            if (refusal == TransferRefusal.AzuSlotExcludes) { run.Report.Remain(RunReason.NeedsOwnerSession, move.Identity.Prefab, destination ? Texts.Escape(GameText.Localize(destination.m_name)) : null); return; }
-            if (refusal != TransferRefusal.Proceed) { run.Report.Refuse(refusal, move.Identity.Prefab); return; }
+            if (refusal == TransferRefusal.RuleMismatch && source && CleanupOptOut(source)) { run.Report.Remain(RunReason.OptedOut, move.Identity.Prefab); return; }
+            if (refusal == TransferRefusal.AzuSlotExcludes) { run.Report.Remain(RunReason.AzuExcluded, move.Identity.Prefab, destination ? Texts.Escape(GameText.Localize(destination.m_name)) : null); return; }
+            if (refusal != TransferRefusal.None) { run.Report.Refuse(refusal, move.Identity.Prefab); return; }
             PRILERO.Transfers.GameInventoryCapture before, beforeDestination; string side = "source";
             // side names which capture threw, for the log line.
             try { before = Capture(run.Adapter, source, move.SourceId); side = "destination"; beforeDestination = Capture(run.Adapter, destination, move.DestinationId); }
             // either capture may throw; the move is refused and logged
-            catch (Exception caught) when (caught is not OutOfMemoryException) { run.Report.Refuse(TransferRefusal.MoveDidNotFinish, move.Identity.Prefab); Log(move, "capture of the " + side + " failed: " + Cause(caught)); return; }
+            catch (Exception caught) when (caught is not OutOfMemoryException) { run.Report.Refuse(TransferRefusal.InvariantFailed, move.Identity.Prefab); Log(move, "capture of the " + side + " failed: " + Cause(caught)); return; }
             var original = source.GetInventory(); var originalDestination = destination.GetInventory();
             // The handle must resolve in the generation captured just now, and the captured stack
             // must still carry the planned identity.
             if (!run.Adapter.TryResolve(original, before.Snapshot.Stamp.InstanceGeneration, move.Handle, out var item) || item == null || !before.Snapshot.Stacks.Any(x => x.Handle == move.Handle && x.Identity.Equals(move.Identity)))
-            { run.Report.Refuse(TransferRefusal.ChestChangedOrCantFit, move.Identity.Prefab); return; }
+            { run.Report.Refuse(TransferRefusal.InventoryChanged, move.Identity.Prefab); return; }
             // a stack held on the cursor stays
-            if (DragItem != null && InventoryGui.instance && DragItem(InventoryGui.instance) == item) { run.Report.Remain(RunReason.HeldByOpenMenu, move.Identity.Prefab); return; }
+            if (DragItem != null && InventoryGui.instance && DragItem(InventoryGui.instance) == item) { run.Report.Remain(RunReason.Held, move.Identity.Prefab); return; }
             // Every route but None goes through MultiUserChest.
-            if (move.Route != MoveRoute.None) { Delegate(run, move, source, destination, before, beforeDestination, item); return; }
-            if (!move.TryMergeTarget(before.Snapshot, beforeDestination.Snapshot, out var mergedTo)) { run.Report.Refuse(TransferRefusal.ChestChangedOrCantFit, move.Identity.Prefab); return; }
+            if (move.Route != MoveRoute.Direct) { Delegate(run, move, source, destination, before, beforeDestination, item); return; }
+            if (!move.TryMergeTarget(before.Snapshot, beforeDestination.Snapshot, out var mergedTo)) { run.Report.Refuse(TransferRefusal.InventoryChanged, move.Identity.Prefab); return; }
             var direct = WriteDirect(run, move,
                 () => Capture(run.Adapter, source, move.SourceId), () => Capture(run.Adapter, destination, move.DestinationId),
                 before, beforeDestination, original, originalDestination, item, move.Handle, move.Identity, move.Units, move.DestinationX, move.DestinationY, mergedTo, move.Kind.ToString(),
@@ -488,31 +488,31 @@ namespace PRILERO.Cleanup
         void Delegate(Run run, CleanupMove move, Container source, Container destination, PRILERO.Transfers.GameInventoryCapture before, PRILERO.Transfers.GameInventoryCapture beforeDestination, ItemDrop.ItemData item)
         {
             // MultiUserChest may have gone away since planning, so it is checked again here.
-            if (!MucRoute.Available(out _)) { run.Report.Remain(RunReason.NeedsMultiUserChest, move.Identity.Prefab); return; }
+            if (!MucRoute.Available(out _)) { run.Report.Remain(RunReason.OtherOwnerNoMuc, move.Identity.Prefab); return; }
             var key = MoveVerification.MergeKey(before.Snapshot, move.Handle, move.Identity);
             var originalCounts = MoveVerification.Counts(before.Snapshot, beforeDestination.Snapshot, key);
             // The planned count is capped by what the stack holds now. With 50 planned and 30
             // left, 30 are sent. Zero or fewer means the stack is gone.
             var units = Math.Min(move.Units, item.m_stack);
-            if (units < 1) { run.Report.Refuse(TransferRefusal.ChestChangedOrCantFit, move.Identity.Prefab); return; }
+            if (units < 1) { run.Report.Refuse(TransferRefusal.InventoryChanged, move.Identity.Prefab); return; }
             // The owning chest is the one the request must go through: the destination on
             // ToDestination, otherwise the source.
-            var owningChest = move.Route == MoveRoute.ToDestination ? destination : source;
+            var owningChest = move.Route == MoveRoute.MucAdd ? destination : source;
             var ownerProof = ChestRuleStore.View(owningChest).GetZDO().GetOwner();
             // An owner id of zero is not accepted as proof of an owner.
-            if (ownerProof == 0) { run.Report.Refuse(TransferRefusal.OwnerNotConfirmed, move.Identity.Prefab); return; }
+            if (ownerProof == 0) { run.Report.Refuse(TransferRefusal.OwnerChanged, move.Identity.Prefab); return; }
             // an owner MultiUserChest cannot reach leaves the stack in place
             { var ownerState = OwnerMucStates.Skip(MucRoute.OwnerState(ChestRuleStore.View(owningChest).GetZDO().GetOwner())); if (ownerState != null) { run.Report.Remain(ownerState.Value, move.Identity.Prefab); return; } }
             // once the call is sent either chest may already have changed
             run.MayHaveWritten = true;
             try { destination.GetInventory().MoveItemToThis(source.GetInventory(), item, units, -1, -1); }
             catch (Exception caught) when (caught is not OutOfMemoryException) { run.Report.Unconfirm(true, move.Identity.Prefab); Log(move, "the MultiUserChest request threw " + Cause(caught) + "; result unconfirmed"); return; }
-            if (move.Route == MoveRoute.ToDestination)
+            if (move.Route == MoveRoute.MucAdd)
             {
                 // On ToDestination the source is ours. If the request was taken, the source has
                 // already changed, so an unchanged fingerprint means nothing was taken.
                 var current = Capture(run.Adapter, source, move.SourceId).Snapshot.ContentFingerprint;
-                if (StringComparer.Ordinal.Equals(current, before.Snapshot.ContentFingerprint)) { run.Report.Refuse(TransferRefusal.MultiUserChestDidNotTake, move.Identity.Prefab); Log(move, "MultiUserChest did not take the request"); return; }
+                if (StringComparer.Ordinal.Equals(current, before.Snapshot.ContentFingerprint)) { run.Report.Refuse(TransferRefusal.InventoryChanged, move.Identity.Prefab); Log(move, "MultiUserChest did not take the request"); return; }
             }
             else
             {
@@ -534,44 +534,44 @@ namespace PRILERO.Cleanup
         {
             source = destination = null;
             var plugin = Plugin.Instance; var player = Player.m_localPlayer;
-            if (plugin == null || player == null || player.IsDead() || ZNet.instance != run.Session) return TransferRefusal.ChestNotHere;
-            if (!settings.AllowCleanup.Value) return TransferRefusal.ServerSettingOff;
+            if (plugin == null || player == null || player.IsDead() || ZNet.instance != run.Session) return TransferRefusal.Disconnected;
+            if (!settings.AllowCleanup.Value) return TransferRefusal.TurnedOff;
             var answers = plugin.CategoryAnswers;
             // The stamp compared is the taxonomy fingerprint, a colon, then the answers
             // generation. Any difference from the plan's stamp refuses.
-            if (answers == null || !StringComparer.Ordinal.Equals(plugin.RuleTaxonomy.Fingerprint + ":" + answers.Generation.ToString(), run.Plan.PolicyStamp)) return TransferRefusal.ConfigurationChanged;
+            if (answers == null || !StringComparer.Ordinal.Equals(plugin.RuleTaxonomy.Fingerprint + ":" + answers.Generation.ToString(), run.Plan.PolicyStamp)) return TransferRefusal.PolicyChanged;
             if (!run.Chests.TryGetValue(move.SourceId, out source) || !run.Chests.TryGetValue(move.DestinationId, out destination) || !source || !destination
-                || ChestRuleStore.Eligibility(source) != EligibilityCode.Eligible || ChestRuleStore.Eligibility(destination) != EligibilityCode.Eligible) return TransferRefusal.ChestChangedOrCantFit;
+                || ChestRuleStore.Eligibility(source) != EligibilityCode.Eligible || ChestRuleStore.Eligibility(destination) != EligibilityCode.Eligible) return TransferRefusal.InventoryChanged;
             var sourceView = ChestRuleStore.View(source); var destinationView = ChestRuleStore.View(destination);
             // Each route fixes who must own each chest. On MultiUserChest the source is another
             // player's and the destination ours. On ToDestination the source is ours and the
             // destination another's. On None both are ours. Any other ownership refuses, so no
             // route writes to two foreign chests.
-            if (sourceView.IsOwner() == (move.Route == MoveRoute.MultiUserChest) || destinationView.IsOwner() == (move.Route == MoveRoute.ToDestination)) return TransferRefusal.OwnerNotConfirmed;
-            if (!ChestRuleStore.HasAccess(source, player) || !ChestRuleStore.HasAccess(destination, player)) return TransferRefusal.PlayerCantInteract;
+            if (sourceView.IsOwner() == (move.Route == MoveRoute.MucRemove) || destinationView.IsOwner() == (move.Route == MoveRoute.MucAdd)) return TransferRefusal.OwnerChanged;
+            if (!ChestRuleStore.HasAccess(source, player) || !ChestRuleStore.HasAccess(destination, player)) return TransferRefusal.AccessDenied;
             // This allows 2 m of slack past the run radius, compared squared. A 10 m run keeps
             // chests within 12 m, a squared distance of 144.
             var leash = run.Radius + 2f;
-            if ((source.transform.position - player.transform.position).sqrMagnitude > leash * leash || (destination.transform.position - player.transform.position).sqrMagnitude > leash * leash) return TransferRefusal.RangeExpired;
+            if ((source.transform.position - player.transform.position).sqrMagnitude > leash * leash || (destination.transform.position - player.transform.position).sqrMagnitude > leash * leash) return TransferRefusal.Expired;
             // The opt-out is checked before any rule is evaluated.
-            if (ChestRuleStore.CleanupOptOut(source)) return TransferRefusal.RuleAllowsStaying;
+            if (ChestRuleStore.CleanupOptOut(source)) return TransferRefusal.RuleMismatch;
             var prefab = move.Identity.Prefab; var taxonomy = plugin.RuleTaxonomy;
             ItemDrop.ItemData live = run.Adapter.TryItem(source.GetInventory(), move.Handle, out var readItem) ? readItem : null;
             var (destinationRule, destinationFilter) = plugin.RuleOf(destination);
             var destinationDecision = ContainerFilter.Narrow(plugin.RuleEvaluator.Evaluate(destinationRule, prefab, taxonomy, answers, plugin.InstanceFacetsFor(destinationRule, prefab, live, answers)), destinationFilter, prefab);
             // The destination must still want the stack stored after its filter narrows the rule's
             // decision.
-            if (destinationDecision != ChestRuleDecision.Store) return TransferRefusal.RuleAllowsStaying;
+            if (destinationDecision != ChestRuleDecision.Accept) return TransferRefusal.RuleMismatch;
             var (originRule, originFilter) = plugin.RuleOf(source);
             var originDecision = ContainerFilter.Narrow(plugin.RuleEvaluator.Evaluate(originRule, prefab, taxonomy, answers, plugin.InstanceFacetsFor(originRule, prefab, live, answers)), originFilter, prefab);
             // The origin's decision must still be the one that made the kind. Filing expects
             // Leave, Collecting expects Ignore, and Resorting expects Store.
-            var expected = move.Kind switch { CleanupKind.Filing => ChestRuleDecision.Leave, CleanupKind.Collecting => ChestRuleDecision.Ignore, _ => ChestRuleDecision.Store };
-            if (originDecision != expected) return TransferRefusal.RuleAllowsStaying;
-            if (move.Kind == CleanupKind.Resorting && !StillBetter(plugin, taxonomy, answers, prefab, source, destination, live)) return TransferRefusal.RuleAllowsStaying;
+            var expected = move.Kind switch { CleanupKind.Rejected => ChestRuleDecision.Reject, CleanupKind.Unruled => ChestRuleDecision.NoRule, _ => ChestRuleDecision.Accept };
+            if (originDecision != expected) return TransferRefusal.RuleMismatch;
+            if (move.Kind == CleanupKind.Resort && !StillBetter(plugin, taxonomy, answers, prefab, source, destination, live)) return TransferRefusal.RuleMismatch;
             // AzuAutoStore's slot exclusion, sampled at the decision: the config may have changed since the gather
             if (AzuExclusions.State != AzuExclusionState.Missing && AzuExclusions.Allows(destination, prefab) != true) return TransferRefusal.AzuSlotExcludes;
-            return TransferRefusal.Proceed;
+            return TransferRefusal.None;
         }
 
         /// <summary>Whether the destination still suits the stack better than the source, by both chests' current rules.</summary>

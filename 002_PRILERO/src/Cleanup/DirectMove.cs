@@ -35,7 +35,7 @@ namespace PRILERO.Cleanup
         /// planned.
         /// </summary>
         internal static DirectMoveResult Moved(int units, int planned) =>
-            new(DirectMoveOutcome.Moved, units, TransferRefusal.Success, null, planned);
+            new(DirectMoveOutcome.Moved, units, TransferRefusal.None, null, planned);
 
         internal static DirectMoveResult Refused(TransferRefusal refusal, string detail) =>
             new(DirectMoveOutcome.Refused, 0, refusal, detail);
@@ -44,7 +44,7 @@ namespace PRILERO.Cleanup
         /// An unconfirmed move always carries ServerNotConfirmed as its refusal.
         /// </summary>
         internal static DirectMoveResult Unconfirmed(string detail) =>
-            new(DirectMoveOutcome.Unconfirmed, 0, TransferRefusal.ServerNotConfirmed, detail);
+            new(DirectMoveOutcome.Unconfirmed, 0, TransferRefusal.Unconfirmed, detail);
     }
 
     /// Which MultiUserChest copy this game runs and which item format it writes. Publishes that format
@@ -80,7 +80,7 @@ namespace PRILERO.Cleanup
             var loaded = Chainloader.PluginInfos;
             // When Choose picks another copy, present names the first loaded GUID in this order,
             // and the bundled copy is never activated.
-            var present = MultiUserChestCopies.Choose(loaded.ContainsKey) == MultiUserChestCopy.PrileroBundled
+            var present = MultiUserChestCopies.Choose(loaded.ContainsKey) == MultiUserChestCopy.Prilero
                 ? null
                 : new[] { StandaloneGuid, "Azumatt.AzuAutoStore" }.Concat(MultiUserChestCopies.Conflicting)
                     .First(loaded.ContainsKey);
@@ -119,7 +119,7 @@ namespace PRILERO.Cleanup
             localFormat = copy switch
             {
                 MultiUserChestCopy.None => 0,
-                MultiUserChestCopy.PrileroBundled => 2,
+                MultiUserChestCopy.Prilero => 2,
                 MultiUserChestCopy.Standalone => WriterFormat(AccessTools.TypeByName("MultiUserChest.InventoryHelper"), out writerCause),
                 _ => WriterFormat(AccessTools.TypeByName("AzuAutoStore.APIs.MUC.MUCSrc.Helper.InventoryHelper"), out writerCause),
             };
@@ -145,7 +145,7 @@ namespace PRILERO.Cleanup
             {
                 MultiUserChestCopy.Standalone => StandaloneGuid,
                 MultiUserChestCopy.AzuAutoStore => "Azumatt.AzuAutoStore",
-                MultiUserChestCopy.PrileroBundled when BundledCopy.Active => "com.prisaro.prilero.multiuserchest",
+                MultiUserChestCopy.Prilero when BundledCopy.Active => "com.prisaro.prilero.multiuserchest",
                 _ => "",
             };
             // An empty GUID, including a bundled copy that isn't active, means no copy is in use.
@@ -167,7 +167,7 @@ namespace PRILERO.Cleanup
         {
             MultiUserChestCopy.Standalone => "MultiUserChest",
             MultiUserChestCopy.AzuAutoStore => "AzuAutoStore's MultiUserChest",
-            MultiUserChestCopy.PrileroBundled => "PRILERO's MultiUserChest",
+            MultiUserChestCopy.Prilero => "PRILERO's MultiUserChest",
             _ => "",
         };
 
@@ -177,17 +177,17 @@ namespace PRILERO.Cleanup
 
         internal static OwnerMucState OwnerState(long owner)
         {
-            if (OwnerFormatKnown(owner)) return OwnerMucState.Settled;
+            if (OwnerFormatKnown(owner)) return OwnerMucState.Usable;
             var published = Published(owner);
             // A published 0 means the peer's copy can't take requests; any other published value
             // that reaches here is treated as unreadable.
-            if (published.HasValue) return published == 0 ? OwnerMucState.Unsupported : OwnerMucState.Unreadable;
+            if (published.HasValue) return published == 0 ? OwnerMucState.CantTakeRequests : OwnerMucState.FormatUnknown;
             return PeerProbe.Status(owner) switch
             {
                 ProbeStatus.NoAnswer => OwnerMucState.NoAnswer,
-                ProbeStatus.UnknownAnswer => OwnerMucState.Unreadable,
-                ProbeStatus.NotProbed when !Loaded(owner) => OwnerMucState.Unreadable,
-                _ => OwnerMucState.StillChecking,
+                ProbeStatus.UnknownAnswer => OwnerMucState.FormatUnknown,
+                ProbeStatus.NotProbed when !Loaded(owner) => OwnerMucState.FormatUnknown,
+                _ => OwnerMucState.Checking,
             };
         }
 

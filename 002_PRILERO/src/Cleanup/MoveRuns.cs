@@ -119,7 +119,7 @@ namespace PRILERO.Cleanup
             // whole run.
             if (!ReferenceEquals(ZNet.instance, run.Session) || !Player.m_localPlayer)
             {
-                Abort(TransferRefusal.RunBoundaryChanged);
+                Abort(TransferRefusal.Disconnected);
                 return;
             }
             Stopwatch frame = Stopwatch.StartNew();
@@ -173,7 +173,7 @@ namespace PRILERO.Cleanup
         {
             if (active is not null)
             {
-                Abort(TransferRefusal.RunBoundaryChanged);
+                Abort(TransferRefusal.Disconnected);
             }
         }
 
@@ -203,7 +203,7 @@ namespace PRILERO.Cleanup
                     }
                 }
                 if (pending.Observer!.Observe(seconds, observation.decrease, observation.increase, observation.others, current)
-                    != DelegatedMoveState.StillPending)
+                    != DelegatedMoveState.Pending)
                 {
                     run.Delegated.Remove(pending);
                     Resolve(run, pending);
@@ -223,7 +223,7 @@ namespace PRILERO.Cleanup
                     // items remain.
                     if (observer.MovedUnits < observer.Units)
                     {
-                        run.Report.Remain(RunReason.SourceHadFewer, Prefab(move));
+                        run.Report.Remain(RunReason.NoCapacity, Prefab(move));
                     }
                     log.LogInfo(MovedViaMuc(move, observer));
                     if (observer.MovedUnits > 0)
@@ -232,7 +232,7 @@ namespace PRILERO.Cleanup
                     }
                     break;
                 case DelegatedMoveState.Refused:
-                    run.Report.Refuse(TransferRefusal.RecipientRefused, Prefab(move));
+                    run.Report.Refuse(TransferRefusal.Busy, Prefab(move));
                     Log(move, "MultiUserChest: " + observer.Detail);
                     break;
                 default:
@@ -328,12 +328,12 @@ namespace PRILERO.Cleanup
             {
                 if (run.MayHaveWritten)
                 {
-                    run.Report.Unconfirm(Route(move) != MoveRoute.ActiveBulkHandoff, Prefab(move));
+                    run.Report.Unconfirm(Route(move) != MoveRoute.Direct, Prefab(move));
                     Log(move, "failed after the write (" + Cause(error) + "); result unconfirmed. Not corrected (D041).");
                 }
                 else
                 {
-                    run.Report.Refuse(TransferRefusal.BoundaryChanged, Prefab(move));
+                    run.Report.Refuse(TransferRefusal.Disconnected, Prefab(move));
                     Log(move, "failed before any write: " + Cause(error));
                 }
             }
@@ -398,7 +398,7 @@ namespace PRILERO.Cleanup
             }
             catch (Exception error) when (error is not OutOfMemoryException)
             {
-                operation.Refuse(TransferRefusal.GameMoveException);
+                operation.Refuse(TransferRefusal.InvariantFailed);
                 return DirectMoveResult.Unconfirmed(
                     "the game's move threw " + Cause(error) + "; result unconfirmed");
             }
@@ -415,7 +415,7 @@ namespace PRILERO.Cleanup
             }
             catch (Exception error) when (error is not OutOfMemoryException)
             {
-                operation.Refuse(TransferRefusal.GameMoveException);
+                operation.Refuse(TransferRefusal.InvariantFailed);
                 return DirectMoveResult.Unconfirmed(
                     $"recapture of the {label} failed: {Cause(error)}; result unconfirmed");
             }
@@ -448,7 +448,7 @@ namespace PRILERO.Cleanup
             if (observation.NothingChanged)
             {
                 return DirectMoveResult.Refused(
-                    TransferRefusal.SourceChanged,
+                    TransferRefusal.InventoryChanged,
                     "the game refused the move; nothing changed");
             }
             return DirectMoveResult.Unconfirmed(string.Format(CultureInfo.InvariantCulture,
@@ -470,7 +470,7 @@ namespace PRILERO.Cleanup
                     run.Report.Moved(result.Units, false, Prefab(move), Stack(move), Destination(move));
                     if (result.Units < result.Planned)
                     {
-                        run.Report.Remain(RunReason.SourceHadFewer, Prefab(move));
+                        run.Report.Remain(RunReason.NoCapacity, Prefab(move));
                     }
                     return true;
                 case DirectMoveOutcome.Refused:

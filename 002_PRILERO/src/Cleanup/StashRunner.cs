@@ -159,8 +159,8 @@ namespace PRILERO.Cleanup
                 run.Report.Note(Message.Of("prilero_stash_favorites_unreadable").With("mod", unreadableBag));
 
             foreach (StashRemainder remainder in plan.Remainders) run.Report.Remain(remainder.Reason, remainder.Identity.Prefab);
-            for (int i = 0; i < unreadable; i++) run.Report.Remain(RunReason.StashWriteFailed);
-            for (int i = 0; i < plan.SkippedChests; i++) run.Report.Remain(RunReason.ChestSkipped);
+            for (int i = 0; i < unreadable; i++) run.Report.Remain(RunReason.ChestUnreadable);
+            for (int i = 0; i < plan.SkippedChests; i++) run.Report.Remain(RunReason.ChestLimit);
             log.LogInfo($"Stash planned {plan.Moves.Count} moves into {input.Chests.Count} containers within {effective:0.#} m"
                 + $" in {run.Clock.Elapsed.TotalMilliseconds:0.0} ms"
                 + (unreadable == 0 ? "" : $" ({unreadable} unreadable skipped)")
@@ -480,11 +480,11 @@ namespace PRILERO.Cleanup
         {
             // Once any move finds the policy superseded, every later move of the run is refused
             // without being rechecked.
-            if (run.PolicyChanged) { run.Report.Refuse(TransferRefusal.Superseded, move.Identity.Prefab); return; }
+            if (run.PolicyChanged) { run.Report.Refuse(TransferRefusal.PolicyChanged, move.Identity.Prefab); return; }
             TransferRefusal start = Recheck(run, move, out Player player, out Container destination);
             // Only a superseded policy marks the run; other refusals affect this move alone.
-            if (start == TransferRefusal.Superseded) { run.PolicyChanged = true; run.Report.Refuse(start, move.Identity.Prefab); return; }
-            if (start != TransferRefusal.Completed) { run.Report.Refuse(start, move.Identity.Prefab); return; }
+            if (start == TransferRefusal.PolicyChanged) { run.PolicyChanged = true; run.Report.Refuse(start, move.Identity.Prefab); return; }
+            if (start != TransferRefusal.None) { run.Report.Refuse(start, move.Identity.Prefab); return; }
 
             GameInventoryCapture before, beforeDestination;
             string side = "your inventory";
@@ -496,7 +496,7 @@ namespace PRILERO.Cleanup
             }
             catch (Exception e) when (!(e is OutOfMemoryException))
             {
-                run.Report.Refuse(TransferRefusal.CaptureFailed, move.Identity.Prefab);
+                run.Report.Refuse(TransferRefusal.InvariantFailed, move.Identity.Prefab);
                 Log(move, $"capture of {side} failed: {Cause(e)}");
                 return;
             }
@@ -506,29 +506,29 @@ namespace PRILERO.Cleanup
             // stack must still carry the planned identity and must not be protected.
             if (!run.Adapter.TryResolve(source, before.Snapshot.Stamp.InstanceGeneration, move.Handle, out ItemDrop.ItemData item)
                 || item == null || !before.Snapshot.Stacks.Any(x => x.Handle == move.Handle && x.Identity.Equals(move.Identity) && !x.Protected))
-            { run.Report.Refuse(TransferRefusal.SourceMoved, move.Identity.Prefab); return; }
+            { run.Report.Refuse(TransferRefusal.InventoryChanged, move.Identity.Prefab); return; }
 
             ItemDrop.ItemData dragged = CleanupRunner.DragItem != null && InventoryGui.instance ? CleanupRunner.DragItem(InventoryGui.instance) : null;
             // The stack the player is dragging stays where it is.
-            if (ReferenceEquals(dragged, item)) { run.Report.Remain(RunReason.SourceBlocked, move.Identity.Prefab); return; }
+            if (ReferenceEquals(dragged, item)) { run.Report.Remain(RunReason.Held, move.Identity.Prefab); return; }
 
             // Protected cells (hotbar, kept quick slots, favourites) keep their stacks.
             TransferStack writeSource = before.Snapshot.Stacks.First(x => x.Handle == move.Handle);
             // Cells are numbered row by row: with width 8, the stack at X 3, Y 1 is cell 11. The
             // hotbar row is cells 0 to width-1.
             if (before.Snapshot.ProtectedCells.Contains(writeSource.Y * before.Snapshot.Width + writeSource.X))
-            { run.Report.Refuse(TransferRefusal.ProtectedItem, move.Identity.Prefab); return; }
+            { run.Report.Refuse(TransferRefusal.Protected, move.Identity.Prefab); return; }
 
             string key = MoveVerification.MergeKey(before.Snapshot, move.Handle, move.Identity);
             // A delegated write of a stack with a pending delegated move of the same key is held
             // back, not repeated.
             if (move.Route != MoveRoute.Direct && run.Delegated.Any(x => x.Key == key))
-            { run.Report.Remain(RunReason.AlreadyAwaited, move.Identity.Prefab); return; }
+            { run.Report.Remain(RunReason.MucBusy, move.Identity.Prefab); return; }
             if (move.Route != MoveRoute.Direct) { Delegate(run, move, destination, before, beforeDestination, item, key); return; }
 
             // A destination that no longer offers the planned merge target counts as moved.
             if (!move.TryMergeTarget(before.Snapshot, beforeDestination.Snapshot, out Guid? targetKey))
-            { run.Report.Refuse(TransferRefusal.SourceMoved, move.Identity.Prefab); return; }
+            { run.Report.Refuse(TransferRefusal.InventoryChanged, move.Identity.Prefab); return; }
 
             DirectMoveResult result = WriteDirect(run, move,
                 () => CapturePlayer(run, player),
@@ -557,16 +557,16 @@ namespace PRILERO.Cleanup
         {
             Player player = Player.m_localPlayer;
             // A missing MultiUserChest leaves the item in place rather than refusing it.
-            if (!MucRoute.Available(out string source)) { run.Report.Remain(RunReason.MultiUserChestAbsent, move.Identity.Prefab); return; }
+            if (!MucRoute.Available(out string source)) { run.Report.Remain(RunReason.OtherOwnerNoMuc, move.Identity.Prefab); return; }
             ZDO zdo = ChestRuleStore.View(destination).GetZDO();
             // A chest with no owner cannot take a delegated request.
-            if (!zdo.HasOwner()) { run.Report.Refuse(TransferRefusal.ContainerConflict, move.Identity.Prefab); return; }
+            if (!zdo.HasOwner()) { run.Report.Refuse(TransferRefusal.OwnerChanged, move.Identity.Prefab); return; }
             if (OwnerMucStates.Skip(MucRoute.OwnerState(zdo.GetOwner())) is RunReason skip) { run.Report.Remain(skip, move.Identity.Prefab); return; }
 
             // Clamped to the live stack. For example, a planned 50 against a stack now holding 30
             // sends 30, and an emptied stack is refused.
             int units = Math.Min(move.Units, item.m_stack);
-            if (units < 1) { run.Report.Refuse(TransferRefusal.SourceMoved, move.Identity.Prefab); return; }
+            if (units < 1) { run.Report.Refuse(TransferRefusal.InventoryChanged, move.Identity.Prefab); return; }
             (int maxBefore, int afterBefore, int presentBefore) = MoveVerification.Counts(before.Snapshot, beforeDestination.Snapshot, key);
             // This is set before the request, so a request that throws still counts as a possible
             // write.
@@ -577,12 +577,12 @@ namespace PRILERO.Cleanup
             // An unchanged inventory fingerprint means the request was not taken. Any change is
             // left for the pending observer to confirm against the counts taken before the write.
             if (string.Equals(CapturePlayer(run, player).Snapshot.ContentFingerprint, before.Snapshot.ContentFingerprint, StringComparison.Ordinal))
-            { run.Report.Refuse(TransferRefusal.SourceChanged, move.Identity.Prefab); Log(move, "MultiUserChest did not take the request"); return; }
+            { run.Report.Refuse(TransferRefusal.InventoryChanged, move.Identity.Prefab); Log(move, "MultiUserChest did not take the request"); return; }
             run.Delegated.Add(new MovePending<StashMove>
             {
                 Move = move, Destination = destination, Key = key,
                 Observer = new DelegatedMoveObserver(
-                    MoveRoute.DelegatedMuc, units, maxBefore, afterBefore, presentBefore, Time.realtimeSinceStartupAsDouble, 40d)
+                    MoveRoute.MucAdd, units, maxBefore, afterBefore, presentBefore, Time.realtimeSinceStartupAsDouble, 40d)
             });
         }
 
@@ -594,43 +594,43 @@ namespace PRILERO.Cleanup
             // Comparing the ZNet instance by reference catches a new session even when the player
             // object is alive.
             if (plugin == null || !player || player.IsDead() || ZNet.instance != run.Session)
-                return TransferRefusal.SessionEnded;
-            if (!settings.AllowStashing.Value) return TransferRefusal.SettingsChanged;
+                return TransferRefusal.Disconnected;
+            if (!settings.AllowStashing.Value) return TransferRefusal.TurnedOff;
             ICategoryAnswers answers = Answers(plugin);
             // The stamp has the form taxonomy fingerprint, colon, answers generation. Any change
             // since planning supersedes the plan.
             if (answers == null || !string.Equals(plugin.RuleTaxonomy.Fingerprint + ":" + answers.Generation, run.Plan.PolicyStamp, StringComparison.Ordinal))
-                return TransferRefusal.Superseded;
+                return TransferRefusal.PolicyChanged;
             if (!run.Chests.TryGetValue(move.DestinationId, out destination) || !destination
-                || ChestRuleStore.Eligibility(destination) != ChestRuleStore.ChestEligibility.Ok) return TransferRefusal.SourceMoved;
+                || ChestRuleStore.Eligibility(destination) != ChestRuleStore.ChestEligibility.Ok) return TransferRefusal.InventoryChanged;
             // The route was fixed by ownership at planning time. A chest whose ownership changed
             // since then is refused rather than written through the wrong route.
-            if (ChestRuleStore.View(destination).IsOwner() != (move.Route == MoveRoute.Direct)) return TransferRefusal.ContainerConflict;
-            if (!ChestRuleStore.HasAccess(destination, player)) return TransferRefusal.NoAccess;
+            if (ChestRuleStore.View(destination).IsOwner() != (move.Route == MoveRoute.Direct)) return TransferRefusal.OwnerChanged;
+            if (!ChestRuleStore.HasAccess(destination, player)) return TransferRefusal.AccessDenied;
             // This allows 2 m of slack over the planned radius and compares squared distances. For
             // example, a radius of 10 gives a limit of 12, so a sqrMagnitude above 144 is refused.
             float limit = run.Radius + 2f;
-            if ((destination.transform.position - player.transform.position).sqrMagnitude > limit * limit) return TransferRefusal.OutsideRange;
+            if ((destination.transform.position - player.transform.position).sqrMagnitude > limit * limit) return TransferRefusal.Expired;
             string prefab = move.Identity.Prefab;
             (string chestName, ContainerFilter chestRule) = plugin.RuleOf(destination);
             // A chest filter refusal applies before any rule evaluation.
-            if (ContainerFilter.Refuses(chestRule, prefab)) return TransferRefusal.CategoryRefused;
+            if (ContainerFilter.Refuses(chestRule, prefab)) return TransferRefusal.RuleMismatch;
             // A rule-placed move is decided again against the live item's facets.
-            if (move.Tier == StashTier.Rule)
+            if (move.Tier == StashTier.Ruled)
             {
                 // A live item that no longer resolves is evaluated as null.
                 IReadOnlyList<FacetEvidence> liveFacets = plugin.InstanceFacetsFor(chestName, prefab,
                     run.Adapter.TryItem(player.GetInventory(), move.Handle, out ItemDrop.ItemData stack) ? stack : null,
                     answers);
                 return plugin.RuleEvaluator.Evaluate(chestName, prefab, plugin.RuleTaxonomy, answers, liveFacets)
-                    != ChestRuleDecision.Wants
-                    ? TransferRefusal.CategoryRefused : TransferRefusal.Completed;
+                    != ChestRuleDecision.Accept
+                    ? TransferRefusal.RuleMismatch : TransferRefusal.None;
             }
             // A move placed without a rule is kept only if the chest has no rule and already holds
             // an item of the same drop prefab.
             return plugin.RuleEvaluator.Unruled(chestName, plugin.RuleTaxonomy)
                 && destination.GetInventory().GetAllItems().Any(x => x != null && x.m_dropPrefab && x.m_dropPrefab.name == prefab)
-                    ? TransferRefusal.Completed : TransferRefusal.CategoryRefused;
+                    ? TransferRefusal.None : TransferRefusal.RuleMismatch;
         }
 
         private GameInventoryCapture CapturePlayer(Run run, Player player, bool azu = false)

@@ -624,7 +624,7 @@ internal static class AzuAutoStoreIntegration
             {
                 log?.LogWarning($"Chest rule evaluation failed{reference} ({ex.GetType().Name}: {ex.Message}{RuleControls.Where(ex)}); the chest is treated as accepting nothing from AzuAutoStore.");
             }
-            return ChestRuleDecision.Inconclusive;
+            return ChestRuleDecision.RejectUnreadable;
         }
         finally
         {
@@ -642,7 +642,7 @@ internal static class AzuAutoStoreIntegration
     {
         if (!chest || item == null)
         {
-            return ChestRuleDecision.None;
+            return ChestRuleDecision.NoRule;
         }
         Plugin? plugin = Plugin.Instance;
         string rule;
@@ -660,12 +660,12 @@ internal static class AzuAutoStoreIntegration
         }
         if (rule.Length == 0)
         {
-            return ChestRuleDecision.None;
+            return ChestRuleDecision.NoRule;
         }
         string? prefab = item.m_dropPrefab ? item.m_dropPrefab.name : null;
         if (plugin == null || prefab == null)
         {
-            return ChestRuleDecision.Inconclusive;
+            return ChestRuleDecision.RejectUnreadable;
         }
         // Falls back to answers that know nothing when the plugin has no category source.
         ICategoryAnswers answers = plugin.CategoryAnswers ?? NoAnswers.Instance;
@@ -681,7 +681,7 @@ internal static class AzuAutoStoreIntegration
             // Builds a throwaway rule and evaluates two prefabs with a separate evaluator,
             // touching none of the shared state.
             ClassificationTaxonomy taxonomy = Core.Classification.DefaultClassificationTaxonomy.Create();
-            string rule = Core.Transfers.ContainerPolicyEnvelope.Serialize(1ul, new ChestRules(taxonomy, ChestRuleState.Allow,
+            string rule = Core.Transfers.ContainerPolicyEnvelope.Serialize(1ul, new ChestRules(taxonomy, ChestRuleState.Configured,
                 [new ClassificationFilterRule(taxonomy, ["misc"], null)], ["Wood"], ["Stone"], 0, false, false, null));
             ChestRuleEvaluator worker = new(4, 4);
             worker.Evaluate(rule, "Wood", taxonomy, NoAnswers.Instance, null);
@@ -735,7 +735,7 @@ internal static class AzuAutoStoreIntegration
         {
             return true;
         }
-        if (decision == ChestRuleDecision.Pending)
+        if (decision == ChestRuleDecision.RejectCategoriesPending)
         {
             NoticePending();
         }

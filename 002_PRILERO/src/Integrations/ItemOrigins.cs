@@ -106,7 +106,7 @@ namespace PRILERO.Integrations
             }
             skippedDetail = "mods read=" + mods + (skipped.Count == 0 ? "" : "; other shape (skipped)=" + string.Join(",", skipped));
             // The detail is kept to 500 characters: 499 plus the ellipsis.
-            return new OptionalCapability(ManagerAdapter, OptionalCapabilityState.Compatible, "",
+            return new OptionalCapability(ManagerAdapter, OptionalCapabilityState.Supported, "",
                 skippedDetail.Length <= 500 ? skippedDetail : skippedDetail.Substring(0, 499) + "…");
         }
 
@@ -114,7 +114,7 @@ namespace PRILERO.Integrations
         {
             IReadOnlyCollection<string> recorded = baseGame;
             items = recorded ?? Array.Empty<string>();
-            if (baseGame != null && baseGame.Count > 0) return new OptionalCapability(BaseAdapter, OptionalCapabilityState.Compatible, "", "items=" + baseGame.Count + "; value=vanilla");
+            if (baseGame != null && baseGame.Count > 0) return new OptionalCapability(BaseAdapter, OptionalCapabilityState.Supported, "", "items=" + baseGame.Count + "; value=vanilla");
             return OptionalCapability.Incompatible(BaseAdapter, "",
                 "the game's item list was not recorded before mods added to it" + (noteFailure == null ? "" : " (reading it threw " + noteFailure + ")"));
         }

@@ -123,7 +123,7 @@ internal static class OptionalEpicLootApi {
       }
 
       var observed = string.Join(", ", values);
-      return new OptionalCapability("epicloot", OptionalCapabilityState.Detected, version,
+      return new OptionalCapability("epicloot", OptionalCapabilityState.Supported, version,
         "read-only custom data randyknapp.mods.epicloot#EpicLoot.MagicItemComponent" +
         "; prilero-epicloot-rarity-1; rarities " +
         (observed.Length > 300 ? observed[..300] + " …" : observed));

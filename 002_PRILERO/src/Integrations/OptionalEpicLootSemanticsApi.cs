@@ -78,7 +78,7 @@ namespace PRILERO.Integrations
                     rarityList == null || rarityList.FieldType != typeof(List<>).MakeGenericType(rarity))
                     throw new MissingMemberException("ShardDefinitions.ShardEffects / ShardDefinition.Rarities");
                 api = new OptionalEpicLootSemanticsApi(feed, rarityList, shard, rarity);
-                return new OptionalCapability("epicloot-semantics", OptionalCapabilityState.Available, version,
+                return new OptionalCapability("epicloot-semantics", OptionalCapabilityState.Supported, version,
                     "public active shard pairs; raw saved IsUnidentified definition flag; prilero-epicloot-semantics-1");
             }
             catch (Exception e) when (OptionalFailure.Recoverable(e)) { return OptionalCapability.Incompatible("epicloot-semantics", version, "API shape: " + e.GetType().Name); }

@@ -70,7 +70,7 @@ internal sealed class OptionalJotunnApi {
       var creatures = Bind("Jotunn.Managers.CreatureManager", "GetCreature",
                            "Jotunn.Entities.CustomCreature", "Prefab");
       api = new OptionalJotunnApi(items, pieces, creatures, source, identity);
-      return new OptionalCapability(Adapter, OptionalCapabilityState.Detected, version,
+      return new OptionalCapability(Adapter, OptionalCapabilityState.Supported, version,
           "public ItemManager/PieceManager/CreatureManager lookup; " +
           "exact loaded prefab identity; prilero-optional-definitions-1");
     } catch (Exception error) when (OptionalFailure.Recoverable(error)) {

@@ -326,7 +326,7 @@ namespace PRILERO.Interface
                 foreach (KeyValuePair<Container, ThroughWallsLook> was in shown)
                 {
                     // A live chest stays unless it is outlined and the outline no longer holds.
-                    if (was.Key && (was.Value.Way != ThroughWallsWay.Glow || outline.Holds(was.Key)))
+                    if (was.Key && (was.Value.Way != ThroughWallsWay.Outline || outline.Holds(was.Key)))
                     {
                         continue;
                     }
@@ -336,7 +336,7 @@ namespace PRILERO.Interface
                 {
                     var way = shown[gone].Way;
                     shown.Remove(gone);
-                    if (way == ThroughWallsWay.Glow)
+                    if (way == ThroughWallsWay.Outline)
                     {
                         outline.Hide(gone);
                     }
@@ -378,7 +378,7 @@ namespace PRILERO.Interface
             {
                 var was = shown[gone].Way;
                 shown.Remove(gone);
-                if (was == ThroughWallsWay.Glow)
+                if (was == ThroughWallsWay.Outline)
                 {
                     outline.Hide(gone);
                 }
@@ -394,7 +394,7 @@ namespace PRILERO.Interface
             foreach (var recoloured in changes.Recolor)
             {
                 Color colour = ChestHighlight.ColorOf((ChestHighlight.Kind)recoloured.Value.Kind);
-                if (recoloured.Value.Way == ThroughWallsWay.Glow)
+                if (recoloured.Value.Way == ThroughWallsWay.Outline)
                 {
                     outline.Recolor(recoloured.Key, colour);
                 }
@@ -408,7 +408,7 @@ namespace PRILERO.Interface
             {
                 Container chest = asked.Key;
                 Color color = ChestHighlight.ColorOf((ChestHighlight.Kind)asked.Value.Kind);
-                if (asked.Value.Way == ThroughWallsWay.Glow)
+                if (asked.Value.Way == ThroughWallsWay.Outline)
                 {
                     outline.Show(chest, color);
                     // Not counted as shown unless the outline took.

@@ -67,7 +67,7 @@ namespace PRILERO.Interface
             Set(cleanup, Texts.Get(rule.Cleanup.Running ? "prilero_cleanup_running" : "prilero_cleanup_button"));
             // The check mirrors the stored opt-out on every refresh.
             optOut.Set(ChestRuleStore.CleanupOptOut(rule.Chest)
-                    ? CheckboxState.CheckedByPlayer : CheckboxState.Unchecked,
+                    ? CheckboxState.Ticked : CheckboxState.Empty,
                 setInteractable: false, componentOnly: false);
 
             Flagged(cleanupFlag, rule, PanelControl.Cleanup);

@@ -94,7 +94,7 @@ namespace PRILERO.Interface
                     if (choice.Applies && choice.Stale.Contains(wanted))
                         label = Texts.Get(Message.Of("prilero_filtertab_value_unused").With("value", label));
                     ui.Check(row, label, () => rule.ToggleFilter(capturedDimension, wanted), Cell)
-                        .Set(ticked != null && ticked.Contains(wanted) ? CheckboxState.All : CheckboxState.None,
+                        .Set(ticked != null && ticked.Contains(wanted) ? CheckboxState.Ticked : CheckboxState.Empty,
                             false, false);
                 }
             }

@@ -103,7 +103,7 @@ internal sealed class ItemGridView
             string group = rows[start].Group;
             int end = start;
             while (end < rows.Count && rows[end].Section == section && string.Equals(rows[end].Group, group, StringComparison.Ordinal)) end++;
-            bool usable = ItemGrid.Usable(GridButton.PreserveAll, ItemGrid.ToMark(rows, start, end - start, GridButton.PreserveAll));
+            bool usable = ItemGrid.Usable(GridButton.NeverAll, ItemGrid.ToMark(rows, start, end - start, GridButton.NeverAll));
             // Each heading line spans its whole group, and each cell line spans up to eight
             // entries. A group of 20 becomes heading, 8, 8, 4, and y advances 24 + 3 × 46 = 162.
             lines.Add((y, title(rows[start], end - start), start, end - start, usable));
@@ -243,11 +243,11 @@ internal sealed class ItemGridView
             Button? never = null;
             Text? neverText = null;
             Image? cross = null;
-            buttons = new[] { GridButton.PreserveAll, GridButton.PreserveNot }.Select(kind =>
+            buttons = new[] { GridButton.NeverAll, GridButton.Clear }.Select(kind =>
             {
                 float width;
                 RectTransform chip = ui.Chip(root, Texts.Get(ItemGrid.ButtonLabel(kind)), Back,
-                    kind == GridButton.PreserveAll ? PanelArt.Cross : null, Cross, out width);
+                    kind == GridButton.NeverAll ? PanelArt.Cross : null, Cross, out width);
                 Text face = chip.GetComponentInChildren<Text>();
                 if (face) face.color = ui.Orange;
                 Image backing = chip.GetComponent<Image>();
@@ -259,7 +259,7 @@ internal sealed class ItemGridView
                 // of the group's entries.
                 button.onClick.AddListener(() => { if (shown.count > 0) owner.sectionClick(owner.Section(shown.first, shown.count), kind); });
                 GameTooltip.Attach(chip.gameObject, () => shown.count > 0 ? owner.sectionTip(owner.Section(shown.first, shown.count), kind) : null);
-                if (kind == GridButton.PreserveAll)
+                if (kind == GridButton.NeverAll)
                 {
                     never = button;
                     neverText = face;
@@ -402,8 +402,8 @@ internal sealed class ItemGridView
             if (row.Mark == GridMark.None) mark.enabled = false;
             else
             {
-                mark.sprite = row.Mark == GridMark.Check ? PanelArt.Check : PanelArt.Cross;
-                mark.color = row.Mark == GridMark.Check ? new Color(0.35f, 0.9f, 0.35f, 0.7f) : new Color(0.95f, 0.3f, 0.25f, 0.7f);
+                mark.sprite = row.Mark == GridMark.Always ? PanelArt.Check : PanelArt.Cross;
+                mark.color = row.Mark == GridMark.Always ? new Color(0.35f, 0.9f, 0.35f, 0.7f) : new Color(0.95f, 0.3f, 0.25f, 0.7f);
                 mark.enabled = true;
             }
             // The pointer may stand still while scrolling puts a new row under it. The tip is then

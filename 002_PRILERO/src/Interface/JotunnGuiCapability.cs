@@ -86,7 +86,7 @@ namespace PRILERO.Interface
                         || api.GetIndexParameters().Length != 0)
                         throw new MissingMemberException("GUIManager." + property);
                 }
-                return new OptionalCapability(Adapter, OptionalCapabilityState.Compatible, version,
+                return new OptionalCapability(Adapter, OptionalCapabilityState.Supported, version,
                     "GUIManager widgets, CustomGUIFront and BlockInput");
             }
             catch (Exception ex) when (OptionalFailure.Recoverable(ex))

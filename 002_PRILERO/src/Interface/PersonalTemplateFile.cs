@@ -53,10 +53,10 @@ internal sealed class PersonalTemplateFile
         var current = Read();
         // A file that still can't be read isn't written over.
         if (LastError.Length != 0) return TemplateOutcome.DiskError;
-        if (!current.Writable) return TemplateOutcome.NotWritable;
+        if (!current.Writable) return TemplateOutcome.Unreadable;
         var xml = RuleTemplateCodec.Encode(list);
         // The limit counts encoded bytes, so a character taking 3 bytes counts 3.
-        if (Utf8.GetByteCount(xml) > TemplateLimits.MaximumFileBytes) return TemplateOutcome.TooBig;
+        if (Utf8.GetByteCount(xml) > TemplateLimits.MaximumFileBytes) return TemplateOutcome.TooLarge;
         var path = FilePath;
         // A unique name in the target folder, so the swap stays on one volume and overlapping
         // writes don't share a temp file.

@@ -86,8 +86,8 @@ internal sealed class ResultPanel
       title.text = "PRILERO " + result.Title.ToLowerInvariant() + " result";
       JotunnWidgets.Clear(lines);
       foreach (ResultLine line in result.Lines)
-         ui.Label(lines, line.Text, 15, line.Kind == ResultKind.Kept ||
-            line.Kind == ResultKind.Missing ? ui.Orange : null, true);
+         ui.Label(lines, line.Text, 15, line.Kind == ResultKind.Remaining ||
+            line.Kind == ResultKind.Refused ? ui.Orange : null, true);
       more.gameObject.SetActive(result.MoreLines != 0);
       if (result.MoreLines != 0) more.text = result.Headline;
       // Forces the layout now, so the panel's size is right on this frame.

@@ -690,7 +690,7 @@ internal sealed class RuleControls
         ContainerPolicyRead policy = Plugin.Instance.ChestRules.Read(container).Policy;
         if (policy == null)
             return;
-        if (policy.State == ContainerPolicyReadState.Unreadable)
+        if (policy.State == ContainerPolicyReadState.Unsupported)
         {
             Unreadable = true;
             return;
@@ -702,7 +702,7 @@ internal sealed class RuleControls
             if (!StringComparer.Ordinal.Equals(ShownPayload, Observed))
             {
                 ChestRules rules = plugin.RuleEvaluator.Read(ShownPayload, plugin.RuleTaxonomy).Rules;
-                if (rules != null && rules.State == ChestRuleState.Valid)
+                if (rules != null && rules.State == ChestRuleState.Configured)
                 {
                     edit.Load(rules);
                     Automatic = true;
@@ -1032,7 +1032,7 @@ internal sealed class RuleControls
                 return;
             }
             // On a conflict the record is dropped, so the same undo is not offered again.
-            if (result.Reason == TransferRefusal.Conflict)
+            if (result.Reason == TransferRefusal.PolicyChanged)
                 history.Drop(key);
             Messages.Say(PanelControl.Undo, result.Message, MessageKind.Error);
         });
@@ -1965,7 +1965,7 @@ internal sealed class RuleControls
             .ToList();
     }
 
-    internal static Stasher Stasher => StashRunner.Enabled ? Stasher.Own : Stasher.Azu;
+    internal static Stasher Stasher => StashRunner.Enabled ? Stasher.Prilero : Stasher.AzuAutoStore;
 
     internal IReadOnlyList<IntegrationMark> Marks()
     {
@@ -1995,7 +1995,7 @@ internal sealed class RuleControls
             PanelMarks.Server(plugin.ServerWithoutPrilero),
             PanelMarks.Categories(plugin.ClassificationEvidenceReady, plugin.LoadedCatalog?.Items.Count ?? 0, plugin.PolicyFromServer, plugin.CategoriesGaveUp != null, plugin.ServerPolicyRejected, plugin.CategoriesServerFailed, plugin.CategoriesServerRebuildFailed),
             PanelMarks.MultiUserChest(muc, mucInUse),
-            PanelMarks.EpicLoot(epicLoot != OptionalCapabilityState.Absent, epicLoot == OptionalCapabilityState.Active),
+            PanelMarks.EpicLoot(epicLoot != OptionalCapabilityState.Absent, epicLoot == OptionalCapabilityState.Supported),
             PanelMarks.Drawers(Chainloader.PluginInfos.ContainsKey("com.rossdwest.itemdrawers"), AzuAutoStoreIntegration.ReservedDrawerWants != null, AzuAutoStoreIntegration.State == AzuIntegrationState.Active),
             PanelMarks.Display(DisplayFaults.Off),
         });
@@ -2300,7 +2300,7 @@ internal sealed class RuleControls
         Asking = null;
         if (!RuleCopy.CanCopy(edit))
         {
-            SayTemplate(TemplateText.PersonalRefusal(TemplateOutcome.Empty, ""), MessageKind.Error);
+            SayTemplate(TemplateText.PersonalRefusal(TemplateOutcome.NoRule, ""), MessageKind.Error);
             return;
         }
         Naming = TemplateNaming.Save;
@@ -2383,7 +2383,7 @@ internal sealed class RuleControls
             return;
         if (!RuleCopy.CanCopy(edit))
         {
-            SayTemplate(TemplateText.PersonalRefusal(TemplateOutcome.Empty, ""), MessageKind.Error);
+            SayTemplate(TemplateText.PersonalRefusal(TemplateOutcome.NoRule, ""), MessageKind.Error);
             return;
         }
         if (kind == TemplateListKind.Server)
@@ -2479,7 +2479,7 @@ internal sealed class RuleControls
             case TemplateAsk.UpdateServer:
                 if (!RuleCopy.CanCopy(edit))
                 {
-                    SayTemplate(TemplateText.PersonalRefusal(TemplateOutcome.Empty, ""), MessageKind.Error);
+                    SayTemplate(TemplateText.PersonalRefusal(TemplateOutcome.NoRule, ""), MessageKind.Error);
                     return;
                 }
                 SendServer(id => TemplateChangeRequest.Update(id, template.Id, seen, RuleTemplate.Of(edit, template.Id, template.Name, 1ul, "")));
@@ -2526,7 +2526,7 @@ internal sealed class RuleControls
         string name = TemplateNames.Clean(typed);
         if (name == null)
         {
-            SayTemplate(TemplateText.PersonalRefusal(TemplateOutcome.BadName, ""), MessageKind.Error);
+            SayTemplate(TemplateText.PersonalRefusal(TemplateOutcome.NameInvalid, ""), MessageKind.Error);
             return;
         }
         RuleTemplate template;
@@ -2540,7 +2540,7 @@ internal sealed class RuleControls
         }
         if (template == null)
         {
-            SayTemplate(TemplateText.PersonalRefusal(TemplateOutcome.Empty, ""), MessageKind.Error);
+            SayTemplate(TemplateText.PersonalRefusal(TemplateOutcome.NoRule, ""), MessageKind.Error);
             return;
         }
         RuleTemplate added = ChangePersonal(current => current.Add(template), name);
@@ -2562,7 +2562,7 @@ internal sealed class RuleControls
         string name = TemplateNames.Clean(typed);
         if (name == null)
         {
-            SayTemplate(TemplateText.PersonalRefusal(TemplateOutcome.BadName, ""), MessageKind.Error);
+            SayTemplate(TemplateText.PersonalRefusal(TemplateOutcome.NameInvalid, ""), MessageKind.Error);
             return;
         }
         if (StringComparer.Ordinal.Equals(name, template.Name))
@@ -2606,7 +2606,7 @@ internal sealed class RuleControls
             return null;
         }
         TemplateOutcome written = store.Write(result.List);
-        if (written != TemplateOutcome.Ok)
+        if (written != TemplateOutcome.Done)
         {
             SayTemplate(TemplateText.PersonalRefusal(written, Texts.Escape(name)), MessageKind.Error);
             return null;
@@ -2655,13 +2655,13 @@ internal sealed class RuleControls
         string name;
         if (request.Operation == TemplateOperation.Share)
             name = request.Template.Name;
-        else if (request.Operation == TemplateOperation.Rename && reply.Outcome == TemplateOutcome.Ok)
+        else if (request.Operation == TemplateOperation.Rename && reply.Outcome == TemplateOutcome.Done)
             name = request.Name;
         else
             name = current?.Name ?? request.Template?.Name ?? "";
         // On success, Share selects the new server entry, Delete clears the selection if it
         // pointed there, and any other operation keeps the selection with the new revision.
-        if (reply.Outcome == TemplateOutcome.Ok)
+        if (reply.Outcome == TemplateOutcome.Done)
         {
             if (request.Operation == TemplateOperation.Share)
             {
@@ -2677,12 +2677,12 @@ internal sealed class RuleControls
                 templateSelected = (TemplateListKind.Server, request.Id, reply.Revision);
             }
         }
-        else if (reply.Outcome == TemplateOutcome.Stale && current != null && IsSelected(TemplateListKind.Server, request.Id))
+        else if (reply.Outcome == TemplateOutcome.Changed && current != null && IsSelected(TemplateListKind.Server, request.Id))
         {
             // On Stale with the entry still present, the selection takes its current revision.
             templateSelected = (TemplateListKind.Server, request.Id, current.Revision);
         }
-        (Message message, MessageKind kind) = TemplateText.ServerAnswer(request.Operation, reply.Outcome, Texts.Escape(name), reply.Outcome == TemplateOutcome.Stale && current == null);
+        (Message message, MessageKind kind) = TemplateText.ServerAnswer(request.Operation, reply.Outcome, Texts.Escape(name), reply.Outcome == TemplateOutcome.Changed && current == null);
         SayTemplate(message, kind);
     }
 

@@ -343,28 +343,28 @@ namespace PRILERO.Interface
                         if (said is null)
                                 return chip.Name;
                         string text = Texts.Get(said);
-                        return chip.Kind == ChipKind.Responds ? RuleChips.Cut(text) : text;
+                        return chip.Kind is ChipKind.Category or ChipKind.Filter ? RuleChips.Cut(text) : text;
                 }
 
                 /// <summary>Builds one box, tinted by the part's meaning: amber for a caution.</summary>
                 private RectTransform Chip(RuleChip chip, out float size)
                 {
                         var kind = chip.Kind;
-                        // Only Accept and Reject carry a glyph; Caution and all the others show
+                        // Only Always and Never carry a glyph; Caution and all the others show
                         // text alone.
                         var (back, glyph, mark) = kind switch
                         {
-                                ChipKind.Accept => (AlwaysBack, PanelArt.Check, AlwaysMark),
-                                ChipKind.Reject => (NeverBack, PanelArt.Cross, NeverMark),
+                                ChipKind.Always => (AlwaysBack, PanelArt.Check, AlwaysMark),
+                                ChipKind.Never => (NeverBack, PanelArt.Cross, NeverMark),
                                 ChipKind.Caution => (CautionBack, null, Color.white),
                                 _ => (Back, null, Color.white),
                         };
                         RectTransform rect = ui.Chip(flow, ChipText(chip), back, glyph,
                                 mark, out size);
                         Text label = rect.GetComponentInChildren<Text>();
-                        if (kind == ChipKind.Responds || kind == ChipKind.Cause
-                                || kind == ChipKind.Caution)
-                                label.color = kind == ChipKind.Responds ? ui.Orange
+                        if (kind is ChipKind.Category or ChipKind.Filter or ChipKind.Note
+                                or ChipKind.Caution)
+                                label.color = kind is ChipKind.Category or ChipKind.Filter ? ui.Orange
                                         : kind == ChipKind.Caution ? Amber : ui.Faint;
                         if (chip.Tip is Tooltip tip)
                                 Tip(rect.GetComponent<Image>(), tip);

@@ -361,7 +361,7 @@ namespace PRILERO.Interface
             else
             {
                 foreach (var template in personal.List.Templates)
-                    Row(rule, template, PRILERO.Core.Templates.TemplateListKind.LocalPersonal);
+                    Row(rule, template, PRILERO.Core.Templates.TemplateListKind.Personal);
             }
 
             // Without a server list nothing is drawn - not even a heading.
@@ -537,7 +537,7 @@ namespace PRILERO.Interface
             // list when it is writable, the server list when it is writable and no
             // server request is pending.
             var selected = template != null;
-            var fromPersonal = selected && kind == PRILERO.Core.Templates.TemplateListKind.LocalPersonal;
+            var fromPersonal = selected && kind == PRILERO.Core.Templates.TemplateListKind.Personal;
             var fromServer = selected && kind == PRILERO.Core.Templates.TemplateListKind.Server;
             var personalWritable = personal?.Writable ?? false;
             var serverWritable = server?.Writable == true && !waiting;

@@ -49,7 +49,7 @@ internal sealed class TriStateToggle
     {
         // Without notify, so showing a state never fires the toggle's change callbacks; Partial
         // shows as unchecked plus the partial image.
-        toggle.SetIsOnWithoutNotify(state == CheckboxState.Set);
+        toggle.SetIsOnWithoutNotify(state == CheckboxState.Ticked);
         // Dimmed keeps 45% of the original alpha, e.g. 1 becomes 0.45.
         if (toggle.graphic) toggle.graphic.color = inherited ? new Color(mark.r, mark.g, mark.b, mark.a * 0.45f) : mark;
         if (partial) partial.enabled = state == CheckboxState.Partial;

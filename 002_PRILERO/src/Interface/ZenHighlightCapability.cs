@@ -85,7 +85,7 @@ namespace PRILERO.Interface
                 api = new Api(select, unselect, count, outline, outlineColor);
                 return new OptionalCapability(
                     Adapter,
-                    OptionalCapabilityState.Active,
+                    OptionalCapabilityState.Supported,
                     version,
                     "Highlight.Select and Unselect" + (api.Reads
                         ? "; reads Count and the outline colour"

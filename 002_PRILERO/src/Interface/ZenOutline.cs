@@ -98,7 +98,7 @@ namespace PRILERO.Interface
                 capability = ZenHighlightCapability.Probe(
                     version, resolver, out api);
                 // Logged once, since the result is cached.
-                if (capability.State != OptionalCapabilityState.Available)
+                if (capability.State != OptionalCapabilityState.Supported)
                 {
                     log.LogInfo("X66 Zen.ModLib outline: "
                         + capability.State

@@ -54,8 +54,8 @@ internal sealed class AssignmentHost : IDisposable
                 return null;
             // Only modes that classify locally also require the classification and sources to be
             // unchanged.
-            if ((policy.Mode == PolicyMode.AuthoritativeAssignments || policy.Mode == PolicyMode.Shadow
-                    || policy.Mode == PolicyMode.Full)
+            if ((policy.Mode == PolicyMode.ManagedServer || policy.Mode == PolicyMode.UnmanagedLocal
+                    || policy.Mode == PolicyMode.AwaitingServer)
                 && (!ReferenceEquals(lastClassification, getClassification())
                     || !ReferenceEquals(lastSources, getSources())))
                 return null;
@@ -155,7 +155,7 @@ internal sealed class AssignmentHost : IDisposable
         if (disposed || sync.IsSourceOfTruth)
             return;
         // These modes never take the server's value; Full and RebuildSenses continue.
-        if (policy.Mode == PolicyMode.Off || policy.Mode == PolicyMode.Shadow || policy.Mode == PolicyMode.AuthoritativeAssignments)
+        if (policy.Mode == PolicyMode.Offline || policy.Mode == PolicyMode.UnmanagedLocal || policy.Mode == PolicyMode.ManagedServer)
             return;
         if (!receiver.Receive(value.Value))
             return;
@@ -190,8 +190,8 @@ internal sealed class AssignmentHost : IDisposable
             return;
         // Locally classifying modes feed the classification and an empty incoming record. The
         // others feed no classification and the server's record.
-        var effective = policy.Mode == PolicyMode.Shadow || policy.Mode == PolicyMode.Full
-            || policy.Mode == PolicyMode.AuthoritativeAssignments;
+        var effective = policy.Mode == PolicyMode.UnmanagedLocal || policy.Mode == PolicyMode.AwaitingServer
+            || policy.Mode == PolicyMode.ManagedServer;
         // Inputs are read once per tick and cached, so Current compares against exactly what the
         // exchange was given.
         var tickTarget = getCatalog();
@@ -251,7 +251,7 @@ internal sealed class AssignmentHost : IDisposable
 
         // Only the source of truth publishes, and never while ServerSync is applying a server
         // update.
-        if (policy.Mode == PolicyMode.AuthoritativeAssignments && sync.IsSourceOfTruth
+        if (policy.Mode == PolicyMode.ManagedServer && sync.IsSourceOfTruth
             && !ConfigSync.ProcessingServerUpdate)
         {
             // A full view sends its wire record. During a rebuild the previous record is re-sent;

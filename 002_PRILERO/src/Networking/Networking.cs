@@ -514,7 +514,7 @@ namespace PRILERO.Networking
         /// client.</summary>
         internal ServerStageState Current
         {
-            get { return disposed || policy.Mode != PolicyMode.Client ? null : receiver.For(receivedSession()); }
+            get { return disposed || policy.Mode != PolicyMode.ManagedClient ? null : receiver.For(receivedSession()); }
         }
 
         /// <summary>Starts a fresh session: no sequence carries over from an earlier one, and the next published
@@ -533,8 +533,8 @@ namespace PRILERO.Networking
 
         private void OnRemoteChanged()
         {
-            if (disposed || sync.IsSourceOfTruth || policy.Mode is PolicyMode.Disabled or PolicyMode.Offline or
-                                                                     PolicyMode.Dedicated) return;
+            if (disposed || sync.IsSourceOfTruth || policy.Mode is PolicyMode.UnmanagedLocal or PolicyMode.Offline or
+                                                                     PolicyMode.ManagedServer) return;
             receiver.Receive(value.Value, receivedSession());
             if (receiver.Rejected && receiver.Diagnostic != rejectedLogged)
             {
@@ -548,7 +548,7 @@ namespace PRILERO.Networking
         internal void Update(double now)
         {
             if (disposed) return;
-            if (policy.Mode == PolicyMode.Dedicated) Publish(now);
+            if (policy.Mode == PolicyMode.ManagedServer) Publish(now);
             else LogServerState();
         }
 
@@ -572,7 +572,7 @@ namespace PRILERO.Networking
         private void LogServerState()
         {
             var state = Current;
-            string failure = state is { Condition: ServerStageCondition.Invalid }
+            string failure = state is { Condition: ServerStageCondition.Failed }
                 ? state.Stage + "|" + state.Failure : null;
             if (failure == failureLogged) return;
             if (failure != null)

@@ -176,11 +176,11 @@ internal sealed class PolicyHost : IDisposable
 
     private void OnRemoteChanged()
     {
-        if (disposed || sync.IsSourceOfTruth || State.Mode == PolicyMode.Off)
+        if (disposed || sync.IsSourceOfTruth || State.Mode == PolicyMode.Offline)
             return;
         // A value that mirrors the client's current definitions needs no server round-trip to
         // become applicable. Other modes still wait for the server.
-        if (State.Mode == PolicyMode.RebuildSenses && State.PolicyReady
+        if (State.Mode == PolicyMode.ManagedClient && State.PolicyReady
             && State.Effective?.CanonicalXml == wirePolicy.Value)
             return;
         // Only queued here. Update applies it once the initial sync is done and ServerSync is not
@@ -226,12 +226,12 @@ internal sealed class PolicyHost : IDisposable
     {
         var result = State.ApplyLocal(payload);
         // The synced value is set before Published fires, so handlers see the new value.
-        if (result == PolicyUpdate.Changed && sync.IsSourceOfTruth && !ConfigSync.ProcessingServerUpdate)
+        if (result == PolicyUpdate.Accepted && sync.IsSourceOfTruth && !ConfigSync.ProcessingServerUpdate)
         {
             wirePolicy.Value = State.Local.CanonicalXml;
             Published?.Invoke(State.Local);
         }
-        else if (result == PolicyUpdate.Changed && !sync.IsSourceOfTruth)
+        else if (result == PolicyUpdate.Accepted && !sync.IsSourceOfTruth)
         {
             // A client mirrors its accepted local policy into the synced value without publishing it.
             wirePolicy.AssignLocalValue(State.Local.CanonicalXml);
@@ -246,7 +246,7 @@ internal sealed class PolicyHost : IDisposable
             log.LogWarning(State.Diagnostic);
             return;
         }
-        if (result == PolicyUpdate.Changed)
+        if (result == PolicyUpdate.Accepted)
         {
             // A local reload reports the local policy; a server update reports the effective one.
             var policy = source == "Local" ? State.Local : State.Effective;
@@ -268,7 +268,7 @@ internal sealed class PolicyHost : IDisposable
             return;
         disposed = true;
         // Resetting to Off drops session state before the handlers are detached.
-        State.BeginSession(PolicyMode.Off);
+        State.BeginSession(PolicyMode.Offline);
         sessionCache.Clear();
         mailbox.Reset(State.Stamp.Session);
         sync.SourceOfTruthChanged -= OnSourceChanged;

@@ -206,7 +206,7 @@ namespace PRILERO.Networking {
       if (remoteDirty && !serving && !ConfigSync.ProcessingServerUpdate) {
         remoteDirty = false;
         // An unreadable value still replaces the last one; List then shows it with its state.
-        received = RuleTemplateCodec.Decode(wire.Value, TemplateListKind.File);
+        received = RuleTemplateCodec.Decode(wire.Value, TemplateListKind.Server);
         if (!received.Writable)
           log.LogWarning($"The server's rule templates can't be read by this PRILERO version ({received.State}: "
                          + received.Diagnostic + ").");
@@ -219,7 +219,7 @@ namespace PRILERO.Networking {
       // Same double clock as tracker.Start, so timeouts compare like with like.
       TemplateChangeRequest expired = tracker.Expired(UnityEngine.Time.realtimeSinceStartupAsDouble);
       if (expired != null)
-        Raise(expired, new TemplateChangeReply(expired.RequestId, TemplateOutcome.TimedOut, expired.Id, 0));
+        Raise(expired, new TemplateChangeReply(expired.RequestId, TemplateOutcome.NoAnswer, expired.Id, 0));
     }
 
     /// <summary>Starts a settled change: the host's own on the host's boundary,
@@ -242,7 +242,7 @@ namespace PRILERO.Networking {
       if (host == null) return TemplateOutcome.Unavailable;
       byte[] wire = TemplateChangeCodec.Encode(request);
       // Requests over 36864 bytes (36 KiB) are never sent and the tracker isn't started.
-      if (wire.Length > 36864) return TemplateOutcome.Oversized;
+      if (wire.Length > 36864) return TemplateOutcome.TooLarge;
       // The tracker is started before sending, so a reply always finds its request waiting.
       tracker.Start(request, UnityEngine.Time.realtimeSinceStartupAsDouble);
       host.Invoke(RequestName, new ZPackage(wire));
@@ -352,9 +352,9 @@ namespace PRILERO.Networking {
         fileLength = info.Exists ? info.Length : -1L;
         // The size is checked before reading, so a file over 1048576 bytes is never loaded into
         // memory.
-        if (!info.Exists) Accept(RuleTemplateCodec.Decode("", TemplateListKind.File));
+        if (!info.Exists) Accept(RuleTemplateCodec.Decode("", TemplateListKind.Server));
         else if (info.Length > 1048576L) Accept(TemplateListRead.Unreadable("the file is over 256 KiB"));
-        else Accept(RuleTemplateCodec.Decode(File.ReadAllText(path, new UTF8Encoding(false, true)), TemplateListKind.File));
+        else Accept(RuleTemplateCodec.Decode(File.ReadAllText(path, new UTF8Encoding(false, true)), TemplateListKind.Server));
       } catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is DecoderFallbackException) {
         log.LogWarning($"Couldn't read the rule templates file {path} ({e.GetType().Name}: {e.Message}); the last list read stays.");
         // The last good list stays; only the first failure in a world produces an Unreadable
@@ -421,7 +421,7 @@ namespace PRILERO.Networking {
         return false;
       }
       // Decoded from the exact text written, so memory matches the disk.
-      file = RuleTemplateCodec.Decode(wire, TemplateListKind.File);
+      file = RuleTemplateCodec.Decode(wire, TemplateListKind.Server);
       Publish();
       return true;
     }

@@ -133,7 +133,7 @@ sealed class ChestRuleStore
    }
 
    static ChestRuleResult Ineligible()
-      => ChestRuleResult.Refused(TransferRefusal.NotTransferable, "prilero_edit_not_eligible");
+      => ChestRuleResult.Refused(TransferRefusal.UnsupportedCapability, "prilero_edit_not_eligible");
 
    /// <summary>
    /// Empty when unbound, when the view or ZDO is missing, or when the key was never set.
@@ -165,7 +165,7 @@ sealed class ChestRuleStore
       // Unlike rule edits, this does not wait for the policy to be ready.
       if(Eligibility(container) != RuleEligibility.Eligible) return Ineligible();
       var player = Player.m_localPlayer;
-      if(!player || player.IsDead()) return ChestRuleResult.Refused(TransferRefusal.PlayerUnavailable, "prilero_edit_no_player");
+      if(!player || player.IsDead()) return ChestRuleResult.Refused(TransferRefusal.Disconnected, "prilero_edit_no_player");
       var view = View(container);
       // Access is checked before ownership, so a player without access never sends the owner a
       // request.
@@ -177,7 +177,7 @@ sealed class ChestRuleStore
       // Read back, so a write that did not land reports unconfirmed instead of done.
       return CleanupOptOut(container) == optOut
          ? ChestRuleResult.Done()
-         : ChestRuleResult.Refused(TransferRefusal.Interrupted, "prilero_edit_unconfirmed");
+         : ChestRuleResult.Refused(TransferRefusal.Unconfirmed, "prilero_edit_unconfirmed");
    }
 
    /// <summary>
@@ -198,7 +198,7 @@ sealed class ChestRuleStore
       // Fetched once, so the edit and every readback below use the same taxonomy.
       var currentTaxonomy = taxonomy();
       var status = ContainerPolicyEnvelope.TryEdit(current, expectedPayload, currentTaxonomy, edit, out var updated, out var problem);
-      if(status == TransferRefusal.StaleAuthority)
+      if(status == TransferRefusal.PolicyChanged)
          return ChestRuleResult.Refused(status, "prilero_edit_rule_changed", ContainerPolicyEnvelope.Read(current, currentTaxonomy));
       if(status != TransferRefusal.None)
       {
@@ -206,8 +206,8 @@ sealed class ChestRuleStore
          {
             ChestRuleEditProblem.UnknownCategory => "prilero_edit_unknown_category",
             ChestRuleEditProblem.TooLarge => "prilero_edit_too_large",
-            ChestRuleEditProblem.TokenLimit => "prilero_edit_exhausted",
-            ChestRuleEditProblem.InvalidTaxonomy => "prilero_edit_invalid",
+            ChestRuleEditProblem.RevisionExhausted => "prilero_edit_exhausted",
+            ChestRuleEditProblem.Invalid => "prilero_edit_invalid",
             _ => "prilero_edit_other_version",
          };
          return ChestRuleResult.Refused(status, key, ContainerPolicyEnvelope.Read(current, currentTaxonomy));
@@ -230,7 +230,7 @@ sealed class ChestRuleStore
       var currentTaxonomy = taxonomy();
       // Every restore failure is reported as stale authority, with the current policy.
       if(ContainerPolicyEnvelope.TryRestore(current, expectedPayload, previousPayload, out var restored) != TransferRefusal.None)
-         return ChestRuleResult.Refused(TransferRefusal.StaleAuthority, redo ? "prilero_edit_redo_changed" : "prilero_edit_undo_changed", ContainerPolicyEnvelope.Read(current, currentTaxonomy));
+         return ChestRuleResult.Refused(TransferRefusal.PolicyChanged, redo ? "prilero_edit_redo_changed" : "prilero_edit_undo_changed", ContainerPolicyEnvelope.Read(current, currentTaxonomy));
       if(!local) return SendRemote(container, redo ? RuleWriteKind.Redo : RuleWriteKind.Undo, current, restored, false, control);
       return Commit(view, restored, currentTaxonomy);
    }
@@ -241,11 +241,11 @@ sealed class ChestRuleStore
    {
       // Matches both a null channel and an unavailable one.
       if(Remote is not {Available: true})
-         return ChestRuleResult.Refused(TransferRefusal.PeerBusy, "prilero_edit_chest_in_use");
+         return ChestRuleResult.Refused(TransferRefusal.Busy, "prilero_edit_chest_in_use");
       // Send returns null on success, otherwise the refusal message.
       var refused = Remote.Send(container, kind, before, value, optOut, control);
       return refused is null ? ChestRuleResult.Sending(value)
-         : ChestRuleResult.Refused(TransferRefusal.PeerBusy, refused);
+         : ChestRuleResult.Refused(TransferRefusal.Busy, refused);
    }
 
    internal bool RemoteAvailable => Remote is {Available: true};
@@ -254,9 +254,9 @@ sealed class ChestRuleStore
    {
       local = false;
       if(Eligibility(container) != RuleEligibility.Eligible) return Ineligible();
-      if(!policyReady()) return ChestRuleResult.Refused(TransferRefusal.NotTransferable, "prilero_edit_loading");
+      if(!policyReady()) return ChestRuleResult.Refused(TransferRefusal.UnsupportedCapability, "prilero_edit_loading");
       var player = Player.m_localPlayer;
-      if(!player || player.IsDead()) return ChestRuleResult.Refused(TransferRefusal.PlayerUnavailable, "prilero_edit_no_player");
+      if(!player || player.IsDead()) return ChestRuleResult.Refused(TransferRefusal.Disconnected, "prilero_edit_no_player");
       var view = View(container);
       // && binds tighter than ||, so the guardstone check applies only when m_checkGuardStone is
       // set.
@@ -266,7 +266,7 @@ sealed class ChestRuleStore
       local = view.IsOwner();
       // A non-owner with no channel is refused here, before any edit work is done.
       if(!local && !RemoteAvailable)
-         return ChestRuleResult.Refused(TransferRefusal.PeerBusy, "prilero_edit_chest_in_use");
+         return ChestRuleResult.Refused(TransferRefusal.Busy, "prilero_edit_chest_in_use");
       return null;
    }
 
@@ -281,6 +281,6 @@ sealed class ChestRuleStore
       // back.
       return view.IsOwner() && StringComparer.Ordinal.Equals(after, updated)
          ? ChestRuleResult.Done(ContainerPolicyEnvelope.Read(after, currentTaxonomy))
-         : ChestRuleResult.Refused(TransferRefusal.Interrupted, "prilero_edit_unconfirmed", ContainerPolicyEnvelope.Read(after, currentTaxonomy));
+         : ChestRuleResult.Refused(TransferRefusal.Unconfirmed, "prilero_edit_unconfirmed", ContainerPolicyEnvelope.Read(after, currentTaxonomy));
    }
 }
