@@ -442,7 +442,7 @@ public sealed class Plugin : BaseUnityPlugin
         // The sender counts as authenticated only if a connected peer with that nonzero uid owns
         // the incoming RPC.
         bool senderAuthenticated = activeNet != null && incoming != null && activeNet.GetPeers().Any(peer => peer.m_uid != 0L && peer.m_uid == sender && ReferenceEquals(peer.m_rpc, incoming));
-        long? token = settingsBridge.CaptureUpdate(IsManagedServer, authenticated: true, senderAuthenticated);
+        long? token = settingsBridge.CaptureUpdate(IsManagedServer, true, senderAuthenticated);
         if (!token.HasValue) return null;
         // The payload must match the count and type of the shared entries. On a mismatch null is
         // returned and the reason is logged.

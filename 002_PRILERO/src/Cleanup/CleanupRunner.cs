@@ -92,7 +92,7 @@ namespace PRILERO.Cleanup
         /// </summary>
         protected override bool PendingCurrent(Run run, MovePending<CleanupMove> pending) => pending.Source && pending.Destination;
 
-        protected override (int before, int observed, int baseline) Observe(Run run, MovePending<CleanupMove> pending) =>
+        protected override (int decrease, int increase, int others) Observe(Run run, MovePending<CleanupMove> pending) =>
             MoveVerification.Counts(Capture(run.Adapter, pending.Source, pending.Move.SourceId).Snapshot,
                 Capture(run.Adapter, pending.Destination, pending.Move.DestinationId).Snapshot, pending.Key);
 
@@ -541,7 +541,7 @@ namespace PRILERO.Cleanup
             // generation. Any difference from the plan's stamp refuses.
             if (answers == null || !StringComparer.Ordinal.Equals(plugin.RuleTaxonomy.Fingerprint + ":" + answers.Generation.ToString(), run.Plan.PolicyStamp)) return TransferRefusal.PolicyChanged;
             if (!run.Chests.TryGetValue(move.SourceId, out source) || !run.Chests.TryGetValue(move.DestinationId, out destination) || !source || !destination
-                || ChestRuleStore.Eligibility(source) != EligibilityCode.Eligible || ChestRuleStore.Eligibility(destination) != EligibilityCode.Eligible) return TransferRefusal.InventoryChanged;
+                || ChestRuleStore.Eligibility(source) != RuleEligibility.Eligible || ChestRuleStore.Eligibility(destination) != RuleEligibility.Eligible) return TransferRefusal.InventoryChanged;
             var sourceView = ChestRuleStore.View(source); var destinationView = ChestRuleStore.View(destination);
             // Each route fixes who must own each chest. On MultiUserChest the source is another
             // player's and the destination ours. On ToDestination the source is ours and the
@@ -597,7 +597,7 @@ namespace PRILERO.Cleanup
             var square = range * range;
             // The Unity bool check drops destroyed containers. Comparing squared distances avoids
             // a square root.
-            return (scene ?? Scene()).Where(x => x && (x.transform.position - center).sqrMagnitude <= square && Eligibility(x) == EligibilityCode.Eligible && HasAccess(x, player))
+            return (scene ?? Scene()).Where(x => x && (x.transform.position - center).sqrMagnitude <= square && Eligibility(x) == RuleEligibility.Eligible && HasAccess(x, player))
                 .OrderBy(x => (x.transform.position - center).sqrMagnitude);
         }
 

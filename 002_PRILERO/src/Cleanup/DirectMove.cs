@@ -37,7 +37,7 @@ namespace PRILERO.Cleanup
         internal static DirectMoveResult Moved(int units, int planned) =>
             new(DirectMoveOutcome.Moved, units, TransferRefusal.None, null, planned);
 
-        internal static DirectMoveResult Refused(TransferRefusal refusal, string detail) =>
+        internal static DirectMoveResult Refused(TransferRefusal refusal, string detail = null) =>
             new(DirectMoveOutcome.Refused, 0, refusal, detail);
 
         /// <summary>

@@ -52,7 +52,7 @@ namespace PRILERO.Cleanup
 
     internal readonly struct RunStart
     {
-        internal RunStart(RunOutcome outcome, Message? message)
+        internal RunStart(RunOutcome outcome, Message? message = null)
         {
             Outcome = outcome;
             Message = message;

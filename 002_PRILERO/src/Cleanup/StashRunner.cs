@@ -11,7 +11,6 @@ using PRILERO.Configuration;
 using PRILERO.Core.Classification;
 using PRILERO.Core.Interface;
 using PRILERO.Core.Messages;
-using PRILERO.Core.Time;
 using PRILERO.Core.Transfers;
 using PRILERO.Integrations;
 using PRILERO.Interface;
@@ -88,7 +87,7 @@ namespace PRILERO.Cleanup
         protected override bool PendingCurrent(Run run, MovePending<StashMove> pending)
             => pending.Destination && Player.m_localPlayer;
 
-        protected override (int Before, int After, int Present) Observe(Run run, MovePending<StashMove> pending)
+        protected override (int decrease, int increase, int others) Observe(Run run, MovePending<StashMove> pending)
         {
             Player player = Player.m_localPlayer;
             return MoveVerification.Counts(
@@ -465,7 +464,7 @@ namespace PRILERO.Cleanup
             long started = UiCost.Start();
             PlacementExplanation placement = prepared.Context.Explain(
                 handle, null, GameText.ItemName, null, RuleControls.OpenValueName,
-                timer: UiCost.Timer("stash explain "));
+                timed: UiCost.Timer("stash explain "));
             UiCost.Stop("stash explain plan", started);
             // Favourites are not reported when AzuAutoStore orders the stash.
             string favorite = prepared.Azu ? null : prepared.Run.Favored.ModOf(item);
@@ -602,7 +601,7 @@ namespace PRILERO.Cleanup
             if (answers == null || !string.Equals(plugin.RuleTaxonomy.Fingerprint + ":" + answers.Generation, run.Plan.PolicyStamp, StringComparison.Ordinal))
                 return TransferRefusal.PolicyChanged;
             if (!run.Chests.TryGetValue(move.DestinationId, out destination) || !destination
-                || ChestRuleStore.Eligibility(destination) != ChestRuleStore.ChestEligibility.Ok) return TransferRefusal.InventoryChanged;
+                || ChestRuleStore.Eligibility(destination) != RuleEligibility.Eligible) return TransferRefusal.InventoryChanged;
             // The route was fixed by ownership at planning time. A chest whose ownership changed
             // since then is refused rather than written through the wrong route.
             if (ChestRuleStore.View(destination).IsOwner() != (move.Route == MoveRoute.Direct)) return TransferRefusal.OwnerChanged;

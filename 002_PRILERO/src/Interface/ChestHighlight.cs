@@ -6,7 +6,6 @@ using PRILERO.Core.Classification;
 using PRILERO.Core.Interface;
 using PRILERO.Core.Messages;
 using PRILERO.Integrations;
-using PRILERO.Persistence;
 using PRILERO.Transfers;
 using BepEx = BepInEx;
 
@@ -281,7 +280,7 @@ internal sealed class ChestHighlight
         float range = settings.EffectiveCleanupRange;
         // Compared squared to skip a root: a range of 20 compares against 400.
         return (chest.transform.position - local.transform.position).sqrMagnitude <= range * range
-            && ChestRuleStore.Eligibility(chest) == ContainerEligibility.Eligible
+            && ChestRuleStore.Eligibility(chest) == RuleEligibility.Eligible
             && ChestRuleStore.HasAccess(chest, local);
     }
     private void Judge(Plugin plugin, Container chest)

@@ -56,7 +56,7 @@ internal sealed class PersonalTemplateFile
         if (!current.Writable) return TemplateOutcome.Unreadable;
         var xml = RuleTemplateCodec.Encode(list);
         // The limit counts encoded bytes, so a character taking 3 bytes counts 3.
-        if (Utf8.GetByteCount(xml) > TemplateLimits.MaximumFileBytes) return TemplateOutcome.TooLarge;
+        if (Utf8.GetByteCount(xml) > TemplateLimits.PersonalListBytes) return TemplateOutcome.TooLarge;
         var path = FilePath;
         // A unique name in the target folder, so the swap stays on one volume and overlapping
         // writes don't share a temp file.
@@ -99,7 +99,7 @@ internal sealed class PersonalTemplateFile
             if (!info.Exists) return RuleTemplateCodec.Decode("", TemplateListKind.Personal);
             // Reading tolerates four times the write limit; anything larger is Unreadable without
             // being opened.
-            if (info.Length > TemplateLimits.MaximumFileBytes * 4) return TemplateListRead.Unreadable($"the file is over {TemplateLimits.MaximumFileBytes / 1024} KiB");
+            if (info.Length > TemplateLimits.PersonalListBytes * 4) return TemplateListRead.Unreadable($"the file is over {TemplateLimits.PersonalListBytes / 1024} KiB");
             // A leading BOM from another editor is dropped before decoding.
             var text = File.ReadAllText(FilePath, StrictUtf8).TrimStart('\uFEFF');
             return RuleTemplateCodec.Decode(text, TemplateListKind.Personal);

@@ -1769,7 +1769,7 @@ internal sealed class RuleControls
             case "upgraded":
             case "upgradable":
             case "quality":
-                return PRILERO.Classification.UpgradeRecipes.Can(prefab);
+                return UpgradeRecipes.Can(prefab);
             case "damaged":
                 return shared.m_useDurability;
             case "crafter":

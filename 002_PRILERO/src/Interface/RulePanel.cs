@@ -2,7 +2,6 @@ using System.Linq;
 using BepInEx.Configuration;
 using Jotunn.Configs;
 using Jotunn.Managers;
-using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
