@@ -1,6 +1,7 @@
 using System;
 using UnityEngine;
 using PRILERO.Configuration;
+using PRILERO.Core.Messages;
 using PRILERO.Interface;
 
 namespace PRILERO.Cleanup
@@ -39,7 +40,9 @@ namespace PRILERO.Cleanup
                 }
 
                 if (settings.StashShortcut.Value.IsDown())
-                    CleanupRunner.Say("Close the inventory to stash everything. " + (CleanupTriggers.StackKey(false, settings.StashItemShortcut) is { Length: > 0 } key ? key + " on a stack stashes just that stack." : "The stack key stashes just the stack under the mouse."), true);
+                    GameText.Say(CleanupTriggers.StackKey(false, settings.StashItemShortcut) is { } key
+                        ? Message.Of("prilero_stash_inventory_open_key").With("key", key)
+                        : Message.Of("prilero_stash_inventory_open"), true);
 
                 // Returning here keeps the stash key from stashing everything while the inventory
                 // is open.
