@@ -1,6 +1,8 @@
 // Stand-in for the Unity player's main loop and coroutine scheduler, written from the plug-in's calls.
 // The start program plays the engine through Host: it runs frames, holds keys and moves the pointer.
 using System.Collections;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
 
 namespace UnityEngine
 {
@@ -10,6 +12,7 @@ namespace UnityEngine
         private static readonly List<GameObject> objects = new();
         private static readonly List<MonoBehaviour> behaviours = new();
         private static readonly List<(Object Target, double At)> doomed = new();
+        private static List<GameObject> hoverChain = new();
 
         /// <summary>The pointer in screen pixels (origin bottom left), read by Input.mousePosition.</summary>
         public static Vector3 Pointer { get; set; }
@@ -43,6 +46,103 @@ namespace UnityEngine
             FinishDestroys();
         }
 
+        /// <summary>The UI object the pointer is over (set by Hover, Click, Drag and Scroll), or null.</summary>
+        public static GameObject Hovered => hoverChain.FirstOrDefault(g => g)!;
+
+        /// <summary>Whether a part can be seen: its GameObject is active, it is enabled and no CanvasGroup above hides it.</summary>
+        public static bool Visible(Component part)
+            => part && part.gameObject.activeInHierarchy && (part is not Behaviour b || b.enabled)
+               && CanvasGroup.Allows(part.gameObject, g => g.alpha > 0f);
+
+        /// <summary>Moves the pointer onto the object (the centre of its rectangle) and sends pointer exit and enter
+        /// events to the objects left and entered, from the innermost up, as Unity does. Null moves it off the UI.</summary>
+        public static void Hover(GameObject target)
+        {
+            if (target && target.transform is RectTransform rect) Pointer = rect.TransformPoint(rect.rect.center);
+            var chain = new List<GameObject>();
+            for (Transform? t = target ? target.transform : null; t != null; t = t.parent) chain.Add(t.gameObject);
+            PointerEventData data = Pointing(PointerEventData.InputButton.Left);
+            data.pointerEnter = target;
+            foreach (GameObject left in hoverChain.Where(g => g && !chain.Contains(g)).ToArray())
+                ExecuteEvents.Execute<IPointerExitHandler>(left, data, (h, d) => h.OnPointerExit((PointerEventData)d));
+            GameObject[] entered = chain.Where(g => !hoverChain.Contains(g)).ToArray();
+            hoverChain = chain;
+            foreach (GameObject entering in entered)
+                ExecuteEvents.Execute<IPointerEnterHandler>(entering, data, (h, d) => h.OnPointerEnter((PointerEventData)d));
+        }
+
+        /// <summary>A click on the object: hover, pointer down, up, then click on the first object from it up its parents
+        /// that takes clicks. False (and nothing sent) if it is hidden or a CanvasGroup blocks the pointer.</summary>
+        public static bool Click(GameObject target, PointerEventData.InputButton button = PointerEventData.InputButton.Left)
+        {
+            if (!Reachable(target)) return false;
+            Hover(target);
+            PointerEventData data = Pointing(button);
+            data.pointerEnter = target;
+            data.pressPosition = data.position;
+            data.eligibleForClick = true;
+            data.clickCount = 1;
+            data.clickTime = Time.unscaledTime;
+            GameObject pressed = ExecuteEvents.ExecuteHierarchy<IPointerDownHandler>(target, data, (h, d) => h.OnPointerDown((PointerEventData)d));
+            GameObject clicked = ExecuteEvents.GetEventHandler<IPointerClickHandler>(target);
+            data.pointerPress = pressed ? pressed : clicked;
+            data.rawPointerPress = target;
+            if (pressed) ExecuteEvents.Execute<IPointerUpHandler>(pressed, data, (h, d) => h.OnPointerUp((PointerEventData)d));
+            return clicked && ExecuteEvents.Execute<IPointerClickHandler>(clicked, data, (h, d) => h.OnPointerClick((PointerEventData)d));
+        }
+
+        /// <summary>A left-button drag from the object's centre to a screen point: begin, one drag step, end.</summary>
+        public static bool Drag(GameObject target, Vector2 to)
+        {
+            if (!Reachable(target)) return false;
+            Hover(target);
+            GameObject dragged = ExecuteEvents.GetEventHandler<IDragHandler>(target);
+            if (!dragged) return false;
+            PointerEventData data = Pointing(PointerEventData.InputButton.Left);
+            data.pressPosition = data.position;
+            data.pointerDrag = dragged;
+            ExecuteEvents.Execute<IBeginDragHandler>(dragged, data, (h, d) => h.OnBeginDrag((PointerEventData)d));
+            data.dragging = true;
+            data.delta = to - data.position;
+            data.position = to;
+            Pointer = to;
+            ExecuteEvents.Execute<IDragHandler>(dragged, data, (h, d) => h.OnDrag((PointerEventData)d));
+            data.dragging = false;
+            ExecuteEvents.Execute<IEndDragHandler>(dragged, data, (h, d) => h.OnEndDrag((PointerEventData)d));
+            return true;
+        }
+
+        /// <summary>Turns the wheel over the object (positive is up): the first object from it up its parents that
+        /// scrolls gets the event, and Input.mouseScrollDelta shows it during the next frame.</summary>
+        public static bool Scroll(GameObject target, float notches)
+        {
+            Input.nextScroll = new Vector2(0f, notches);
+            if (!Reachable(target)) return false;
+            Hover(target);
+            PointerEventData data = Pointing(PointerEventData.InputButton.Left);
+            data.scrollDelta = new Vector2(0f, notches);
+            return ExecuteEvents.ExecuteHierarchy<IScrollHandler>(target, data, (h, d) => h.OnScroll((PointerEventData)d));
+        }
+
+        /// <summary>Types into the focused input field, character by character ('\n' is Enter, '\b' backspace).
+        /// False if no field has focus.</summary>
+        public static bool Type(string text)
+        {
+            GameObject selected = EventSystem.current.currentSelectedGameObject;
+            InputField field = selected && selected.GetComponent<InputField>() is { } chosen && chosen.isFocused
+                ? chosen
+                : Live<InputField>(false).FirstOrDefault(f => f.isFocused)!;
+            if (!field) return false;
+            foreach (char c in text) field.Type(c);
+            return true;
+        }
+
+        private static bool Reachable(GameObject target)
+            => target && target.activeInHierarchy && CanvasGroup.Allows(target, g => g.blocksRaycasts);
+
+        private static PointerEventData Pointing(PointerEventData.InputButton button)
+            => new(EventSystem.current) { button = button, position = Pointer, pointerId = -1 };
+
         /// <summary>Destroys every object and clears the clock and input, for a fresh run in the same process.</summary>
         public static void Reset()
         {
@@ -53,7 +153,10 @@ namespace UnityEngine
             Input.held.Clear();
             Input.before.Clear();
             Input.next.Clear();
+            Input.scroll = Input.nextScroll = Vector2.zero;
             Pointer = Vector3.zero;
+            hoverChain = new List<GameObject>();
+            EventSystem.current = null!;
             Time.Reset();
         }
 

@@ -153,6 +153,38 @@ namespace UnityEngine
             return new Quaternion(n.x * s, n.y * s, n.z * s, (float)Math.Cos(half));
         }
 
+        /// <summary>Angles in degrees (0 to 360) such that Euler(angles) gives this rotation.</summary>
+        public Vector3 eulerAngles
+        {
+            get
+            {
+                double m12 = 2d * (y * z - w * x), m02 = 2d * (x * z + w * y), m22 = 1d - 2d * (x * x + y * y);
+                double m10 = 2d * (x * y + w * z), m11 = 1d - 2d * (x * x + z * z);
+                double m20 = 2d * (x * z - w * y), m00 = 1d - 2d * (y * y + z * z);
+                double ax = Math.Asin(Math.Max(-1d, Math.Min(1d, -m12))), ay, az;
+                if (Math.Abs(m12) < 0.9999999d)
+                {
+                    ay = Math.Atan2(m02, m22);
+                    az = Math.Atan2(m10, m11);
+                }
+                else
+                {
+                    ay = Math.Atan2(-m20, m00);
+                    az = 0d;
+                }
+                return new Vector3(Degrees(ax), Degrees(ay), Degrees(az));
+            }
+            set => this = Euler(value);
+        }
+
+        private static float Degrees(double radians)
+        {
+            double d = radians * 180d / Math.PI;
+            if (Math.Abs(d - Math.Round(d)) < 1e-4) d = Math.Round(d);
+            d %= 360d;
+            return (float)(d < 0d ? d + 360d : d);
+        }
+
         public static Quaternion Inverse(Quaternion q)
         {
             float n = q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w;

@@ -75,7 +75,7 @@ namespace UnityEngine
     public sealed class GameObject : Object
     {
         [NonSerialized] internal readonly List<Component> components = new();
-        [NonSerialized] private bool selfActive = true;
+        [NonSerialized] private bool selfActive = true, dying;
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
@@ -182,11 +182,12 @@ namespace UnityEngine
 
         internal override void DestroyNow()
         {
-            if (destroyed) return;
+            if (destroyed || dying) return;
+            dying = true;
             foreach (Transform child in transform.children.ToArray()) child.gameObject.DestroyNow();
-            foreach (Component c in components.ToArray().Reverse()) c.DestroyNow();
-            destroyed = true;
+            foreach (Component c in components.Skip(1).Reverse().ToArray()) c.DestroyNow();
             transform.Detach();
+            transform.destroyed = destroyed = true;
         }
     }
 
@@ -199,10 +200,10 @@ namespace UnityEngine
         public string tag { get => owner.tag; set => owner.tag = value; }
         public bool CompareTag(string tag) => owner.CompareTag(tag);
 
-        internal override string GetName() => owner == null ? base.GetName() : owner.name;
+        internal override string GetName() => owner is null ? base.GetName() : owner.name;
         internal override void SetName(string value)
         {
-            if (owner == null) base.SetName(value);
+            if (owner is null) base.SetName(value);
             else owner.name = value;
         }
 
@@ -226,7 +227,7 @@ namespace UnityEngine
         internal override void DestroyNow()
         {
             if (destroyed) return;
-            if (this is Transform && !owner.destroyed)
+            if (this is Transform)
             {
                 owner.DestroyNow();
                 return;
