@@ -37,7 +37,6 @@ namespace UnityEngine
                 }
             foreach (MonoBehaviour b in frame)
                 if (b.started && b.isActiveAndEnabled) Lifecycle.Call(b, "Update");
-            foreach (MonoBehaviour b in frame) RunInvokes(b);
             foreach (MonoBehaviour b in frame) Resume(b, false);
             foreach (MonoBehaviour b in frame)
                 if (b.started && b.isActiveAndEnabled) Lifecycle.Call(b, "LateUpdate");
@@ -53,6 +52,25 @@ namespace UnityEngine
         public static bool Visible(Component part)
             => part && part.gameObject.activeInHierarchy && (part is not Behaviour b || b.enabled)
                && CanvasGroup.Allows(part.gameObject, g => g.alpha > 0f);
+
+        /// <summary>The visible texts (UI Text and TMP_Text) under the roots, in hierarchy order.</summary>
+        public static IEnumerable<Graphic> VisibleTexts()
+            => Roots.SelectMany(root => GameObject.Walk(root.transform, false))
+                .SelectMany(g => g.GetComponents<Graphic>())
+                .Where(g => (g is Text || g is TMPro.TMP_Text) && Visible(g) && Shown(g).Length != 0);
+
+        /// <summary>What a text graphic shows, without rich-text tags.</summary>
+        public static string Shown(Graphic text)
+        {
+            string raw = text is Text t ? t.text : text is TMPro.TMP_Text tmp ? tmp.text : "";
+            return System.Text.RegularExpressions.Regex.Replace(raw, "</?(color|b|i|size)(=[^>]*)?>", "").Trim();
+        }
+
+        /// <summary>The control (the nearest Selectable from the text up its parents) whose visible text reads the label
+        /// (case ignored), or null.</summary>
+        public static Selectable Control(string label)
+            => VisibleTexts().Where(t => string.Equals(Shown(t), label.Trim(), StringComparison.OrdinalIgnoreCase))
+                .Select(t => t.GetComponentInParent<Selectable>()).FirstOrDefault(s => s)!;
 
         /// <summary>Moves the pointer onto the object (the centre of its rectangle) and sends pointer exit and enter
         /// events to the objects left and entered, from the innermost up, as Unity does. Null moves it off the UI.</summary>
@@ -113,10 +131,9 @@ namespace UnityEngine
         }
 
         /// <summary>Turns the wheel over the object (positive is up): the first object from it up its parents that
-        /// scrolls gets the event, and Input.mouseScrollDelta shows it during the next frame.</summary>
+        /// scrolls gets the event.</summary>
         public static bool Scroll(GameObject target, float notches)
         {
-            Input.nextScroll = new Vector2(0f, notches);
             if (!Reachable(target)) return false;
             Hover(target);
             PointerEventData data = Pointing(PointerEventData.InputButton.Left);
@@ -153,23 +170,10 @@ namespace UnityEngine
             Input.held.Clear();
             Input.before.Clear();
             Input.next.Clear();
-            Input.scroll = Input.nextScroll = Vector2.zero;
             Pointer = Vector3.zero;
             hoverChain = new List<GameObject>();
             EventSystem.current = null!;
             Time.Reset();
-        }
-
-        private static void RunInvokes(MonoBehaviour b)
-        {
-            if (b.destroyed || b.invokes.Count == 0 || !b.gameObject.activeInHierarchy) return;
-            foreach (var call in b.invokes.ToArray())
-            {
-                if (Time.now < call.At) continue;
-                b.invokes.Remove(call);
-                if (call.Repeat >= 0f) b.invokes.Add((call.Method, call.At + Math.Max(call.Repeat, 1e-3f), call.Repeat));
-                Lifecycle.Call(b, call.Method);
-            }
         }
 
         private static void Resume(MonoBehaviour b, bool endOfFrame)
@@ -220,6 +224,7 @@ namespace UnityEngine
         private readonly MonoBehaviour owner;
         private readonly IEnumerator first;
         private readonly Stack<IEnumerator> stack = new();
+        private readonly List<Coroutine> waiters = new();
         private object? waitingFor;
         private int yieldedFrame;
         private double until;
@@ -272,11 +277,15 @@ namespace UnityEngine
                     continue;
                 }
                 waitingFor = current;
+                if (current is Coroutine other && !other.done) other.waiters.Add(this);
                 yieldedFrame = Time.frameCount;
                 if (current is WaitForSeconds seconds) until = Time.now + seconds.seconds;
                 return;
             }
             Stop();
+            // A coroutine that waits for this one goes on at once, in the same frame.
+            foreach (Coroutine waiter in waiters)
+                if (!waiter.done && ReferenceEquals(waiter.waitingFor, this)) waiter.Resume();
         }
 
         internal void Stop()

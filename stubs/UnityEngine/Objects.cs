@@ -68,8 +68,6 @@ namespace UnityEngine
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
             => Host.Live<T>(findObjectsInactive == FindObjectsInactive.Include).ToArray();
         public static T FindObjectOfType<T>() where T : Object => Host.Live<T>(false).FirstOrDefault();
-        public static T FindFirstObjectByType<T>() where T : Object => Host.Live<T>(false).FirstOrDefault();
-        public static T[] FindObjectsOfType<T>() where T : Object => Host.Live<T>(false).ToArray();
     }
 
     public sealed class GameObject : Object
@@ -135,7 +133,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T))!;
         public Component GetComponent(Type type) => components.FirstOrDefault(c => !c.destroyed && type.IsInstanceOfType(c))!;
-        public Component GetComponent(string type) => components.FirstOrDefault(c => !c.destroyed && c.GetType().Name == type)!;
         public bool TryGetComponent<T>(out T component)
         {
             component = GetComponent<T>();
@@ -178,8 +175,6 @@ namespace UnityEngine
                     yield return g;
         }
 
-        public void SendMessage(string methodName) => Lifecycle.SendTo(this, methodName);
-
         internal override void DestroyNow()
         {
             if (destroyed || dying) return;
@@ -209,7 +204,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => owner.GetComponent<T>();
         public Component GetComponent(Type type) => owner.GetComponent(type);
-        public Component GetComponent(string type) => owner.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => owner.TryGetComponent(out component);
         public bool TryGetComponent(Type type, out Component component) => owner.TryGetComponent(type, out component);
         public T[] GetComponents<T>() => owner.GetComponents<T>();
@@ -222,7 +216,6 @@ namespace UnityEngine
         public T GetComponentInParent<T>() => owner.GetComponentInParent<T>();
         public T GetComponentInParent<T>(bool includeInactive) => owner.GetComponentInParent<T>(includeInactive);
         public T[] GetComponentsInParent<T>(bool includeInactive = false) => owner.GetComponentsInParent<T>(includeInactive);
-        public void SendMessage(string methodName) => owner.SendMessage(methodName);
 
         internal override void DestroyNow()
         {
@@ -260,10 +253,6 @@ namespace UnityEngine
     {
         [NonSerialized] internal bool awoken, enabledCalled, started;
         [NonSerialized] internal readonly List<Coroutine> routines = new();
-        [NonSerialized] internal readonly List<(string Method, float At, float Repeat)> invokes = new();
-
-        public bool useGUILayout { get; set; } = true;
-
         /// <summary>Runs the routine up to its first yield now; Host.Step resumes it. Inactive objects cannot start one.</summary>
         public Coroutine StartCoroutine(IEnumerator routine)
         {
@@ -277,8 +266,6 @@ namespace UnityEngine
             coroutine.Resume();
             return coroutine;
         }
-
-        public Coroutine StartCoroutine(string methodName) => StartCoroutine((IEnumerator)Lifecycle.Call(this, methodName)!);
 
         public void StopCoroutine(Coroutine routine)
         {
@@ -296,14 +283,6 @@ namespace UnityEngine
         {
             foreach (Coroutine c in routines.ToArray()) c.Stop();
         }
-
-        public void Invoke(string methodName, float time) => invokes.Add((methodName, Time.time + time, -1f));
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => invokes.Add((methodName, Time.time + time, repeatRate));
-        public void CancelInvoke() => invokes.Clear();
-        public void CancelInvoke(string methodName) => invokes.RemoveAll(i => i.Method == methodName);
-        public bool IsInvoking(string methodName) => invokes.Any(i => i.Method == methodName);
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -320,23 +299,6 @@ namespace UnityEngine
 
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class SerializeField : Attribute { }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class HideInInspector : Attribute { }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class HeaderAttribute : Attribute
-    {
-        public readonly string header;
-        public HeaderAttribute(string header) => this.header = header;
-    }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class TooltipAttribute : Attribute
-    {
-        public readonly string tooltip;
-        public TooltipAttribute(string tooltip) => this.tooltip = tooltip;
-    }
 
     /// <summary>Calls the message methods (Awake, OnEnable, Start, …) that scripts declare, as Unity does by name.</summary>
     internal static class Lifecycle
@@ -372,12 +334,6 @@ namespace UnityEngine
                 Debug.LogException(e.InnerException ?? e);
                 return null;
             }
-        }
-
-        internal static void SendTo(GameObject target, string name)
-        {
-            foreach (MonoBehaviour b in target.components.OfType<MonoBehaviour>().ToArray())
-                if (!b.destroyed) Call(b, name);
         }
 
         /// <summary>Brings a GameObject's scripts and those below it in line with its active state.</summary>
@@ -421,7 +377,6 @@ namespace UnityEngine
                 Call(b, "OnDisable");
             }
             b.StopAllCoroutines();
-            b.CancelInvoke();
             if (b.awoken) Call(b, "OnDestroy");
         }
     }

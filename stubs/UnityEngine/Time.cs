@@ -8,12 +8,9 @@ namespace UnityEngine
         internal static double now, unscaledNow, real;
 
         public static float time => (float)now;
-        public static double timeAsDouble => now;
         public static float unscaledTime => (float)unscaledNow;
-        public static double unscaledTimeAsDouble => unscaledNow;
         public static float deltaTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float timeScale { get; set; } = 1f;
         public static float realtimeSinceStartup => (float)real;
         public static double realtimeSinceStartupAsDouble => real;
@@ -42,30 +39,20 @@ namespace UnityEngine
     public static class Input
     {
         internal static HashSet<KeyCode> held = new(), before = new(), next = new();
-        internal static Vector2 scroll, nextScroll;
 
         public static Vector3 mousePosition => Host.Pointer;
-        public static Vector2 mouseScrollDelta => scroll;
-        public static bool anyKey => held.Count != 0;
-        public static bool anyKeyDown => held.Any(k => !before.Contains(k));
 
         public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => held.Contains(key) && !before.Contains(key);
         public static bool GetKeyUp(KeyCode key) => before.Contains(key) && !held.Contains(key);
-        public static bool GetKey(string name) => Enum.TryParse(name, true, out KeyCode key) && GetKey(key);
-        public static bool GetKeyDown(string name) => Enum.TryParse(name, true, out KeyCode key) && GetKeyDown(key);
-        public static bool GetKeyUp(string name) => Enum.TryParse(name, true, out KeyCode key) && GetKeyUp(key);
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-        public static void ResetInputAxes() => held.Clear();
 
         internal static void Advance()
         {
             (before, held, next) = (held, next, before);
             next.Clear();
-            scroll = nextScroll;
-            nextScroll = Vector2.zero;
         }
     }
 
@@ -81,14 +68,9 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => Write(LogType.Log, message);
-        public static void Log(object message, Object context) => Write(LogType.Log, message);
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
         public static void LogWarning(object message) => Write(LogType.Warning, message);
-        public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
         public static void LogError(object message) => Write(LogType.Error, message);
-        public static void LogError(object message, Object context) => Write(LogType.Error, message);
         public static void LogException(Exception exception) => Application.Report(LogType.Exception, exception.GetType().FullName + ": " + exception.Message, exception.StackTrace ?? "");
-        public static void LogException(Exception exception, Object context) => LogException(exception);
 
         private static void Write(LogType type, object message) => Application.Report(type, message?.ToString() ?? "Null", "");
     }
@@ -99,13 +81,6 @@ namespace UnityEngine
 
         /// <summary>Raised for every Debug message (which also prints to standard output).</summary>
         public static event LogCallback? logMessageReceived;
-
-        public static bool isPlaying => true;
-        public static bool isBatchMode => true;
-        public static string productName => "Valheim";
-        public static string version => "1.0";
-        public static string dataPath => Path.Combine(Directory.GetCurrentDirectory(), "valheim_Data");
-        public static string persistentDataPath => Path.Combine(Directory.GetCurrentDirectory(), "persistent");
 
         internal static void Report(LogType type, string condition, string stackTrace)
         {
