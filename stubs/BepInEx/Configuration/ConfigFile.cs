@@ -24,7 +24,10 @@ namespace BepInEx.Configuration
 
         public string ConfigFilePath { get; }
 
-        /// <summary>Finds or makes the setting. A new one takes the value the file holds for it, if any, and the file is saved.</summary>
+        /// <summary>Whether a changed value (and a new setting) is written to the file at once.</summary>
+        public bool SaveOnConfigSet { get; set; } = true;
+
+        /// <summary>Finds or makes the setting. A new one takes the value the file holds for it, if any, and is saved with SaveOnConfigSet.</summary>
         public ConfigEntry<T> Bind<T>(ConfigDefinition configDefinition, T defaultValue, ConfigDescription? configDescription = null)
         {
             if (!TomlTypeConverter.CanConvert(typeof(T)))
@@ -43,7 +46,7 @@ namespace BepInEx.Configuration
                     try { entry.SetSerializedValue(stored); }
                     finally { loading = false; }
                 }
-                Save();
+                if (SaveOnConfigSet) Save();
                 return entry;
             }
         }
@@ -132,7 +135,7 @@ namespace BepInEx.Configuration
         /// <summary>A setting's value changed: the file is saved, unless the change came from reading it.</summary>
         internal void Changed()
         {
-            if (!loading) Save();
+            if (SaveOnConfigSet && !loading) Save();
         }
     }
 }
