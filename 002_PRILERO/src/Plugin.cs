@@ -133,10 +133,10 @@ public sealed class Plugin : BaseUnityPlugin
         PatchView(typeof(ClientVersions), "The server's warning about players whose PRILERO can't read the categories file");
         ContainerRegistry.Initialize(harmony, Logger);
         ChestLabels.Log = Logger;
-        PatchView(typeof(ChestLabels), "Chest labels", DisplayPart.ChestLabels);
+        PatchView(typeof(ChestLabels), "Chest labels", DisplayPart.Labels);
         ItemTooltips.Log = Logger;
-        PatchView(typeof(ItemTooltips), "Item category tooltips", DisplayPart.ItemTooltips);
-        PatchView(typeof(WhereTooltip), "\"Where would it go?\" in item tooltips", DisplayPart.WhereTooltip);
+        PatchView(typeof(ItemTooltips), "Item category tooltips", DisplayPart.Categories);
+        PatchView(typeof(WhereTooltip), "\"Where would it go?\" in item tooltips", DisplayPart.Where);
         GridHover.Log = Logger;
         PatchView(typeof(ItemOrigins), "Base-game item origin");
         PatchView(typeof(BaseGameCopy), "Base-game item origin (menu copy)");

@@ -32,3 +32,6 @@ public enum MessageKind { Error, Refusal, Info, Summary }
 
 /// <summary>Where on the panel a message shows.</summary>
 public enum MessageSpot { Tab, Priority, Level, Cleanup, Chip, Actions, Rule, ControlLine }
+
+/// <summary>A display part that can be switched off for the session after it fails.</summary>
+public enum DisplayPart { Where, Search, Categories, Labels, Glow, Results, ThroughWalls, Explanations }

@@ -279,7 +279,7 @@ namespace PRILERO.Cleanup
             var found = run.Chests;
             // The delegate is null when AzuAutoStore is Missing. Otherwise only an explicit true
             // counts as agreeing, so an unknown answer excludes the item.
-            Func<string, TransferItemIdentity, bool> agreesItem = AzuExclusions.State is AzuExclusionState.Readable or AzuExclusionState.Unavailable
+            Func<string, TransferItemIdentity, bool> agreesItem = AzuExclusions.State is AzuExclusionState.Active or AzuExclusionState.Limited or AzuExclusionState.Unavailable
                 ? (chest, item) => AzuExclusions.Allows(found[chest], item.Prefab) == true : null;
             var mucAvailable = MucRoute.Available(out mucSource);
             var adapter = run.Adapter;
@@ -570,7 +570,7 @@ namespace PRILERO.Cleanup
             if (originDecision != expected) return TransferRefusal.RuleMismatch;
             if (move.Kind == CleanupKind.Resort && !StillBetter(plugin, taxonomy, answers, prefab, source, destination, live)) return TransferRefusal.RuleMismatch;
             // AzuAutoStore's slot exclusion, sampled at the decision: the config may have changed since the gather
-            if (AzuExclusions.State != AzuExclusionState.Missing && AzuExclusions.Allows(destination, prefab) != true) return TransferRefusal.AzuSlotExcludes;
+            if (AzuExclusions.State != AzuExclusionState.Absent && AzuExclusions.Allows(destination, prefab) != true) return TransferRefusal.AzuSlotExcludes;
             return TransferRefusal.None;
         }
 

@@ -98,7 +98,7 @@ namespace PRILERO.Interface {
       // The first failure turns the glow off for the rest of the session.
       try { Paint(); } catch (System.Exception error) when (OptionalFailure.Recoverable(error)) {
         glowOff = true;
-        DisplayFaults.Add(DisplayPart.ChestGlow);
+        DisplayFaults.Add(DisplayPart.Glow);
         // Restore whatever was painted now.
         try { Clear(); } catch (System.Exception roll) when (OptionalFailure.Recoverable(roll)) { }
         log.LogWarning("Chest glow after stash and cleanup turned off after " + error.GetType().Name + ": "

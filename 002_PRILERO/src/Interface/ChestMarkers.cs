@@ -362,7 +362,7 @@ namespace PRILERO.Interface
             {
                 // Off for the session and the chests keep their glow.
                 off = true;
-                DisplayFaults.Add(DisplayPart.ChestMarker);
+                DisplayFaults.Add(DisplayPart.ThroughWalls);
                 log.LogWarning("Showing glowing chests through walls turned off after " + error.GetType().Name
                     + ": " + error.Message + "; chests still glow.");
                 // In its own try, so a throw during cleanup cannot escape this catch.
@@ -455,7 +455,7 @@ namespace PRILERO.Interface
             }
             // Set first, so a second report returns at once.
             markersFailed = true;
-            DisplayFaults.Add(DisplayPart.ChestMarker);
+            DisplayFaults.Add(DisplayPart.ThroughWalls);
             log.LogWarning("Chest markers turned off after " + error.GetType().Name + ": " + error.Message
                 + "; chests still glow.");
             // Taken down rather than left.

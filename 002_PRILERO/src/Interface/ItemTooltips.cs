@@ -42,7 +42,7 @@ namespace PRILERO.Interface
                     // Never reset, so after one recoverable failure the category line stays off
                     // for the rest of the session.
                     failed = true;
-                    DisplayFaults.Add(Core.Interface.DisplayPart.ItemTooltips);
+                    DisplayFaults.Add(Core.Interface.DisplayPart.Categories);
                     Log?.LogWarning("Item category tooltips turned off: " + ex.GetType().Name + ": " + ex.Message);
                 }
             }
@@ -60,7 +60,7 @@ namespace PRILERO.Interface
                 {
                     // Turned off separately, so a failure here leaves the category line working.
                     whereFailed = true;
-                    DisplayFaults.Add(Core.Interface.DisplayPart.RuleTooltip);
+                    DisplayFaults.Add(Core.Interface.DisplayPart.Where);
                     Log?.LogWarning("\"Where would it go?\" tooltip line turned off: " + ex.GetType().Name + ": " + ex.Message);
                 }
             }
@@ -130,7 +130,7 @@ namespace PRILERO.Interface
             if (!missingReported)
             {
                 missingReported = true;
-                DisplayFaults.Add(Core.Interface.DisplayPart.RuleTooltip);
+                DisplayFaults.Add(Core.Interface.DisplayPart.Where);
                 ItemTooltips.Log?.LogWarning("\"Where would it go?\" in item tooltips turned off: "
                     + "InventoryGrid.CreateItemTooltip(ItemData, UITooltip) not found. "
                     + "Stashing and the rule panel keep working.");

@@ -33,7 +33,7 @@ internal sealed class RuleControls
 {
     // The container the player is looking at, turned off with a reason if the game's
     // field for it cannot be read.
-    private static readonly AccessTools.FieldRef<InventoryGui, Container> CurrentContainer = Field();
+    internal static readonly AccessTools.FieldRef<InventoryGui, Container> CurrentContainer = Field();
 
     // What the undo tooltip spells out for the key.
     private static readonly MessageList UndoKeyName = KeyNames.Format("Z", new[] { "LeftControl" });
