@@ -7,7 +7,7 @@ namespace PRILERO.Core.Classification {
     /// Compares method shapes of the storage mod against what this add-on expects; every check
     /// returns readable problem strings instead of throwing, so one run reports all drift at once.
     /// </summary>
-    public static class AzuStoreCompatibility {
+    public static partial class AzuStoreCompatibility {
         public const string HaveItem = "Inventory::HaveItem";
         public const string CanItemBeStored = "AzuAutoStore.Util.Boxes::CanItemBeStored";
         public const string GetInventory = "Container::GetInventory";
