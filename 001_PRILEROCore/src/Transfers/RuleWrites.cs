@@ -91,12 +91,13 @@ public sealed class RuleWriteTracker<T>
     /// <summary>The writes still awaiting an answer.</summary>
     public IEnumerable<RuleWritePending<T>> Waiting => entries.Values.Where(x => !x.Answered).Select(x => x.Write);
 
-    /// <summary>The write awaiting an answer for the chest, or null.</summary>
-    public RuleWritePending<T> For(T chest) => entries.TryGetValue(chest, out var entry) && !entry.Answered ? entry.Write : null;
+    /// <summary>The chest's write in flight (awaiting its answer, or accepted and travelling), or null.</summary>
+    public RuleWritePending<T> For(T chest) => entries.TryGetValue(chest, out var entry) ? entry.Write : null;
 
     /// <summary>True while a write for the chest is in flight or its accepted value has not arrived.</summary>
     public bool Blocking(T chest) => entries.ContainsKey(chest);
 
+    /// <summary>False while the chest is blocked (For names the write), or when MaximumWrites are in flight.</summary>
     public bool CanStart(T chest) => !entries.ContainsKey(chest) && entries.Count < MaximumWrites;
 
     public RuleWritePending<T> Start(T chest, long target, RuleWriteKind kind, string before, string value, bool optOut, int control, double now)
