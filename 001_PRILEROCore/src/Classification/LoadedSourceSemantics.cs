@@ -9,7 +9,12 @@ using System.Threading.Tasks;
 using PRILERO.Core.Catalog;
 using System.Diagnostics.CodeAnalysis;
 
-public enum LoadedSourceFactKind { RequiredSource, SpecificSource, StoreEffect, ForgeEffect, IncineratorEffect, AcceptedRule, FunctionSignal, ProfileScope, Forage, Instrument, Coverage, Acquisition, OwnerUse, ItemUse, FacetEvidence }
+/// <summary>
+/// Conversion and RecipeEdge are route edges (input to output); ItemUse (a consumer uses the item),
+/// OwnerUse (a facet: Method is the dimension, Detail the value) and Acquisition (a producer gives
+/// the item) name no input; Coverage records what was read or missed.
+/// </summary>
+public enum LoadedSourceFactKind { Conversion, RecipeEdge, ItemUse, OwnerUse, Acquisition, ProfileScope, Coverage }
 public sealed class LoadedSourceFact
 {
     public LoadedSourceFactKind Kind { get; }
@@ -99,9 +104,9 @@ public sealed class LoadedSourceReceipt
             if (fact.Kind == LoadedSourceFactKind.Coverage) { coverage.Add(fact.Identity + ":" + fact.Detail); continue; }
             if (fact.Output.Length == 0) throw new InvalidDataException("Missing loaded source output identity.");
             if (fact.Output.StartsWith("prilero:missing-source:", StringComparison.Ordinal)) throw new InvalidDataException("Reserved missing source input identity cannot be an output.");
-            // Effect kinds must name an output but form no route; they still reach the item and
-            // profile builders through rows.
-            if (fact.Kind == LoadedSourceFactKind.StoreEffect || fact.Kind == LoadedSourceFactKind.ForgeEffect || fact.Kind == LoadedSourceFactKind.IncineratorEffect) continue;
+            // Kinds without an input must name an output but form no route; they still reach the
+            // item and profile builders through rows.
+            if (fact.Kind is LoadedSourceFactKind.ItemUse or LoadedSourceFactKind.OwnerUse or LoadedSourceFactKind.Acquisition) continue;
             Name(fact.Output);
             if (fact.Input.Length == 0 || fact.Route.Length == 0 || fact.Method.Length == 0) throw new InvalidDataException("Incomplete loaded source route input.");
             // A placeholder input is accepted only when no loaded item uses the same name.

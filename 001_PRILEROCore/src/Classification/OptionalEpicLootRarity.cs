@@ -261,7 +261,7 @@ namespace PRILERO.Core.Classification
                     oversized++;
                     continue;
                 }
-                results.Add(new LoadedSourceFact(LoadedSourceFactKind.FacetEvidence,
+                results.Add(new LoadedSourceFact(LoadedSourceFactKind.OwnerUse,
                     id, item.Identity, "", subject, "rarity", rarity, 1, true));
             }
             results.Add(OptionalDefinitionEvidence.Coverage(Adapter, "gaps", "oversized=" + oversized.ToString(CultureInfo.InvariantCulture) +

@@ -333,7 +333,7 @@ namespace PRILERO.Integrations
 					api.ReadDefinition(
 						fresh,
 						() => Add(new LoadedSourceFact(
-							LoadedSourceFactKind.Diagnostic, "optional:epicloot-semantics:pair:" + pair,
+							LoadedSourceFactKind.Coverage, "optional:epicloot-semantics:pair:" + pair,
 							"", "", "", "", pair, 1, true)));
 					yield return null;
 				}
@@ -413,7 +413,7 @@ namespace PRILERO.Integrations
 			// The capability row is always emitted, even when unsupported, so diagnostics show why
 			// the role facts are absent.
 			yield return new LoadedSourceFact(
-				LoadedSourceFactKind.Diagnostic, "optional:epicloot-semantics:capability", "", "", "", "",
+				LoadedSourceFactKind.Coverage, "optional:epicloot-semantics:capability", "", "", "", "",
 				capability.Witness, 1, true);
 			if (!capability.Supported)
 			{

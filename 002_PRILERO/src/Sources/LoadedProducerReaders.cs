@@ -259,7 +259,7 @@ internal static class LoadedProducerReaders
             : Acquisition(id, Name(output), producer, "breeding", conditions, 1, eligible);
     }
     private static LoadedSourceFact Acquisition(string id, string name, string producer, string method, string detail, int amount, bool eligible)
-    { return name.Length == 0 ? Coverage(id, "gap: unresolved " + method + " inventory output; " + detail) : new(LoadedSourceFactKind.Inventory, id, name, "", producer, method, detail, amount, eligible && amount > 0); }
+    { return name.Length == 0 ? Coverage(id, "gap: unresolved " + method + " inventory output; " + detail) : new(LoadedSourceFactKind.Acquisition, id, name, "", producer, method, detail, amount, eligible && amount > 0); }
     private static string Name(UnityEngine.GameObject? output) => output ? Item(output!) : "";
     /// <summary>
     /// Lookup order is the item's drop prefab name first, then the prefab's own name, then its

@@ -228,7 +228,7 @@ namespace PRILERO.Sources
             if (expectedStore && resolvedCoin && resolvedCoin == coinPrefab &&
                 expectedCurrency.m_itemData?.m_shared != null)
                 yield return new LoadedSourceFact(
-                    LoadedSourceFactKind.Use, "payment:store", resolvedCoin.name,
+                    LoadedSourceFactKind.ItemUse, "payment:store", resolvedCoin.name,
                     "", "payment:store", "payment-currency", "", 1, true);
             else
                 yield return Coverage("payment:store",
@@ -461,13 +461,13 @@ namespace PRILERO.Sources
                         foods.Count != foodCount)
                         throw new InvalidDataException("Creature foods changed during capture.");
                     // The use fact is produced even for a null food, and Use turns it into a gap.
-                    // The product fact below is skipped for null or unresolved foods.
+                    // The eaten-by fact below is skipped for null or unresolved foods.
                     yield return Use(id + ":feed:" + i, foods[i], id, "creature-food",
                         piecePlaces && monster.enabled, 1);
                     if (cause.Length == 0 || !foods[i]) continue;
                     var foodSource = Item(foods[i].gameObject);
                     if (string.IsNullOrEmpty(foodSource)) continue;
-                    yield return new LoadedSourceFact(LoadedSourceFactKind.Product,
+                    yield return new LoadedSourceFact(LoadedSourceFactKind.OwnerUse,
                         id + ":tame-food:" + i, foodSource, "",
                         id, "eaten-by", cause, 1,
                         piecePlaces && monster.enabled && tameable.enabled);
@@ -553,7 +553,7 @@ namespace PRILERO.Sources
             var input = target ? Item(target.gameObject) : "";
             return input.Length == 0
                 ? Coverage(id, "gap: unresolved " + method + " inventory identity")
-                : new LoadedSourceFact(LoadedSourceFactKind.Use, id, input, "",
+                : new LoadedSourceFact(LoadedSourceFactKind.ItemUse, id, input, "",
                     consumer, method, "", amount, eligible);
         }
 
