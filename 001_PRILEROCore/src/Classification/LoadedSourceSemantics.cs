@@ -392,9 +392,10 @@ public static class LoadedProducerSemantics
     public static bool ProcreationCompletes(float pregnancyDuration) => !float.IsNaN(pregnancyDuration) && !float.IsInfinity(pregnancyDuration);
     public static bool ProcreationCapacity(int maxCreatures, bool partnerAtInitiation, bool separatePartner, bool offspringIsParent, bool offspringIsPartner)
     {
-        // Example: a separate partner present at initiation, offspring counted as parent but not
-        // partner, gives 2 + 2 = 4, so maxCreatures must be at least 5.
-        int initiation = 1 + (partnerAtInitiation && separatePartner ? 1 : 0);
+        // The population counts the parent's own prefab, so only a partner of that same prefab
+        // adds to it. Example: a same-prefab partner present at initiation, offspring counted as
+        // parent, gives 2 + 2 = 4, so maxCreatures must be at least 5.
+        int initiation = 1 + (partnerAtInitiation && !separatePartner ? 1 : 0);
         int surviving = (offspringIsParent ? initiation : 0) + (partnerAtInitiation && separatePartner && offspringIsPartner ? 1 : 0);
         return initiation + surviving < maxCreatures;
     }
