@@ -266,8 +266,8 @@ public sealed class ClassificationIndex
         ("materials.metal", "Copper CopperOre CopperScrap Tin TinOre Bronze BronzeScrap Iron IronOre IronScrap Silver SilverOre BlackMetal BlackMetalScrap Flametal FlametalOre FlametalNew FlametalOreNew"),
         ("materials.wood", "Wood FineWood RoundLog ElderBark YggdrasilWood Blackwood"),
         ("materials.stone", "Stone Flint Obsidian Grausten BlackMarble"),
-    }.SelectMany(x => x.Item2.Split(' ').Select(name => (name, x.Item1)))
-        .ToDictionary(x => x.name, x => x.Item1, StringComparer.Ordinal);
+    }.SelectMany(x => x.Item2.Split(' ').Select(name => (Name: name, Category: x.Item1)))
+        .ToDictionary(x => x.Name, x => x.Category, StringComparer.Ordinal);
 
     /// <summary>Categories too broad to name an item's kind; they never outrank loaded evidence.</summary>
     static bool Broad(string category) => category is "materials" or "misc" or "valuables" or "food" or "special.quest";
