@@ -84,7 +84,7 @@ namespace PRILERO.Sources
         {
             get
             {
-                if (!active || cache.State != LoadedSourceState.GaveUp) return null;
+                if (!active || cache.State != LoadedSourceState.Failed) return null;
                 return cache.Diagnostic;
             }
         }
@@ -166,7 +166,7 @@ namespace PRILERO.Sources
                                        "that adds the item.");
                 ReportCapture(optional);
             }
-            else if (reported == LoadedSourceState.GaveUp)
+            else if (reported == LoadedSourceState.Failed)
             {
                 log.LogWarning("Fresh loaded sources rejected: " +
                                cache.Diagnostic);
@@ -271,7 +271,7 @@ namespace PRILERO.Sources
         {
             var active = new[] { found.Jotunn, found.EpicLoot,
                 found.EpicLootSemantics }
-                .Where(x => x.State == OptionalCapabilityState.Unsupported).ToList();
+                .Where(x => x.State == OptionalCapabilityState.Incompatible).ToList();
             var key = string.Join("|", active.Select(x => x.Witness));
             if (key == reportedOff) return;
             reportedOff = key;
