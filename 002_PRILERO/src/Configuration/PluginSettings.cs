@@ -71,7 +71,7 @@ internal sealed class PluginSettings
         HoldsColor = Bind(file, sync, "Controls", "HoldsColor", new Color(1f, 0.78f, 0.25f), Message.Of("prilero_setting_controls_holdscolor"), sharedChanged);
         TakesColor = Bind(file, sync, "Controls", "TakesColor", new Color(0.5f, 0.72f, 1f), Message.Of("prilero_setting_controls_takescolor").With("button", Message.Of("prilero_search_takers")), sharedChanged);
         StaysColor = Bind(file, sync, "Controls", "StaysColor", new Color(1f, 0.42f, 0.2f), Message.Of("prilero_setting_controls_stayscolor"), sharedChanged);
-        SearchShowsTakers = Bind(file, sync, "Controls", "SearchShowsTakers", false, Message.Of("").With("button", Message.Of("prilero_search_takers")), sharedChanged);
+        SearchShowsTakers = Bind(file, sync, "Controls", "SearchShowsTakers", false, Message.Of("prilero_setting_controls_searchshowstakers").With("button", Message.Of("prilero_search_takers")), sharedChanged);
         ShowThroughWalls = Bind(file, sync, "Controls", "ShowThroughWalls", true, Message.Of("prilero_setting_controls_showthroughwalls"), sharedChanged);
         RulePanelOffsetX = Bind(file, sync, "Controls", "PanelOffsetX", 0f, Message.Of("prilero_setting_controls_paneloffsetx"), sharedChanged);
         RulePanelOffsetY = Bind(file, sync, "Controls", "PanelOffsetY", 0f, Message.Of("prilero_setting_controls_paneloffsety"), sharedChanged);
