@@ -429,7 +429,7 @@ public static class CleanupPlanner
             var current = ruled.FirstOrDefault(x => x.Chest == source).Candidate;
             long begin = clock == null ? 0 : System.Diagnostics.Stopwatch.GetTimestamp();
             result.Current = current == null ? null
-                : DestinationRouting.Rank(item, prefab, [current], facets, taxonomy).FirstOrDefault();
+                : DestinationRouting.Rank(item, prefab, [current], facets, taxonomy, input.CategorySize).FirstOrDefault();
             if (clock != null) PlanClock.Lap(ref clock.Rank, begin);
             if (result.Current == null) { result.Stays = true; return result; }
         }
