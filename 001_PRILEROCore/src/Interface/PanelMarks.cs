@@ -1,6 +1,7 @@
 namespace PRILERO.Core.Interface;
 
 using System.Linq;
+using PRILERO.Core.Messages;
 using MarksResult = System.Collections.Generic.IReadOnlyList<IntegrationMark>;
 
 /// <summary>
@@ -8,15 +9,17 @@ using MarksResult = System.Collections.Generic.IReadOnlyList<IntegrationMark>;
 /// </summary>
 public static class PanelMarks
 {
-    /// <summary>The first word of a mark: the state's own words.</summary>
-    public static string Word(MarkState state) => state switch
+    /// <summary>A mark's line with the state's own word before its {text}.</summary>
+    public static Message Word(MarkState state) => Message.Of(state switch
     {
-        MarkState.Working => "On: ",
-        MarkState.Broken => "Not working: ",
-        MarkState.Caution => "This chest: ",
-        MarkState.Limited => "Partly working: ",
-        _ => "Off: ",
-    };
+        MarkState.Working => "prilero_mark_working",
+        MarkState.Broken => "prilero_mark_broken",
+        MarkState.Caution => "prilero_mark_caution",
+        MarkState.Limited => "prilero_mark_limited",
+        _ => "prilero_mark_off",
+    });
+
+    static MarkLine Line(string key, MarkState state) => new(Message.Of(key), state);
 
     /// <summary>
     /// AzuAutoStore's mark: null when <paramref name="version"/> is null (not installed); the version, when known, follows the name. When its rules hook is not recognised only that is said; otherwise each part of the integration gets its own line.
@@ -28,65 +31,36 @@ public static class PanelMarks
         bool pickup,
         bool exclusions,
         bool pause,
-        string keptOut = null,
-        string exclusionsProblem = null
+        Message keptOut = null,
+        Message exclusionsProblem = null
     )
     {
         // A null version means AzuAutoStore is not installed and no mark is shown. An empty
         // version means it is installed but its version is unknown, so the name carries no suffix.
         if (version is null)
             return null;
-        var name = "AzuAutoStore" + (version.Length == 0 ? "" : " " + version);
+        var name = version.Length == 0 ? Message.Of("prilero_mark_azu") : Message.Of("prilero_mark_azu_version").With("version", version);
         // An unrecognised rules hook outweighs every other flag. The mark then has only this
         // Broken line, and order, pickup, exclusions, pause and keptOut are all ignored.
         if (!rules)
-            return new IntegrationMark(
-                name,
-                [
-                    new MarkLine(
-                        "chest rules: AzuAutoStore changed in a way PRILERO does not recognise, so rules do not affect its store key. AzuAutoStore keeps working on its own.",
-                        MarkState.Broken
-                    ),
-                ]
-            );
+            return new IntegrationMark(MarkKind.Azu, name, [Line("prilero_mark_azu_rules_broken", MarkState.Broken)]);
         // The lines always come in this order, one per part, whether each part works or not. Only
         // keptOut can add a line after them.
         System.Collections.Generic.IEnumerable<MarkLine> body =
         [
-            new MarkLine("chest rules apply to its store key and pickup", MarkState.Working),
-            new MarkLine(
-                order
-                    ? "its store key fills chests in PRILERO's order (priority, then most specific)"
-                    : "chest order: its store key keeps its own order",
-                order ? MarkState.Working : MarkState.Caution
-            ),
-            new MarkLine(
-                pickup
-                    ? "ground pickup goes to the best ruled chest"
-                    : "ground pickup keeps AzuAutoStore's own choice",
-                pickup ? MarkState.Working : MarkState.Caution
-            ),
+            Line("prilero_mark_azu_rules", MarkState.Working),
+            order ? Line("prilero_mark_azu_order", MarkState.Working) : Line("prilero_mark_azu_order_own", MarkState.Caution),
+            pickup ? Line("prilero_mark_azu_pickup", MarkState.Working) : Line("prilero_mark_azu_pickup_own", MarkState.Caution),
             exclusions && exclusionsProblem is null
-                ? new MarkLine(
-                    "its excluded items are respected by clean up",
-                    MarkState.Working
-                )
-                : new MarkLine(
-                    exclusionsProblem
-                        ?? "its exclusion list can't be read, so clean up is off: it can't tell which chests AzuAutoStore keeps items out of. Everything else works.",
-                    MarkState.Limited
-                ),
-            new MarkLine(
-                pause
-                    ? "its pause key pauses ground pickup into nearby ruled chests"
-                    : "its pause key can't be read, so ground pickup may still fill chests while paused",
-                pause ? MarkState.Working : MarkState.Broken
-            ),
+                ? Line("prilero_mark_azu_exclusions", MarkState.Working)
+                : new MarkLine(exclusionsProblem ?? Message.Of("prilero_mark_azu_exclusions_unreadable"), MarkState.Limited),
+            pause ? Line("prilero_mark_azu_pause", MarkState.Working) : Line("prilero_mark_azu_pause_unreadable", MarkState.Broken),
         ];
-        // A null or empty keptOut adds nothing. Any other text is added last, as a Caution line.
+        // A null keptOut adds nothing. Any other line is added last, as a Caution line.
         return new IntegrationMark(
+            MarkKind.Azu,
             name,
-            string.IsNullOrEmpty(keptOut)
+            keptOut is null
                 ? body
                 : body.Concat([new MarkLine(keptOut, MarkState.Caution)])
         );
@@ -97,15 +71,16 @@ public static class PanelMarks
     /// </summary>
     public static IntegrationMark Stashing(bool allowed, bool reader, string storeKey, string itemKey, bool chests = true) =>
         new(
-            "Stashing",
+            MarkKind.Stashing,
+            Message.Of("prilero_mark_stashing"),
             [
                 !chests
-                    ? new MarkLine(ChestsUnbound("stashing"), MarkState.Broken)
+                    ? Line("prilero_mark_stashing_chests", MarkState.Broken)
                     : !reader
-                        ? new MarkLine("stashing: your inventory can't be read exactly in this game version", MarkState.Broken)
+                        ? Line("prilero_mark_stashing_reader", MarkState.Broken)
                         : allowed
-                            ? new MarkLine(storeKey + " stores nearby, " + itemKey + " on a stack stores it", MarkState.Working)
-                            : new MarkLine("stashing is turned off by the server setting Server.AllowStashing", MarkState.Off),
+                            ? new MarkLine(Message.Of("prilero_mark_stashing_keys").With("store", storeKey).With("item", itemKey), MarkState.Working)
+                            : new MarkLine(Message.Of("prilero_mark_stashing_off").With("setting", "Server.AllowStashing"), MarkState.Off),
             ]
         );
 
@@ -117,122 +92,69 @@ public static class PanelMarks
         // The checks run from the most basic failure to the least, and only the first one that
         // applies is shown. Unreadable chests hide an unreadable inventory, which in turn hides
         // the server switch.
+        var name = Message.Of("prilero_mark_cleanup");
         if (!chests)
-            return new IntegrationMark(
-                "Clean up",
-                [new MarkLine(ChestsUnbound("clean up"), MarkState.Broken)]
-            );
+            return new IntegrationMark(MarkKind.Cleanup, name, [Line("prilero_mark_cleanup_chests", MarkState.Broken)]);
         // This is checked only when chests can be read at all.
         if (!reader)
-            return new IntegrationMark(
-                "Clean up",
-                [
-                    new MarkLine(
-                        "clean up: chests can't be read exactly in this game version",
-                        MarkState.Broken
-                    ),
-                ]
-            );
+            return new IntegrationMark(MarkKind.Cleanup, name, [Line("prilero_mark_cleanup_reader", MarkState.Broken)]);
         // The server setting is reported only when clean up could otherwise work.
         if (!allowed)
-            return new IntegrationMark(
-                "Clean up",
-                [
-                    new MarkLine(
-                        "clean up is turned off by the server setting Server.AllowCleanup",
-                        MarkState.Off
-                    ),
-                ]
-            );
+            return new IntegrationMark(MarkKind.Cleanup, name,
+                [new MarkLine(Message.Of("prilero_mark_cleanup_off").With("setting", "Server.AllowCleanup"), MarkState.Off)]);
         // Null here means clean up works. Shown drops it, so the panel then has no Clean up mark
         // at all.
         return azuUnreadable
-            ? new IntegrationMark(
-                "Clean up",
-                [
-                    new MarkLine(
-                        "clean up is off: AzuAutoStore's exclusion list can't be read, so it can't tell which chests AzuAutoStore keeps items out of. See the AzuAutoStore line.",
-                        MarkState.Broken
-                    ),
-                ]
-            )
+            ? new IntegrationMark(MarkKind.Cleanup, name, [Line("prilero_mark_cleanup_azu", MarkState.Broken)])
             : null;
     }
-
-    /// <summary>The sentence shared by every feature's line that needs chests.</summary>
-    static string ChestsUnbound(string feature) =>
-        feature + " is off: PRILERO can't read chests in this game version (see the log)";
 
     /// <summary>
     /// The Display mark for the display features switched off after an error, named in one line. At most the Limited state: every other feature goes on working. Null when nothing is off.
     /// </summary>
-    public static IntegrationMark Display(System.Collections.Generic.IEnumerable<string> off)
+    public static IntegrationMark Display(System.Collections.Generic.IEnumerable<DisplayPart> off)
     {
-        // A null list throws. Blank names are dropped, and duplicates are removed by exact ordinal
-        // comparison, so "Map" and "map" count as two names.
-        var names = (off ?? throw new System.ArgumentNullException(nameof(off)))
-            .Where(x => !string.IsNullOrWhiteSpace(x))
-            .Distinct(System.StringComparer.Ordinal)
-            .ToList();
+        // A null list throws, and a part named twice counts once.
+        var parts = (off ?? throw new System.ArgumentNullException(nameof(off))).Distinct().ToList();
         // Returning null lets Shown leave the mark out when nothing is off.
-        if (names.Count == 0)
+        if (parts.Count == 0)
             return null;
-        // For ["a", "b", "c"] this gives "a, b and c", and the sentence then uses "are" and
-        // "them". A single name uses "is" and "it".
-        var joined = names.Count == 1
-            ? names[0]
-            : string.Join(", ", names.Take(names.Count - 1)) + " and " + names[names.Count - 1];
+        // For three parts the list reads "a, b and c"; the count picks the plural sentence.
+        var names = MessageList.Of(ListKind.And, parts.Select(x => Message.Of("prilero_mark_display_" + x.ToString().ToLowerInvariant())));
         return new IntegrationMark(
-            "Display",
-            [
-                new MarkLine(
-                    joined
-                        + (names.Count == 1 ? " is" : " are")
-                        + " off after an error (see the log); a game restart turns "
-                        + (names.Count == 1 ? "it" : "them")
-                        + " back on. Chest rules, stashing and clean up still work.",
-                    MarkState.Limited
-                ),
-            ]
+            MarkKind.Display,
+            Message.Of("prilero_mark_display"),
+            [new MarkLine(Message.Of("prilero_mark_display_off").With("parts", names).Count(parts.Count), MarkState.Limited)]
         );
     }
 
-    /// <summary>The Categories mark: when ready, the item count as plain 1,234 and whose category settings apply, plus a Limited line when the last update gave up. When not ready: Broken after the server's settings were rejected or the build gave up, otherwise Limited while still loading.</summary>
-    public static IntegrationMark Categories(bool ready, int items, bool fromServer, bool gaveUp = false, bool serverRejected = false)
+    /// <summary>The Categories mark: when ready, the item count and whose category settings apply, plus a Limited line when the last update here or on the server gave up. When not ready: Broken after the server's settings were rejected, the build gave up or the server's build failed, otherwise Limited while still loading.</summary>
+    public static IntegrationMark Categories(bool ready, int items, bool fromServer, bool gaveUp = false, bool serverRejected = false,
+        bool serverFailed = false, bool serverRebuildFailed = false)
     {
-        // A rejected server setting matters only while categories are not ready. Once they are
-        // ready, serverRejected is ignored.
+        var name = Message.Of("prilero_mark_categories");
+        // A rejected server setting or a failed server build matters only while categories are
+        // not ready. Once they are ready, both are ignored.
         if (!ready && serverRejected)
-            return new IntegrationMark(
-                "Categories",
-                [new MarkLine("the server's category settings could not be read, so category rules take nothing. Exact items (Always, Never) still work. The log says why; a server and game on different PRILERO versions can cause this.", MarkState.Broken)]
-            );
+            return new IntegrationMark(MarkKind.Categories, name, [Line("prilero_mark_categories_rejected", MarkState.Broken)]);
         // gaveUp means Broken only when there are no categories at all. When categories are ready,
-        // it adds a Limited line instead.
+        // it adds a Limited line instead. Giving up here outranks a failure on the server.
         if (!ready)
-            return gaveUp
-                ? new IntegrationMark(
-                    "Categories",
-                    [new MarkLine("categories could not be built, so category rules take nothing. Exact items (Always, Never) still work. The log says why; it tries again when mods or settings change.", MarkState.Broken)]
-                )
-                : new IntegrationMark(
-                    "Categories",
-                    [new MarkLine("still loading. Exact items (Always, Never) already work; category parts start working when it's ready.", MarkState.Limited)]
-                );
-        // The invariant culture groups digits the same way for every player: 1234 shows as
-        // "1,234".
-        return new IntegrationMark(
-            "Categories",
-            new[]
-            {
-                new MarkLine("ready: " + items.ToString("N0", System.Globalization.CultureInfo.InvariantCulture) + " items sorted", MarkState.Working),
-                new MarkLine(fromServer ? "the server's category settings apply" : "this game's own category settings apply", MarkState.Working),
-            }.Concat(
-                gaveUp
-                    ? [new MarkLine("the last update gave up, so these are the categories from before the latest mod or settings change. The log says why; it tries again when mods or settings change.", MarkState.Limited)]
-                    : System.Array.Empty<MarkLine>()
-            )
-        );
+            return new IntegrationMark(MarkKind.Categories, name,
+                [gaveUp ? Line("prilero_mark_categories_failed", MarkState.Broken)
+                    : serverFailed ? Line("prilero_mark_categories_server_failed", MarkState.Broken)
+                    : Line("prilero_mark_categories_loading", MarkState.Limited)]);
+        // The count is drawn with digit grouping: 1234 shows as "1,234".
+        System.Collections.Generic.IEnumerable<MarkLine> lines =
+        [
+            new MarkLine(Message.Of("prilero_mark_categories_ready").Count(items), MarkState.Working),
+            Line(fromServer ? "prilero_mark_categories_server" : "prilero_mark_categories_own", MarkState.Working),
+        ];
+        if (gaveUp)
+            lines = lines.Concat([Line("prilero_mark_categories_gave_up", MarkState.Limited)]);
+        if (serverRebuildFailed)
+            lines = lines.Concat([Line("prilero_mark_categories_server_rebuild_failed", MarkState.Limited)]);
+        return new IntegrationMark(MarkKind.Categories, name, lines);
     }
 
     /// <summary>The Server mark on a client: shown only when the server has no PRILERO; null otherwise.</summary>
@@ -240,24 +162,22 @@ public static class PanelMarks
     {
         // A client on a server with PRILERO gets null, so Shown omits this mark.
         return withoutPrilero
-            ? new IntegrationMark(
-                "Server",
-                [new MarkLine("this server has no PRILERO, so your own categories and settings apply", MarkState.Working)]
-            )
+            ? new IntegrationMark(MarkKind.Server, Message.Of("prilero_mark_server"), [Line("prilero_mark_server_without", MarkState.Working)])
             : null;
     }
 
     /// <summary>
     /// The MultiUserChest mark: moves into another player's open chest go through the named copy when one is available; otherwise such chests are skipped.
     /// </summary>
-    public static IntegrationMark MultiUserChest(string copy, bool available)
+    public static IntegrationMark MultiUserChest(Transfers.MultiUserChestCopy copy, bool available)
     {
         // copy is used only when available is true. The mark is always shown, Working or Broken.
         return new IntegrationMark(
-            "MultiUserChest",
+            MarkKind.MultiUserChest,
+            Message.Of("prilero_mark_muc"),
             [available
-                ? new MarkLine("moves into another player's open chest go through " + copy, MarkState.Working)
-                : new MarkLine("no working copy, so clean up and stashing skip chests another player has open", MarkState.Broken)]
+                ? new MarkLine(Message.Of("prilero_mark_muc_through").With("copy", Message.Of("prilero_mark_muc_copy_" + copy.ToString().ToLowerInvariant())), MarkState.Working)
+                : Line("prilero_mark_muc_unavailable", MarkState.Broken)]
         );
     }
 
@@ -268,10 +188,9 @@ public static class PanelMarks
         if (!installed)
             return null;
         return new IntegrationMark(
-            "EpicLoot",
-            [reader
-                ? new MarkLine("the rarity filter reads each item's rarity", MarkState.Working)
-                : new MarkLine("rarity filter: EpicLoot changed in a way PRILERO does not recognise. Everything else works.", MarkState.Broken)]
+            MarkKind.EpicLoot,
+            Message.Of("prilero_mark_epicloot"),
+            [reader ? Line("prilero_mark_epicloot_rarity", MarkState.Working) : Line("prilero_mark_epicloot_broken", MarkState.Broken)]
         );
     }
 
@@ -283,15 +202,11 @@ public static class PanelMarks
         if (!installed)
             return null;
         return new IntegrationMark(
-            "Item drawers",
+            MarkKind.Drawers,
+            Message.Of("prilero_mark_drawers"),
             [working
-                ? new MarkLine("AzuAutoStore fills empty drawers reserved for an item", MarkState.Working)
-                : new MarkLine(
-                    azu
-                        ? "reserved drawers: RossItemDrawers changed in a way PRILERO does not recognise. Drawers keep working on their own."
-                        : "reserved drawers need the AzuAutoStore integration, which is not working",
-                    MarkState.Broken
-                )]
+                ? Line("prilero_mark_drawers_reserved", MarkState.Working)
+                : Line(azu ? "prilero_mark_drawers_broken" : "prilero_mark_drawers_need_azu", MarkState.Broken)]
         );
     }
 
@@ -303,10 +218,20 @@ public static class PanelMarks
             .ToList()
             .AsReadOnly();
 
-    /// <summary>A key for a set of marks: each mark's name, state and tooltip, so a change in any of them gives a different key.</summary>
+    /// <summary>A key for a set of marks: each mark's kind, state and tooltip, so a change in any of them gives a different key.</summary>
     public static string Key(MarksResult marks) =>
         string.Join(
             "\n\n",
-            marks.Select(x => x.Name + "|" + x.State.ToString() + "|" + x.Tooltip)
+            marks.Select(x => x.Kind + "|" + x.State + "|" + Said(x.Tooltip.Heading) + "|" + Said(x.Tooltip.Body))
         );
+
+    /// <summary>A message's key with its count and values, nested parts included, as one line.</summary>
+    static string Said(object part) => part switch
+    {
+        null => "",
+        Message message => message.Key + "#" + message.Number + "(" + string.Join(",", message.Values.Select(x => x.Name + "=" + Said(x.Value))) + ")",
+        MessageList list => list.Kind + "+" + list.More + "[" + string.Join(",", list.Items.Select(Said)) + "]",
+        Tinted tinted => tinted.Tone + ":" + Said(tinted.Message),
+        _ => System.Convert.ToString(part, System.Globalization.CultureInfo.InvariantCulture),
+    };
 }

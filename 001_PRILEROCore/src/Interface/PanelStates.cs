@@ -32,3 +32,33 @@ public enum MessageKind { Error, Refusal, Info, Summary }
 
 /// <summary>Where on the panel a message shows.</summary>
 public enum MessageSpot { Tab, Priority, Level, Cleanup, Chip, Actions, Rule, ControlLine }
+
+/// <summary>
+/// The panel control a message belongs to. Its number travels with a rule write and comes back with the reply, so
+/// new members go at the end.
+/// </summary>
+public enum PanelControl { None, Rule, Clear, Paste, Priority, CleanupOptOut, Cleanup, Undo, Suggestions, Templates }
+
+/// <summary>The rule panel's parts, top to bottom.</summary>
+public enum PanelPart { Header, Strip, Rule, Picker, Filters, Templates, Chest, Cleanup }
+
+/// <summary>What the rule panel lets the player do with the open chest.</summary>
+public enum RulePanelMode { Edit, ReadOnly, Unreadable, Ineligible }
+
+/// <summary>The status strip's look: a banner (Resting standing, Subfolder while saving), a message (Picking a refusal, Note the rest), or the chest's label (Folded).</summary>
+public enum StripKind { Note, Picking, Resting, Subfolder, Folded }
+
+/// <summary>The standing notice the status strip shows over any message.</summary>
+public enum StripBanner { None, Saving, ServerSaving, Unreadable, ReadOnly }
+
+/// <summary>Where the PRILERO button sits under the chest's panel.</summary>
+public enum ToggleButtonPlace { Center, Left, Right }
+
+/// <summary>What a chest does when items arrive in it: only light up, or also play an effect.</summary>
+public enum ChestArrivalEffect { Highlight, Sound }
+
+/// <summary>A display feature that can be switched off after an error.</summary>
+public enum DisplayPart { Where, Search, Categories, Labels, Glow, Results, ThroughWalls, Explanations }
+
+/// <summary>Which feature or integration an integration mark is about.</summary>
+public enum MarkKind { Azu, Stashing, Cleanup, Server, Categories, MultiUserChest, EpicLoot, Drawers, Display }
