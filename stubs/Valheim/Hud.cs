@@ -48,7 +48,7 @@ public class Localization
 
     public string GetSelectedLanguage() => m_language;
 
-    /// <summary>Switches the language (the words stay the start's to add) and tells the listeners.</summary>
+    /// <summary>Switches the language and tells the listeners (that language's words are for the start to add).</summary>
     public void SetLanguage(string language)
     {
         m_language = language;

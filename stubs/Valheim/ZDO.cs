@@ -16,7 +16,6 @@ public struct ZDOID : IEquatable<ZDOID>
     public long UserID { get; }
     public uint ID { get; }
 
-    public bool IsNone() => UserID == 0L && ID == 0U;
     public static bool operator ==(ZDOID a, ZDOID b) => a.UserID == b.UserID && a.ID == b.ID;
     public static bool operator !=(ZDOID a, ZDOID b) => !(a == b);
     public bool Equals(ZDOID other) => this == other;
@@ -54,9 +53,6 @@ public class ZDO
     /// <summary>Counts owner changes.</summary>
     public ushort OwnerRevision { get; private set; }
 
-    /// <summary>Counts value changes.</summary>
-    public uint DataRevision { get; private set; }
-
     public long GetOwner() => m_owner;
     public bool HasOwner() => m_owner != 0L;
     public bool IsOwner() => m_owner != 0L && m_owner == ZDOMan.GetSessionID();
@@ -69,16 +65,9 @@ public class ZDO
     }
 
     public int GetPrefab() => m_prefab;
-    public void SetPrefab(int prefab) => m_prefab = prefab;
     public Vector3 GetPosition() => m_position;
-    public void SetPosition(Vector3 position) => m_position = position;
 
-    private void Put<T>(Dictionary<int, T> values, int hash, T value)
-    {
-        if (values.TryGetValue(hash, out T old) && EqualityComparer<T>.Default.Equals(old, value)) return;
-        values[hash] = value;
-        DataRevision++;
-    }
+    private static void Put<T>(Dictionary<int, T> values, int hash, T value) => values[hash] = value;
 
     public void Set(int hash, int value, bool okForNotOwner = false) => Put(m_ints, hash, value);
     public void Set(int hash, long value) => Put(m_longs, hash, value);
@@ -134,8 +123,6 @@ public class ZDOMan
     }
 
     public ZDO GetZDO(ZDOID id) => m_objects.TryGetValue(id, out ZDO zdo) ? zdo : null;
-
-    public void DestroyZDO(ZDO zdo) => m_objects.Remove(zdo.m_uid);
 
     /// <summary>The world ended: no session, no ZDOs.</summary>
     internal static void Stop()

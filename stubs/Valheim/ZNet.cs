@@ -8,7 +8,6 @@ public class ZNetPeer
     public ZRpc m_rpc;
     public long m_uid;
     public string m_playerName = "";
-    public ZDOID m_characterID = ZDOID.None;
 
     public ZNetPeer(ZRpc rpc) => m_rpc = rpc;
 }
@@ -17,7 +16,6 @@ public class ZNet : UnityEngine.MonoBehaviour
 {
     public struct PlayerInfo
     {
-        public string m_name;
         public ZDOID m_characterID;
     }
 
@@ -67,7 +65,6 @@ public class ZNet : UnityEngine.MonoBehaviour
     public List<PlayerInfo> GetPlayerList()
         => Player.GetAllPlayers().Select(p => new PlayerInfo
         {
-            m_name = p.GetPlayerName(),
             m_characterID = p.GetComponent<ZNetView>()?.GetZDO()?.m_uid ?? ZDOID.None,
         }).ToList();
 
@@ -84,7 +81,6 @@ public class ZNet : UnityEngine.MonoBehaviour
         var info = new ZPackage();
         info.Write(ZDOMan.GetSessionID());
         info.Write(Player.m_localPlayer ? Player.m_localPlayer.GetPlayerName() : UserInfo.GetLocalUser().Name);
-        info.Write(Player.m_localPlayer && Player.m_localPlayer.GetComponent<ZNetView>()?.GetZDO() is { } zdo ? zdo.m_uid : ZDOID.None);
         peer.m_rpc.Invoke("PeerInfo", info);
     }
 
@@ -95,7 +91,6 @@ public class ZNet : UnityEngine.MonoBehaviour
         if (peer == null) return;
         peer.m_uid = pkg.ReadLong();
         peer.m_playerName = pkg.ReadString();
-        peer.m_characterID = pkg.ReadZDOID();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -23,8 +23,6 @@ public class ZPackage
         m_stream.Position = 0;
     }
 
-    public ZPackage(string base64) : this(Convert.FromBase64String(base64)) { }
-
     public void Write(int data) => m_writer.Write(data);
     public void Write(uint data) => m_writer.Write(data);
     public void Write(long data) => m_writer.Write(data);
@@ -107,7 +105,6 @@ public class ZPackage
         return m_stream.ToArray();
     }
 
-    public string GetBase64() => Convert.ToBase64String(GetArray());
     public int GetPos() => (int)m_stream.Position;
     public void SetPos(int pos) => m_stream.Position = pos;
     public int Size() => (int)m_stream.Length;

@@ -26,12 +26,6 @@ public class ZRpc
 
     public void Register(string name, Action<ZRpc> f) => Add(name, new RpcMethod(Type.EmptyTypes, (rpc, a) => f((ZRpc)rpc)));
     public void Register<T>(string name, Action<ZRpc, T> f) => Add(name, new RpcMethod(new[] { typeof(T) }, (rpc, a) => f((ZRpc)rpc, (T)a[0])));
-    public void Register<T, U>(string name, Action<ZRpc, T, U> f)
-        => Add(name, new RpcMethod(new[] { typeof(T), typeof(U) }, (rpc, a) => f((ZRpc)rpc, (T)a[0], (U)a[1])));
-    public void Register<T, U, V>(string name, Action<ZRpc, T, U, V> f)
-        => Add(name, new RpcMethod(new[] { typeof(T), typeof(U), typeof(V) }, (rpc, a) => f((ZRpc)rpc, (T)a[0], (U)a[1], (V)a[2])));
-
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     private void Add(string name, RpcMethod method) => m_functions[name.GetStableHashCode()] = method;
 
@@ -132,12 +126,9 @@ public class ZRoutedRpc
         m_id = id;
     }
 
-    public void Register(string name, Action<long> f) => Add(name, new RpcMethod(Type.EmptyTypes, (s, a) => f((long)s)));
     public void Register<T>(string name, Action<long, T> f) => Add(name, new RpcMethod(new[] { typeof(T) }, (s, a) => f((long)s, (T)a[0])));
     public void Register<T, U>(string name, Action<long, T, U> f)
         => Add(name, new RpcMethod(new[] { typeof(T), typeof(U) }, (s, a) => f((long)s, (T)a[0], (U)a[1])));
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f)
-        => Add(name, new RpcMethod(new[] { typeof(T), typeof(U), typeof(V) }, (s, a) => f((long)s, (T)a[0], (U)a[1], (V)a[2])));
 
     private void Add(string name, RpcMethod method) => m_functions[name.GetStableHashCode()] = method;
 
