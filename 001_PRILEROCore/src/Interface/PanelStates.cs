@@ -60,3 +60,6 @@ public enum DisplayPart { Where, Search, Categories, Labels, Glow, Results, Thro
 
 /// <summary>Which feature or integration an integration mark is about.</summary>
 public enum MarkKind { Azu, Stashing, Cleanup, Server, Categories, MultiUserChest, EpicLoot, Drawers, Display }
+
+/// <summary>Which template name field is open: none, the name of a new template, or a new name for one.</summary>
+public enum TemplateNaming { None, Save, Rename }

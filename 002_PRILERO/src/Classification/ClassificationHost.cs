@@ -44,6 +44,8 @@ namespace PRILERO.Classification
             get { return cache.State == ClassificationState.Failed ? cache.Diagnostic : null; }
         }
 
+        internal double RetryInSeconds => cache.RetryInSeconds;
+
         internal ClassificationHost(Action<string> info, Action<string> warning, PolicyLifecycle policy,
             Func<CatalogSnapshot> getCatalog, ClassificationCache cache = null,
             Func<ClassificationSourceSnapshot> getSources = null, bool requireSources = false)

@@ -524,7 +524,7 @@ namespace PRILERO.Cleanup
                 { run.Report.Unconfirm(true, move.Identity.Prefab); log.LogError($"Cleanup {GameText.ItemName(move.Identity.Prefab)} x{units} ({move.SourceId} -> {move.DestinationId}): the game changed chests directly instead of sending a MultiUserChest request; result unconfirmed. Not corrected (D041)."); return; }
             }
             run.Delegated.Add(new MovePending<CleanupMove> { Move = move, Source = source, Destination = destination, Key = key,
-                Observer = new DelegatedMoveObserver(move.Route, units, originalCounts.before, originalCounts.observed, originalCounts.baseline, Time.realtimeSinceStartupAsDouble, 40d) });
+                Observer = new DelegatedMoveObserver(move.Route, units, originalCounts.source, originalCounts.destination, originalCounts.other, Time.realtimeSinceStartupAsDouble, 40d) });
         }
 
         /// <summary>

@@ -3,6 +3,7 @@ using HarmonyLib;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using PRILERO.Core.Transfers;
 using PRILERO.Integrations;
 using PRILERO.Transfers;
 

@@ -287,9 +287,9 @@ namespace PRILERO.Integrations
             {
                 Type userConfig = AccessTools.TypeByName(type);
                 if (userConfig == null) return "class " + type + " not found";
-                config = AccessTools.DeclaredMethod(userConfig, "GetPlayerConfig", typeof(long));
-                favorited = AccessTools.DeclaredMethod(userConfig, "IsItemNameOrSlotFavorited", typeof(ItemDrop.ItemData));
-                slot = AccessTools.DeclaredMethod(userConfig, "IsSlotFavorited", typeof(Vector2i));
+                config = AccessTools.DeclaredMethod(userConfig, "GetPlayerConfig", new[] { typeof(long) });
+                favorited = AccessTools.DeclaredMethod(userConfig, "IsItemNameOrSlotFavorited", new[] { typeof(ItemDrop.ItemData) });
+                slot = AccessTools.DeclaredMethod(userConfig, "IsSlotFavorited", new[] { typeof(Vector2i) });
                 // The parameter types are enforced by the lookups above; this checks staticness
                 // and return types.
                 if (config == null || !config.IsStatic || config.ReturnType != userConfig ||

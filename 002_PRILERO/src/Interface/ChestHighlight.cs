@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using PRILERO.Cleanup;
+using PRILERO.Core.Transfers;
 using PRILERO.Configuration;
 using PRILERO.Core.Classification;
 using PRILERO.Core.Interface;
@@ -44,7 +45,7 @@ internal sealed class ChestHighlight
     /// Judge in this class only assigns Holds or Takes; any other kind reaches a paint through
     /// PaintArrival's caller.
     /// </summary>
-    internal enum Kind { Holds, Takes, Stays }
+    internal enum Kind { Holds, Takes, Stays, Arrived }
     private readonly BepEx.Logging.ManualLogSource log;
     private readonly List<Container> queue = new();
     /// <summary>

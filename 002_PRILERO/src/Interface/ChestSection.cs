@@ -43,7 +43,7 @@ namespace PRILERO.Interface
             RectTransform header = ui.Row(Root, 4f);
             heading = ui.Label(header,
                 Texts.Get(ChestPriority.Heading(0, false)),
-                fontSize: 17, color: ui.Orange);
+                size: 17, color: ui.Orange);
 
             RectTransform bandRow = ui.Row(Root, 2f);
             bar = bandRow.gameObject.AddComponent<CanvasGroup>();
@@ -80,7 +80,7 @@ namespace PRILERO.Interface
             bool ruled = rule.Stored && (rule.Categories.Count + rule.Includes.Count
                 + rule.Unknown.Count + rule.Filters.Count + rule.HiddenParts) != 0;
             Set(heading, Texts.Get(ChestPriority.Heading(rule.Priority, ruled)));
-            Flagged(barFlag, rule, PanelControl.ChestPriority);
+            Flagged(barFlag, rule, PanelControl.Priority);
 
             int level = ChestPriority.Level(rule.Priority);
             // The heading and flag above are updated every time; the swatches are redrawn only

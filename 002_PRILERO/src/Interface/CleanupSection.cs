@@ -68,7 +68,7 @@ namespace PRILERO.Interface
             // The check mirrors the stored opt-out on every refresh.
             optOut.Set(ChestRuleStore.CleanupOptOut(rule.Chest)
                     ? CheckboxState.Ticked : CheckboxState.Empty,
-                setInteractable: false, componentOnly: false);
+                false, false);
 
             Flagged(cleanupFlag, rule, PanelControl.Cleanup);
             Flagged(optOutFlag, rule, PanelControl.CleanupOptOut);

@@ -230,7 +230,7 @@ internal sealed class ItemGridView
             root.anchorMin = root.anchorMax = root.pivot = new Vector2(0, 1);
             root.sizeDelta = new Vector2(Cell * Columns, Header);
 
-            title = ui.Label(root, "", 15, ui.Orange, bold: false);
+            title = ui.Label(root, "", 15, ui.Orange, flexible: false);
             RectTransform tr = title.rectTransform;
             tr.pivot = new Vector2(0, 1);
             tr.anchorMin = tr.anchorMax = new Vector2(0, 1);

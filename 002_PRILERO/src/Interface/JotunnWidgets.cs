@@ -602,7 +602,7 @@ internal sealed class JotunnWidgets
 		return Mathf.Ceil(label.cachedTextGeneratorForLayout.GetPreferredHeight(string.Join("\n", Enumerable.Select(new string[lines], _ => "Ag")), settings));
 	}
 
-	internal static string Fit(Text label, string text, float width, int lines)
+	internal static string Fit(Text label, string text, float width, int lines = 1)
 	{
 		// Empty text or a width of zero or less is returned as is. A null text throws on Length.
 		if (text.Length == 0 || width <= 0f)
@@ -657,17 +657,39 @@ internal sealed class JotunnWidgets
 
 	internal static void BlockInput(bool state) => GUIManager.BlockInput(state);
 
-	internal static void Clear(Transform content)
+	internal static void Clear(Transform content, GameObject keep = null)
 	{
-		// Children are walked from last to first so the indices stay valid.
+		// Children are walked from last to first so the indices stay valid. The kept child stays.
 		for (int i = content.childCount - 1; i >= 0; i--)
 		{
 			GameObject gone = content.GetChild(i).gameObject;
+			if (gone == keep) continue;
 			// Destroy takes effect only at the end of the frame. Deactivating first keeps layout
 			// groups from still counting the children while they wait.
 			gone.SetActive(false);
 			UnityEngine.Object.Destroy(gone);
 		}
+	}
+
+	/// <summary>An outline drawn just around a control, such as the flag of a setting moved off its default.</summary>
+	internal static GameObject Frame(RectTransform around, Color color)
+	{
+		GameObject obj = new GameObject("Frame", typeof(RectTransform), typeof(Image), typeof(Outline), typeof(LayoutElement));
+		RectTransform rect = (RectTransform)obj.transform;
+		rect.SetParent(around, false);
+		rect.anchorMin = Vector2.zero;
+		rect.anchorMax = Vector2.one;
+		rect.offsetMin = new Vector2(-2f, -2f);
+		rect.offsetMax = new Vector2(2f, 2f);
+		obj.GetComponent<LayoutElement>().ignoreLayout = true;
+		Image fill = obj.GetComponent<Image>();
+		fill.color = Color.clear;
+		fill.raycastTarget = false;
+		Outline line = obj.GetComponent<Outline>();
+		line.effectColor = color;
+		line.effectDistance = new Vector2(2f, 2f);
+		line.useGraphicAlpha = false;
+		return obj;
 	}
 
 	private static void Controls(HorizontalOrVerticalLayoutGroup layout)

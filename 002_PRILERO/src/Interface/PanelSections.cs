@@ -261,16 +261,16 @@ internal sealed class HeaderSection : PanelSection
         // States not listed here get a dash in the Off colour.
         symbol.sprite = mark.State switch
         {
-            MarkState.Found => PanelArt.Check,
-            MarkState.Evicted or MarkState.Conflict => PanelArt.Bang,
-            MarkState.Blocked => PanelArt.Cross,
+            MarkState.Working => PanelArt.Check,
+            MarkState.Limited or MarkState.Caution => PanelArt.Bang,
+            MarkState.Broken => PanelArt.Cross,
             _ => PanelArt.Dash
         };
         symbol.color = mark.State switch
         {
-            MarkState.Found => Ok,
-            MarkState.Blocked => Bad,
-            MarkState.Evicted or MarkState.Conflict => Caution,
+            MarkState.Working => Ok,
+            MarkState.Broken => Bad,
+            MarkState.Limited or MarkState.Caution => Caution,
             _ => Off
         };
 

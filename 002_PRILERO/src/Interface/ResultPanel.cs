@@ -83,13 +83,13 @@ internal sealed class ResultPanel
 
       // Show assumes a published result; with none yet, Latest is null and the title line throws.
       ResultSummary result = results.Latest;
-      title.text = "PRILERO " + result.Title.ToLowerInvariant() + " result";
+      title.text = "PRILERO " + Texts.Get(result.Title).ToLowerInvariant() + " result";
       JotunnWidgets.Clear(lines);
       foreach (ResultLine line in result.Lines)
-         ui.Label(lines, line.Text, 15, line.Kind == ResultKind.Remaining ||
+         ui.Label(lines, Texts.Get(line.Text), 15, line.Kind == ResultKind.Remaining ||
             line.Kind == ResultKind.Refused ? ui.Orange : null, true);
       more.gameObject.SetActive(result.MoreLines != 0);
-      if (result.MoreLines != 0) more.text = result.Headline;
+      if (result.MoreLines != 0) more.text = Texts.Get(result.Headline);
       // Forces the layout now, so the panel's size is right on this frame.
       LayoutRebuilder.ForceRebuildLayoutImmediate(root);
    }

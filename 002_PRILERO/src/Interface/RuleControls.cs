@@ -925,7 +925,7 @@ internal sealed class RuleControls
         {
             RunStart start = Cleanup.Start(null);
             if (start.Outcome != default(RunOutcome))
-                Messages.Say(PanelControl.CleanUp, start.Message, start.Outcome == RunOutcome.Summary ? MessageKind.Info : MessageKind.Error);
+                Messages.Say(PanelControl.Cleanup, start.Message, start.Outcome == RunOutcome.Summary ? MessageKind.Info : MessageKind.Error);
             Revision++;
         });
     }

@@ -422,7 +422,7 @@ namespace PRILERO.Interface
                         Flagged(clearFlag, rule, PanelControl.Clear);
                         Show(area, shown);
                         Show(suggestions, shown);
-                        Flagged(suggestFlag, rule, PanelControl.Suggestion);
+                        Flagged(suggestFlag, rule, PanelControl.Suggestions);
                         // When hidden, the list is empty, so the key changes and the old chips are
                         // removed.
                         IReadOnlyList<RuleChip> chips = shown ? rule.Chips(Plugin.Instance.RuleTaxonomy)

@@ -5,6 +5,7 @@ using Jotunn.Managers;
 using Jotunn.Utils;
 using UnityEngine;
 using UnityEngine.UI;
+using PRILERO.Core.Interface;
 using PRILERO.Core.Messages;
 using H = PRILERO.Core.Interface.TemplateText;
 
@@ -301,8 +302,8 @@ namespace PRILERO.Interface
                 Details(rule, selected, selectedKind, personal, server, admin, waiting);
             }
 
-            Flagged(saveFlag, rule, PRILERO.Core.Interface.PanelControl.Saved);
-            Flagged(detailFlag, rule, PRILERO.Core.Interface.PanelControl.Saved);
+            Flagged(saveFlag, rule, PRILERO.Core.Interface.PanelControl.Templates);
+            Flagged(detailFlag, rule, PRILERO.Core.Interface.PanelControl.Templates);
         }
 
         void Naming(RuleControls rule)

@@ -89,6 +89,8 @@ namespace PRILERO.Sources
             }
         }
 
+        internal double RetryInSeconds => cache.RetryInSeconds;
+
         /// <summary>
         /// Returns an unreadable row while no receipt exists or optional integrations have not been
         /// probed yet. Returns nothing when the item has no instance rarity or the integration is

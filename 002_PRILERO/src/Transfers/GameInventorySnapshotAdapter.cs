@@ -67,6 +67,50 @@ sealed class GameInventorySnapshotAdapter:IDisposable
       mergeClasses.Add(item.Clone());
       return "c"+(mergeClasses.Count-1);
    }
+   /// <summary>
+   /// Captures one inventory as a transfer snapshot. Each item keeps its handle for as long as it
+   /// stays in the inventory; an item the native save does not reproduce exactly, or any item
+   /// while the native reader is not verified, is kept as an uncapturable placeholder and named
+   /// in the result. The epoch moves whenever the inventory's native bytes change.
+   /// </summary>
+   internal GameInventoryCapture Capture(Inventory inventory,string id,long owner,ushort ownerRevision,Func<ItemDrop.ItemData,string> registration,
+      Func<ItemDrop.ItemData,bool> protectedItem,int[] protectedCells,Func<bool> readerOk,bool readFacets)
+   {
+      CheckThread();
+      if(inventory==null) throw new ArgumentNullException(nameof(inventory));
+      if(!bindings.TryGetValue(inventory,out var binding)) bindings.Add(inventory,binding=new InventoryBinding());
+      int width=inventory.GetWidth(),height=inventory.GetHeight();
+      bool native=readerOk();
+      var stacks=new List<TransferStack>();
+      var uncapturable=new List<string>();
+      var present=new HashSet<ItemDrop.ItemData>();
+      foreach(var item in inventory.GetAllItems())
+      {
+         present.Add(item);
+         if(!binding.Handles.TryGetValue(item,out var handle)) binding.Handles.Add(item,handle=Guid.NewGuid());
+         bool isProtected=protectedItem(item);
+         try
+         {
+            if(!native) throw new NotSupportedException("The native inventory reader is not verified.");
+            var identity=Identity(item,registration(item));
+            VerifyNativeRoundtrip(item,identity);
+            stacks.Add(new TransferStack(handle,item.m_gridPos.x,item.m_gridPos.y,item.m_stack,item.m_shared.m_maxStackSize,identity,isProtected,true,MergeClass(item)));
+         }
+         catch(Exception error) when(error is NotSupportedException || error is System.IO.InvalidDataException || error is ArgumentException)
+         {
+            stacks.Add(Uncapturable(item,handle,width,height,isProtected));
+            uncapturable.Add((item.m_dropPrefab ? item.m_dropPrefab.name : "an item")+" x"+item.m_stack);
+         }
+      }
+      // Handles of items that left are forgotten, so they never resolve again.
+      foreach(var gone in new List<ItemDrop.ItemData>(binding.Handles.Keys)) if(!present.Contains(gone)) binding.Handles.Remove(gone);
+      var package=new ZPackage();
+      inventory.Save(package);
+      string payload=Hash(package.GetArray());
+      if(payload!=binding.LastPayload){binding.Epoch++;binding.LastPayload=payload;}
+      var stamp=new TransferInventoryStamp(id,binding.Generation,binding.Epoch,0,owner,ownerRevision,payload);
+      return new GameInventoryCapture(new TransferInventorySnapshot(stamp,width,height,stacks,protectedCells),uncapturable);
+   }
    internal bool TryResolve(Inventory inventory,Guid instanceGeneration,Guid handle,out ItemDrop.ItemData item)
    {
       CheckThread();item=null;
