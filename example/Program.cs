@@ -1,0 +1,258 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using BepInEx;
+using BepInEx.Bootstrap;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace PRILERO.Example;
+
+/// <summary>
+/// Plays BepInEx and the game for one player: builds the world from a world file, loads the plug-in,
+/// starts a single-player world and runs frames, reading the player's hand from standard input.
+/// </summary>
+public static class Program
+{
+    public static void Main(string[] args)
+    {
+        string world = args.Length > 0 ? args[0] : Path.Combine(AppContext.BaseDirectory, "world.json");
+        Game game = Game.Start(world, Path.Combine(Environment.CurrentDirectory, "BepInEx", "config"));
+        game.Run(System.Console.In);
+        game.Stop();
+    }
+}
+
+public sealed class Game
+{
+    public const float Frame = 1f / 30f;
+    private readonly Dictionary<string, GameObject> prefabs = new(StringComparer.OrdinalIgnoreCase);
+    private readonly List<Container> chests = new();
+    private Player player;
+
+    public BaseUnityPlugin Plugin { get; private set; }
+    public IReadOnlyList<Container> Chests => chests;
+    public Player Player => player;
+
+    /// <summary>Loads the plug-in through BepInEx, builds the world from the file and starts it.</summary>
+    public static Game Start(string worldFile, string configFolder)
+    {
+        Paths.ConfigPath = configFolder;
+        Directory.CreateDirectory(configFolder);
+        var game = new Game();
+        Chainloader.Load(typeof(Jotunn.Main));
+        game.Plugin = Chainloader.Load(typeof(PRILERO.Plugin))?.Instance;
+        Host.Step(Frame);
+        using (JsonDocument world = JsonDocument.Parse(File.ReadAllText(worldFile)))
+            game.Build(world.RootElement);
+        game.Wait(2f);
+        return game;
+    }
+
+    private void Build(JsonElement world)
+    {
+        var scene = new GameObject("ZNetScene").AddComponent<ZNetScene>();
+        var held = new GameObject("Prefabs");
+        held.SetActive(false);
+        foreach (JsonElement item in Each(world, "items"))
+        {
+            var prefab = new GameObject(item.GetProperty("name").GetString());
+            prefab.transform.SetParent(held.transform, false);
+            ItemDrop.ItemData data = prefab.AddComponent<ItemDrop>().m_itemData;
+            ItemDrop.ItemData.SharedData shared = data.m_shared;
+            shared.m_name = Text(item, "label", "$item_" + prefab.name.ToLowerInvariant());
+            shared.m_itemType = Enum.Parse<ItemDrop.ItemData.SharedData.ItemType>(Text(item, "type", "Misc"));
+            shared.m_maxStackSize = Number(item, "stack", 1);
+            shared.m_weight = (float)Real(item, "weight", 1);
+            shared.m_value = Number(item, "value", 0);
+            shared.m_food = (float)Real(item, "food", 0);
+            shared.m_foodStamina = (float)Real(item, "foodStamina", 0);
+            shared.m_ammoType = Text(item, "ammo", "");
+            shared.m_skillType = Enum.Parse<Skills.SkillType>(Text(item, "skill", "None"));
+            shared.m_useDurability = item.TryGetProperty("durability", out JsonElement durability);
+            if (shared.m_useDurability) data.m_durability = shared.m_maxDurability = (float)durability.GetDouble();
+            data.m_dropPrefab = prefab;
+            scene.m_prefabs.Add(prefab);
+            prefabs[prefab.name] = prefab;
+            Localization.instance.AddWord("item_" + prefab.name.ToLowerInvariant(), Text(item, "label", prefab.name));
+        }
+        var registry = new GameObject("ObjectDB");
+        registry.SetActive(false);
+        ObjectDB database = registry.AddComponent<ObjectDB>();
+        database.m_items.AddRange(prefabs.Values);
+        foreach (JsonElement row in Each(world, "recipes"))
+        {
+            var recipe = new Recipe { m_item = prefabs[row.GetProperty("item").GetString()].GetComponent<ItemDrop>(), m_amount = Number(row, "amount", 1) };
+            recipe.m_resources = Each(row, "resources").Select(x => new Piece.Requirement
+            {
+                m_resItem = prefabs[x.GetProperty("item").GetString()].GetComponent<ItemDrop>(),
+                m_amount = Number(x, "amount", 1),
+            }).ToArray();
+            database.m_recipes.Add(recipe);
+        }
+        registry.SetActive(true);
+
+        ZNet.IsSinglePlayer = true;
+        new GameObject("ZNet").AddComponent<ZNet>();
+
+        JsonElement hand = world.GetProperty("player");
+        var body = new GameObject("Player");
+        body.SetActive(false);
+        body.transform.position = Position(hand);
+        player = body.AddComponent<Player>();
+        player.m_playerID = Number(hand, "id", 1);
+        player.m_playerName = Text(hand, "name", "Player");
+        body.SetActive(true);
+        Fill(player.GetInventory(), hand, "inventory");
+
+        foreach (JsonElement row in Each(world, "chests"))
+        {
+            var piece = new GameObject(Text(row, "name", "Chest"));
+            piece.SetActive(false);
+            piece.transform.position = Position(row);
+            var chest = piece.AddComponent<Container>();
+            chest.m_name = piece.name;
+            chest.m_width = Number(row, "width", 5);
+            chest.m_height = Number(row, "height", 2);
+            piece.SetActive(true);
+            chest.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creator, (long)Number(row, "owner", 0));
+            Fill(chest.GetInventory(), row, "items");
+            chests.Add(chest);
+        }
+        new GameObject("InventoryGui").AddComponent<InventoryGui>();
+        new GameObject("Console").AddComponent<Console>();
+    }
+
+    private void Fill(Inventory inventory, JsonElement owner, string list)
+    {
+        foreach (JsonElement row in Each(owner, list))
+        {
+            GameObject prefab = prefabs[row.GetProperty("item").GetString()];
+            ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+            item.m_dropPrefab = prefab;
+            item.m_stack = Number(row, "stack", 1);
+            if (row.TryGetProperty("x", out JsonElement x)) inventory.AddItem(item, new Vector2i(x.GetInt32(), Number(row, "y", 0)));
+            else inventory.AddItem(item);
+        }
+    }
+
+    /// <summary>Reads lines until the input ends: a verb is the player's hand, anything else goes to the game's console.</summary>
+    public void Run(TextReader input)
+    {
+        for (string line; (line = input.ReadLine()) != null;)
+        {
+            line = line.Trim();
+            if (line.Length == 0 || line.StartsWith('#')) continue;
+            System.Console.WriteLine("> " + line);
+            Do(line);
+            Host.Step(Frame);
+        }
+    }
+
+    public void Do(string line)
+    {
+        int space = line.IndexOf(' ');
+        string verb = space < 0 ? line : line.Substring(0, space), rest = space < 0 ? "" : line.Substring(space + 1).Trim();
+        switch (verb)
+        {
+            case "key":
+                Host.Hold(rest.Split('+').Select(x => Enum.Parse<KeyCode>(x.Trim(), true)));
+                break;
+            case "wait":
+                Wait(float.Parse(rest, CultureInfo.InvariantCulture));
+                break;
+            case "open":
+                InventoryGui.instance.Show(Chest(rest));
+                break;
+            case "close":
+                InventoryGui.instance.Hide();
+                break;
+            case "click":
+                Selectable control = Host.Control(rest);
+                if (control == null || !Host.Click(control.gameObject)) Say("nothing to click named \"" + rest + "\"");
+                break;
+            case "type":
+                if (!Host.Type(rest.Replace("\\n", "\n"))) Say("no field has the focus");
+                break;
+            case "hover":
+                Hover(rest);
+                break;
+            case "screen":
+                Screen();
+                break;
+            case "inv":
+                Print(rest.Length == 0 ? "inventory of " + player.GetPlayerName() : rest, rest.Length == 0 ? player.GetInventory() : Chest(rest)?.GetInventory());
+                break;
+            default:
+                Console.instance.TryRunCommand(line);
+                break;
+        }
+    }
+
+    /// <summary>Runs frames for that many seconds of game time.</summary>
+    public void Wait(float seconds)
+    {
+        for (float spent = 0; spent < seconds; spent += Frame) Host.Step(Frame);
+    }
+
+    public void Stop() => UnityEngine.Object.Destroy(Plugin);
+
+    private Container Chest(string name)
+    {
+        Container chest = chests.FirstOrDefault(x => string.Equals(x.m_name, name, StringComparison.OrdinalIgnoreCase));
+        if (chest == null) Say("no chest named \"" + name + "\"");
+        return chest;
+    }
+
+    private void Hover(string name)
+    {
+        ItemDrop.ItemData item = player.GetInventory().GetAllItems().FirstOrDefault(x => string.Equals(x.m_dropPrefab.name, name, StringComparison.OrdinalIgnoreCase));
+        InventoryGrid grid = InventoryGui.instance.m_playerGrid;
+        GameObject cell = item == null || !InventoryGui.IsVisible() ? null : grid.GetElement(item.m_gridPos.x, item.m_gridPos.y);
+        if (cell == null) Say("no \"" + name + "\" in the shown inventory");
+        Host.Hover(cell);
+    }
+
+    private void Screen()
+    {
+        foreach (Graphic text in Host.VisibleTexts())
+        {
+            string shown = Host.Shown(text).Trim();
+            if (shown.Length != 0) System.Console.WriteLine("  | " + shown.Replace("\n", "\n  | "));
+        }
+        foreach (Container chest in chests)
+            System.Console.WriteLine("  [hover " + chest.m_name + "] " + Regex.Replace(chest.GetHoverText(), "<[^>]*>", "").Replace("\n", " / "));
+    }
+
+    private static void Print(string title, Inventory inventory)
+    {
+        if (inventory == null) return;
+        System.Console.WriteLine("  " + title + ":");
+        foreach (ItemDrop.ItemData item in inventory.GetAllItems().OrderBy(x => x.m_gridPos.y).ThenBy(x => x.m_gridPos.x))
+            System.Console.WriteLine("    " + item.m_dropPrefab.name + " x" + item.m_stack + " at " + item.m_gridPos.x + "," + item.m_gridPos.y);
+    }
+
+    private static void Say(string text) => System.Console.WriteLine("  (" + text + ")");
+
+    private static IEnumerable<JsonElement> Each(JsonElement owner, string name) =>
+        owner.TryGetProperty(name, out JsonElement list) ? list.EnumerateArray() : Enumerable.Empty<JsonElement>();
+
+    private static string Text(JsonElement owner, string name, string fallback) =>
+        owner.TryGetProperty(name, out JsonElement value) ? value.GetString() : fallback;
+
+    private static int Number(JsonElement owner, string name, int fallback) =>
+        owner.TryGetProperty(name, out JsonElement value) ? value.GetInt32() : fallback;
+
+    private static double Real(JsonElement owner, string name, double fallback) =>
+        owner.TryGetProperty(name, out JsonElement value) ? value.GetDouble() : fallback;
+
+    private static Vector3 Position(JsonElement owner)
+    {
+        if (!owner.TryGetProperty("position", out JsonElement at)) return Vector3.zero;
+        return new Vector3((float)at[0].GetDouble(), (float)at[1].GetDouble(), (float)at[2].GetDouble());
+    }
+}
