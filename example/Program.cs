@@ -86,7 +86,7 @@ public sealed class Game
         database.m_items.AddRange(prefabs.Values);
         foreach (JsonElement row in Each(world, "recipes"))
         {
-            var recipe = new Recipe { m_item = prefabs[row.GetProperty("item").GetString()].GetComponent<ItemDrop>(), m_amount = Number(row, "amount", 1) };
+            var recipe = new Recipe { name = "Recipe_" + row.GetProperty("item").GetString(), m_item = prefabs[row.GetProperty("item").GetString()].GetComponent<ItemDrop>(), m_amount = Number(row, "amount", 1) };
             recipe.m_resources = Each(row, "resources").Select(x => new Piece.Requirement
             {
                 m_resItem = prefabs[x.GetProperty("item").GetString()].GetComponent<ItemDrop>(),
@@ -193,10 +193,16 @@ public sealed class Game
         }
     }
 
-    /// <summary>Runs frames for that many seconds of game time.</summary>
+    /// <summary>Runs frames for that many seconds, paced like the game's frames so work on worker threads keeps up.</summary>
     public void Wait(float seconds)
     {
-        for (float spent = 0; spent < seconds; spent += Frame) Host.Step(Frame);
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        for (int frame = 1; frame * Frame <= seconds + Frame / 2; frame++)
+        {
+            Host.Step(Frame);
+            int ahead = (int)(frame * Frame * 1000 - clock.ElapsedMilliseconds);
+            if (ahead > 0) System.Threading.Thread.Sleep(ahead);
+        }
     }
 
     public void Stop() => UnityEngine.Object.Destroy(Plugin);
