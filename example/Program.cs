@@ -172,8 +172,8 @@ public sealed class Game
                 InventoryGui.instance.Hide();
                 break;
             case "click":
-                Selectable control = Host.Control(rest);
-                if (control == null || !Host.Click(control.gameObject)) Say("nothing to click named \"" + rest + "\"");
+                GameObject control = Control(rest);
+                if (control == null || !Host.Click(control)) Say("nothing to click named \"" + rest + "\"");
                 break;
             case "type":
                 if (!Host.Type(rest.Replace("\\n", "\n"))) Say("no field has the focus");
@@ -214,6 +214,23 @@ public sealed class Game
         return chest;
     }
 
+    /// <summary>The visible control with that text; failing that, the one whose tooltip says it, found by pointing at each.</summary>
+    private static GameObject Control(string label)
+    {
+        Selectable control = Host.Control(label);
+        if (control) return control.gameObject;
+        foreach (UITooltip tip in Host.Roots.SelectMany(x => x.GetComponentsInChildren<UITooltip>()).Where(Host.Visible).ToList())
+        {
+            Host.Hover(tip.gameObject);
+            if (string.Equals(Plain(tip.m_topic), label, StringComparison.OrdinalIgnoreCase) || string.Equals(Plain(tip.m_text), label, StringComparison.OrdinalIgnoreCase))
+                return tip.gameObject;
+        }
+        Host.Hover(null);
+        return null;
+    }
+
+    private static string Plain(string text) => Regex.Replace(text ?? "", "<[^>]*>", "").Trim();
+
     private void Hover(string name)
     {
         ItemDrop.ItemData item = player.GetInventory().GetAllItems().FirstOrDefault(x => string.Equals(x.m_dropPrefab.name, name, StringComparison.OrdinalIgnoreCase));
@@ -231,7 +248,7 @@ public sealed class Game
             if (shown.Length != 0) System.Console.WriteLine("  | " + shown.Replace("\n", "\n  | "));
         }
         foreach (Container chest in chests)
-            System.Console.WriteLine("  [hover " + chest.m_name + "] " + Regex.Replace(chest.GetHoverText(), "<[^>]*>", "").Replace("\n", " / "));
+            System.Console.WriteLine("  [hover " + chest.m_name + "] " + Plain(chest.GetHoverText()).Replace("\n", " / "));
     }
 
     private static void Print(string title, Inventory inventory)
