@@ -3,21 +3,7 @@ namespace PRILERO.Core.Interface;
 using System.Linq;
 using PRILERO.Core.Classification;
 
-/// <summary>A category checkbox's states.</summary>
-public static class CategoryCheckbox
-{
-    /// <summary>
-    /// The state's box and whether the tick is implied rather than chosen.
-    /// </summary>
-    public static (CheckboxState Box, bool Implied) Of(CategorySelectionState state) =>
-        state switch
-        {
-            CategorySelectionState.On => (CheckboxState.Ticked, false),
-            CategorySelectionState.Implied => (CheckboxState.Ticked, true),
-            CategorySelectionState.Partial => (CheckboxState.Partial, false),
-            _ => (CheckboxState.Empty, false),
-        };
-}
+
 
 /// <summary>
 /// One bubble: what the panel draws for a part of a rule, with its kind and hover text.
