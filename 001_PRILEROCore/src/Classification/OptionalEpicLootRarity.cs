@@ -29,7 +29,7 @@ namespace PRILERO.Core.Classification
         public static IReadOnlyList<string> FilterValues { get { return declared.FilterValues; } }
         public const string Adapter = "epicloot";
         public const string AdapterVersion = "prilero-epicloot-rarity-1";
-        public const string PluginGuid = "modauthor.mods.epicloot";
+        public const string PluginGuid = "randyknapp.mods.epicloot";
         public const string VerifiedVersion = "0.14.13";
         /// <summary>
         /// Custom-data key whose payload ReadInstanceForFilters and InstanceRarityIndex parse; it
