@@ -131,7 +131,7 @@ public sealed class NetJobTests : IDisposable
         game.Wait(1.5f);
         Assert.NotEmpty(sent);
 
-        // The same plug-in joins that server as a client, with another local policy: it waits until the server's values arrive.
+        // The same plug-in then joins as a client, with another local policy, and is played what the server sent: it waits for it.
         ZPackage[] served = sent.ToArray();
         UnityEngine.Object.DestroyImmediate(ZNet.instance.gameObject);
         System.IO.File.WriteAllText(File("com.prisaro.prilero.categories.xml"), Policy(3, ""));
