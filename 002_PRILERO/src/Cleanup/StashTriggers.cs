@@ -2,6 +2,7 @@ using System;
 using UnityEngine;
 using PRILERO.Configuration;
 using PRILERO.Core.Messages;
+using PRILERO.Integrations;
 using PRILERO.Interface;
 
 namespace PRILERO.Cleanup
@@ -35,6 +36,7 @@ namespace PRILERO.Cleanup
                         // The stack is stashed directly; a press over an empty slot falls through
                         // to the stash-key hint check.
                         runner.Start(null, item);
+                        ZenSignSearchGuard.Acted(settings.StashItemShortcut.Value.MainKey);
                         return;
                     }
                 }
