@@ -14,7 +14,8 @@ namespace BepInEx.Bootstrap
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new();
 
         /// <summary>Loads a plug-in type: checks its hard dependencies, records its info, then adds it to the
-        /// manager object so Unity calls its Awake. Null (and an error logged) if it cannot be loaded.</summary>
+        /// manager object so Unity calls its Awake. Null (and an error logged) if it cannot be loaded. A plug-in whose
+        /// instance was destroyed (Host.Reset) loads again.</summary>
         public static PluginInfo? Load(Type pluginType)
         {
             BepInPlugin metadata = Metadata(pluginType);
@@ -26,7 +27,7 @@ namespace BepInEx.Bootstrap
                 log.LogError($"Could not load [{metadata.Name} {metadata.Version}] because it needs: {string.Join(", ", missing)}");
                 return null;
             }
-            if (PluginInfos.ContainsKey(metadata.GUID))
+            if (PluginInfos.TryGetValue(metadata.GUID, out PluginInfo? loaded) && loaded.Instance)
             {
                 log.LogWarning($"Skipping [{metadata.Name} {metadata.Version}]: a plug-in with GUID {metadata.GUID} is already loaded");
                 return null;
