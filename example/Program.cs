@@ -124,6 +124,7 @@ public sealed class Game
             chests.Add(chest);
         }
         new GameObject("InventoryGui").AddComponent<InventoryGui>();
+        new GameObject("MaterialMan").AddComponent<MaterialMan>();
         new GameObject("Console").AddComponent<Console>();
     }
 
@@ -248,7 +249,11 @@ public sealed class Game
             if (shown.Length != 0) System.Console.WriteLine("  | " + shown.Replace("\n", "\n  | "));
         }
         foreach (Container chest in chests)
+        {
             System.Console.WriteLine("  [hover " + chest.m_name + "] " + Plain(chest.GetHoverText()).Replace("\n", " / "));
+            if (MaterialMan.instance.TryGetValue(chest.gameObject, ShaderProps._EmissionColor, out Color glow))
+                System.Console.WriteLine("  [glow " + chest.m_name + "] " + glow);
+        }
     }
 
     private static void Print(string title, Inventory inventory)
