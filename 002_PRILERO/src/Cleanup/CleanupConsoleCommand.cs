@@ -7,7 +7,7 @@ using PRILERO.Interface;
 namespace PRILERO.Cleanup
 {
     /// <summary>
-    /// The console command that starts a cleanup, optionally with a number of seconds. Its
+    /// The console command that starts a cleanup, optionally within a radius. Its
     /// description is re-resolved whenever the language changes.
     /// </summary>
     [HarmonyPatch(typeof(Terminal), nameof(Terminal.InitTerminal))]
@@ -41,9 +41,9 @@ namespace PRILERO.Cleanup
                         return;
                     }
                     // A missing, unparsable, zero or negative value gives null, which means no
-                    // seconds were given. Parsing uses the invariant culture, so "2.5" means two
-                    // and a half seconds in every locale.
-                    float? seconds = args.Args.Length > 2
+                    // radius was given. Parsing uses the invariant culture, so "2.5" means two
+                    // and a half metres in every locale.
+                    float? radius = args.Args.Length > 2
                         && float.TryParse(args.Args[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float requested)
                         && requested > 0f
                             ? requested
@@ -53,7 +53,7 @@ namespace PRILERO.Cleanup
                     // A start that returns no message prints an empty line.
                     console?.AddString(runner is null
                         ? Texts.Get("prilero_console_not_loaded")
-                        : runner.Start(seconds).Message is Message message ? Texts.Get(message) : "");
+                        : runner.Start(radius).Message is Message message ? Texts.Get(message) : "");
                 });
         }
     }
