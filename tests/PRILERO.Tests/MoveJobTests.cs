@@ -1,0 +1,79 @@
+using PRILERO.Example;
+using PRILERO.Interface;
+using UnityEngine;
+using Xunit;
+
+/// <summary>Cleanup, stash and "Where would it go?" played through the start's own Game on its world, from a fresh host.</summary>
+public sealed class MoveJobTests : IDisposable
+{
+    readonly TextWriter was = System.Console.Out;
+    readonly StringWriter output = new();
+    readonly string folder = Directory.CreateTempSubdirectory("prilero-").FullName;
+    readonly Game game;
+
+    public MoveJobTests()
+    {
+        Host.Reset();
+        System.Console.SetOut(output);
+        game = Game.Start(Path.Combine(AppContext.BaseDirectory, "world.json"), folder);
+        // Lumber takes materials, set the way a player does: its panel's Categories tab.
+        Play("open Lumber", "click PRILERO", "click " + Texts.Get("prilero_category_materials"), "close");
+    }
+
+    public void Dispose()
+    {
+        game.Stop();
+        Host.Step(Game.Frame);
+        Host.Reset();
+        System.Console.SetOut(was);
+        Directory.Delete(folder, true);
+    }
+
+    /// <summary>Plays the lines and returns what they printed.</summary>
+    string Play(params string[] lines)
+    {
+        int from = output.GetStringBuilder().Length;
+        game.Run(new StringReader(string.Join("\n", lines)));
+        return output.GetStringBuilder().ToString(from, output.GetStringBuilder().Length - from);
+    }
+
+    int Count(Inventory inventory, string prefab) => inventory.GetAllItems().Where(x => x.m_dropPrefab.name == prefab).Sum(x => x.m_stack);
+
+    Inventory Chest(string name) => game.Chests.First(x => x.m_name == name).GetInventory();
+
+    [Fact]
+    public void CleanupCommandMovesMaterialsIntoTheRuledChestAndSaysSo()
+    {
+        string said = Play("prilero cleanup", "wait 2", "screen");
+        Assert.Equal((50, 12, 6), (Count(Chest("Lumber"), "Wood"), Count(Chest("Lumber"), "CopperOre"), Count(Chest("Lumber"), "Copper")));
+        Assert.Equal((0, 5, 40), (Count(Chest("Workshop"), "Wood"), Count(Chest("Workshop"), "Raspberry"), Count(Chest("Smithy"), "Coins")));
+        Assert.Contains("[message] PRILERO: Moved 3 stacks (28 items)", said);
+        Assert.Contains("Lumber, 3 m away: Wood ×10, CopperOre ×12, Copper ×6", said);
+        Assert.Contains("[glow Lumber]", said);
+        Assert.Contains("Raspberry stays", said);
+    }
+
+    [Fact]
+    public void StashKeyStoresThePlayersStacksButNotTheHotbars()
+    {
+        Inventory own = game.Player.GetInventory();
+        ItemDrop.ItemData wood = own.GetAllItems().First(x => x.m_dropPrefab.name == "Wood");
+        own.MoveItemToThis(own, wood, wood.m_stack, 1, 0);
+        string said = Play("key Period", "wait 2", "screen");
+        Assert.Equal((30, 0, 0, 0), (Count(own, "Wood"), Count(own, "Stone"), Count(own, "Resin"), Count(own, "Raspberry")));
+        Assert.Equal((20, 9, 17), (Count(Chest("Lumber"), "Stone"), Count(Chest("Lumber"), "Resin"), Count(Chest("Workshop"), "Raspberry")));
+        Assert.Contains("[message] PRILERO: Stashed 3 stacks (41 items)", said);
+        Assert.Contains("PRILERO stash result", said);
+    }
+
+    [Fact]
+    public void WhereTooltipNamesTheChestAndTheStackKeyStoresThatStack()
+    {
+        string said = Play("open Workshop", "hover Stone", "wait 0.5", "screen");
+        Assert.Contains("Lumber, 3 m away (category " + Texts.Get("prilero_category_materials") + ")", said);
+        said = Play("key LeftShift+Mouse2", "wait 1", "key LeftControl+Period");
+        Assert.Equal((0, 30, 20), (Count(game.Player.GetInventory(), "Stone"), Count(game.Player.GetInventory(), "Wood"), Count(Chest("Lumber"), "Stone")));
+        Assert.Contains("[message] PRILERO: Stashed 1 stack (20 items)", said);
+        Assert.Contains("The cleanup key doesn't work while the inventory is open", said);
+    }
+}
