@@ -78,6 +78,15 @@ public class TransfersTests
     }
 
     [Fact]
+    public void StashLeavesWhatAFullRuledChestCannotTakeForWantOfRoom()
+    {
+        TransferStack iron = Stack("Iron", 0, 10);
+        var chests = new[] { new StashChest("metal", Payload(["materials.metal"]), Inventory("metal", 1, Stack("Wood", 0, 1)), true) };
+        var left = Assert.Single(StashPlanner.Plan(new StashInput(Taxonomy, Ready, Inventory("player", 4, iron), chests)).Remainders);
+        Assert.Equal((iron.Handle, 10, RunReason.NoCapacity), (left.Handle, left.Units, left.Reason));
+    }
+
+    [Fact]
     public void ExplainerNamesTheChosenChestAndWhy()
     {
         var (input, iron, _, kept) = Stash();

@@ -269,12 +269,12 @@ namespace PRILERO.Core.Transfers
                         }
                     }
                     // The cap reason wins. A blocked reason is reported only when nothing at all
-                    // moved; a part-filled stack reports NoDestination for what is left.
+                    // moved; otherwise the chests that take the stack are full (NoCapacity).
                     if (remaining > 0)
                         remainders.Add(new StashRemainder(stack.Handle, stack.Identity,
                             remaining, moves.Count >= MaximumMoves ? RunReason.Budget
                                 : remaining == stack.Quantity && blocked is RunReason reason
-                                    ? reason : RunReason.NoDestination));
+                                    ? reason : RunReason.NoCapacity));
                 }
             }
             return new StashPlan(stamp, pending, moves.AsReadOnly(),
