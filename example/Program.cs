@@ -232,10 +232,15 @@ public sealed class Game
 
     private static string Plain(string text) => Regex.Replace(text ?? "", "<[^>]*>", "").Trim();
 
+    /// <summary>Points at the item in the player's grid or, failing that, in the open chest's.</summary>
     private void Hover(string name)
     {
-        ItemDrop.ItemData item = player.GetInventory().GetAllItems().FirstOrDefault(x => string.Equals(x.m_dropPrefab.name, name, StringComparison.OrdinalIgnoreCase));
-        InventoryGrid grid = InventoryGui.instance.m_playerGrid;
+        InventoryGui gui = InventoryGui.instance;
+        InventoryGrid grid = null;
+        ItemDrop.ItemData item = null;
+        foreach (InventoryGrid shown in new[] { gui.m_playerGrid, gui.ContainerGrid })
+            if (item == null && (item = shown.GetInventory()?.GetAllItems().FirstOrDefault(x => string.Equals(x.m_dropPrefab.name, name, StringComparison.OrdinalIgnoreCase))) != null)
+                grid = shown;
         GameObject cell = item == null || !InventoryGui.IsVisible() ? null : grid.GetElement(item.m_gridPos.x, item.m_gridPos.y);
         if (cell == null) Say("no \"" + name + "\" in the shown inventory");
         Host.Hover(cell);
