@@ -67,11 +67,12 @@ public sealed class MoveJobTests : IDisposable
     }
 
     [Fact]
-    public void WhereTooltipNamesTheChestAndTheStackKeyStoresThatStack()
+    public void WhereTooltipNamesTheChestForStashAndCleanupAndTheStackKeyStoresThatStack()
     {
         string said = Play("open Workshop", "hover Stone", "wait 0.5", "screen");
         Assert.Contains("Lumber, 3 m away (category " + Texts.Get("prilero_category_materials") + ")", said);
-        said = Play("key LeftShift+Mouse2", "wait 1", "key LeftControl+Period");
+        Assert.Contains("Clean up: moves to Lumber, 3 m away", Play("hover CopperOre", "wait 0.7", "screen"));
+        said = Play("hover Stone", "key LeftShift+Mouse2", "wait 1", "key LeftControl+Period");
         Assert.Equal((0, 30, 20), (Count(game.Player.GetInventory(), "Stone"), Count(game.Player.GetInventory(), "Wood"), Count(Chest("Lumber"), "Stone")));
         Assert.Contains("[message] PRILERO: Stashed 1 stack (20 items)", said);
         Assert.Contains("The cleanup key doesn't work while the inventory is open", said);
