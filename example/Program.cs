@@ -124,6 +124,7 @@ public sealed class Game
             chests.Add(chest);
         }
         new GameObject("InventoryGui").AddComponent<InventoryGui>();
+        new GameObject("MaterialMan").AddComponent<MaterialMan>();
         new GameObject("Console").AddComponent<Console>();
     }
 
@@ -231,10 +232,15 @@ public sealed class Game
 
     private static string Plain(string text) => Regex.Replace(text ?? "", "<[^>]*>", "").Trim();
 
+    /// <summary>Points at the item in the player's grid or, failing that, in the open chest's.</summary>
     private void Hover(string name)
     {
-        ItemDrop.ItemData item = player.GetInventory().GetAllItems().FirstOrDefault(x => string.Equals(x.m_dropPrefab.name, name, StringComparison.OrdinalIgnoreCase));
-        InventoryGrid grid = InventoryGui.instance.m_playerGrid;
+        InventoryGui gui = InventoryGui.instance;
+        InventoryGrid grid = null;
+        ItemDrop.ItemData item = null;
+        foreach (InventoryGrid shown in new[] { gui.m_playerGrid, gui.ContainerGrid })
+            if (item == null && (item = shown.GetInventory()?.GetAllItems().FirstOrDefault(x => string.Equals(x.m_dropPrefab.name, name, StringComparison.OrdinalIgnoreCase))) != null)
+                grid = shown;
         GameObject cell = item == null || !InventoryGui.IsVisible() ? null : grid.GetElement(item.m_gridPos.x, item.m_gridPos.y);
         if (cell == null) Say("no \"" + name + "\" in the shown inventory");
         Host.Hover(cell);
@@ -248,7 +254,11 @@ public sealed class Game
             if (shown.Length != 0) System.Console.WriteLine("  | " + shown.Replace("\n", "\n  | "));
         }
         foreach (Container chest in chests)
+        {
             System.Console.WriteLine("  [hover " + chest.m_name + "] " + Plain(chest.GetHoverText()).Replace("\n", " / "));
+            if (MaterialMan.instance.TryGetValue(chest.gameObject, ShaderProps._EmissionColor, out Color glow))
+                System.Console.WriteLine("  [glow " + chest.m_name + "] " + glow);
+        }
     }
 
     private static void Print(string title, Inventory inventory)
