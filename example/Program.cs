@@ -229,7 +229,7 @@ public sealed class Game
         return null;
     }
 
-    private static string Plain(string text) => Regex.Replace(text ?? "", "<[^>]*>", "").Trim();
+    private static string Plain(string text) => Regex.Replace(Localization.instance.Localize(text ?? ""), "<[^>]*>", "").Trim();
 
     private void Hover(string name)
     {
