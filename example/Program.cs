@@ -65,6 +65,7 @@ public sealed class Game
             ItemDrop.ItemData data = prefab.AddComponent<ItemDrop>().m_itemData;
             ItemDrop.ItemData.SharedData shared = data.m_shared;
             shared.m_name = Text(item, "label", "$item_" + prefab.name.ToLowerInvariant());
+            shared.m_icons = new[] { Sprite.Create(new Texture2D(32, 32) { name = prefab.name }, new Rect(0f, 0f, 32f, 32f), Vector2.zero) };
             shared.m_itemType = Enum.Parse<ItemDrop.ItemData.SharedData.ItemType>(Text(item, "type", "Misc"));
             shared.m_maxStackSize = Number(item, "stack", 1);
             shared.m_weight = (float)Real(item, "weight", 1);
