@@ -141,7 +141,7 @@ namespace UnityEngine
             return ExecuteEvents.ExecuteHierarchy<IScrollHandler>(target, data, (h, d) => h.OnScroll((PointerEventData)d));
         }
 
-        /// <summary>Types into the focused input field, character by character ('\n' is Enter, '\b' backspace).
+        /// <summary>Types into the focused input field, character by character ('\n' is Enter, held as Return, '\b' backspace).
         /// False if no field has focus.</summary>
         public static bool Type(string text)
         {
@@ -150,7 +150,12 @@ namespace UnityEngine
                 ? chosen
                 : Live<InputField>(false).FirstOrDefault(f => f.isFocused)!;
             if (!field) return false;
-            foreach (char c in text) field.Type(c);
+            foreach (char c in text)
+            {
+                // Enter is the Return key going down in this frame, as the engine reports it while the field reads it.
+                if (c is '\n' or '\r') Input.held.Add(KeyCode.Return);
+                field.Type(c);
+            }
             return true;
         }
 

@@ -254,7 +254,7 @@ namespace UnityEngine.UI
         [SerializeField] private string m_Text = "";
         [SerializeField] private Text m_TextComponent = null!;
         [SerializeField] private Graphic m_Placeholder = null!;
-        private bool focused;
+        private bool focused, selectAll;
 
         public SubmitEvent onEndEdit { get; set; } = new();
         public SubmitEvent onSubmit { get; set; } = new();
@@ -297,6 +297,8 @@ namespace UnityEngine.UI
         public void ActivateInputField()
         {
             if (!IsActive() || !IsInteractable()) return;
+            // A field that takes the focus selects its whole text, so what is typed first replaces it.
+            selectAll |= !focused;
             focused = true;
             caretPosition = m_Text.Length;
         }
@@ -305,14 +307,14 @@ namespace UnityEngine.UI
         public void DeactivateInputField()
         {
             if (!focused) return;
-            focused = false;
+            focused = selectAll = false;
             onEndEdit.Invoke(m_Text);
         }
 
         public void MoveTextEnd(bool shift) => caretPosition = m_Text.Length;
         public void MoveTextStart(bool shift) => caretPosition = 0;
 
-        /// <summary>One typed character: Enter submits a single-line field, backspace deletes.</summary>
+        /// <summary>One typed character: Enter submits a single-line field, backspace deletes (the selected text first).</summary>
         internal void Type(char c)
         {
             if (!focused || readOnly) return;
@@ -322,14 +324,16 @@ namespace UnityEngine.UI
                 DeactivateInputField();
                 return;
             }
+            string kept = selectAll ? "" : m_Text;
+            selectAll = false;
             if (c == '\b')
             {
-                if (m_Text.Length != 0) text = m_Text.Substring(0, m_Text.Length - 1);
+                text = kept.Length == 0 ? "" : kept.Substring(0, kept.Length - 1);
                 return;
             }
-            if (contentType is ContentType.IntegerNumber or ContentType.Pin && !char.IsDigit(c) && !(c == '-' && m_Text.Length == 0)) return;
-            if (characterLimit > 0 && m_Text.Length >= characterLimit) return;
-            text = m_Text + c;
+            if (contentType is ContentType.IntegerNumber or ContentType.Pin && !char.IsDigit(c) && !(c == '-' && kept.Length == 0)) return;
+            if (characterLimit > 0 && kept.Length >= characterLimit) return;
+            text = kept + c;
         }
 
         public override void OnSelect(BaseEventData eventData) => ActivateInputField();
