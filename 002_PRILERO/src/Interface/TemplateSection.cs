@@ -285,8 +285,6 @@ namespace PRILERO.Interface
                 Rows(rule, personal, server, admin);
             }
 
-            Naming(rule);
-
             // 0 stands for no selection, so clearing the selection still changes the details key.
             var selectedRevision = selected?.Revision ?? 0;
 
@@ -301,6 +299,9 @@ namespace PRILERO.Interface
                 detailsKey = detailsNow;
                 Details(rule, selected, selectedKind, personal, server, admin, waiting);
             }
+
+            // After Details, which shows the rename row: a hidden field cannot take the caret.
+            Naming(rule);
 
             Flagged(saveFlag, rule, PRILERO.Core.Interface.PanelControl.Templates);
             Flagged(detailFlag, rule, PRILERO.Core.Interface.PanelControl.Templates);
