@@ -109,6 +109,9 @@ public sealed class Game
         player.m_playerName = Text(hand, "name", "Player");
         body.SetActive(true);
         Fill(player.GetInventory(), hand, "inventory");
+        var eye = new GameObject("Main Camera") { tag = "MainCamera" };
+        eye.transform.position = body.transform.position + new Vector3(0f, 2f, -8f);
+        eye.AddComponent<Camera>();
 
         foreach (JsonElement row in Each(world, "chests"))
         {
