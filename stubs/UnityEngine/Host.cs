@@ -109,7 +109,7 @@ namespace UnityEngine
             return clicked && ExecuteEvents.Execute<IPointerClickHandler>(clicked, data, (h, d) => h.OnPointerClick((PointerEventData)d));
         }
 
-        /// <summary>A left-button drag from the object's centre to a screen point: begin, one drag step, end.</summary>
+        /// <summary>A left-button drag from the object's centre to a screen point: begin, one drag step, a frame, end.</summary>
         public static bool Drag(GameObject target, Vector2 to)
         {
             if (!Reachable(target)) return false;
@@ -125,6 +125,8 @@ namespace UnityEngine
             data.position = to;
             Pointer = to;
             ExecuteEvents.Execute<IDragHandler>(dragged, data, (h, d) => h.OnDrag((PointerEventData)d));
+            // The engine ends a drag in a later frame than its moves, so one frame runs between them.
+            Step(Time.unscaledDeltaTime);
             data.dragging = false;
             ExecuteEvents.Execute<IEndDragHandler>(dragged, data, (h, d) => h.OnEndDrag((PointerEventData)d));
             return true;
