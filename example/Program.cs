@@ -44,6 +44,8 @@ public sealed class Game
         Paths.ConfigPath = configFolder;
         Directory.CreateDirectory(configFolder);
         var game = new Game();
+        // A fresh game: BepInEx has loaded nothing yet (a test may start several games in one process).
+        Chainloader.PluginInfos.Clear();
         Chainloader.Load(typeof(Jotunn.Main));
         game.Plugin = Chainloader.Load(typeof(PRILERO.Plugin))?.Instance;
         Host.Step(Frame);
