@@ -67,6 +67,15 @@ public sealed class PanelJobTests : IDisposable
     }
 
     [Fact]
+    public void TheHostOfAWorldOpenToOthersSharesAndRenamesServerTemplates()
+    {
+        ZNet.IsSinglePlayer = false;
+        Play("open Lumber", "click PRILERO", "click Take Wood", "wait 0.3", "click Templates", "click Save as template",
+            "type Lumber rule\\n", "wait 0.3", "click Share", "wait 0.3", "click Rename", "type Shared wood\\n", "click Yes", "wait 0.3");
+        Assert.Contains("name=\"Shared wood\" by=\"Erika\"", File.ReadAllText(Path.Combine(config, "com.prisaro.prilero.templates.xml")));
+    }
+
+    [Fact]
     public void SearchingLightsChestsWithLabelsAndMarkersAndCleanupShowsItsResult()
     {
         Play("open Lumber", "hover Wood", "wait 0.3");
