@@ -44,6 +44,8 @@ public sealed class Game
         Paths.ConfigPath = configFolder;
         Directory.CreateDirectory(configFolder);
         var game = new Game();
+        // A fresh game: BepInEx has loaded nothing yet (a test may start several games in one process).
+        Chainloader.PluginInfos.Clear();
         Chainloader.Load(typeof(Jotunn.Main));
         game.Plugin = Chainloader.Load(typeof(PRILERO.Plugin))?.Instance;
         Host.Step(Frame);
@@ -65,6 +67,7 @@ public sealed class Game
             ItemDrop.ItemData data = prefab.AddComponent<ItemDrop>().m_itemData;
             ItemDrop.ItemData.SharedData shared = data.m_shared;
             shared.m_name = Text(item, "label", "$item_" + prefab.name.ToLowerInvariant());
+            shared.m_icons = new[] { Sprite.Create(new Texture2D(32, 32) { name = prefab.name }, new Rect(0f, 0f, 32f, 32f), Vector2.zero) };
             shared.m_itemType = Enum.Parse<ItemDrop.ItemData.SharedData.ItemType>(Text(item, "type", "Misc"));
             shared.m_maxStackSize = Number(item, "stack", 1);
             shared.m_weight = (float)Real(item, "weight", 1);
@@ -108,6 +111,9 @@ public sealed class Game
         player.m_playerName = Text(hand, "name", "Player");
         body.SetActive(true);
         Fill(player.GetInventory(), hand, "inventory");
+        var eye = new GameObject("Main Camera") { tag = "MainCamera" };
+        eye.transform.position = body.transform.position + new Vector3(0f, 2f, -8f);
+        eye.AddComponent<Camera>();
 
         foreach (JsonElement row in Each(world, "chests"))
         {
@@ -230,7 +236,7 @@ public sealed class Game
         return null;
     }
 
-    private static string Plain(string text) => Regex.Replace(text ?? "", "<[^>]*>", "").Trim();
+    private static string Plain(string text) => Regex.Replace(Localization.instance.Localize(text ?? ""), "<[^>]*>", "").Trim();
 
     /// <summary>Points at the item in the player's grid or, failing that, in the open chest's.</summary>
     private void Hover(string name)

@@ -109,7 +109,7 @@ namespace UnityEngine
             return clicked && ExecuteEvents.Execute<IPointerClickHandler>(clicked, data, (h, d) => h.OnPointerClick((PointerEventData)d));
         }
 
-        /// <summary>A left-button drag from the object's centre to a screen point: begin, one drag step, end.</summary>
+        /// <summary>A left-button drag from the object's centre to a screen point: begin, one drag step, a frame, end.</summary>
         public static bool Drag(GameObject target, Vector2 to)
         {
             if (!Reachable(target)) return false;
@@ -125,6 +125,8 @@ namespace UnityEngine
             data.position = to;
             Pointer = to;
             ExecuteEvents.Execute<IDragHandler>(dragged, data, (h, d) => h.OnDrag((PointerEventData)d));
+            // The engine ends a drag in a later frame than its moves, so one frame runs between them.
+            Step(Time.unscaledDeltaTime);
             data.dragging = false;
             ExecuteEvents.Execute<IEndDragHandler>(dragged, data, (h, d) => h.OnEndDrag((PointerEventData)d));
             return true;
@@ -141,7 +143,7 @@ namespace UnityEngine
             return ExecuteEvents.ExecuteHierarchy<IScrollHandler>(target, data, (h, d) => h.OnScroll((PointerEventData)d));
         }
 
-        /// <summary>Types into the focused input field, character by character ('\n' is Enter, '\b' backspace).
+        /// <summary>Types into the focused input field, character by character ('\n' is Enter, held as Return, '\b' backspace).
         /// False if no field has focus.</summary>
         public static bool Type(string text)
         {
@@ -150,7 +152,12 @@ namespace UnityEngine
                 ? chosen
                 : Live<InputField>(false).FirstOrDefault(f => f.isFocused)!;
             if (!field) return false;
-            foreach (char c in text) field.Type(c);
+            foreach (char c in text)
+            {
+                // Enter is the Return key going down in this frame, as the engine reports it while the field reads it.
+                if (c is '\n' or '\r') Input.held.Add(KeyCode.Return);
+                field.Type(c);
+            }
             return true;
         }
 
