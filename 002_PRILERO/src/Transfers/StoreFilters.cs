@@ -31,7 +31,7 @@ internal sealed class StoreFilters(ManualLogSource log)
     private bool dirty = true;
 
     internal ContainerFilterSet Current => current;
-    internal bool Pending => !ready;
+    internal bool Pending => !ready && !off;
     internal bool Ready => ready;
     internal bool Off => off;
     /// <summary>
