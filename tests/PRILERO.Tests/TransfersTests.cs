@@ -21,10 +21,10 @@ public class TransfersTests
         var ranked = DestinationRouting.Rank(iron, "Iron", chests, null, Taxonomy, x => x == "materials" ? 10 : 3);
         Assert.Equal(["always", "metal", "broad", "anything", "overflow", "holder"], ranked.Select(x => x.Candidate.Id));
         Assert.Same(chests[2], ranked[1].Candidate);
-        Assert.Equal((AcceptanceMatch.Category, 3, "materials.metal"), (ranked[1].Match, ranked[1].Generality, ranked[1].Category));
+        Assert.Equal((AcceptanceMatch.Category, 0, "materials.metal"), (ranked[1].Match, ranked[1].Generality, ranked[1].Category));
         Assert.True(ranked[5].ExistingItemFallback);
-        // Without member counts the taxonomy measures: materials spans itself, metal, wood and its Other group.
-        Assert.Equal(4, DestinationRouting.Rank(iron, "Iron", [chests[1]], null, Taxonomy).Single().Generality);
+        // Generality counts the levels from the matched category down to the item's own.
+        Assert.Equal(1, DestinationRouting.Rank(iron, "Iron", [chests[1]], null, Taxonomy).Single().Generality);
         Assert.Equal(["always"], DestinationRouting.ExactOnly("Iron", chests).Select(x => x.Candidate.Id));
     }
 
@@ -92,7 +92,7 @@ public class TransfersTests
         var (input, iron, _, kept) = Stash();
         var said = PlacementExplainer.Stash(input, iron.Handle, chestName: x => x == "metal" ? "Metal chest" : x);
         Assert.Equal((PlacementOutcome.Goes, "metal", PlacementBasis.Category), (said.Outcome, said.ChosenId, said.Basis));
-        Assert.Equal("Iron → Metal chest: category Metal, size 1", said.Summary);
+        Assert.Equal("Iron → Metal chest: category Metal", said.Summary);
         Assert.Equal(PlacementOutcome.Kept, PlacementExplainer.Stash(input, kept.Handle).Outcome);
     }
 

@@ -51,7 +51,7 @@ public sealed class RankedDestination
     public DestinationCandidate Candidate { get; }
     public AcceptanceMatch Match { get; }
 
-    /// <summary>How broad the matching category is (its member count); lower is more specific.</summary>
+    /// <summary>How many levels the matching category stands above the item's own; lower is more specific.</summary>
     public int Generality { get; }
 
     public bool ExistingItemFallback { get; }
@@ -79,8 +79,6 @@ public static class DestinationRouting
         if (taxonomy == null) throw new ArgumentNullException(nameof(taxonomy));
         // Checked once here, so a malformed facet list fails before any chest is looked at.
         var instance = ClassificationFilters.InstanceFacets(item, facets);
-        // Without a member count the taxonomy stands in: how many categories the matched one spans.
-        categorySize ??= category => Span(taxonomy, category);
         var rows = new List<RankedDestination>();
         foreach (var candidate in candidates)
         {
@@ -93,7 +91,7 @@ public static class DestinationRouting
                 continue;
             }
             if (Listed(rules.Includes, prefab)) { rows.Add(new RankedDestination(candidate, AcceptanceMatch.ExactItem, 0, false)); continue; }
-            var best = Best(rules.Acceptance.Rules, item, instance, categorySize);
+            var best = Best(rules.Acceptance.Rules, item, instance, taxonomy, categorySize);
             if (best.Match != AcceptanceMatch.None)
                 rows.Add(new RankedDestination(candidate, best.Match, best.Generality, false, best.Rule, best.Category));
         }
@@ -112,12 +110,14 @@ public static class DestinationRouting
     }
 
     /// <summary>
-    /// The most specific rule of a chest that takes the item, and within it the narrowest category the item is in.
+    /// The most specific rule of a chest that takes the item, and within it the category closest above the item's own
+    /// (Generality counts the levels between them; a smaller member count breaks a tie).
     /// A rule with categories matches as Category (or CategoryAndFilter with filters), a rule with only filters as
     /// Filter, and a rule with neither as InventoryWideFilter.
     /// </summary>
     private static (AcceptanceMatch Match, int Generality, ClassificationFilterRule Rule, string Category) Best(
-        IReadOnlyList<ClassificationFilterRule> rules, ClassificationResult item, FacetEvidence[] instance, Func<string, int> categorySize)
+        IReadOnlyList<ClassificationFilterRule> rules, ClassificationResult item, FacetEvidence[] instance, ClassificationTaxonomy taxonomy,
+        Func<string, int> categorySize)
     {
         (AcceptanceMatch Match, int Generality, ClassificationFilterRule Rule, string Category) best = (AcceptanceMatch.None, 0, null, null);
         foreach (var rule in rules)
@@ -125,12 +125,14 @@ public static class DestinationRouting
             if (!ClassificationFilters.MatchesValidated(item, rule, instance)) continue;
             bool filtered = rule.Filters.Values.Any(x => x.Count > 0);
             string category = null;
-            int generality = 0;
+            int generality = 0, size = 0;
             foreach (var id in rule.Categories)
             {
                 if (!item.Memberships.Any(x => x.Category == id)) continue;
-                int size = categorySize(id);
-                if (category == null || size < generality) { category = id; generality = size; }
+                int levels = item.Memberships.Where(x => taxonomy.IsAncestorOrSelf(id, x.Category))
+                    .Max(x => taxonomy.DepthOf(x.Category)) - taxonomy.DepthOf(id);
+                int members = categorySize?.Invoke(id) ?? 0;
+                if (category == null || levels < generality || levels == generality && members < size) { category = id; generality = levels; size = members; }
             }
             var match = rule.Categories.Count > 0
                 ? (filtered ? AcceptanceMatch.CategoryAndFilter : AcceptanceMatch.Category)
@@ -149,10 +151,6 @@ public static class DestinationRouting
             .ThenByDescending(x => x.Match)
             .ThenBy(x => x.Generality)
             .ToList().AsReadOnly();
-
-    /// <summary>The category and every category under it.</summary>
-    private static int Span(ClassificationTaxonomy taxonomy, string category) =>
-        1 + taxonomy.ChildrenOf(category).Sum(x => Span(taxonomy, x));
 
     /// <summary>The rule lists are kept ordinally sorted.</summary>
     private static bool Listed(IReadOnlyList<string> sorted, string prefab)

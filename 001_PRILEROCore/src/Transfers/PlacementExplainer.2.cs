@@ -745,11 +745,10 @@ public static class PlacementExplainer
                 // After a category the criteria follow " › "; otherwise they follow a plain space.
                 if (criteria.Length != 0)
                     what += (category is not null ? " › " : " ") + criteria;
-                // Generality is the matched category's size: its member count, or the categories
-                // it spans when no count is known. For example, 12 gives ", size 12". Zero adds
-                // nothing.
+                // For example, Generality 1 gives "1 level above" and 2 gives "2 levels above".
+                // Zero adds nothing.
                 if (rank.Generality > 0)
-                    what += ", size " + rank.Generality;
+                    what += ", " + rank.Generality + " level" + (rank.Generality == 1 ? "" : "s") + " above the item's own category";
             }
 
             // Priority and overflow are appended for every kind of match, including held items and
