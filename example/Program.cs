@@ -74,6 +74,7 @@ public sealed class Game
             shared.m_value = Number(item, "value", 0);
             shared.m_food = (float)Real(item, "food", 0);
             shared.m_foodStamina = (float)Real(item, "foodStamina", 0);
+            shared.m_foodBurnTime = (float)Real(item, "foodBurnTime", 0);
             shared.m_ammoType = Text(item, "ammo", "");
             shared.m_skillType = Enum.Parse<Skills.SkillType>(Text(item, "skill", "None"));
             shared.m_useDurability = item.TryGetProperty("durability", out JsonElement durability);
