@@ -53,16 +53,16 @@ namespace UnityEngine
             => part && part.gameObject.activeInHierarchy && (part is not Behaviour b || b.enabled)
                && CanvasGroup.Allows(part.gameObject, g => g.alpha > 0f);
 
-        /// <summary>The visible texts (UI Text and TMP_Text) under the roots, in hierarchy order.</summary>
+        /// <summary>The visible UI texts under the roots, in hierarchy order.</summary>
         public static IEnumerable<Graphic> VisibleTexts()
             => Roots.SelectMany(root => GameObject.Walk(root.transform, false))
                 .SelectMany(g => g.GetComponents<Graphic>())
-                .Where(g => (g is Text || g is TMPro.TMP_Text) && Visible(g) && Shown(g).Length != 0);
+                .Where(g => g is Text && Visible(g) && Shown(g).Length != 0);
 
         /// <summary>What a text graphic shows, without rich-text tags.</summary>
         public static string Shown(Graphic text)
         {
-            string raw = text is Text t ? t.text : text is TMPro.TMP_Text tmp ? tmp.text : "";
+            string raw = text is Text t ? t.text : "";
             return System.Text.RegularExpressions.Regex.Replace(raw, "</?(color|b|i|size)(=[^>]*)?>", "").Trim();
         }
 
