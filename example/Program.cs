@@ -3,10 +3,12 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using BepInEx;
 using BepInEx.Bootstrap;
+using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -44,13 +46,15 @@ public sealed class Game
         Paths.ConfigPath = configFolder;
         Directory.CreateDirectory(configFolder);
         var game = new Game();
-        // A fresh game: BepInEx has loaded nothing yet (a test may start several games in one process).
+        using JsonDocument world = JsonDocument.Parse(File.ReadAllText(worldFile));
+        // A fresh game: BepInEx has loaded nothing yet (a test may start several games in one process). The mods the
+        // world names (stand-in assemblies under stubs/) load beside Jotunn and PRILERO, in BepInEx's order.
         Chainloader.PluginInfos.Clear();
-        Chainloader.Load(typeof(Jotunn.Main));
-        game.Plugin = Chainloader.Load(typeof(PRILERO.Plugin))?.Instance;
+        Chainloader.Load(Each(world.RootElement, "mods").SelectMany(x => Assembly.Load(x.GetString()).GetTypes())
+            .Where(x => x.IsDefined(typeof(BepInPlugin), false)).Prepend(typeof(Jotunn.Main)).Append(typeof(PRILERO.Plugin)));
+        game.Plugin = Chainloader.PluginInfos.Values.Select(x => x.Instance).OfType<PRILERO.Plugin>().FirstOrDefault();
         Host.Step(Frame);
-        using (JsonDocument world = JsonDocument.Parse(File.ReadAllText(worldFile)))
-            game.Build(world.RootElement);
+        game.Build(world.RootElement);
         game.Wait(2f);
         return game;
     }
@@ -100,6 +104,7 @@ public sealed class Game
         }
         registry.SetActive(true);
 
+        ZInput.Initialize();
         ZNet.IsSinglePlayer = true;
         new GameObject("ZNet").AddComponent<ZNet>();
 
@@ -121,7 +126,9 @@ public sealed class Game
             var piece = new GameObject(Text(row, "name", "Chest"));
             piece.SetActive(false);
             piece.transform.position = Position(row);
-            var chest = piece.AddComponent<Container>();
+            piece.AddComponent<Piece>().m_name = piece.name;
+            // A chest of another container type (a mod's drawer, say) names its type.
+            var chest = (Container)piece.AddComponent(row.TryGetProperty("type", out JsonElement type) ? AccessTools.TypeByName(type.GetString()) : typeof(Container));
             chest.m_name = piece.name;
             chest.m_width = Number(row, "width", 5);
             chest.m_height = Number(row, "height", 2);
@@ -143,6 +150,8 @@ public sealed class Game
             ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
             item.m_dropPrefab = prefab;
             item.m_stack = Number(row, "stack", 1);
+            foreach (JsonProperty pair in row.TryGetProperty("data", out JsonElement data) ? data.EnumerateObject() : Enumerable.Empty<JsonProperty>())
+                item.m_customData[pair.Name] = pair.Value.GetString();
             if (row.TryGetProperty("x", out JsonElement x)) inventory.AddItem(item, new Vector2i(x.GetInt32(), Number(row, "y", 0)));
             else inventory.AddItem(item);
         }

@@ -44,6 +44,20 @@ namespace BepInEx.Bootstrap
             return info;
         }
 
+        /// <summary>Loads several plug-in types in BepInEx's order: each after those among them it depends on, hard or
+        /// soft; otherwise in the order given.</summary>
+        public static void Load(IEnumerable<Type> pluginTypes)
+        {
+            List<Type> pending = pluginTypes.ToList();
+            while (pending.Count != 0)
+            {
+                Type next = pending.FirstOrDefault(t => !t.GetCustomAttributes(typeof(BepInDependency), true).Cast<BepInDependency>()
+                    .Any(d => pending.Any(o => o != t && Metadata(o).GUID == d.DependencyGUID))) ?? pending[0];
+                pending.Remove(next);
+                Load(next);
+            }
+        }
+
         internal static BepInPlugin Metadata(Type pluginType)
             => (BepInPlugin?)Attribute.GetCustomAttribute(pluginType, typeof(BepInPlugin))
                ?? throw new ArgumentException(pluginType.FullName + " has no BepInPlugin attribute", nameof(pluginType));
