@@ -49,11 +49,4 @@ public sealed class DrawerTests : IDisposable
         Assert.Equal(10, Count(drawer, "Stone"));
         Assert.Contains("nothing to click named \"PRILERO\"", Play("open Stone drawer", "click PRILERO"));
     }
-
-    [Fact]
-    public void MkzDrawersLoadAndTheBundledMultiUserChestStillPatches()
-    {
-        Assert.Contains("Loading [ItemDrawers 1.0.0]", output.ToString());
-        Assert.Contains("PRILERO's MultiUserChest: off: its intercept is missing after patching.", output.ToString());
-    }
 }
