@@ -1,5 +1,6 @@
 // Stand-in for Jotunn's managers (ItemManager, PieceManager, CreatureManager, LocalizationManager,
-// SynchronizationManager), written from the plug-in's calls. The entity managers hold what mods add to them.
+// SynchronizationManager), written from the plug-in's calls. The entity managers hold what mods add to them; ItemManager's items join
+// the game's ObjectDB and ZNetScene when those wake.
 using Jotunn.Entities;
 
 namespace Jotunn.Managers
@@ -10,15 +11,31 @@ namespace Jotunn.Managers
 
         public static ItemManager Instance { get; } = new();
 
-        /// <summary>Registers a mod's item under its prefab's name; false if that name is taken.</summary>
+        /// <summary>Registers a mod's item under its prefab's name; false if that name is taken (by a prefab still there).</summary>
         public bool AddItem(CustomItem customItem)
         {
-            if (items.ContainsKey(customItem.ItemPrefab.name)) return false;
+            if (items.TryGetValue(customItem.ItemPrefab.name, out CustomItem? had) && had.ItemPrefab) return false;
             items[customItem.ItemPrefab.name] = customItem;
             return true;
         }
 
         public CustomItem GetItem(string itemName) => items.TryGetValue(itemName, out CustomItem? item) ? item : null!;
+
+        /// <summary>When the game's item list wakes (Jotunn.Main hooks ObjectDB.Awake), the registered items join it.</summary>
+        internal static void RegisterItems(ObjectDB __instance)
+        {
+            int before = __instance.m_items.Count;
+            foreach (CustomItem item in Instance.items.Values)
+                if (item.ItemPrefab && !__instance.GetItemPrefab(item.ItemPrefab.name)) __instance.m_items.Add(item.ItemPrefab);
+            if (__instance.m_items.Count != before) __instance.UpdateRegisters();
+        }
+
+        /// <summary>When the network scene wakes (Jotunn.Main hooks ZNetScene.Awake), the registered items join its prefabs.</summary>
+        internal static void RegisterPrefabs(ZNetScene __instance)
+        {
+            foreach (CustomItem item in Instance.items.Values)
+                if (item.ItemPrefab && !__instance.m_prefabs.Contains(item.ItemPrefab)) __instance.m_prefabs.Add(item.ItemPrefab);
+        }
     }
 
     public class PieceManager
