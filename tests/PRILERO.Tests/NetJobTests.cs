@@ -223,7 +223,7 @@ public sealed class NetJobTests : IDisposable
     {
         Start();
         GameObject arrow = ObjectDB.instance.GetItemPrefab("ArrowWood");
-        Assert.True(ItemManager.Instance.AddItem(new CustomItem(arrow, new BepInPlugin("test.arrowmod", "Arrow mod", "1.0.0"))));
+        Assert.True(Jotunn.Managers.ItemManager.Instance.AddItem(new CustomItem(arrow, new BepInPlugin("test.arrowmod", "Arrow mod", "1.0.0"))));
         Prilero.InvalidateLoadedCatalog();
         Assert.True(Until(() => Prilero.ResolveCategories("ArrowWood")?.Facets.Any(x => x.Value == "test.arrowmod") == true), Log);
     }
