@@ -146,7 +146,9 @@ public sealed class Game
     {
         foreach (JsonElement row in Each(owner, list))
         {
-            GameObject prefab = prefabs[row.GetProperty("item").GetString()];
+            // An item a mod added is among ZNetScene's prefabs, not the world file's.
+            string name = row.GetProperty("item").GetString();
+            GameObject prefab = prefabs.TryGetValue(name, out GameObject own) ? own : ZNetScene.instance.GetPrefab(name);
             ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
             item.m_dropPrefab = prefab;
             item.m_stack = Number(row, "stack", 1);
