@@ -478,5 +478,7 @@ public sealed class Plugin : BaseUnityPlugin
         Templates?.Dispose();
         harmony?.UnpatchSelf();
         BundledCopy.Deactivate();
+        // A later game in the same process records its own base game.
+        ItemOrigins.Forget();
     }
 }

@@ -23,10 +23,12 @@ namespace PRILERO.Integrations
         internal const string BaseAdapter = "base-game";
 
         /// <summary>
-        /// Set once from the first non-empty list and never reset.
+        /// Set once from the first non-empty list; reset only by Forget, when the plug-in is destroyed.
         /// </summary>
         private static HashSet<string> baseGame;
         private static string noteFailure;
+
+        internal static void Forget() { baseGame = null; noteFailure = null; }
 
         /// <summary>
         /// 800 is Harmony's first priority, so this runs ahead of lower-priority prefixes that may
