@@ -262,6 +262,9 @@ public sealed class Game
         Host.Hover(cell);
     }
 
+    /// <summary>The shader property an outline around an object is drawn with.</summary>
+    private static readonly int Outline = "_OutlineColor".GetStableHashCode();
+
     private void Screen()
     {
         foreach (Graphic text in Host.VisibleTexts())
@@ -274,6 +277,8 @@ public sealed class Game
             System.Console.WriteLine("  [hover " + chest.m_name + "] " + Plain(chest.GetHoverText()).Replace("\n", " / "));
             if (MaterialMan.instance.TryGetValue(chest.gameObject, ShaderProps._EmissionColor, out Color glow))
                 System.Console.WriteLine("  [glow " + chest.m_name + "] " + glow);
+            if (MaterialMan.instance.TryGetValue(chest.gameObject, Outline, out Color line))
+                System.Console.WriteLine("  [outline " + chest.m_name + "] " + line);
         }
     }
 
