@@ -84,6 +84,7 @@ public sealed class Game
             shared.m_useDurability = item.TryGetProperty("durability", out JsonElement durability);
             if (shared.m_useDurability) data.m_durability = shared.m_maxDurability = (float)durability.GetDouble();
             data.m_dropPrefab = prefab;
+            Data(data, item);
             scene.m_prefabs.Add(prefab);
             prefabs[prefab.name] = prefab;
             Localization.instance.AddWord("item_" + prefab.name.ToLowerInvariant(), Text(item, "label", prefab.name));
@@ -150,11 +151,17 @@ public sealed class Game
             ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
             item.m_dropPrefab = prefab;
             item.m_stack = Number(row, "stack", 1);
-            foreach (JsonProperty pair in row.TryGetProperty("data", out JsonElement data) ? data.EnumerateObject() : Enumerable.Empty<JsonProperty>())
-                item.m_customData[pair.Name] = pair.Value.GetString();
+            Data(item, row);
             if (row.TryGetProperty("x", out JsonElement x)) inventory.AddItem(item, new Vector2i(x.GetInt32(), Number(row, "y", 0)));
             else inventory.AddItem(item);
         }
+    }
+
+    /// <summary>The item's custom data from the row's "data" (an item definition's holds for every item made from it).</summary>
+    private static void Data(ItemDrop.ItemData item, JsonElement row)
+    {
+        foreach (JsonProperty pair in row.TryGetProperty("data", out JsonElement data) ? data.EnumerateObject() : Enumerable.Empty<JsonProperty>())
+            item.m_customData[pair.Name] = pair.Value.GetString();
     }
 
     /// <summary>Reads lines until the input ends: a verb is the player's hand, anything else goes to the game's console.</summary>
