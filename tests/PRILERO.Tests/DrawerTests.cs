@@ -3,37 +3,12 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>The item drawer mods' stand-ins loaded by the start (world Worlds/Drawers.json): drawers stay out of PRILERO.</summary>
-public sealed class DrawerTests : IDisposable
+public sealed class DrawerTests : StartedGame
 {
-    readonly TextWriter was = System.Console.Out;
-    readonly StringWriter output = new();
-    readonly string folder = Directory.CreateTempSubdirectory("prilero-").FullName;
-    readonly Game game;
-
     public DrawerTests()
+        : base("Worlds/Drawers.json")
     {
-        Host.Reset();
-        System.Console.SetOut(output);
-        game = Game.Start(Path.Combine(AppContext.BaseDirectory, "Worlds", "Drawers.json"), folder);
     }
-
-    public void Dispose()
-    {
-        game.Stop();
-        Host.Step(Game.Frame);
-        Host.Reset();
-        System.Console.SetOut(was);
-        Directory.Delete(folder, true);
-    }
-
-    string Play(params string[] lines)
-    {
-        int from = output.GetStringBuilder().Length;
-        game.Run(new StringReader(string.Join("\n", lines)));
-        return output.GetStringBuilder().ToString(from, output.GetStringBuilder().Length - from);
-    }
-
-    int Count(Inventory inventory, string prefab) => inventory.GetAllItems().Where(x => x.m_dropPrefab.name == prefab).Sum(x => x.m_stack);
 
     [Fact]
     public void RossDrawerIsLeftOutOfStashCleanupAndThePanel()

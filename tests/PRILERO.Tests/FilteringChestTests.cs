@@ -4,34 +4,11 @@ using Xunit;
 
 /// <summary>A content mod's chest type that takes only ammunition (world Worlds/Filtering.json): PRILERO reads its filter
 /// and gives it its own category and automatic rule.</summary>
-public sealed class FilteringChestTests : IDisposable
+public sealed class FilteringChestTests : StartedGame
 {
-    readonly TextWriter was = System.Console.Out;
-    readonly StringWriter output = new();
-    readonly string folder = Directory.CreateTempSubdirectory("prilero-").FullName;
-    readonly Game game;
-
     public FilteringChestTests()
+        : base("Worlds/Filtering.json")
     {
-        Host.Reset();
-        System.Console.SetOut(output);
-        game = Game.Start(Path.Combine(AppContext.BaseDirectory, "Worlds", "Filtering.json"), folder);
-    }
-
-    public void Dispose()
-    {
-        game.Stop();
-        Host.Step(Game.Frame);
-        Host.Reset();
-        System.Console.SetOut(was);
-        Directory.Delete(folder, true);
-    }
-
-    string Play(params string[] lines)
-    {
-        int from = output.GetStringBuilder().Length;
-        game.Run(new StringReader(string.Join("\n", lines)));
-        return output.GetStringBuilder().ToString(from, output.GetStringBuilder().Length - from);
     }
 
     [Fact]

@@ -5,34 +5,11 @@ using Xunit;
 
 /// <summary>Content mods' items played through the start: a world names a Jotunn content mod and one that carries its
 /// own ItemManager, and each mod's item carries that mod as its "Item origin".</summary>
-public sealed class ItemOriginTests : IDisposable
+public sealed class ItemOriginTests : StartedGame
 {
-    readonly TextWriter was = System.Console.Out;
-    readonly StringWriter output = new();
-    readonly string folder = Directory.CreateTempSubdirectory("prilero-").FullName;
-    readonly Game game;
-
     public ItemOriginTests()
+        : base("Worlds/ItemOrigins.json")
     {
-        Host.Reset();
-        System.Console.SetOut(output);
-        game = Game.Start(Path.Combine(AppContext.BaseDirectory, "Worlds", "ItemOrigins.json"), folder);
-    }
-
-    public void Dispose()
-    {
-        game.Stop();
-        Host.Step(Game.Frame);
-        Host.Reset();
-        System.Console.SetOut(was);
-        Directory.Delete(folder, true);
-    }
-
-    string Play(params string[] lines)
-    {
-        int from = output.GetStringBuilder().Length;
-        game.Run(new StringReader(string.Join("\n", lines)));
-        return output.GetStringBuilder().ToString(from, output.GetStringBuilder().Length - from);
     }
 
     [Fact]

@@ -4,40 +4,14 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>Cleanup, stash and "Where would it go?" played through the start's own Game on its world, from a fresh host.</summary>
-public sealed class MoveJobTests : IDisposable
+public sealed class MoveJobTests : StartedGame
 {
-    readonly TextWriter was = System.Console.Out;
-    readonly StringWriter output = new();
-    readonly string folder = Directory.CreateTempSubdirectory("prilero-").FullName;
-    readonly Game game;
-
     public MoveJobTests()
+        : base("world.json")
     {
-        Host.Reset();
-        System.Console.SetOut(output);
-        game = Game.Start(Path.Combine(AppContext.BaseDirectory, "world.json"), folder);
         // Lumber takes materials, set the way a player does: its panel's Categories tab.
         Play("open Lumber", "click PRILERO", "click " + Texts.Get("prilero_category_materials"), "close");
     }
-
-    public void Dispose()
-    {
-        game.Stop();
-        Host.Step(Game.Frame);
-        Host.Reset();
-        System.Console.SetOut(was);
-        Directory.Delete(folder, true);
-    }
-
-    /// <summary>Plays the lines and returns what they printed.</summary>
-    string Play(params string[] lines)
-    {
-        int from = output.GetStringBuilder().Length;
-        game.Run(new StringReader(string.Join("\n", lines)));
-        return output.GetStringBuilder().ToString(from, output.GetStringBuilder().Length - from);
-    }
-
-    int Count(Inventory inventory, string prefab) => inventory.GetAllItems().Where(x => x.m_dropPrefab.name == prefab).Sum(x => x.m_stack);
 
     Inventory Chest(string name) => game.Chests.First(x => x.m_name == name).GetInventory();
 

@@ -3,35 +3,9 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>Zen.ModLib's outline and EpicLoot's items and rarities, each loaded by the start from a world that names it.</summary>
-public sealed class ZenEpicLootTests : IDisposable
+public sealed class ZenEpicLootTests : StartedGame
 {
     const string Rarity = "randyknapp.mods.epicloot#EpicLoot.MagicItemComponent";
-    readonly TextWriter was = System.Console.Out;
-    readonly StringWriter output = new();
-    readonly string folder = Directory.CreateTempSubdirectory("prilero-").FullName;
-    Game game;
-
-    public ZenEpicLootTests()
-    {
-        Host.Reset();
-        System.Console.SetOut(output);
-    }
-
-    public void Dispose()
-    {
-        game?.Stop();
-        Host.Step(Game.Frame);
-        Host.Reset();
-        System.Console.SetOut(was);
-        Directory.Delete(folder, true);
-    }
-
-    string Play(params string[] lines)
-    {
-        int from = output.GetStringBuilder().Length;
-        game.Run(new StringReader(string.Join("\n", lines)));
-        return output.GetStringBuilder().ToString(from, output.GetStringBuilder().Length - from);
-    }
 
     Container Chest(string name) => game.Chests.First(x => x.m_name == name);
 
@@ -40,7 +14,7 @@ public sealed class ZenEpicLootTests : IDisposable
     [Fact]
     public void GlowingChestsAreOutlinedThroughZenAndALostOutlineFallsBackToTheMarker()
     {
-        game = Game.Start(Path.Combine(AppContext.BaseDirectory, "Worlds", "ZenOutline.json"), folder);
+        Start("Worlds/ZenOutline.json");
         string said = Play("open Lumber", "click PRILERO", "click Materials", "close", "prilero cleanup", "wait 1.5", "screen");
         Assert.Contains("[outline Lumber] RGBA(1.000, 0.780, 0.250, 1.000)", said);
         Assert.Contains("[outline Workshop] RGBA(1.000, 0.420, 0.200, 1.000)", said);
@@ -55,7 +29,7 @@ public sealed class ZenEpicLootTests : IDisposable
     [Fact]
     public void EpicLootItemsGetTheirCategoriesAndARarityRuleTakesOnlyThatRarity()
     {
-        game = Game.Start(Path.Combine(AppContext.BaseDirectory, "Worlds", "EpicLoot.json"), folder);
+        Start("Worlds/EpicLoot.json");
         Assert.Contains("Magic materials, EpicLoot dust, Other Materials", Play("open Armory", "hover DustRare", "wait 0.5", "screen"));
         Assert.Contains("Tools, EpicLoot socket tools, Miscellaneous", Play("hover ChiselRare", "wait 0.5", "screen"));
         Assert.Contains("Unidentified EpicLoot items, Miscellaneous", Play("hover MysterySword", "wait 0.5", "screen"));
