@@ -17,7 +17,7 @@ namespace PRILERO.Integrations;
 
 /// <summary>
 /// Guard states: Unchecked until the first Acted call binds; then Active, or Off or Absent, which
-/// are final.
+/// are final until the plug-in starts again.
 /// </summary>
 internal static class ZenSignSearchGuard {
   internal const string ZenSignGuid = "ZenDragon.ZenSign";
@@ -29,7 +29,8 @@ internal static class ZenSignSearchGuard {
   private static ManualLogSource log;
   private static readonly ClickConsume Consume = new();
 
-  internal static void Initialize(ManualLogSource logger) => log = logger;
+  // Each plug-in start probes afresh: a game started again in one process may load other mods.
+  internal static void Initialize(ManualLogSource logger) { log = logger; state = GuardState.Unchecked; }
 
   /// <summary>
   /// For example: "Active (SomeButton, key F)"; other states print only their name.
