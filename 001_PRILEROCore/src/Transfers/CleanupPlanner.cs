@@ -517,9 +517,9 @@ public static class CleanupPlanner
         if (skip != null)
             { result.Destinations.Add(new(chest, row, CleanupGate.Blocked, MoveRoute.Direct, skip)); return; }
 
-        // MucRemove is used when the source is local and the receiver is not; MucAdd is used the
+        // MucAdd is used when the source is local and the receiver is not; MucRemove is used the
         // other way round.
-        Admit(input, source, chest, result, stack, row, source.LocallyOwned ? MoveRoute.MucRemove : MoveRoute.MucAdd, clock);
+        Admit(input, source, chest, result, stack, row, source.LocallyOwned ? MoveRoute.MucAdd : MoveRoute.MucRemove, clock);
     }
 
     private static void Admit(CleanupInput input, CleanupChest source, CleanupChest chest, Assessment result,
