@@ -129,6 +129,7 @@ public class Inventory
     /// into the cell (x, y) — empty, or holding a stack of the same type — or, with x or y outside the grid, onto stacks
     /// of the same type and then into the first empty cell. A whole stack that moves to an empty cell moves as itself.
     /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item, int amount, int x, int y)
     {
         amount = Math.Min(amount, item.m_stack);

@@ -112,7 +112,7 @@ internal sealed class RpcMethod
 }
 
 /// <summary>Delivers calls addressed to a session (peer) id. One process holds one session: calls to it or to Everybody run
-/// here at once, with this session as the sender; calls to other ids have no peer here to reach.</summary>
+/// here at once, with this session as the sender; calls to other ids have no peer here to reach (m_elsewhere sees them).</summary>
 public class ZRoutedRpc
 {
     public const long Everybody = 0L;
@@ -132,12 +132,28 @@ public class ZRoutedRpc
 
     private void Add(string name, RpcMethod method) => m_functions[name.GetStableHashCode()] = method;
 
+    /// <summary>Calls addressed to a session that is not here, with their packed arguments (target, method, package):
+    /// how a test sees what another peer would get, and plays that peer.</summary>
+    public Action<long, string, ZPackage> m_elsewhere;
+
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
+    {
+        if (targetPeerID != m_id && targetPeerID != Everybody)
+        {
+            var away = new ZPackage();
+            RpcMethod.Write(away, parameters);
+            m_elsewhere?.Invoke(targetPeerID, methodName, new ZPackage(away.GetArray()));
+            return;
+        }
+        Deliver(m_id, methodName, parameters);
+    }
+
+    /// <summary>A call from the session sender arrives here: its arguments are packed and read back by the handler.</summary>
+    public void Deliver(long sender, string methodName, params object[] parameters)
     {
         var package = new ZPackage();
         RpcMethod.Write(package, parameters);
-        if (targetPeerID != m_id && targetPeerID != Everybody) return;
         if (m_functions.TryGetValue(methodName.GetStableHashCode(), out RpcMethod method))
-            method.Call(m_id, new ZPackage(package.GetArray()));
+            method.Call(sender, new ZPackage(package.GetArray()));
     }
 }
