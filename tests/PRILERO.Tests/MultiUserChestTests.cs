@@ -1,6 +1,7 @@
 using PRILERO.Cleanup;
 using PRILERO.Example;
 using PRILERO.Interface;
+using PRILERO.Vendor.MultiUserChest;
 using UnityEngine;
 using Xunit;
 
@@ -112,5 +113,34 @@ public sealed class MultiUserChestTests : IDisposable
         Play("wait 1");
         Assert.Contains("Stash stored 9 Resin via MultiUserChest (arrived).", Log);
         Assert.Equal((0, 9), (Count(own, "Resin"), Count(Chest("Lumber"), "Resin")));
+    }
+
+    [Fact]
+    public void APeerThatPublishesNoFormatIsProbedAndSettledFromItsAnswer()
+    {
+        Start(Path.Combine(AppContext.BaseDirectory, "world.json"));
+        Peer(null);
+        Play("wait 1.5");
+        var (target, method, args) = sent.Single();
+        Assert.Equal((99L, "MUC_RequestItemRemove", ZDOID.None), (target, method, args.ReadZDOID()));
+        int id = args.ReadPackage().ReadInt();
+
+        // Bjorn's copy writes the older layout: it refuses the probe and hands its item back without the cheated byte.
+        var answer = new ZPackage();
+        answer.Write(id); answer.Write(false); answer.Write(0); answer.Write(false); answer.Write(true);
+        answer.Write("Wood"); answer.Write(1); answer.Write(100f); answer.Write(0); answer.Write(0); answer.Write(1); answer.Write(0);
+        answer.Write(0L); answer.Write(""); answer.Write(0); answer.Write(false); answer.Write(0);
+        ZRoutedRpc.instance.Deliver(99, "MUC_RequestItemRemoveResponse", ZDOID.None, answer);
+        Assert.Contains("PRILERO's MultiUserChest: player Bjorn (peer 99) publishes no item format; their MultiUserChest copy answered in the older format (without cheated flag)", Log);
+
+        // Moves into Bjorn's chests now go to him, written in his layout.
+        Zdo("Lumber").SetOwner(99);
+        Play("prilero cleanup", "wait 0.2");
+        (target, method, args) = sent[^1];
+        Assert.Equal((99L, "MUC_RequestItemAdd"), (target, method));
+        args.ReadZDOID();
+        ZPackage request = args.ReadPackage();
+        using (PeerFormat.For(99)) Assert.Equal(10, ItemRequest.Read(request).Item.m_stack);
+        Assert.Equal(request.Size(), request.GetPos());
     }
 }
