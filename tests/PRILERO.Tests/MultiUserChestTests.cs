@@ -143,4 +143,19 @@ public sealed class MultiUserChestTests : IDisposable
         using (PeerFormat.For(99)) Assert.Equal(10, ItemRequest.Read(request).Item.m_stack);
         Assert.Equal(request.Size(), request.GetPos());
     }
+
+    [Fact]
+    public void WithTheStandaloneModNamedTheBundledCopyStepsAsideAndMovesGoThroughTheStandaloneOne()
+    {
+        Start(Path.Combine(AppContext.BaseDirectory, "Worlds", "MultiUserChest.json"));
+        Assert.Contains("PRILERO's MultiUserChest: stepped aside for com.maxsch.valheim.MultiUserChest. In use: MultiUserChest; item format 0.6.2 (with cheated flag).", Log);
+        Assert.False(BundledCopy.Active);
+        ZDO lumber = Zdo("Lumber");
+        lumber.SetOwner(99);
+        Play("prilero cleanup", "wait 0.2");
+        Assert.Contains("other players' chests through MultiUserChest.", Log);
+        Owner(lumber);
+        Play("wait 1");
+        Assert.Contains("Cleanup moved 10 Wood via MultiUserChest (MucAdd, arrived).", Log);
+    }
 }
