@@ -4,30 +4,14 @@ using Xunit;
 
 /// <summary>Favourites mods and AzuExtendedPlayerInventory's quick slots, each named in its world and played through the start: the
 /// stash leaves their items and cells in the bags, and the stack key and the where-tooltip name the mod.</summary>
-public sealed class FavoritesTests : IDisposable
+public sealed class FavoritesTests : StartedGame
 {
-    readonly TextWriter was = System.Console.Out;
-    readonly StringWriter output = new();
-    readonly string folder = Directory.CreateTempSubdirectory("prilero-").FullName;
-    Game game;
-
-    public void Dispose()
-    {
-        game?.Stop();
-        Host.Step(Game.Frame);
-        Host.Reset();
-        System.Console.SetOut(was);
-        Directory.Delete(folder, true);
-    }
-
     /// <summary>Writes the mod's config as a player would, starts the world that names the mod and plays the lines.</summary>
-    string Play(string world, string config, string settings, params string[] lines)
+    string PlayWith(string world, string config, string settings, params string[] lines)
     {
         File.WriteAllText(Path.Combine(folder, config + ".cfg"), settings);
-        Host.Reset();
-        System.Console.SetOut(output);
-        game = Game.Start(Path.Combine(AppContext.BaseDirectory, "Worlds", world + ".json"), folder);
-        game.Run(new StringReader(string.Join("\n", lines)));
+        Start("Worlds/" + world + ".json");
+        Play(lines);
         return output.ToString();
     }
 
@@ -36,7 +20,7 @@ public sealed class FavoritesTests : IDisposable
     [Fact]
     public void ItemFavoriteFrameworkKeepsItsFavouriteItemAndCell()
     {
-        string said = Play("ItemFavoriteFramework", "MidnightsFX.ItemFavoriteFramework", "[Favorites]\nSlots = 2,2\n",
+        string said = PlayWith("ItemFavoriteFramework", "MidnightsFX.ItemFavoriteFramework", "[Favorites]\nSlots = 2,2\n",
             "key Period", "wait 2", "open Box", "hover Raspberry", "wait 0.7", "screen", "key LeftShift+Mouse2", "wait 0.5");
         Assert.Equal("Raspberry Stone SwordBronze", Kept);
         Assert.Contains("Stash keeps ItemFavoriteFramework's favorites in your inventory.", said);
@@ -47,7 +31,7 @@ public sealed class FavoritesTests : IDisposable
     [Fact]
     public void QuickStackStoreKeepsThePlayersFavouriteItemNameAndCell()
     {
-        string said = Play("QuickStackStore", "goldenrevolver.quick_stack_store", "[Player 7]\nFavoritedItems = Raspberry\nFavoritedSlots = 2,2\n",
+        string said = PlayWith("QuickStackStore", "goldenrevolver.quick_stack_store", "[Player 7]\nFavoritedItems = Raspberry\nFavoritedSlots = 2,2\n",
             "key Period", "wait 2", "open Box", "hover Stone", "key LeftShift+Mouse2", "wait 0.5");
         Assert.Equal("Raspberry Stone SwordBronze", Kept);
         Assert.Contains("Stash keeps Quick Stack Store's favorites in your inventory.", said);
@@ -57,7 +41,7 @@ public sealed class FavoritesTests : IDisposable
     [Fact]
     public void AzuExtendedPlayerInventoryKeepsItsQuickSlotItemAndFavouriteCell()
     {
-        string said = Play("AzuExtendedPlayerInventory", "Azumatt.AzuExtendedPlayerInventory", "[Player 7]\nFavoritedSlots = 2,2\n",
+        string said = PlayWith("AzuExtendedPlayerInventory", "Azumatt.AzuExtendedPlayerInventory", "[Player 7]\nFavoritedSlots = 2,2\n",
             "key Period", "wait 2", "open Box", "hover Stone", "wait 0.7", "screen");
         Assert.Equal("Raspberry Stone SwordBronze", Kept);
         Assert.Contains("Stash keeps AzuExtendedPlayerInventory's favorites in your inventory.", said);

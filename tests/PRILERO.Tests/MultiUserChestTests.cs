@@ -8,40 +8,21 @@ using Xunit;
 /// <summary>Moves into and out of chests another peer owns, through the bundled MultiUserChest copy or the standalone one,
 /// played through the start. In one process ZDO.SetOwner(99) makes a chest peer 99's; the routed RPC stand-in reaches
 /// only this session, so the test plays peer 99 by hand from the calls sent to it.</summary>
-public sealed class MultiUserChestTests : IDisposable
+public sealed class MultiUserChestTests : StartedGame
 {
-    readonly TextWriter was = System.Console.Out;
-    readonly StringWriter output = new();
-    readonly string folder = Directory.CreateTempSubdirectory("prilero-").FullName;
     readonly List<(long target, string method, ZPackage args)> sent = new();
-    Game game;
 
     string Log => output.ToString();
 
-    void Start(string world)
+    /// <summary>Starts the world, keeps the calls sent to other sessions, and gives Lumber the materials rule as a player does.</summary>
+    void StartOn(string world)
     {
-        Host.Reset();
-        System.Console.SetOut(output);
-        game = Game.Start(world, folder);
+        Start(world);
         ZRoutedRpc.instance.m_elsewhere = (target, method, args) => sent.Add((target, method, args));
-        // Lumber takes materials, set the way a player does.
         Play("open Lumber", "click PRILERO", "click " + Texts.Get("prilero_category_materials"), "close");
     }
 
-    public void Dispose()
-    {
-        game?.Stop();
-        Host.Step(Game.Frame);
-        Host.Reset();
-        System.Console.SetOut(was);
-        Directory.Delete(folder, true);
-    }
-
-    void Play(params string[] lines) => game.Run(new StringReader(string.Join("\n", lines)));
-
     ZDO Zdo(string chest) => game.Chests.First(x => x.m_name == chest).GetComponent<ZNetView>().GetZDO();
-
-    int Count(Inventory inventory, string prefab) => inventory.GetAllItems().Where(x => x.m_dropPrefab.name == prefab).Sum(x => x.m_stack);
 
     Inventory Chest(string name) => game.Chests.First(x => x.m_name == name).GetInventory();
 
@@ -71,7 +52,7 @@ public sealed class MultiUserChestTests : IDisposable
     [Fact]
     public void CleanupAndStashMoveThroughRequestsToTheOwnerAndARefusalIsRefunded()
     {
-        Start(Path.Combine(AppContext.BaseDirectory, "world.json"));
+        StartOn("world.json");
         Assert.Contains("PRILERO's MultiUserChest: active. In use: PRILERO's MultiUserChest; item format 0.6.2 (with cheated flag).", Log);
         Peer(2);
         ZDO lumber = Zdo("Lumber"), smithy = Zdo("Smithy");
@@ -118,7 +99,7 @@ public sealed class MultiUserChestTests : IDisposable
     [Fact]
     public void APeerThatPublishesNoFormatIsProbedAndSettledFromItsAnswer()
     {
-        Start(Path.Combine(AppContext.BaseDirectory, "world.json"));
+        StartOn("world.json");
         Peer(null);
         Play("wait 1.5");
         var (target, method, args) = sent.Single();
@@ -147,7 +128,7 @@ public sealed class MultiUserChestTests : IDisposable
     [Fact]
     public void WithTheStandaloneModNamedTheBundledCopyStepsAsideAndMovesGoThroughTheStandaloneOne()
     {
-        Start(Path.Combine(AppContext.BaseDirectory, "Worlds", "MultiUserChest.json"));
+        StartOn("Worlds/MultiUserChest.json");
         Assert.Contains("PRILERO's MultiUserChest: stepped aside for com.maxsch.valheim.MultiUserChest. In use: MultiUserChest; item format 0.6.2 (with cheated flag).", Log);
         Assert.False(BundledCopy.Active);
         ZDO lumber = Zdo("Lumber");
