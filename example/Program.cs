@@ -201,6 +201,10 @@ public sealed class Game
             case "screen":
                 Screen();
                 break;
+            case "drop":
+                ItemDrop.ItemData held = player.GetInventory().GetAllItems().FirstOrDefault(x => string.Equals(x.m_dropPrefab.name, rest, StringComparison.OrdinalIgnoreCase));
+                if (held == null || !player.DropItem(player.GetInventory(), held, held.m_stack)) Say("no \"" + rest + "\" to drop");
+                break;
             case "inv":
                 Print(rest.Length == 0 ? "inventory of " + player.GetPlayerName() : rest, rest.Length == 0 ? player.GetInventory() : Chest(rest)?.GetInventory());
                 break;

@@ -17,6 +17,15 @@ public class Humanoid : Character
     protected virtual void Awake() => m_inventory = new Inventory("Inventory", null, 8, 4);
 
     public Inventory GetInventory() => m_inventory;
+
+    /// <summary>Drops amount units of the item from the inventory on the ground in front of the character.</summary>
+    public bool DropItem(Inventory inventory, ItemDrop.ItemData item, int amount)
+    {
+        if (amount < 1 || !inventory.ContainsItem(item)) return false;
+        amount = Math.Min(amount, item.m_stack);
+        ItemDrop.DropItem(item, amount, transform.position + transform.forward, Quaternion.identity);
+        return inventory.RemoveItem(item, amount);
+    }
 }
 
 /// <summary>A player; the first one to wake is the local player. Its ZNetView holds its ZDO.</summary>

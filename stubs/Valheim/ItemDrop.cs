@@ -9,6 +9,16 @@ public class ItemDrop : MonoBehaviour
 {
     public ItemData m_itemData = new();
 
+    /// <summary>Puts amount units of the item on the ground at the position: a copy of its prefab holding them.</summary>
+    public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
+    {
+        ItemDrop drop = Instantiate(item.m_dropPrefab, position, rotation).GetComponent<ItemDrop>();
+        drop.m_itemData = item.Clone();
+        drop.m_itemData.m_stack = amount;
+        drop.m_itemData.m_equipped = false;
+        return drop;
+    }
+
     [Serializable]
     public class ItemData
     {
