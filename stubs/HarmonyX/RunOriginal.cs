@@ -53,7 +53,7 @@ namespace HarmonyLib
                     assembly.SetCustomAttribute(new CustomAttributeBuilder(
                         typeof(System.Runtime.CompilerServices.IgnoresAccessChecksToAttribute).GetConstructor([typeof(string)])!, [target]));
                 ParameterInfo[] parameters = prefix.GetParameters();
-                TypeBuilder type = module.DefineType($"{prefix.DeclaringType?.FullName}_{prefix.Name}_{wrappers.Count}",
+                TypeBuilder type = module.DefineType($"{prefix.DeclaringType?.FullName?.Replace('+', '.')}_{prefix.Name}_{wrappers.Count}",
                     TypeAttributes.Public | TypeAttributes.Abstract | TypeAttributes.Sealed);
                 MethodBuilder method = type.DefineMethod(prefix.Name, MethodAttributes.Public | MethodAttributes.Static, typeof(bool),
                     parameters.Select(p => Takes(p) ? typeof(bool) : p.ParameterType).ToArray());
