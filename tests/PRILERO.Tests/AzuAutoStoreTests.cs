@@ -9,21 +9,12 @@ using Xunit;
 
 /// <summary>AzuAutoStore's stand-in loaded by the start (world Worlds/AzuAutoStore.json) with PRILERO's chest rules, and
 /// HarmonyX's ref bool __runOriginal that the integration's AddItem backstop takes.</summary>
-public sealed class AzuAutoStoreTests : IDisposable
+public sealed class AzuAutoStoreTests : StartedGame
 {
-    readonly TextWriter was = System.Console.Out;
-    readonly StringWriter output = new();
-    readonly string folder = Directory.CreateTempSubdirectory("prilero-").FullName;
-    Game game;
-
-    public void Dispose()
+    public override void Dispose()
     {
-        game?.Stop();
-        Host.Step(Game.Frame);
-        Host.Reset();
+        base.Dispose();
         if (game != null) Forget();
-        System.Console.SetOut(was);
-        Directory.Delete(folder, true);
     }
 
     /// <summary>A game process loads AzuAutoStore once, and the tests start several games in one process: what the
@@ -40,24 +31,13 @@ public sealed class AzuAutoStoreTests : IDisposable
             typeof(CleanupTriggers).GetField(key, all).SetValue(null, null);
     }
 
-    string Play(params string[] lines)
-    {
-        int from = output.GetStringBuilder().Length;
-        game.Run(new StringReader(string.Join("\n", lines)));
-        return output.GetStringBuilder().ToString(from, output.GetStringBuilder().Length - from);
-    }
-
-    int Count(string chest, string prefab) =>
-        game.Chests.First(x => x.m_name == chest).GetInventory().GetAllItems().Where(x => x.m_dropPrefab.name == prefab).Sum(x => x.m_stack);
+    int Count(string chest, string prefab) => Count(game.Chests.First(x => x.m_name == chest).GetInventory(), prefab);
 
     [Fact]
     public void AzuAutoStoreFollowsChestRulesAndItsExclusions()
     {
-        Host.Reset();
-        System.Console.SetOut(output);
-        Directory.CreateDirectory(folder);
         File.WriteAllText(Path.Combine(folder, "Azumatt.AzuAutoStore.yml"), "Lumber:\n  exclude:\n    - Resin\n");
-        game = Game.Start(Path.Combine(AppContext.BaseDirectory, "Worlds", "AzuAutoStore.json"), folder);
+        Start("Worlds/AzuAutoStore.json");
         Assert.Contains("PRILERO/AzuAutoStore 3.0.0 integrated chest rules active.", output.ToString());
         Assert.DoesNotContain("changed in ways PRILERO does not recognise", output.ToString());
         Play("open Lumber", "click PRILERO", "click Materials", "close", "open Pantry", "click Food", "close", "wait 1");

@@ -19,7 +19,7 @@ public abstract class StartedGame : IDisposable
 
     protected void Start(string world) => game = Game.Start(Path.Combine(AppContext.BaseDirectory, world), folder);
 
-    public void Dispose()
+    public virtual void Dispose()
     {
         game?.Stop();
         Host.Step(Game.Frame);
