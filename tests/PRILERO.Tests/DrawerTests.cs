@@ -15,6 +15,8 @@ public sealed class DrawerTests : StartedGame
     {
         Inventory drawer = game.Chests.First(x => x.m_name == "Stone drawer").GetInventory();
         Assert.Contains("RossItemDrawers found; reserved-drawer filling needs the AzuAutoStore integration", output.ToString());
+        // With mkz's drawers loaded too, the bundled MultiUserChest copy also patches its drawer compatibility and stays active.
+        Assert.Contains("PRILERO's MultiUserChest: active.", output.ToString());
         // The drawer is the only chest holding Stone, yet the stash key leaves the player's Stone in the bag.
         Assert.Contains("Nothing to stash nearby.", Play("key Period", "wait 2"));
         Assert.Equal((20, 10), (Count(game.Player.GetInventory(), "Stone"), Count(drawer, "Stone")));
