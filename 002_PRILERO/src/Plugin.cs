@@ -478,7 +478,5 @@ public sealed class Plugin : BaseUnityPlugin
         Templates?.Dispose();
         harmony?.UnpatchSelf();
         BundledCopy.Deactivate();
-        // A later game in the same process records its own base game.
-        ItemOrigins.Forget();
     }
 }

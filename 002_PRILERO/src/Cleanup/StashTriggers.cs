@@ -12,8 +12,9 @@ namespace PRILERO.Cleanup
     {
         internal static void Poll(PluginSettings settings, StashRunner runner)
         {
-            // A disabled runner still takes the keys, so its refusal says that AzuAutoStore stashes.
-            if (!Player.m_localPlayer)
+            // Enabled is checked first so a disabled runner ignores keys even with a player
+            // present.
+            if (!StashRunner.Enabled || !Player.m_localPlayer)
                 return;
 
             // Keys typed into a chat message, the console or a text field must not trigger a sort.

@@ -98,9 +98,9 @@ namespace PRILERO.Integrations
         internal static void Initialize(ManualLogSource logger)
         {
             log = logger;
-            // Each call binds afresh: a game started again in one process may load other mods.
+            // Later calls only replace the logger; binding happens once.
+            if (installed != null) return;
             installed = new List<Reader>();
-            Broken.Clear();
             foreach (Reader reader in Readers.Where(x => x.Installed))
             {
                 string problem;

@@ -23,12 +23,10 @@ namespace PRILERO.Integrations
         internal const string BaseAdapter = "base-game";
 
         /// <summary>
-        /// Set once from the first non-empty list; reset only by Forget, when the plug-in is destroyed.
+        /// Set once from the first non-empty list and never reset.
         /// </summary>
         private static HashSet<string> baseGame;
         private static string noteFailure;
-
-        internal static void Forget() { baseGame = null; noteFailure = null; }
 
         /// <summary>
         /// 800 is Harmony's first priority, so this runs ahead of lower-priority prefixes that may

@@ -17,7 +17,7 @@ namespace PRILERO.Integrations;
 
 /// <summary>
 /// Guard states: Unchecked until the first Acted call binds; then Active, or Off or Absent, which
-/// are final until the plug-in starts again.
+/// are final.
 /// </summary>
 internal static class ZenSignSearchGuard {
   internal const string ZenSignGuid = "ZenDragon.ZenSign";
@@ -29,8 +29,7 @@ internal static class ZenSignSearchGuard {
   private static ManualLogSource log;
   private static readonly ClickConsume Consume = new();
 
-  // Each plug-in start probes afresh: a game started again in one process may load other mods.
-  internal static void Initialize(ManualLogSource logger) { log = logger; state = GuardState.Unchecked; }
+  internal static void Initialize(ManualLogSource logger) => log = logger;
 
   /// <summary>
   /// For example: "Active (SomeButton, key F)"; other states print only their name.
