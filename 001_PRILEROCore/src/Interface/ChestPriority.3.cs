@@ -10,7 +10,7 @@ namespace PRILERO.Core.Interface;
 ///
 /// Pure: shared by every place that shows a priority, so they can never
 /// contradict one another.</summary>
-public static class ChestPriority
+public static partial class ChestPriority
 {
     /// <summary>Written as 1, stored as rank 4.</summary>
     public const int Highest = 1;
