@@ -181,7 +181,7 @@ public static class FilterChoices
                 .Where(x => !offered.Contains(x, StringComparer.Ordinal) &&
                             !(applies && dimension == "crafter"))
                 .ToArray();
-            if (dimension == "crafter")
+            if (dimension == "crafter" && applies)
             {
                 // A saved crafter missing from the offered list stays pickable.
                 foreach (var kept in stored)
