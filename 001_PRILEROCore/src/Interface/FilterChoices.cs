@@ -131,7 +131,7 @@ namespace PRILERO.Core.Interface
                 // Saved values no longer offered, put back so they can be
                 // removed; an applying crafter list takes them in anyway.
                 var stale = kept.Where(x => offered.IndexOf(x) < 0 && (!applies || dimension != "crafter")).ToArray();
-                if (dimension == "crafter") foreach (var person in kept) if (offered.IndexOf(person) < 0) offered.Add(person);
+                if (dimension == "crafter" && applies) foreach (var person in kept) if (offered.IndexOf(person) < 0) offered.Add(person);
                 // A dimension offering no choice is still listed while something is saved, so the
                 // saved values can be removed.
                 if (applies || kept.Count > 0)
