@@ -91,9 +91,9 @@ public static class ItemGrid
             // Section order of precedence: present here, then a mark that disagrees with the rule,
             // then taken by the rule, then the rest.
             var section = spot.Contains(option.Prefab) ? GridSection.Found : mark != GridMark.None && !matches ? GridSection.Marked : matches ? GridSection.Everything : GridSection.Also;
-            // With a query every section is filtered by it; without one, Found rows are dropped,
+            // With a query every section is filtered by it; without one, Also rows are dropped,
             // so they show only when searched for.
-            if (text.Length != 0 ? !Matches(option, text) : section == GridSection.Found) continue;
+            if (text.Length != 0 ? !Matches(option, text) : section == GridSection.Also) continue;
             // Uncatalogued items show only when they are found here or marked.
             if (!option.Listed && (section == GridSection.Also || section == GridSection.Everything)) continue;
             // A row is ticked when marked Always, or unmarked and taken by its categories; Never
