@@ -62,8 +62,15 @@ namespace PRILERO.Core.Templates
             // Each character takes at least one UTF-8 byte, so a string longer than the limit is
             // over it without counting bytes. The message rounds down: a limit of 70000 reads as
             // 68 KiB.
-            if (text.Length > limit || Utf8.GetByteCount(text) > limit)
-                return Bad($"the list is over {limit / 1024} KiB");
+            try
+            {
+                if (text.Length > limit || Utf8.GetByteCount(text) > limit)
+                    return Bad($"the list is over {limit / 1024} KiB");
+            }
+            catch (EncoderFallbackException e)
+            {
+                return Bad(e.Message);
+            }
 
             XElement root;
             int version;
