@@ -402,8 +402,8 @@ public static class CleanupPlanner
                 row,
                 CleanupGate.Usable,
                 source.LocallyOwned
-                    ? CleanupRoute.LocalSource
-                    : CleanupRoute.LocalTarget,
+                    ? CleanupRoute.MucAdd
+                    : CleanupRoute.MucRemove,
                 Blocked: null));
         }
     }
