@@ -70,9 +70,9 @@ namespace PRILERO.Core.Transfers
                 // Worked example: with baseline 5, observed 12 and claimed 10, arrived is 7. The
                 // entry stays open until the count reaches 15 or the deadline passes.
                 var arrived = observed == null ? 0 : Math.Max(0, observed.Value - entry.Baseline);
-                // A null count finishes the entry with zero arrived, so every part is reported
-                // unconfirmed. The negated comparison also ends observation when `now` is NaN.
-                if (observed == null || arrived >= entry.Claimed || !(now < entry.Deadline))
+                // A null count credits nothing and leaves the entry open until the deadline.
+                // The negated comparison also ends observation when `now` is NaN.
+                if (arrived >= entry.Claimed || !(now < entry.Deadline))
                 {
                     // The cap keeps same-prefab items arriving from elsewhere from being credited
                     // beyond the claim.
