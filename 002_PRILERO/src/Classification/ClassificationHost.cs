@@ -29,7 +29,7 @@ namespace PRILERO.Classification
         {
             // Compares against the inputs observed by Update, so a caller never receives a result
             // computed for an older policy, catalog or sources object.
-            get { return InputsAreCurrent() ? cache.Current : null; }
+            get { return InputsAreCurrent() && (!requireSources || sources != null) ? cache.Current : null; }
         }
 
         internal long Revision
@@ -120,7 +120,7 @@ namespace PRILERO.Classification
             // still counts as changed.
             return policy.PolicyReady && lastPolicy != null && lastCatalog != null
                 && policy.Effective == lastPolicy && getCatalog() == lastCatalog
-                && (getSources == null || getSources() == sources) && (!requireSources || sources != null);
+                && (getSources == null || getSources() == sources);
         }
 
         internal void Update()
@@ -139,7 +139,7 @@ namespace PRILERO.Classification
             // Any missing precondition clears the inputs but still ticks, letting the cache settle
             // or cancel in-flight work.
             if (!policy.PolicyReady || policy.Mode == PolicyMode.Offline || catalog == null
-                || (requireSources && sources == null))
+                || (requireSources && getSources != null && sources == null))
             {
                 cache.SetInputs(null, null, null);
                 cache.Tick();
