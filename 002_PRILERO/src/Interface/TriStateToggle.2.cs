@@ -52,9 +52,9 @@ internal sealed class TriStateToggle
 
    private void Show()
    {
-      // Only the cleared state ticks the box; partial and off both leave it off, and partial shows
+      // Only the set state ticks the box; partial and cleared both leave it off, and partial shows
       // its own square instead.
-      toggle.SetIsOnWithoutNotify(state == CheckboxState.Cleared);
+      toggle.SetIsOnWithoutNotify(state != CheckboxState.Cleared && state != CheckboxState.Partial);
       if (toggle.graphic)
          toggle.graphic.color = inherited
             ? new Color(mark.r, mark.g, mark.b, mark.a * 0.45f) : mark;
