@@ -1,6 +1,5 @@
 using HarmonyLib;
 using System;
-using System.Collections.Generic;
 using System.Reflection;
 using System.Reflection.Emit;
 
@@ -16,8 +15,7 @@ namespace PRILERO.Vendor.MultiUserChest
 
         public static CodeMatcher AddLabel(this CodeMatcher codeMatcher, out Label label)
         {
-            label = new Label();
-            codeMatcher.AddLabels(new List<Label>() { label });
+            codeMatcher.CreateLabel(out label);
             return codeMatcher;
         }
 
