@@ -21,16 +21,4 @@ namespace PRILERO.Vendor.MultiUserChest
         /// <summary>Another peer holds the chest, so moves into and out of it go to that peer as requests.</summary>
         public bool Remote => view && view.IsValid() && !view.IsOwner() && Owner != 0L;
     }
-
-    internal static class ConditionalWeakTableExtensions
-    {
-        /// <summary>Adds the value made for the key unless the key is already there.</summary>
-        public static bool TryAdd<TKey, TValue>(this System.Runtime.CompilerServices.ConditionalWeakTable<TKey, TValue> table,
-            TKey key, System.Func<TKey, TValue> create) where TKey : class where TValue : class
-        {
-            if (table.TryGetValue(key, out _)) return false;
-            table.Add(key, create(key));
-            return true;
-        }
-    }
 }

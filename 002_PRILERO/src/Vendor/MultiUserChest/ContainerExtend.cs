@@ -18,7 +18,7 @@ namespace PRILERO.Vendor.MultiUserChest
             if (!TryGetComponent<Container>(out Container container)) return;
             inventory = container.GetInventory();
             if (inventory == null) return;
-            Containers.TryAdd(inventory, _ => new ContainerInventoryOwner(container));
+            Containers.GetValue(inventory, _ => new ContainerInventoryOwner(container));
         }
 
         private void OnDestroy()
