@@ -15,8 +15,7 @@ namespace PRILERO.Vendor.MultiUserChest {
     }
 
     public static CodeMatcher AddLabel(this CodeMatcher codeMatcher, out Label label) {
-      label = new Label();
-      codeMatcher.AddLabels(new[] {label});
+      codeMatcher.CreateLabel(out label);
 
       return codeMatcher;
     }
