@@ -34,6 +34,16 @@ public class PanelTests
     }
 
     [Fact]
+    public void ASavedCrafterNoItemCarriesIsOfferedOnceSoItCanBeRemoved()
+    {
+        var saved = new Dictionary<string, IReadOnlyList<string>> { ["crafter"] = ["other:7:Bob"] };
+        var choices = FilterChoices.Compute([], [], (_, _) => false, saved, ["mine:1:Ann"]);
+        var crafter = Assert.Single(choices, x => x.Dimension == "crafter");
+        Assert.Equal(["other:7:Bob"], crafter.Values);
+        Assert.False(crafter.Applies);
+    }
+
+    [Fact]
     public void KeysReadAsThePlayerSeesThem()
     {
         Assert.Equal("Ctrl + .", Say(KeyNames.Format("Period", ["LeftControl", "RightControl", "None"]), Texts));
