@@ -116,6 +116,16 @@ public class TransfersTests
     }
 
     [Fact]
+    public void StoreKeyWatchWaitsThroughAnUnreadableCountForTheArrival()
+    {
+        var watch = new StoreKeyWatch();
+        watch.Stored("wood chest", "Wood", 10, 5, false, Guid.NewGuid(), 0);
+        Assert.False(watch.Observe(1, (_, _) => null));
+        Assert.True(watch.Observe(2, (_, _) => 15));
+        Assert.Equal((10, 0), (watch.Report.MovedUnits, watch.Report.Unconfirmed));
+    }
+
+    [Fact]
     public void PolicyEnvelopeRoundTripsAndRefusesAStaleEdit()
     {
         var stored = ContainerPolicyEnvelope.Serialize(3, Rules(["materials.metal"], always: ["Stone"]));
