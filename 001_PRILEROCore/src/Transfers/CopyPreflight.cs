@@ -90,7 +90,7 @@ public static class NativeTransferInventoryCodec
         if (count > width * height) throw new InvalidDataException("Unsupported native item count.");
         var cells = new HashSet<int>();
         var rows = new List<(int Identifier, int Stack, int Quality, int Variant)>(count);
-        var slices = new List<(int Start, int End, int X, int Y, int Stack, int Matrix)>(count);
+        var slices = new List<(int Start, int End, int X, int Y, int Stack, int StackOffset)>(count);
         for (int n = 0; n < count; n++)
         {
             int itemStart = c.Offset;
@@ -106,17 +106,17 @@ public static class NativeTransferInventoryCodec
             byte flags = c.Byte();
             // Each optional field is present only when its flag bit is set; absent fields take
             // defaults of stack 1, quality 1, variant 0.
-            int stack = (flags & 4) == 0 ? 1 : c.UShort();
+            int quality = (flags & 4) == 0 ? 1 : c.UShort();
             // Records where the two-byte field under flag 8 starts, so it can be left out of the
             // identity bytes.
-            int crafterOffset = (flags & 8) == 0 ? -1 : c.Offset;
-            int quality = (flags & 8) == 0 ? 1 : c.UShort();
+            int stackOffset = (flags & 8) == 0 ? -1 : c.Offset;
+            int stack = (flags & 8) == 0 ? 1 : c.UShort();
             int variant = (flags & 16) == 0 ? 0 : c.Int();
             if (stack < 1 || quality < 1 || variant < 0)
                 throw new InvalidDataException("Invalid native item scalar.");
             // A flag may be set only for a non-default value, so each item has exactly one
             // encoding.
-            if (((flags & 4) != 0 && stack == 1) || ((flags & 8) != 0 && quality == 1) ||
+            if (((flags & 4) != 0 && quality == 1) || ((flags & 8) != 0 && stack == 1) ||
                 ((flags & 16) != 0 && variant == 0))
                 throw new InvalidDataException("Noncanonical native scalar flags.");
             if ((flags & 32) != 0)
@@ -143,8 +143,8 @@ public static class NativeTransferInventoryCodec
             }
             // Only bit 0 of the final byte is allowed.
             if ((c.Byte() & ~1) != 0) throw new InvalidDataException("Unknown native cheat flags.");
-            rows.Add((identifier, quality, stack, variant));
-            slices.Add((itemStart, c.Offset, x, y, quality, crafterOffset));
+            rows.Add((identifier, stack, quality, variant));
+            slices.Add((itemStart, c.Offset, x, y, stack, stackOffset));
         }
         // Without requireEnd, the bytes after the last item are left for the caller.
         if (requireEnd && c.Offset != payload.Length)
@@ -171,7 +171,7 @@ public static class NativeTransferInventoryCodec
                     // Offsets 4 and 5 within an item are x and y, so identity ignores which cell
                     // it sits in.
                     if (r == 4 || r == 5) continue;
-                    if (s.Matrix >= 0 && (i == s.Matrix || i == s.Matrix + 1)) continue;
+                    if (s.StackOffset >= 0 && (i == s.StackOffset || i == s.StackOffset + 1)) continue;
                     // Offset 7 is the flags byte; bit 8 is cleared to match dropping the field at
                     // that offset.
                     identity.Add(r == 7 ? unchecked((byte)(payload[i] & ~8)) : payload[i]);

@@ -30,7 +30,7 @@ namespace PRILERO.Core.Transfers {
    var c=new Cursor(payload,start,(int)Math.Min((long)payload.Length,start+(long)MaximumBytes));if(c.Int()!=110)throw new InvalidDataException("Unknown native inventory format.");
    // There can be no more items than cells; duplicate cells are rejected further on.
    int count=c.UShort();if(count>width*height)throw new InvalidDataException("Unsupported native item count.");
-   var used=new HashSet<int>();var prefabs=new List<(int Id,int Count,int Hit,int Variant)>(count);var spans=new List<(int Start,int Json,int X,int Y,int Count,int Quality)>(count);
+   var used=new HashSet<int>();var prefabs=new List<(int Id,int Stack,int Quality,int Variant)>(count);var spans=new List<(int Start,int End,int X,int Y,int Stack,int StackOffset)>(count);
    for(int i=0;i<count;i++){
     // Rejects values that would not survive a float round trip through a scale of 0.01 and back,
     // so re-saving cannot alter them.
@@ -38,33 +38,31 @@ namespace PRILERO.Core.Transfers {
     if(item<0||durability>int.MaxValue||(int)durability!=item)throw new InvalidDataException("Native durability would normalize.");
     byte x=c.Byte(),y=c.Byte(),equipped=c.Byte();
     if(x>=width||y>=height||!used.Add(y*width+x))throw new InvalidDataException("Invalid or duplicate native item cell.");
-    // quality keeps the offset of the two quality bytes, or -1 when they are absent; it is used
+    // stackOffset keeps the offset of the two stack bytes, or -1 when they are absent; it is used
     // later to drop them from the identity bytes.
-    byte flags=c.Byte();int count0=(flags&4)==0?1:c.UShort();int quality=(flags&8)==0?-1:c.Offset;
-    int qualityCount=(flags&8)==0?1:c.UShort();int variant=(flags&16)==0?0:c.Int();
-    if(count0<1||qualityCount<1||variant<0)throw new InvalidDataException("Invalid native item scalar.");
+    byte flags=c.Byte();int quality=(flags&4)==0?1:c.UShort();int stackOffset=(flags&8)==0?-1:c.Offset;
+    int stack=(flags&8)==0?1:c.UShort();int variant=(flags&16)==0?0:c.Int();
+    if(quality<1||stack<1||variant<0)throw new InvalidDataException("Invalid native item scalar.");
     // An optional field that is present must differ from its default, so each inventory has only
     // one accepted encoding.
-    if((((flags&4)!=0&&count0==1)||((flags&8)!=0&&qualityCount==1)||((flags&16)!=0&&variant==0)))throw new InvalidDataException("Noncanonical native scalar flags.");
+    if((((flags&4)!=0&&quality==1)||((flags&8)!=0&&stack==1)||((flags&16)!=0&&variant==0)))throw new InvalidDataException("Noncanonical native scalar flags.");
     if((flags&32)!=0){if(c.Long()==0)throw new InvalidDataException("Noncanonical native crafter flag.");c.Text(16*1024,false);}
     if((flags&64)==0)throw new InvalidDataException("Native item lacks prefab identity.");
     int id=c.Int();if(id==0)throw new InvalidDataException("Native item has no registered identity.");
     if((flags&128)!=0){int n=c.NumItems();if(n<1||n>2048)throw new InvalidDataException("Unsupported native metadata count.");var keys=new HashSet<string>(StringComparer.Ordinal);
      for(int j=0;j<n;j++){if(!keys.Add(c.Text(16*1024,true)))throw new InvalidDataException("Duplicate native metadata key.");c.Text(64*1024,false);}}
     if((c.Byte()&~1)!=0)throw new InvalidDataException("Unknown native cheat flags.");
-    // Tuple slots are repurposed: Count holds the quality value and Hit holds the stack count,
-    // matching their checks against MaximumStack and MaximumQuality.
-    prefabs.Add((id,qualityCount,count0,variant));spans.Add((rawStart,c.Offset,x,y,qualityCount,quality));
+    prefabs.Add((id,stack,quality,variant));spans.Add((rawStart,c.Offset,x,y,stack,stackOffset));
    }
    // Prefab limits are checked only after every record has parsed, so structural errors are
    // reported first.
    if(requireEnd&&c.Offset!=payload.Length)throw new InvalidDataException("Trailing native inventory data.");
    foreach(var item in prefabs){var limits=currentPrefab(item.Id);
-    if(limits==null||limits.MaximumStack<1||limits.MaximumStack>ushort.MaxValue||limits.MaximumQuality<1||limits.MaximumQuality>ushort.MaxValue||limits.Variants<0||item.Count>limits.MaximumStack||item.Hit>limits.MaximumQuality||(item.Variant!=0&&item.Variant>=limits.Variants))
+    if(limits==null||limits.MaximumStack<1||limits.MaximumStack>ushort.MaxValue||limits.MaximumQuality<1||limits.MaximumQuality>ushort.MaxValue||limits.Variants<0||item.Stack>limits.MaximumStack||item.Quality>limits.MaximumQuality||(item.Variant!=0&&item.Variant>=limits.Variants))
      throw new InvalidDataException("Native item is not supported by its current registered prefab.");}
-    // Identity bytes omit record offsets 4–5, the quality bytes, and bit 8 of offset 7, so records
+    // Identity bytes omit record offsets 4–5, the stack bytes, and bit 8 of offset 7, so records
     // differing only in those fields compare as the same identity.
-    if(decoded!=null)foreach(var item in spans){var bytes=new List<byte>(item.Json-item.Start);for(int i=item.Start;i<item.Json;i++){int r=i-item.Start;if(r==4||r==5||(item.Quality>=0&&(i==item.Quality||i==item.Quality+1)))continue;bytes.Add(r==7?(byte)(payload[i]&~8):payload[i]);}decoded.Add(new NativeTransferRecord(item.X,item.Y,item.Count,bytes.ToArray()));}
+    if(decoded!=null)foreach(var item in spans){var bytes=new List<byte>(item.End-item.Start);for(int i=item.Start;i<item.End;i++){int r=i-item.Start;if(r==4||r==5||(item.StackOffset>=0&&(i==item.StackOffset||i==item.StackOffset+1)))continue;bytes.Add(r==7?(byte)(payload[i]&~8):payload[i]);}decoded.Add(new NativeTransferRecord(item.X,item.Y,item.Stack,bytes.ToArray()));}
     return c.Offset-start;
   }
   private sealed class Cursor { private static readonly UTF8Encoding Utf8=new UTF8Encoding(false,true);private readonly byte[] bytes;private int offset;private readonly int end;
