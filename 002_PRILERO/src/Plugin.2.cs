@@ -61,7 +61,7 @@ namespace PRILERO
         private readonly PeerIdentityGate peerGate = new PeerIdentityGate();
         private LoadedCatalogHost catalog;
         // One pure evidence source for stock, configured sources, and explicit
-        // prefab assignments (D033, V5-N12).
+        // prefab assignments.
         private PRILERO.Classification.ClassificationHost classification;
         private LoadedSourceHost sources;
         private AssignmentHost assignments;
@@ -91,7 +91,7 @@ namespace PRILERO
             Highlight = new ChestHighlight(Logger);
             ruleControls = new RuleControls(settings.ShowRuleControls, settings.ShowResultPanel,
                 settings.RulePanelOffsetX, settings.RulePanelOffsetY, Cleanup, Stash, Results, Highlight, Logger);
-            // Checked at startup (V8-N4, D056): a ServerSync reshaping the
+            // Checked at startup: a ServerSync reshaping the
             // publication call must stop PRILERO before publication runs, not
             // at a later settings save.
             var broadcast = AccessTools.DeclaredMethod(typeof(ConfigSync), "Broadcast", new[] { typeof(long), typeof(ConfigEntryBase[]) });
@@ -257,7 +257,7 @@ namespace PRILERO
             // A new server peer restarts every evidence session and drops back to ClientPending,
             // so nothing learned from an earlier association carries over.
             catalog.BeginSession(true);
-            // Client never enumerates locally before policy (V8-N10).
+            // Client never enumerates locally before policy.
             classification.BeginSession(true);
             sources.BeginSession(true);
             assignments.BeginSession(true);
@@ -277,7 +277,7 @@ namespace PRILERO
                 Logger.LogInfo("Server has PRILERO: its category settings already arrived.");
                 return;
             }
-            // The sanctioned peer-info wait (D045): the visible packet is
+            // The sanctioned peer-info wait: the visible packet is
             // meaningful only when its shape matches, and its absence never
             // decides anything -- ServerSync's own state does.
             if (policy.State.Mode != PolicyMode.ClientPending) return;
@@ -480,7 +480,7 @@ namespace PRILERO
 
 
     // On a client, a routed transfer is processed only when it arrives from
-    // the current server's authenticated peer connection (V8-N8).
+    // the current server's authenticated peer connection.
     [HarmonyPatch(typeof(ConfigSync), "RPC_FromOtherClientConfigSync")]
     static class ServerPolicyRoutedGuard
     {

@@ -92,7 +92,7 @@ namespace PRILERO.Cleanup
                 return Say("Cleanup is unavailable: " + NativeInventoryProbe.Status + ".");
             // Checked before anything is gathered: reading the other mod's
             // exclusions means reading its objects. Cleanup moves into chests,
-            // so it cannot run when those exclusions cannot be read (D092) —
+            // so it cannot run when those exclusions cannot be read —
             // the chest rules and AzuAutoStore's own work are untouched.
             if (AzuExclusions.State == AzuExclusionState.Unavailable)
                 return Say(AzuUnreadable);
@@ -118,7 +118,7 @@ namespace PRILERO.Cleanup
             if (plan.CategoriesPending)
             {
                 // A category's members changed during planning: these answers
-                // are not the ones the server judged by (D068). Nothing moves.
+                // are not the ones the server judged by. Nothing moves.
                 run.Adapter.Dispose();
                 return Say("PRILERO categories are still loading. Try cleanup again shortly.");
             }
@@ -238,7 +238,7 @@ namespace PRILERO.Cleanup
                             foreach (var captured in chest.Inventory.Stacks) holders[captured.Handle] = holder;
                         }
                     }
-                    // Unreadable = card-less facets only (D070): the planner
+                    // Unreadable = card-less facets only: the planner
                     // decides nothing by the rules for that stack.
                     IReadOnlyList<FacetEvidence> read = holders.TryGetValue(stack.Handle, out var inventory)
                             && adapter.TryItem(inventory, stack.Handle, out var live)
@@ -251,7 +251,7 @@ namespace PRILERO.Cleanup
 
         internal static Container[] Scene() => ContainerRegistry.Scene();
 
-        // The shared chest-name function (review S2): "this chest" for the open
+        // The shared chest-name function: "this chest" for the open
         // container, otherwise localised name + rounded distance. The same
         // callback backs the mover's live message and the settled done-line, so
         // the two surfaces never disagree or go stale.
@@ -371,7 +371,7 @@ namespace PRILERO.Cleanup
             { run.Report.Unconfirm(true, move.Identity.Prefab); Log(move, "the MultiUserChest request threw " + Cause(e) + "; result unconfirmed"); return; }
             // A direct change is an ownership failure even if quantities match;
             // a changed carrier with no matching item signature is not this
-            // request and cannot be observed or corrected (D041).
+            // request and cannot be observed or corrected.
             if (move.Route == CleanupRoute.DestinationOwned)
             {
                 // When the destination is someone else's, the source is local, so a successful
@@ -517,7 +517,7 @@ namespace PRILERO.Cleanup
             return text;
         }
 
-        // Per-key repeat cap (D084): the first LogRepeats occurrences of a
+        // Per-key repeat cap: the first LogRepeats occurrences of a
         // repeating condition are logged (the last followed by a notice that
         // further occurrences are not), later ones are not; the key set is
         // capped at 1024 distinct keys so many chests or items cannot grow it.
@@ -535,7 +535,7 @@ namespace PRILERO.Cleanup
             return count == LogRepeats ? " Further repeats of this are not logged until the game restarts." : "";
         }
 
-        // D094: shared item-name formatting — the game's own name (the token
+        // Shared item-name formatting — the game's own name (the token
         // resolved against the in-game items, or the prefab identity), never a
         // hardcoded name — behind both log lines.
         internal static string Localize(string token) => Localization.instance == null || string.IsNullOrEmpty(token) ? token : Localization.instance.Localize(token);

@@ -323,7 +323,7 @@ namespace PRILERO.Cleanup
             return new CleanupInput(plugin.RuleTaxonomy, answers, chests, plugin.CategoryMemberCount, mucAvailable, agreesItem, held, facetsOf, UiCost.Timer("cleanup plan "), sourceTakes, plugin.CategoriesWait, settings.EffectiveMaximumChests, endpoints);
         }
 
-        /// <summary>One chest's name as the player gets it: its authored name and its place, the place as one run's chests share it (D071).</summary>
+        /// <summary>One chest's name as the player gets it: its authored name and its place, the place as one run's chests share it.</summary>
         internal static Func<string, ChestName> ChestNamer(Player player, Container open, IReadOnlyDictionary<string, Container> chests)
         {
             var last = player.transform.position;
@@ -609,7 +609,7 @@ namespace PRILERO.Cleanup
         }
 
         /// <summary>
-        /// How the native name-only reader registers a stack's item, or null when it does not (D055): only the session's own <c>ObjectDB.GetItemPrefab</c> match for a catalogued prefab declares the transformless assumption.
+        /// How the native name-only reader registers a stack's item, or null when it does not: only the session's own <c>ObjectDB.GetItemPrefab</c> match for a catalogued prefab declares the transformless assumption.
         /// </summary>
         internal static string Registration(ItemDrop.ItemData item)
         {
@@ -622,7 +622,7 @@ namespace PRILERO.Cleanup
             return "catalog:" + prefab.name;
         }
 
-        /// <summary>Owner and owner revision as the guarded writes see them now, for the move's device-owner recheck (D039).</summary>
+        /// <summary>Owner and owner revision as the guarded writes see them now, for the move's device-owner recheck.</summary>
         internal static (long owner, ushort revision) Owner(Container container)
         {
             var z = ChestRuleStore.View(container).GetZDO();

@@ -13,7 +13,7 @@ using PRILERO.Transfers;
 namespace PRILERO.Integrations;
 
 /// <summary>
-/// D070: AzuAutoStore's store key follows PRILERO chest order.
+/// AzuAutoStore's store key follows PRILERO chest order.
 ///
 /// AzuAutoStore's members are read by reflection and checked against the shapes
 /// PRILERO expects; any mismatch leaves AzuAutoStore in charge of its own order.
@@ -22,7 +22,7 @@ namespace PRILERO.Integrations;
 /// rules, in each item's PRILERO order, before AzuAutoStore's own pass over the
 /// nearby containers stores the rest.
 ///
-/// Ground pickup (D004): while a pickup is being serviced, only the container
+/// Ground pickup: while a pickup is being serviced, only the container
 /// PRILERO chooses for the item accepts it.
 /// </summary>
 internal static class AzuStoreOrder
@@ -181,7 +181,7 @@ internal static class AzuStoreOrder
         drop = null;
     }
 
-    /// <summary>D070: does a chest's own facts refuse this item?</summary>
+    /// <summary>Does a chest's own facts refuse this item?</summary>
     internal static bool Refuses(Container chest, ItemDrop.ItemData item)
     {
         // During the rest pass a chest that carries PRILERO rules refuses everything its rules do
@@ -202,7 +202,7 @@ internal static class AzuStoreOrder
         return dropBest != null && chest != dropBest;
     }
 
-    /// <summary>D070: AzuAutoStore's own exclusion rule for an item.</summary>
+    /// <summary>AzuAutoStore's own exclusion rule for an item.</summary>
     internal static bool Skips(ItemDrop.ItemData item)
     {
         if (!Active) return false;
@@ -219,7 +219,7 @@ internal static class AzuStoreOrder
         }
     }
 
-    /// <summary>D007: the chests AzuAutoStore keeps in range.</summary>
+    /// <summary>The chests AzuAutoStore keeps in range.</summary>
     internal static List<Container> Nearby(Player player)
     {
         var result = new List<Container>();
@@ -236,7 +236,7 @@ internal static class AzuStoreOrder
 
     private static float Range => ((BepInEx.Configuration.ConfigEntry<float>)playerRange.GetValue(null)).Value;
 
-    // --- D070: the order, patched onto the store key ---
+    // --- the order, patched onto the store key ---
 
     private static bool StorePrefix() => !Run(null, null);
 
@@ -304,8 +304,8 @@ internal static class AzuStoreOrder
     }
 
     /// <summary>
-    /// D041 rule 1 per item: the nearby AzuAutoStore containers that carry PRILERO
-    /// rules are tried in the item's PRILERO order (D036/D038) until the item is gone.
+    /// Per item: the nearby AzuAutoStore containers that carry PRILERO
+    /// rules are tried in the item's PRILERO order until the item is gone.
     /// </summary>
     private static int Ordered(Plugin plugin, ICategoryAnswers answers, Inventory inventory,
                                IList boxes, ItemDrop.ItemData single)
@@ -318,7 +318,7 @@ internal static class AzuStoreOrder
             {
                 string payload = ChestRuleStore.Payload(chest);
                 ZNetView view = ChestRuleStore.View(chest);
-                // D022: only a persistent chest has a durable identity to accept facts
+                // Only a persistent chest has a durable identity to accept facts
                 // about, and only its own payload is read.
                 if (payload.Length == 0 || !view || !view.IsValid()) continue;
                 string id = view.GetZDO().m_uid.ToString();
@@ -361,7 +361,7 @@ internal static class AzuStoreOrder
         return moved;
     }
 
-    // --- D004: the ground pickup, patched onto the reach check ---
+    // --- the ground pickup, patched onto the reach check ---
 
     private static void PickupPrefix(ItemDrop itemDrop)
     {

@@ -15,7 +15,7 @@ using PRILERO.Transfers;
 namespace PRILERO.Integrations
 {
     /// <summary>
-    /// Makes AzuAutoStore's store key follow PRILERO's chest priority and specificity (D070).
+    /// Makes AzuAutoStore's store key follow PRILERO's chest priority and specificity.
     ///
     /// Two entry points are patched:
     /// - <c>Functions.TryStore()</c>, the loop behind the store key: every stack in the
@@ -465,7 +465,7 @@ namespace PRILERO.Integrations
                 try { ended = session.Watch.Observe(Time.unscaledTime, (id, item) => Count(session.Chests, id, item)); }
                 catch (Exception error) when (OptionalFailure.Recoverable(error))
                 {
-                    // stop watching only the session that failed (D048)
+                    // stop watching only the session that failed
                     waiting.RemoveAt(position);
                     Quiet(error);
                     continue;

@@ -7,7 +7,7 @@ using PRILERO.Core.Messages;
 
 namespace PRILERO.Interface
 {
-    // X63: the current proof of one item tooltip, not a cache of it.
+    // The current proof of one item tooltip, not a cache of it.
     //
     // A tooltip is drawn once a frame while the pointer rests on a slot,
     // so the inventory walks behind it are not run inside it. The record
@@ -104,7 +104,7 @@ namespace PRILERO.Interface
                 || now.Since - key.Since >= MaximumAge;
         }
 
-        // X63: one pass hashing names, stacks, positions, quality and
+        // One pass hashing names, stacks, positions, quality and
         // equipped state of every item. This is the trigger for a
         // rebuild, not the authority.
         internal static long Contents(Inventory inventory)
@@ -201,7 +201,7 @@ namespace PRILERO.Interface
         private CleanupRunner.Prepared cleanupSide;
         private bool failed;
 
-        // X63: once failed, the prepared walks are released and every
+        // Once failed, the prepared walks are released and every
         // answer reads as the failure note.
         internal void Fail()
         {

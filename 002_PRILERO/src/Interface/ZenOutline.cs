@@ -11,7 +11,7 @@ using PRILERO.Integrations;
 
 namespace PRILERO.Interface
 {
-    // X66: the chest outline drawn through Zen.ModLib's selection
+    // The chest outline drawn through Zen.ModLib's selection
     // highlight. The library is reached by reflection only, so a missing
     // or changed library leaves the outline unavailable, and any failed
     // call turns it off for the rest of the session.
@@ -112,7 +112,7 @@ namespace PRILERO.Interface
         }
 
         // True only after a turned-off outline, so the caller can mark
-        // a greyed box that the picture is merely unavailable (X66 g).
+        // a greyed box that the picture is merely unavailable.
         internal bool Failed => failed;
 
         internal bool Missing(Container chest)
@@ -238,7 +238,7 @@ namespace PRILERO.Interface
             missing.Remove(chest);
         }
 
-        // X66: each call re-asks whether every held outline still
+        // Each call re-asks whether every held outline still
         // belongs to this mod; a box that lost its outline is marked
         // missing, and may ask again once the host's count allows it.
         internal bool Check()
@@ -322,7 +322,7 @@ namespace PRILERO.Interface
             }
         }
 
-        // X66: whether the outline on the piece still shows this held
+        // Whether the outline on the piece still shows this held
         // mark's colour. Without a readable outline colour it is taken
         // as ours; a removed outline or a changed colour is not.
         private bool Mine(Held mine)
