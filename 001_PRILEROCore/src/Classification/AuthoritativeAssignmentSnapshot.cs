@@ -122,7 +122,7 @@ public sealed class AuthoritativeAssignmentSnapshot
 
     /// <summary>Pins the exact local catalog fact and policy used to create
     /// each authoritative item. Missing, stale, malformed, or mismatched
-    /// input rejects the whole server publication (D021/D034).</summary>
+    /// input rejects the whole server publication.</summary>
     public static AuthoritativeAssignmentSnapshot Create(
         CatalogSnapshot catalog,
         ClassifiedCatalog classified,
@@ -150,7 +150,7 @@ public sealed class AuthoritativeAssignmentSnapshot
             // Add throws on a duplicate prefab, which rejects the whole publication.
             items.Add(result.Prefab, result);
         }
-        // Whole-set check against the catalog and profile scope (D005/D035).
+        // Whole-set check against the catalog and profile scope.
         AuthoritativeAssignmentsCodec.RequireWholeSet(items, catalog, classified.ProfileScope);
         return new AuthoritativeAssignmentSnapshot(
             "prilero-classifier-12",

@@ -3,20 +3,20 @@ using System.Collections.Generic;
 
 namespace PRILERO.Core.Templates
 {
-    /// <summary>Exact-ID admin-list matching for the template library (ADR-069 §16). Pure: the host feeds the
+    /// <summary>Exact-ID admin-list matching for the template library. Pure: the host feeds the
     /// admin list as the server stores it — dedicated and listen servers store the Steam ID, loopback stores
-    /// the platform ID (research/templates §6.c) — and the grantee's two identity forms computed with the
-    /// same node classification TownChests' GuardTracker.Allowed already uses (DedicatedServer.cs:1420).
+    /// the platform ID — and the grantee's two identity forms computed with the
+    /// same node classification TownChests' GuardTracker.Allowed already uses.
     /// Name matching is impossible in the shipped artifact: ent_get returns the inventory holder's NetworkId,
-    /// never names (Enti.cs:3038-3079); that is the standing ADR-063 §F decision. The byte-pinned fr text
-    /// lives in yav-i18n.js; the stdlib refusal wordings (en only, research/templates §6.e) are host-owned.
+    /// never names; that is the standing decision. The byte-pinned fr text
+    /// lives in yav-i18n.js; the stdlib refusal wordings (en only) are host-owned.
     /// </summary>
     public static class AdminListMatch
     {
         /// <summary>True when any entry equals an identity form computed on this node — a platform ID on
         /// Steam nodes (the same form GetClientPlatformId yields on loopback) or a Steam ID on loopback.
         /// An entry that is itself well-formed still matches on its own comparison, so the stored form is
-        /// whichever the admin provided. Comparison is ordinal and exact: no match is no access (ADR-069 §12).</summary>
+        /// whichever the admin provided. Comparison is ordinal and exact: no match is no access.</summary>
         public static bool Contains(IReadOnlyCollection<string> adminList, string platformId, string bareId, bool steam)
         {
             // A null or empty list grants no access.

@@ -1,32 +1,32 @@
 namespace PRILERO.Core.Templates
 {
     /// <summary>Total-bytes-over-keys capacities the host enforces while parsing a raw read-back envelope
-    /// (ADR-069 §3) — declared once in the same slice as the envelope itself (YAV-021); the host parser
+    /// — declared once in the same slice as the envelope itself; the host parser
     /// consumes exactly these constants and never restates a number.</summary>
     public static class TemplateLimits
     {
-        /// <summary>Maximum template envelopes per list (ADR-069 §3).</summary>
+        /// <summary>Maximum template envelopes per list.</summary>
         public const int PerList = 64;
 
-        /// <summary>Maximum parsed bytes of one template value, the name and attribution included
-        /// (ADR-069 §3). Bounds parser work; the stored-record size is a protocol-value decision answered
-        /// at slice 14 (research/templates §6.a).</summary>
+        /// <summary>Maximum parsed bytes of one template value, the name and attribution included.
+        /// Bounds parser work; the stored-record size is a protocol-value decision answered
+        /// separately.</summary>
         public const int TemplateBytes = 32 * 1024;
 
-        /// <summary>Maximum parsed bytes of a server list (ADR-069 §3).</summary>
+        /// <summary>Maximum parsed bytes of a server list.</summary>
         public const int ServerListBytes = 256 * 1024;
 
-        /// <summary>Maximum parsed bytes of a personal list (ADR-069 §3).</summary>
+        /// <summary>Maximum parsed bytes of a personal list.</summary>
         public const int PersonalListBytes = 512 * 1024;
 
-        /// <summary>Template name length cap in characters (ADR-069 §3).</summary>
+        /// <summary>Template name length cap in characters.</summary>
         public const int NameLength = 64;
 
-        /// <summary>Attribution length cap in characters (ADR-069 §3); ADR-069 §10 asks the owner the
+        /// <summary>Attribution length cap in characters; the owner is asked for the
         /// distinct visit cap at the very end of the slice.</summary>
         public const int ByLength = 64;
 
-        /// <summary>Parsed-byte capacity of one list of the given scope (ADR-069 §3).</summary>
+        /// <summary>Parsed-byte capacity of one list of the given scope.</summary>
         public static int ListBytes(TemplateListKind kind)
         {
             // Any kind other than Server gets the personal cap of 524288 bytes. The server cap of

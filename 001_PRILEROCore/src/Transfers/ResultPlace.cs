@@ -3,8 +3,8 @@ using System;
 using PRILERO.Core.Interface;
 using PRILERO.Core.Messages;
 ///A plain description of a place a stack was put: the container, and optionally
-///the label a sorter told us it sorts by (ADR-029). This is what RunReport knows
-///about a destination - never a host's way of saying it (G-160).
+///the label a sorter told us it sorts by. This is what RunReport knows
+///about a destination - never a host's way of saying it.
 public sealed class ResultPlace:IEquatable<ResultPlace>
 {
 	public static ResultPlace Gone{ get; }=new(null,null);
@@ -13,19 +13,19 @@ public sealed class ResultPlace:IEquatable<ResultPlace>
 		Chest=chest;
 		Label=string.IsNullOrWhiteSpace(label)?null:label;
 	}
-	///The chest the stack is in, as the package itself sees it (Core, G-160).
+	///The chest the stack is in, as the package itself sees it (Core).
 	public static ResultPlace Of(ChestName chest,string label=null)=>new(chest,label);
 	///The container, as the transfer sees it. Null for a destination with no
 	///chest behind it.
 	public ChestName Chest{ get; }
-	///The name a sorter told us it sorts by, for a place sorted by name (G-033).
+	///The name a sorter told us it sorts by, for a place sorted by name.
 	public string Label{ get; }
 	///Where it is, as a host would say it. A chest that is open says "this
 	///chest" and never repeats a name that may carry formatting: that is the
-	///chest the player is holding (C-299). One that was not opened says which
+	///chest the player is holding. One that was not opened says which
 	///one by its name. One with no name, and a place with no chest on the
 	///other end at all - a stack that went nowhere, or one touched nothing
-	///could find (C-300) - is said as nearby.
+	///could find - is said as nearby.
 	public Message Said
 	{
 		get

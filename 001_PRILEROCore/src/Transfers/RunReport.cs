@@ -96,12 +96,12 @@ public sealed class RunReport
 	}
 	///The names given with AzuExcluded, in the order given, at most
 	///MaximumExcludedTypes. Exposed so a host can render a summary whose own
-	///lines carry items rather than destination names (C-036): host-rendered
+	///lines carry items rather than destination names: host-rendered
 	///summaries already work this way, and PRILERO.Core stays free of UI strings.
 	public IReadOnlyList<string> ExcludedChestTypes=>excludedTypes;
 	Message ReasonInRun(RunReason reason)
 	{
-		//C-031: the single Reason(RunReason) cannot say WHICH type: a player with
+		//The single Reason(RunReason) cannot say WHICH type: a player with
 		//several restricted chests in range saw "an Azure chest without importing
 		//that chest type" with no way to learn which. The name is bound the same
 		//way an item name is: at most MaximumName characters, talk cannot fill
@@ -116,7 +116,7 @@ public sealed class RunReport
 				"types",MessageList.Of(ListKind.And,named));
 	}
 	///Things said to the player instead of the ordinary result: a failure that
-	///has nothing to move (C-035). The host renders them; the package does not.
+	///has nothing to move. The host renders them; the package does not.
 	public IReadOnlyList<Message> Notes=>notes;
 	public void Note(Message note)
 	{
@@ -132,7 +132,7 @@ public sealed class RunReport
 	public void Moved(int units,bool viaMuc=false,string item=null,Guid? stack=null,string destination=null)
 	{
 		//A key can straddle pages, and both pages are the same transfer: a stack
-		//already counted by its id is not counted again (C-030).
+		//already counted by its id is not counted again.
 		if(units<1)
 			throw new ArgumentOutOfRangeException(nameof(units));
 		MovedUnits+=units;
@@ -149,7 +149,7 @@ public sealed class RunReport
 	void Place(string destination,string item,int units,Guid? stack)
 	{
 		//Stacks are counted once per destination even when they come from two
-		//sources - a transfer that straddles two phases (C-037). Items follow
+		//sources - a transfer that straddles two phases. Items follow
 		//the place and are not a count of the whole run.
 		if(destination==null)
 		{
@@ -211,7 +211,7 @@ public sealed class RunReport
 			parts.Add(new(ResultKind.Remaining,(int)r,Count(r),
 				Stays(Count(r),ReasonInRun(r))));
 		//A chest whose rows were unreadable is part of a result that has to
-		//add up (C-037).
+		//add up.
 		int unreadable=Count(RunReason.ChestUnreadable);
 		if(unreadable!=0)parts.Add(new(
 			ResultKind.Remaining,18,unreadable,
@@ -244,8 +244,8 @@ public sealed class RunReport
 			.With("stacks",Message.Of("prilero_result_stacks").Count(MovedStacks))
 			.With("items",Message.Of("prilero_result_items").Count(MovedUnits));
 		//A move prints the mode that found one of its chests, not a request
-		//that went nowhere: learning that MUC was attempted is no use to a player
-		//(C-029, ADR-021). Nothing is said when every chest was read locally.
+		//that went nowhere: learning that MUC was attempted is no use to a player.
+		//Nothing is said when every chest was read locally.
 		return MucMovedStacks==0
 			?words
 			:words.With("via",Message.Of("prilero_result_via_muc").Count(MucMovedStacks));
@@ -262,9 +262,9 @@ public sealed class RunReport
 		if(maximumLines<1) throw new ArgumentOutOfRangeException(nameof(maximumLines));
 		if(namesPerLine<0) throw new ArgumentOutOfRangeException(nameof(namesPerLine));
 		//One source, so the player sees the same numbers in chat and on the UI and
-		//can be sure every move was accounted for (C-021). Each UI line carries real
+		//can be sure every move was accounted for. Each UI line carries real
 		//item names rather than the destination name a host would label a line with,
-		//which a host that wanted both had to rebuild anyway (C-028).
+		//which a host that wanted both had to rebuild anyway.
 		var all=new List<ResultLine>();
 		foreach(var part in Parts())
 		{
@@ -283,7 +283,7 @@ public sealed class RunReport
 		}
 		//Where each stack was put is the detail a player needs when a chest is
 		//not wholly one item - a cross-type move, or a key that finished in
-		//another chest (ADR-028).
+		//another chest.
 		if(placeName!=null)
 		{
 			var grouped=Placed(all,maximumLines,itemName,namesPerLine,placeName);
@@ -303,7 +303,7 @@ public sealed class RunReport
 		bool units)=>rows.Select(x=>new ResultItem(
 			ResultSummary.Bound(Display(itemName,x.Item),MaximumName),
 			units?x.Units:x.Stacks)).ToArray();
-	///The results under a place line (ADR-029). Null where the plan does not
+	///The results under a place line. Null where the plan does not
 	///apply - no single answer, an explanation in place of the result, or a
 	///summary too small to hold a line a place - and the caller keeps the
 	///ordinary lines. The wordings are injected: this package says nothing.
@@ -317,7 +317,7 @@ public sealed class RunReport
 		var rest=lines.Skip(1).ToList();
 		int room=maximumLines-1-rest.Count;
 		//More places than lines is a case the detail has to honestly say, not
-		//hide behind the cap (ADR-029): one of the room goes to "and N more places".
+		//hide behind the cap: one of the room goes to "and N more places".
 		int shown=Places<=room&&destinations.Count==Places?Places:Math.Min(room-1,destinations.Count);
 		if(shown<1)return null;
 		var all=new List<ResultLine>{new ResultLine(ResultKind.Moved,null,null,
@@ -325,9 +325,9 @@ public sealed class RunReport
 		foreach(var place in destinations.Take(shown))
 		{
 			var names=place.Items.Take(namesPerLine).ToArray();
-			//A place with no name prints the map's words (ADR-029): "in this
+			//A place with no name prints the map's words: "in this
 			//chest" for the one still open, "in the chest you opened nearby"
-			//beyond reach (C-299) - never "to the -1,-1,-1 chest".
+			//beyond reach - never "to the -1,-1,-1 chest".
 			Message said=(placeName(place.Id)??ResultPlace.Gone).Said;
 			all.Add(new ResultLine(ResultKind.Place,null,null,place.Stacks,said,
 				Shown(names,itemName,true),
@@ -377,7 +377,7 @@ public sealed class RunReport
 		RunReason.CategoriesPending=>Message.Of("prilero_reason_categories_loading"),
 		RunReason.CategoriesServerFailed=>Message.Of("prilero_reason_categories_server_failed"),
 		RunReason.CategoriesFailed=>Message.Of("prilero_reason_categories_failed"),
-		//C-280: a chest the player turned off is that placement preference,
+		//A chest the player turned off is that placement preference,
 		//not a failure - and the option's name comes from the host's mapping,
 		//as the transfer cap's count does, rather than being typed here.
 		RunReason.OptedOut=>Message.Of("prilero_reason_opted_out").With(
@@ -399,7 +399,7 @@ public sealed class RunReport
 		TransferRefusal.UnsupportedCapability=>Message.Of("prilero_refusal_unsupported"),
 		TransferRefusal.UnsupportedAuthority=>Message.Of("prilero_refusal_not_owner"),
 		//A stack was not moved because the other side was busy - not a
-		//malfunction, so it is not said as "check failed" (C-040).
+		//malfunction, so it is not said as "check failed".
 		TransferRefusal.Busy=>Message.Of("prilero_refusal_muc_refused"),
 		TransferRefusal.TurnedOff=>Message.Of("prilero_refusal_turned_off"),
 		_=>Message.Of("prilero_refusal_check_failed")

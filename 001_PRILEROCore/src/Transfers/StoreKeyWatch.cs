@@ -4,8 +4,8 @@ using System.Linq;
 
 namespace PRILERO.Core.Transfers
 {
-    /// <summary>A run-scoped `::store selected` confirmation (D-046). Store-key arrival is asynchronous and its
-    /// server stack_id matches no planned move id, so it can never use TM-050's id-based verification: this
+    /// <summary>A run-scoped `::store selected` confirmation. Store-key arrival is asynchronous and its
+    /// server stack_id matches no planned move id, so it can never use the id-based verification: this
     /// watch instead counts the named destination's same-prefab items against a baseline captured with the
     /// write verdict. It owns no messaging and no store-key code — injectable evidence only.</summary>
     public sealed class StoreKeyWatch
@@ -21,7 +21,7 @@ namespace PRILERO.Core.Transfers
         /// </summary>
         private readonly List<Entry> entries = new List<Entry>();
 
-        /// <summary>The manual run's own handover path (ADR-005 exception); ',transfer-run' reports use
+        /// <summary>The manual run's own handover path; ',transfer-run' reports use
         /// <see cref="Muc.TransferMucReportRoom"/> instead.</summary>
         public RunReport Report { get; } = RunReport.ForStoreKey();
 
@@ -84,7 +84,7 @@ namespace PRILERO.Core.Transfers
 
         /// <summary>Whole commands only: a partial verdict would waste the commands whose pieces a known count
         /// already shows. In unknown even-chunking order the moved verdict is the arbitrary prefix that arrived;
-        /// every unproven remainder becomes 'unconfirmed', naming its arguments for a read verify (TM-050).</summary>
+        /// every unproven remainder becomes 'unconfirmed', naming its arguments for a read verify.</summary>
         private void Finish(Entry entry, int arrived)
         {
             // Arrivals are allotted to parts in insertion order. With parts of 4 and 6 and 7

@@ -5,10 +5,10 @@ using PRILERO.Core.Classification;
 
 namespace PRILERO.Core.Transfers
 {
-    /// <summary>The command-discovered `::store` destination set as ordered container ids (D-046): rule-bearing
+    /// <summary>The command-discovered `::store` destination set as ordered container ids: rule-bearing
     /// chests only, in the firmware's own priority model — CRoom::Store walks rules order (IDE_CHEST's case 0
     /// fallback is stored wooden chests, so a rule-less chest can never outrank a ruled one) and supports
-    /// RULE_MEMORY only as "use the last successful destination" (:31484-31511,:51785-51838) — which the host
+    /// RULE_MEMORY only as "use the last successful destination" — which the host
     /// models as the currently highest ruled route with capacity for the pulled piece. Base route scoring still
     /// rejects priority 0 (ThNoStore) and honours ProcessFilters + first-fit existing merge.</summary>
     public sealed class StoreOrder
@@ -59,7 +59,7 @@ namespace PRILERO.Core.Transfers
         public IReadOnlyList<string> For(string prefab, IReadOnlyList<FacetEvidence> facets = null)
         {
             // No envelope-complete unrestricted destination can be proven until a per-prefab gather has completed —
-            // disk categories alone are never sufficient (tests-email-asks Response to Host, T5; ADR-076 Addendum 1).
+            // disk categories alone are never sufficient.
             if (string.IsNullOrEmpty(prefab) || ruled.Count == 0 || !answers.CategoriesReady)
             {
                 return Array.Empty<string>();
@@ -79,10 +79,10 @@ namespace PRILERO.Core.Transfers
 
         /// <summary>Builds a route candidate from a chest's client-visible rule payload and severity.
         /// ThNoStore excludes that chest from route discovery entirely — the firmware never visits it for any
-        /// piece (:51853,:51935-51937, exact-source-verified). A chest's private UseCustomFilter bytes are not
-        /// modeled here: per-route ProcessFilters are already refused at discovery (ADR-050 §13.B), and
+        /// piece. A chest's private UseCustomFilter bytes are not
+        /// modeled here: per-route ProcessFilters are already refused at discovery, and
         /// 'folder_general' / 'store_refusal' carry no evidence of persisted UseCustomFilter. Any feature that does consume
-        /// them must first acquire and cite a transcribed read path (ADR-050 amendment T11).</summary>
+        /// them must first acquire and cite a transcribed read path.</summary>
         internal static DestinationCandidate Candidate(string id, string payload, ChestRuleEvaluator evaluator,
             ClassificationTaxonomy taxonomy)
         {

@@ -10,10 +10,10 @@ namespace PRILERO.Core.Transfers
         private sealed class Cell { internal Guid? Handle; internal string Key = ""; internal int Quantity, Maximum; internal bool Mergeable, Planned; }
         private readonly Cell[] cells;
         private readonly bool[] blocked;
-        // The slice-13 host seam (TM-101): Store plans into a grid built from the fresh live snapshot, where
-        // unlocked nothing is mergeable (YapSortStateMachine.PublishGrid, ADR-071 §Practical effects). Restock
+        // The host seam: Store plans into a grid built from the fresh live snapshot, where
+        // unlocked nothing is mergeable (YapSortStateMachine.PublishGrid). Restock
         // models its own merges, and they are only host-applied when previewed, so it enables the flag
-        // explicitly (D-009).
+        // explicitly.
         private readonly bool mergePlanned;
 
         public TransferGrid(TransferInventorySnapshot snapshot, bool mergePlanned = false)
@@ -42,7 +42,7 @@ namespace PRILERO.Core.Transfers
         }
 
         /// <summary>The fourth seam to the firmware rule (`yap-sort.js` `placeArbitrary`): `planned` flags a
-        /// partial stack plan *this run* created (ADR-058 #4).</summary>
+        /// partial stack plan *this run* created.</summary>
         public bool TryFind(string mergeKey, int maximumStack, out int x, out int y, out Guid? merge, out int room, out bool planned)
         {
             planned = false;
