@@ -249,8 +249,8 @@ namespace PRILERO.Cleanup
                 var captured = Capture(run.Adapter, container, chestId);
                 if (!quiet) foreach (var skipped in captured.Uncapturable)
                 {
-                    var key = LogLimit(chestId + "|" + skipped);
-                    if (key != null) log.LogInfo($"Cleanup leaves {skipped} in {GameText.Localize(container.m_name)} at {container.transform.position}: PRILERO can't move it without changing it.{key}");
+                    var limited = LogLimit(chestId + "|" + skipped);
+                    if (limited != null) log.LogInfo($"Cleanup leaves {skipped} in {GameText.Localize(container.m_name)} at {container.transform.position}: PRILERO can't move it without changing it.{limited}");
                 }
                 var thisPlayer = Player.m_localPlayer;
                 var (chestRule, filter) = Plugin.Instance.RuleOf(container);
@@ -266,8 +266,8 @@ namespace PRILERO.Cleanup
                 if (!quiet)
                 {
                     // limited per chest and exception type
-                    var rejectKey = LogLimit(chestId + "|" + caught.GetType().Name);
-                    if (rejectKey != null) log.LogWarning($"Cleanup skipped container {GameText.Localize(container.m_name)} at {container.transform.position}: it could not be read ({caught.GetType().Name}: {caught.Message}); its items stay and it takes nothing this run.{rejectKey}");
+                    var rejectLimited = LogLimit(chestId + "|" + caught.GetType().Name);
+                    if (rejectLimited != null) log.LogWarning($"Cleanup skipped container {GameText.Localize(container.m_name)} at {container.transform.position}: it could not be read ({caught.GetType().Name}: {caught.Message}); its items stay and it takes nothing this run.{rejectLimited}");
                 }
                 return false;
             }
@@ -317,10 +317,10 @@ namespace PRILERO.Cleanup
             // The delegate is null when GameTakes is unusable. Only an explicit false counts as a
             // refusal, so an unknown answer lets the stack go.
             Func<string, TransferStack, bool> sourceTakes = GameTakes.Usable ? (chest, stack) => GameTakes.Takes(found[chest].GetInventory(), Live(stack)) != false : null;
-            var endpoints = settings.EffectiveMaximumSources;
+            var maximumSources = settings.EffectiveMaximumSources;
             // This is a static setting, so it holds for every run until the next input is built.
-            RunReport.SourcesPerRun = endpoints;
-            return new CleanupInput(plugin.RuleTaxonomy, answers, chests, plugin.CategoryMemberCount, mucAvailable, agreesItem, held, facetsOf, UiCost.Timer("cleanup plan "), sourceTakes, plugin.CategoriesWait, settings.EffectiveMaximumChests, endpoints);
+            RunReport.SourcesPerRun = maximumSources;
+            return new CleanupInput(plugin.RuleTaxonomy, answers, chests, plugin.CategoryMemberCount, mucAvailable, agreesItem, held, facetsOf, UiCost.Timer("cleanup plan "), sourceTakes, plugin.CategoriesWait, settings.EffectiveMaximumChests, maximumSources);
         }
 
         /// <summary>One chest's name as the player gets it: its authored name and its place, the place as one run's chests share it.</summary>
@@ -496,7 +496,7 @@ namespace PRILERO.Cleanup
             var units = Math.Min(move.Units, item.m_stack);
             if (units < 1) { run.Report.Refuse(TransferRefusal.InventoryChanged, move.Identity.Prefab); return; }
             // The owning chest is the one the request must go through: the destination on
-            // ToDestination, otherwise the source.
+            // MucAdd, otherwise the source.
             var owningChest = move.Route == MoveRoute.MucAdd ? destination : source;
             var ownerProof = ChestRuleStore.View(owningChest).GetZDO().GetOwner();
             // An owner id of zero is not accepted as proof of an owner.
@@ -509,7 +509,7 @@ namespace PRILERO.Cleanup
             catch (Exception caught) when (caught is not OutOfMemoryException) { run.Report.Unconfirm(true, move.Identity.Prefab); Log(move, "the MultiUserChest request threw " + Cause(caught) + "; result unconfirmed"); return; }
             if (move.Route == MoveRoute.MucAdd)
             {
-                // On ToDestination the source is ours. If the request was taken, the source has
+                // On MucAdd the source is ours. If the request was taken, the source has
                 // already changed, so an unchanged fingerprint means nothing was taken.
                 var current = Capture(run.Adapter, source, move.SourceId).Snapshot.ContentFingerprint;
                 if (StringComparer.Ordinal.Equals(current, before.Snapshot.ContentFingerprint)) { run.Report.Refuse(TransferRefusal.InventoryChanged, move.Identity.Prefab); Log(move, "MultiUserChest did not take the request"); return; }
@@ -524,7 +524,7 @@ namespace PRILERO.Cleanup
                 { run.Report.Unconfirm(true, move.Identity.Prefab); log.LogError($"Cleanup {GameText.ItemName(move.Identity.Prefab)} x{units} ({move.SourceId} -> {move.DestinationId}): the game changed chests directly instead of sending a MultiUserChest request; result unconfirmed. Not corrected (D041)."); return; }
             }
             run.Delegated.Add(new MovePending<CleanupMove> { Move = move, Source = source, Destination = destination, Key = key,
-                Observer = new DelegatedMoveObserver(move.Route, units, originalCounts.source, originalCounts.destination, originalCounts.other, Time.realtimeSinceStartupAsDouble, 40d) });
+                Observer = new DelegatedMoveObserver(move.Route, units, originalCounts.source, originalCounts.destination, originalCounts.other, Time.realtimeSinceStartupAsDouble, DelegatedMoveObserver.DefaultWindowSeconds) });
         }
 
         /// <summary>
@@ -543,9 +543,9 @@ namespace PRILERO.Cleanup
             if (!run.Chests.TryGetValue(move.SourceId, out source) || !run.Chests.TryGetValue(move.DestinationId, out destination) || !source || !destination
                 || ChestRuleStore.Eligibility(source) != RuleEligibility.Eligible || ChestRuleStore.Eligibility(destination) != RuleEligibility.Eligible) return TransferRefusal.InventoryChanged;
             var sourceView = ChestRuleStore.View(source); var destinationView = ChestRuleStore.View(destination);
-            // Each route fixes who must own each chest. On MultiUserChest the source is another
-            // player's and the destination ours. On ToDestination the source is ours and the
-            // destination another's. On None both are ours. Any other ownership refuses, so no
+            // Each route fixes who must own each chest. On MucRemove the source is another
+            // player's and the destination ours. On MucAdd the source is ours and the
+            // destination another's. On Direct both are ours. Any other ownership refuses, so no
             // route writes to two foreign chests.
             if (sourceView.IsOwner() == (move.Route == MoveRoute.MucRemove) || destinationView.IsOwner() == (move.Route == MoveRoute.MucAdd)) return TransferRefusal.OwnerChanged;
             if (!ChestRuleStore.HasAccess(source, player) || !ChestRuleStore.HasAccess(destination, player)) return TransferRefusal.AccessDenied;

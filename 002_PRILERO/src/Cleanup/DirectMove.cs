@@ -41,7 +41,7 @@ namespace PRILERO.Cleanup
             new(DirectMoveOutcome.Refused, 0, refusal, detail);
 
         /// <summary>
-        /// An unconfirmed move always carries ServerNotConfirmed as its refusal.
+        /// An unconfirmed move always carries Unconfirmed as its refusal.
         /// </summary>
         internal static DirectMoveResult Unconfirmed(string detail) =>
             new(DirectMoveOutcome.Unconfirmed, 0, TransferRefusal.Unconfirmed, detail);

@@ -403,15 +403,15 @@ namespace PRILERO.Cleanup
                     "the game's move threw " + Cause(error) + "; result unconfirmed");
             }
             string label = labels.donor;
-            GameInventoryCapture source1;
-            GameInventoryCapture destination1;
+            GameInventoryCapture after;
+            GameInventoryCapture afterDestination;
             try
             {
                 // label names the donor until its capture succeeds, so the failure text names
                 // whichever side failed.
-                source1 = captureSource();
+                after = captureSource();
                 label = labels.recipient;
-                destination1 = captureDestination();
+                afterDestination = captureDestination();
             }
             catch (Exception error) when (error is not OutOfMemoryException)
             {
@@ -423,8 +423,8 @@ namespace PRILERO.Cleanup
             var observation = MoveVerification.Observe(
                 before.Snapshot,
                 beforeDestination.Snapshot,
-                source1.Snapshot,
-                destination1.Snapshot,
+                after.Snapshot,
+                afterDestination.Snapshot,
                 merged,
                 plan.DestinationX,
                 plan.DestinationY);

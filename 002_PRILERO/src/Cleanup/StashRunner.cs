@@ -284,9 +284,9 @@ namespace PRILERO.Cleanup
                     if (limited != null) log.LogInfo($"Stash: {item} in {GameText.Localize(container.m_name)} at {container.transform.position}"
                         + " can't be read exactly; it stays and holds its slot." + limited);
                 }
-                (string name, ContainerFilter rule) = Plugin.Instance.RuleOf(container);
-                chests.Add(new StashChest(id, name, captured.Snapshot, view.IsOwner(),
-                    MucRoute.OwnerState(zdo.GetOwner()), rule));
+                (string payload, ContainerFilter filter) = Plugin.Instance.RuleOf(container);
+                chests.Add(new StashChest(id, payload, captured.Snapshot, view.IsOwner(),
+                    MucRoute.OwnerState(zdo.GetOwner()), filter));
                 // A chest enters run.Chests only after its capture succeeds. Recheck looks
                 // destinations up here, so a chest that failed to read can never receive a move.
                 run.Chests.Add(id, container);
@@ -408,7 +408,7 @@ namespace PRILERO.Cleanup
                 IEnumerable<Container> sources = azu
                     ? AzuStoreOrder.Nearby(player).Where(x => plugin.RuleOf(x).Item1.Length != 0 && ChestRuleStore.HasAccess(x, player))
                     : CleanupRunner.Nearby(player, effective, CleanupRunner.Scene());
-                List<Container> near = sources.Take(azu ? 512 : settings.EffectiveMaximumChests).ToList();
+                List<Container> near = sources.Take(azu ? StashPlanner.MaximumChests : settings.EffectiveMaximumChests).ToList();
                 UiCost.Stop("stash explain scan", started);
                 List<StashChest> chests = new List<StashChest>();
                 for (int i = 0; i < near.Count; i++)
@@ -525,7 +525,7 @@ namespace PRILERO.Cleanup
             { run.Report.Remain(RunReason.MucBusy, move.Identity.Prefab); return; }
             if (move.Route != MoveRoute.Direct) { Delegate(run, move, destination, before, beforeDestination, item, key); return; }
 
-            // A destination that no longer offers the planned merge target counts as moved.
+            // A destination that no longer offers the planned merge target is refused as changed.
             if (!move.TryMergeTarget(before.Snapshot, beforeDestination.Snapshot, out Guid? targetKey))
             { run.Report.Refuse(TransferRefusal.InventoryChanged, move.Identity.Prefab); return; }
 
@@ -566,7 +566,7 @@ namespace PRILERO.Cleanup
             // sends 30, and an emptied stack is refused.
             int units = Math.Min(move.Units, item.m_stack);
             if (units < 1) { run.Report.Refuse(TransferRefusal.InventoryChanged, move.Identity.Prefab); return; }
-            (int maxBefore, int afterBefore, int presentBefore) = MoveVerification.Counts(before.Snapshot, beforeDestination.Snapshot, key);
+            (int sourceBefore, int destinationBefore, int otherBefore) = MoveVerification.Counts(before.Snapshot, beforeDestination.Snapshot, key);
             // This is set before the request, so a request that throws still counts as a possible
             // write.
             run.MayHaveWritten = true;
@@ -581,7 +581,7 @@ namespace PRILERO.Cleanup
             {
                 Move = move, Destination = destination, Key = key,
                 Observer = new DelegatedMoveObserver(
-                    MoveRoute.MucAdd, units, maxBefore, afterBefore, presentBefore, Time.realtimeSinceStartupAsDouble, 40d)
+                    MoveRoute.MucAdd, units, sourceBefore, destinationBefore, otherBefore, Time.realtimeSinceStartupAsDouble, DelegatedMoveObserver.DefaultWindowSeconds)
             });
         }
 
@@ -611,23 +611,23 @@ namespace PRILERO.Cleanup
             float limit = run.Radius + 2f;
             if ((destination.transform.position - player.transform.position).sqrMagnitude > limit * limit) return TransferRefusal.Expired;
             string prefab = move.Identity.Prefab;
-            (string chestName, ContainerFilter chestRule) = plugin.RuleOf(destination);
+            (string payload, ContainerFilter filter) = plugin.RuleOf(destination);
             // A chest filter refusal applies before any rule evaluation.
-            if (ContainerFilter.Refuses(chestRule, prefab)) return TransferRefusal.RuleMismatch;
+            if (ContainerFilter.Refuses(filter, prefab)) return TransferRefusal.RuleMismatch;
             // A rule-placed move is decided again against the live item's facets.
             if (move.Tier == StashTier.Ruled)
             {
                 // A live item that no longer resolves is evaluated as null.
-                IReadOnlyList<FacetEvidence> liveFacets = plugin.InstanceFacetsFor(chestName, prefab,
+                IReadOnlyList<FacetEvidence> liveFacets = plugin.InstanceFacetsFor(payload, prefab,
                     run.Adapter.TryItem(player.GetInventory(), move.Handle, out ItemDrop.ItemData stack) ? stack : null,
                     answers);
-                return plugin.RuleEvaluator.Evaluate(chestName, prefab, plugin.RuleTaxonomy, answers, liveFacets)
+                return plugin.RuleEvaluator.Evaluate(payload, prefab, plugin.RuleTaxonomy, answers, liveFacets)
                     != ChestRuleDecision.Accept
                     ? TransferRefusal.RuleMismatch : TransferRefusal.None;
             }
             // A move placed without a rule is kept only if the chest has no rule and already holds
             // an item of the same drop prefab.
-            return plugin.RuleEvaluator.Unruled(chestName, plugin.RuleTaxonomy)
+            return plugin.RuleEvaluator.Unruled(payload, plugin.RuleTaxonomy)
                 && destination.GetInventory().GetAllItems().Any(x => x != null && x.m_dropPrefab && x.m_dropPrefab.name == prefab)
                     ? TransferRefusal.None : TransferRefusal.RuleMismatch;
         }

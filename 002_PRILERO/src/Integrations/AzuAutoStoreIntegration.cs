@@ -646,17 +646,16 @@ internal static class AzuAutoStoreIntegration
         }
         Plugin? plugin = Plugin.Instance;
         string rule;
-        ContainerFilter? entries;
+        ContainerFilter? filter;
         if (plugin == null)
         {
             // The plugin is gone; the stored rule stands in.
-            string raw = ChestRuleStore.Payload(chest);
-            rule = raw;
-            entries = null;
+            rule = ChestRuleStore.Payload(chest);
+            filter = null;
         }
         else
         {
-            (rule, entries) = plugin.RuleOf(chest);
+            (rule, filter) = plugin.RuleOf(chest);
         }
         if (rule.Length == 0)
         {
@@ -671,7 +670,7 @@ internal static class AzuAutoStoreIntegration
         ICategoryAnswers answers = plugin.CategoryAnswers ?? NoAnswers.Instance;
         IReadOnlyList<FacetEvidence>? evidence = plugin.InstanceFacetsFor(rule, prefab, item, answers);
         return ContainerFilter.Narrow(plugin.RuleEvaluator.Evaluate(
-            rule, prefab, plugin.RuleTaxonomy, answers, evidence), entries, prefab);
+            rule, prefab, plugin.RuleTaxonomy, answers, evidence), filter, prefab);
     }
 
     private static void Warm()

@@ -200,9 +200,9 @@ namespace PRILERO.Integrations
                 Plugin plugin = Plugin.Instance;
                 if (plugin == null) return false;
 
-                string ruleId = plugin.RuleOf(chest).Item1;
+                string payload = plugin.RuleOf(chest).Item1;
                 // An empty rule id means the chest has no rule, and such a chest accepts.
-                return ruleId.Length != 0 && !plugin.RuleEvaluator.Unruled(ruleId, plugin.RuleTaxonomy);
+                return payload.Length != 0 && !plugin.RuleEvaluator.Unruled(payload, plugin.RuleTaxonomy);
             }
 
             // ReferenceEquals limits the decision to the exact stack being picked up. Other stacks
@@ -324,7 +324,7 @@ namespace PRILERO.Integrations
                     if (single != null && (single.m_stack <= 0 || !own.ContainsItem(single))) break;
                     // For the whole-inventory key, single is null, so StoreToContainer gets null
                     // for both the item and the inventory.
-                    stored += Store(box, single, single == null ? null : (Inventory)source);
+                    stored += Store(box, single, single == null ? null : source);
                 }
                 restPass = false;
                 // The reported total covers both PRILERO's pass and the rest pass.
@@ -368,17 +368,17 @@ namespace PRILERO.Integrations
                 if (box == null || !vanillaType.IsInstanceOfType(box)) continue;
                 Container instance = boxedContainer.GetValue(box) as Container;
                 if (instance == null || !instance) continue;
-                (string ruleId, ContainerFilter rule) = plugin.RuleOf(instance);
+                (string payload, ContainerFilter filter) = plugin.RuleOf(instance);
                 ZNetView view = ChestRuleStore.View(instance);
                 // Chests without a rule or a valid network view are left to the rest pass.
-                if (ruleId.Length == 0 || !view || !view.IsValid()) continue;
+                if (payload.Length == 0 || !view || !view.IsValid()) continue;
 
                 string key = view.GetZDO().m_uid.ToString();
                 // The same chest can appear twice in the nearby list; the first box wins.
                 if (candidates.ContainsKey(key)) continue;
                 candidates.Add(key, (box, instance));
-                roles.Add(new KeyValuePair<string, string>(key, ruleId));
-                filters[key] = rule;
+                roles.Add(new KeyValuePair<string, string>(key, payload));
+                filters[key] = filter;
             }
             // With no ruled chest nearby, everything goes to the rest pass.
             if (candidates.Count == 0) return 0;
@@ -561,7 +561,7 @@ namespace PRILERO.Integrations
             {
                 string prefab = measure.Item?.m_dropPrefab ? measure.Item.m_dropPrefab.name : measure.DrawerItem;
                 // A drawer read before as empty is read again after the store to learn the prefab.
-                if (string.IsNullOrEmpty(prefab) && measure.Readable && RossItemDrawersIntegration.TryRead(measure.Chest, out string now2, out int count2)) prefab = now2;
+                if (string.IsNullOrEmpty(prefab) && measure.Readable && RossItemDrawersIntegration.TryRead(measure.Chest, out string drawerPrefab, out _)) prefab = drawerPrefab;
                 if (string.IsNullOrEmpty(prefab)) return;
                 // inDrawer is the drawer's count before the take, and 0 when it held another
                 // prefab.
@@ -672,10 +672,10 @@ namespace PRILERO.Integrations
                 foreach (Container instance in (List<Container>)registry.GetValue(null))
                 {
                     if (!instance) continue;
-                    (string ruleId, ContainerFilter rule) = plugin.RuleOf(instance);
+                    (string payload, ContainerFilter filter) = plugin.RuleOf(instance);
                     ZNetView view = ChestRuleStore.View(instance);
                     // Only chests this client owns are considered.
-                    if (ruleId.Length == 0 || !view || !view.IsValid() || !view.IsOwner()) continue;
+                    if (payload.Length == 0 || !view || !view.IsValid() || !view.IsOwner()) continue;
                     float range = containerRange(instance);
                     if (range < 0f) continue;
                     // Squared distances are compared; for example, a range of 10 admits a
@@ -696,8 +696,8 @@ namespace PRILERO.Integrations
                     string key = zdo.m_uid.ToString();
                     if (candidates.ContainsKey(key)) continue;
                     candidates.Add(key, instance);
-                    roles.Add(new KeyValuePair<string, string>(key, ruleId));
-                    filters[key] = rule;
+                    roles.Add(new KeyValuePair<string, string>(key, payload));
+                    filters[key] = filter;
                 }
                 if (candidates.Count == 0) return null;
 

@@ -154,7 +154,7 @@ internal sealed class AssignmentHost : IDisposable
     {
         if (disposed || sync.IsSourceOfTruth)
             return;
-        // These modes never take the server's value; Full and RebuildSenses continue.
+        // These modes never take the server's value; AwaitingServer and ManagedClient continue.
         if (policy.Mode == PolicyMode.Offline || policy.Mode == PolicyMode.UnmanagedLocal || policy.Mode == PolicyMode.ManagedServer)
             return;
         if (!receiver.Receive(value.Value))
@@ -194,8 +194,7 @@ internal sealed class AssignmentHost : IDisposable
             || policy.Mode == PolicyMode.ManagedServer;
         // Inputs are read once per tick and cached, so Current compares against exactly what the
         // exchange was given.
-        var tickTarget = getCatalog();
-        lastCatalog = tickTarget;
+        lastCatalog = getCatalog();
         lastPolicy = policy.PolicyReady ? policy.Effective : null;
         lastClassification = effective ? getClassification() : null;
         lastSources = effective ? getSources() : null;

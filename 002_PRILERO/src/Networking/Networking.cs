@@ -146,12 +146,12 @@ namespace PRILERO.Networking
         private void Replied(long sender, ZPackage package)
         {
             if (!RuleWriteCodec.TryDecodeReply(Bytes(package), out ulong requestId, out RuleWriteOutcome outcome)) return;
-            var owner = ZDOID.None;
+            var chest = ZDOID.None;
             long target = 0;
             foreach (var pending in tracker.Waiting)
             {
                 if (pending.RequestId != requestId) continue;
-                owner = pending.Chest;
+                chest = pending.Chest;
                 target = ZDOMan.instance?.GetZDO(pending.Chest)?.GetOwner() ?? 0;
                 break;
             }
@@ -164,7 +164,7 @@ namespace PRILERO.Networking
                 var request = retry.Kind == RuleWriteKind.CleanupOptOut
                     ? RuleWriteRequest.SetCleanupOptOut(retry.RequestId, player.GetPlayerID(), retry.OptOut)
                     : RuleWriteRequest.WriteRule(retry.RequestId, player.GetPlayerID(), retry.Before, retry.Value);
-                Invoke(retry.Target, owner, request);
+                Invoke(retry.Target, chest, request);
             }
             else if (settled.HasValue) Raise(settled.Value);
             else log.LogDebug("Dropped a rule-write reply " + requestId + " (" + outcome + ") from " + sender +
@@ -374,9 +374,9 @@ namespace PRILERO.Networking
             if (count < 1 || count > maxEntries) throw new System.IO.InvalidDataException("Invalid settings entry count.");
             for (int i = 0; i < count; i++)
             {
-                string type = ReadString(reader, 128), member = ReadString(reader, 128),
+                string section = ReadString(reader, 128), key = ReadString(reader, 128),
                        valueType = ReadString(reader, 1024);
-                Type authoritative = type == "Internal" ? null : settingType(type, member);
+                Type authoritative = section == "Internal" ? null : settingType(section, key);
                 if (authoritative == null) throw new System.IO.InvalidDataException("Unknown or server-owned settings entry.");
                 Type expected = authoritative.IsEnum ? Enum.GetUnderlyingType(authoritative) : authoritative;
                 if (valueType != expected.AssemblyQualifiedName) throw new System.IO.InvalidDataException("Settings entry type mismatch.");
@@ -408,7 +408,7 @@ namespace PRILERO.Networking
                 length |= (uint)(octet & 127) << shift;
                 if ((octet & 128) == 0)
                 {
-                    if (length > limit || (long)length > reader.BaseStream.Length - reader.BaseStream.Position)
+                    if (length > limit || length > reader.BaseStream.Length - reader.BaseStream.Position)
                         throw new System.IO.InvalidDataException("Settings string exceeds its bound or is truncated.");
                     byte[] bytes = reader.ReadBytes((int)length);
                     return StrictUtf8.GetString(bytes);

@@ -140,8 +140,8 @@ internal static class LoadedProducerReaders
             {
                 Io(machine, conversions, count, tracked, count, check);
                 string routeId = conversionId + ":alt:" + r;
-                var rr = requirements[r]; bool reachable = safeShape && LoadedProducerSemantics.IncineratorAlternativeReachable(reachabilityShapes!, i, r);
-                yield return Exchange(routeId, result, rr, routeId, producerDetail, reachable);
+                bool reachable = safeShape && LoadedProducerSemantics.IncineratorAlternativeReachable(reachabilityShapes!, i, r);
+                yield return Exchange(routeId, result, requirements[r], routeId, producerDetail, reachable);
                 if (safeShape && !reachable) yield return Coverage(routeId + ":shadow", "gap: an equal/higher-priority conversion may consume the minimal input");
                 completedAcquisition |= reachable;
             }

@@ -106,9 +106,9 @@ sealed class GameInventorySnapshotAdapter:IDisposable
       foreach(var gone in new List<ItemDrop.ItemData>(binding.Handles.Keys)) if(!present.Contains(gone)) binding.Handles.Remove(gone);
       var package=new ZPackage();
       inventory.Save(package);
-      string payload=Hash(package.GetArray());
-      if(payload!=binding.LastPayload){binding.Epoch++;binding.LastPayload=payload;}
-      var stamp=new TransferInventoryStamp(id,binding.Generation,binding.Epoch,0,owner,ownerRevision,payload);
+      string fingerprint=Hash(package.GetArray());
+      if(fingerprint!=binding.LastPayload){binding.Epoch++;binding.LastPayload=fingerprint;}
+      var stamp=new TransferInventoryStamp(id,binding.Generation,binding.Epoch,0,owner,ownerRevision,fingerprint);
       return new GameInventoryCapture(new TransferInventorySnapshot(stamp,width,height,stacks,protectedCells),uncapturable);
    }
    internal bool TryResolve(Inventory inventory,Guid instanceGeneration,Guid handle,out ItemDrop.ItemData item)
@@ -188,8 +188,8 @@ sealed class GameInventorySnapshotAdapter:IDisposable
       if(payload.Length>1048576) throw new System.IO.InvalidDataException("Item payload exceeds its bound.");
       var read = new ZPackage(payload);
       // Every byte must be consumed and the prefab hash must match the item's drop prefab name.
-      var (prefab,copy) = ItemDrop.ItemData.Load(read,Version.Item.WritableWeight);
-      if(read.GetPos()!=payload.Length || prefab!=StringExtensionMethods.GetStableHashCode(item.m_dropPrefab.name))
+      var (prefabHash,copy) = ItemDrop.ItemData.Load(read,Version.Item.WritableWeight);
+      if(read.GetPos()!=payload.Length || prefabHash!=StringExtensionMethods.GetStableHashCode(item.m_dropPrefab.name))
          throw new System.IO.InvalidDataException("Native item identity did not round-trip.");
       // Prefab and shared data are taken from the live item, so the comparison below covers only
       // the saved fields.

@@ -79,9 +79,9 @@ internal static class NativeInventoryProbe
         Place(source, Sample(sample, Math.Min(Shared(sample).m_maxStackSize - 1, 7), false), 0, 0);
         // The single-stack item carries non-ASCII custom data, pickup state and a crafter.
         Place(source, Sample(solo, 1, true), 2, 1);
-        var bytes = new ZPackage();
-        source.Save(bytes);
-        var encoded = bytes.GetArray();
+        var package = new ZPackage();
+        source.Save(package);
+        var encoded = package.GetArray();
         // The stock bytes must pass the mod's own codec against the item limits before they are
         // loaded back.
         NativeTransferInventoryCodec.Validate(encoded, 4, 2, Limits);
