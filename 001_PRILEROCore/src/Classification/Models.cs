@@ -80,8 +80,8 @@ namespace PRILERO.Core.Classification
 
         // Heading text naming the mod that reports the grouped categories.
         public Message Heading(int count) => Mod == null
-            ? Message.Of("prilero_tree_stores_unnamed").With("count", (long)count)
-            : Message.Of("prilero_tree_stores").With("mod", Mod).With("count", (long)count);
+            ? Message.Of("prilero_tree_stores_unnamed").With("count", count)
+            : Message.Of("prilero_tree_stores").With("mod", Mod).With("count", count);
 
         public static Message Tip => Message.Of("prilero_tree_stores_tip");
         public static bool IsHeading(string id) => id != null && id.StartsWith(IdPrefix, StringComparison.Ordinal);

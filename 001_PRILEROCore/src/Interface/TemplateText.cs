@@ -134,7 +134,7 @@ public static class TemplateText
 
     public static Message Count(int templates)
     {
-        return Message.Of("prilero_template_count").With("templates", templates).With("limit", 64);
+        return Message.Of("prilero_template_count").With("templates", templates).With("limit", TemplateLimits.PerList);
     }
 
     public static Message? PersonalRefusal(TemplateOutcome outcome, string name)
@@ -147,16 +147,16 @@ public static class TemplateText
         case TemplateOutcome.NoRule:
             return Message.Of("prilero_template_no_rule");
         case TemplateOutcome.Full:
-            return Message.Of("prilero_template_full").With("limit", 64);
+            return Message.Of("prilero_template_full").With("limit", TemplateLimits.PerList);
         case TemplateOutcome.TooLarge:
-            return Message.Of("prilero_template_too_large").With("kib", 32);
+            return Message.Of("prilero_template_too_large").With("kib", TemplateLimits.TemplateBytes / 1024);
         case TemplateOutcome.ListTooLarge:
             // The personal list bound is 512 KiB; the server list's is 256.
-            return Message.Of("prilero_template_list_too_large").With("kib", 512);
+            return Message.Of("prilero_template_list_too_large").With("kib", TemplateLimits.PersonalListBytes / 1024);
         case TemplateOutcome.NameTaken:
             return Message.Of("prilero_template_name_taken").With("name", name);
         case TemplateOutcome.NameInvalid:
-            return Message.Of("prilero_template_name_invalid").With("limit", 64);
+            return Message.Of("prilero_template_name_invalid").With("limit", TemplateLimits.NameLength);
         case TemplateOutcome.Unreadable:
             return Message.Of("prilero_template_personal_unreadable");
         case TemplateOutcome.Changed:
@@ -176,15 +176,15 @@ public static class TemplateText
             // Done is the only outcome reported as a summary; every other one is a refusal.
             return (ServerDone(operation).With("name", name), MessageKind.Summary);
         case TemplateOutcome.Full:
-            return (Message.Of("prilero_template_server_full").With("limit", 64), MessageKind.Refusal);
+            return (Message.Of("prilero_template_server_full").With("limit", TemplateLimits.PerList), MessageKind.Refusal);
         case TemplateOutcome.TooLarge:
-            return (Message.Of("prilero_template_too_large").With("kib", 32), MessageKind.Refusal);
+            return (Message.Of("prilero_template_too_large").With("kib", TemplateLimits.TemplateBytes / 1024), MessageKind.Refusal);
         case TemplateOutcome.ListTooLarge:
-            return (Message.Of("prilero_template_server_list_too_large").With("kib", 256), MessageKind.Refusal);
+            return (Message.Of("prilero_template_server_list_too_large").With("kib", TemplateLimits.ServerListBytes / 1024), MessageKind.Refusal);
         case TemplateOutcome.NameTaken:
             return (Message.Of("prilero_template_server_name_taken").With("name", name), MessageKind.Refusal);
         case TemplateOutcome.NameInvalid:
-            return (Message.Of("prilero_template_name_invalid").With("limit", 64), MessageKind.Refusal);
+            return (Message.Of("prilero_template_name_invalid").With("limit", TemplateLimits.NameLength), MessageKind.Refusal);
         case TemplateOutcome.Changed:
             // When the row is already gone, naming it would describe something no longer there.
             return (gone ? Message.Of("prilero_template_gone") : Message.Of("prilero_template_changed").With("name", name), MessageKind.Refusal);

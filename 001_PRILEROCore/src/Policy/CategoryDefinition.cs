@@ -10,10 +10,8 @@ namespace PRILERO.Core.Policy
         /// Stores id and display name as given, unchecked; only this assembly can construct one.
         /// </summary>
         internal CategoryDefinition(string id, string displayName) {
-            var i = id;
-            var n = displayName;
-            this.Id = i;
-            this.DisplayName = n;
+            this.Id = id;
+            this.DisplayName = displayName;
         }
     }
 }

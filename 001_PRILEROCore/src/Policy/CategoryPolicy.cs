@@ -24,18 +24,12 @@ namespace PRILERO.Core.Policy
         internal CategoryAssignment(string match, string selector, bool replaces,
                 IReadOnlyList<string> memberships, IReadOnlyList<string> removals,
                 string primary) {
-                    var m = match;
-                    var s = selector;
-                    var r = replaces;
-                    var me = memberships;
-                    var re = removals;
-                    var p = primary;
-                    this.Match = m;
-                    this.Selector = s;
-                    this.Replaces = r;
-                    this.Memberships = me;
-                    this.Removals = re;
-                    this.Primary = p;
+                    this.Match = match;
+                    this.Selector = selector;
+                    this.Replaces = replaces;
+                    this.Memberships = memberships;
+                    this.Removals = removals;
+                    this.Primary = primary;
             }
         }
 
@@ -57,18 +51,12 @@ namespace PRILERO.Core.Policy
             IReadOnlyList<CategoryDefinition> categories,
             IReadOnlyList<CategoryAssignment> assignments, string canonicalXml,
             string fingerprint) {
-                var x = schema;
-                var y = revision;
-                var c = categories;
-                var a = assignments;
-                var d = canonicalXml;
-                var f = fingerprint;
-                this.Schema = x;
-                this.Revision = y;
-                this.Categories = c;
-                this.Assignments = a;
-                this.CanonicalXml = d;
-                this.Fingerprint = f;
+                this.Schema = schema;
+                this.Revision = revision;
+                this.Categories = categories;
+                this.Assignments = assignments;
+                this.CanonicalXml = canonicalXml;
+                this.Fingerprint = fingerprint;
         }
     }
 }

@@ -47,7 +47,7 @@ namespace PRILERO.Core.Templates
             Revision = revision;
             // A missing author becomes empty, and the codec then leaves it out of the XML.
             By = by ?? "";
-            if (By.Length > 64 || By.Any(char.IsControl))
+            if (By.Length > TemplateLimits.ByLength || By.Any(char.IsControl))
                 throw new ArgumentException("Invalid template author.", nameof(by));
 
             // The lists kept are the ones the edit yields, not the arguments. Each category is
@@ -182,7 +182,7 @@ namespace PRILERO.Core.Templates
             var trimmed = (name ?? "").Trim();
             // Length counts UTF-16 units, so a character outside the basic plane costs two of the
             // 64.
-            if (trimmed.Length == 0 || trimmed.Length > 64)
+            if (trimmed.Length == 0 || trimmed.Length > TemplateLimits.NameLength)
                 return null;
             for (var i = 0; i < trimmed.Length; i++)
             {
@@ -215,9 +215,9 @@ namespace PRILERO.Core.Templates
                 var suffix = " " + n.ToString(CultureInfo.InvariantCulture);
                 // A taken 64-character name becomes its first 62 characters plus " 2", so the
                 // candidate is still 64 long and still valid.
-                var chosen = (clean.Length + suffix.Length) <= 64
+                var chosen = (clean.Length + suffix.Length) <= TemplateLimits.NameLength
                     ? clean
-                    : Cut(clean, 64 - suffix.Length);
+                    : Cut(clean, TemplateLimits.NameLength - suffix.Length);
                 var candidate = chosen + suffix;
                 if (!taken(candidate))
                     return candidate;

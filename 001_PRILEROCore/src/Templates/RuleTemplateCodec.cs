@@ -114,7 +114,7 @@ namespace PRILERO.Core.Templates
                         templates.Add(ReadTemplate(element));
                         continue;
                     }
-                    if (node is XText text2 && string.IsNullOrWhiteSpace(text2.Value))
+                    if (node is XText textNode && string.IsNullOrWhiteSpace(textNode.Value))
                         continue;
                     throw new InvalidDataException("unknown content in the list");
                 }

@@ -25,8 +25,8 @@ namespace PRILERO.Core.Templates
             // Take(65) stops one past the limit, so an overlong or endless sequence is never read
             // in full.
             var list = (templates ?? throw new ArgumentNullException(nameof(templates)))
-                .Take(65).ToArray();
-            if (list.Length > 64) {
+                .Take(TemplateLimits.PerList + 1).ToArray();
+            if (list.Length > TemplateLimits.PerList) {
                 throw new ArgumentException("Too many templates.");
             }
             if (list.Any(x => x == null)) throw new ArgumentNullException(nameof(templates));
@@ -61,7 +61,7 @@ namespace PRILERO.Core.Templates
         public TemplateEdit Add(RuleTemplate template) {
             if (template == null) throw new ArgumentNullException(nameof(template));
             // A full list reports Full even when the name is also taken.
-            if (Count >= 64) return Refuse(TemplateOutcome.Full);
+            if (Count >= TemplateLimits.PerList) return Refuse(TemplateOutcome.Full);
             if (HasName(template.Name)) return Refuse(TemplateOutcome.NameTaken);
             // A repeated id is a caller error and throws; NewId yields an id the list lacks.
             if (HasId(template.Id)) throw new ArgumentException(
@@ -120,7 +120,7 @@ namespace PRILERO.Core.Templates
         private TemplateEdit Checked(IEnumerable<RuleTemplate> rows, RuleTemplate changed) {
             // The changed template alone is capped at 32768 bytes, then the whole new list at its
             // kind's limit; either refusal keeps this list and its revision.
-            if (RuleTemplateCodec.TemplateBytes(changed) > 32768)
+            if (RuleTemplateCodec.TemplateBytes(changed) > TemplateLimits.TemplateBytes)
                 return Refuse(TemplateOutcome.TooLarge);
             var next = new TemplateList(Kind, Revision + 1, rows);
             if (RuleTemplateCodec.Bytes(next) > TemplateLimits.ListBytes(Kind))
