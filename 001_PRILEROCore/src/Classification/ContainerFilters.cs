@@ -191,7 +191,7 @@ public sealed class ContainerFilterSet
             var categories = baseTaxonomy.Categories.Values.Where(x => !x.Generated).ToList();
             // The bound is 512 categories. With 500 carried over, 12 filters fit and the rest
             // count as Dropped.
-            var room = 512 - categories.Count;
+            var room = ClassificationTaxonomy.MaximumNamedCategories - categories.Count;
             var dropped = 0;
             foreach (var filter in Filters)
             {

@@ -116,14 +116,14 @@ namespace PRILERO.Core.Interface
                 var closed = dimension == "crafter" ? crafters : ClassificationFilters.Values(dimension);
                 var inventory = values[dimension];
                 // No inventory loaded: offer the closed list alone.
-                IEnumerable<string> base_ = items == null
+                IEnumerable<string> listed = items == null
                     ? (closed ?? Array.Empty<string>()).Concat(NoUnknown.Contains(dimension) ? Array.Empty<string>() : new[] { "unknown" })
                     : closed != null ? closed.Where(inventory.Contains)
                         : inventory.OrderBy(x => x, StringComparer.CurrentCultureIgnoreCase).Take(MaximumOpenValues);
                 // "unknown" is added only when the inventory has values and some candidate lacked
                 // a reading.
-                if (inventory.Count > 0 && applied.Contains(dimension)) base_ = base_.Concat(NoUnknown.Contains(dimension) ? Array.Empty<string>() : new[] { "unknown" });
-                var offered = base_.ToList();
+                if (inventory.Count > 0 && applied.Contains(dimension)) listed = listed.Concat(NoUnknown.Contains(dimension) ? Array.Empty<string>() : new[] { "unknown" });
+                var offered = listed.ToList();
                 // A dimension applies only when the inventory offers at least
                 // two values to pick from and it is not moot.
                 var applies = (items == null || (inventory.Count > 0 && offered.Count >= 2))

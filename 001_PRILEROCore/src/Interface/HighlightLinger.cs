@@ -79,9 +79,9 @@ namespace PRILERO.Core.Interface
         {
             // NaN falls back to 20 seconds, and anything else is clamped to 0..60. For example, 90
             // becomes 60 and -5 becomes 0.
-            var seconds_ = float.IsNaN(seconds) ? DefaultSeconds : Math.Max(0, Math.Min(MaximumSeconds, seconds));
+            var clamped = float.IsNaN(seconds) ? DefaultSeconds : Math.Max(0, Math.Min(MaximumSeconds, seconds));
             // Zero seconds turns the outlines off at once instead of counting.
-            until = seconds_ == 0 ? float.NegativeInfinity : now + seconds_;
+            until = clamped == 0 ? float.NegativeInfinity : now + clamped;
         }
     }
 }

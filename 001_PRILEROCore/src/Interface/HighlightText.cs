@@ -36,7 +36,7 @@ namespace PRILERO.Core.Interface
                 return scanning
                     ? null
                     : Message.Of(withTakes ? "prilero_search_status_none_accepts" : "prilero_search_status_none")
-                        .With("meters", (long)Math.Round((double)range, MidpointRounding.AwayFromZero))
+                        .With("meters", (long)Math.Round(range, MidpointRounding.AwayFromZero))
                         .Count(subjects);
             }
 
@@ -137,7 +137,7 @@ namespace PRILERO.Core.Interface
         /// </summary>
         public static Message Holds(string name, int count, int otherItems) =>
             Message.Of("prilero_highlight_holds").With("items",
-                MessageList.Of(ListKind.Comma, new[] { Message.Of("prilero_highlight_amount").With("item", name ?? "").With("amount", (long)count) }).WithMore(Math.Max(0, otherItems)));
+                MessageList.Of(ListKind.Comma, new[] { Message.Of("prilero_highlight_amount").With("item", name ?? "").With("amount", count) }).WithMore(Math.Max(0, otherItems)));
 
         /// <summary>
         /// Without names, the sentence falls back to "it".

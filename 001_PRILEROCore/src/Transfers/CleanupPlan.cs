@@ -151,8 +151,8 @@ namespace PRILERO.Core.Transfers
             Action<string, double> timed = null,
             Func<string, TransferStack, bool> takes = null,
             CategoryWaitState categoriesWait = CategoryWaitState.Loading,
-            int maximumChests = 512,
-            int maximumSources = 64)
+            int maximumChests = CleanupPlanner.MaximumChests,
+            int maximumSources = CleanupPlanner.DefaultSources)
         {
             // Limits below one throw; larger ones are clamped silently.
             if (maximumChests < 1)
@@ -164,8 +164,8 @@ namespace PRILERO.Core.Transfers
                 throw new ArgumentOutOfRangeException(nameof(maximumSources));
             }
             // For example, 1000 chests become 512 and 300 sources become 256.
-            this.MaximumChests = Math.Min(maximumChests, 512);
-            this.MaximumSources = Math.Min(maximumSources, 256);
+            this.MaximumChests = Math.Min(maximumChests, CleanupPlanner.MaximumChests);
+            this.MaximumSources = Math.Min(maximumSources, CleanupPlanner.MaximumSources);
             this.InstanceFacets = instanceFacets;
             this.Timed = timed;
             this.Takes = takes;

@@ -69,7 +69,7 @@ public static class CleanupPlanner
     }
 
     /// <summary>
-    /// Route outcome shared between items with the same <see cref="RankCacheKey"/>. Only the orderings are kept:
+    /// Route outcome shared between items with the same <see cref="RouteCache.Key"/>. Only the orderings are kept:
     /// per-instance checks — ownership, the Azu exclusion, the protected cells and the take inhibitor — still run
     /// for each container instance.
     /// </summary>

@@ -43,7 +43,7 @@ public static class CleanupWarmup
         // and item pair is allowed.
         return CleanupPlanner.Plan(new(taxonomy,new Answers(index),chests,_=>1,true,
             (chest,item)=>chest!="overflow"||item.Prefab!="WarmupSword",
-            [chests[8].Inventory.Stacks[0].Handle],_=>[],null,null,CategoryWaitState.Loading,512,64),
+            [chests[8].Inventory.Stacks[0].Handle],_=>[],null,null,CategoryWaitState.Loading,CleanupPlanner.MaximumChests,CleanupPlanner.DefaultSources),
             new ChestRuleEvaluator(1024,131072));
         // Local helper that captures taxonomy; the overflow chest passes no categories and sets
         // the overflow flag.

@@ -49,7 +49,7 @@ public sealed class ChestRuleEdit
         var key="";
         // Clamps rather than throwing, so a stored 1500 becomes 999 and a stored -2000 becomes
         // -999.
-        var priority=Math.Max(-999,Math.Min(MaximumPriority,rules.Priority));
+        var priority=Math.Max(-MaximumPriority,Math.Min(MaximumPriority,rules.Priority));
         // A filtered edit is chosen only when no unfiltered alternative has categories and all
         // filtered ones share one key, with all of them having categories or only one present;
         // otherwise key stays empty.

@@ -53,7 +53,7 @@ public sealed class StashExplainContext
         Input = input ?? throw new ArgumentNullException(nameof(input));
         Evaluator = evaluator ?? new ChestRuleEvaluator();
         // At most the first 512 chests are considered.
-        Chests = input.Chests.Take(512).ToList();
+        Chests = input.Chests.Take(StashPlanner.MaximumChests).ToList();
         var (ruled, unruled) = StashPlanner.Receivers(Chests, Evaluator, input.Taxonomy);
         Ruled = ruled; Unruled = unruled;
     }

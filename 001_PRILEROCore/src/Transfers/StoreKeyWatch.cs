@@ -22,7 +22,7 @@ namespace PRILERO.Core.Transfers
         private readonly List<Entry> entries = new List<Entry>();
 
         /// <summary>The manual run's own handover path; ',transfer-run' reports use
-        /// <see cref="Muc.TransferMucReportRoom"/> instead.</summary>
+        /// <c>Muc.TransferMucReportRoom</c> instead.</summary>
         public RunReport Report { get; } = RunReport.ForStoreKey();
 
         public bool Pending => entries.Any(x => !x.Done);

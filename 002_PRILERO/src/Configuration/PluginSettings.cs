@@ -66,7 +66,7 @@ internal sealed class PluginSettings
         ResultPanelHoldInInventory = Bind(file, sync, "Controls", "ResultPanelHoldInInventory", false, Message.Of("prilero_setting_controls_resultpanelholdininventory").With("setting", "ResultPanelSeconds"), sharedChanged);
         ShowChestLabels = Bind(file, sync, "Controls", "ShowChestLabels", true, Message.Of("prilero_setting_controls_showchestlabels"), sharedChanged);
         ShowItemCategories = Bind(file, sync, "Controls", "ShowItemCategories", true, Message.Of("prilero_setting_controls_showitemcategories"), sharedChanged);
-        HighlightSecondsAfterClose = Bind(file, sync, "Controls", "HighlightSecondsAfterClose", 20, Message.Of("prilero_setting_controls_highlightsecondsafterclose").With("setting", "ChestArrivalEffect"), sharedChanged, new AcceptableValueRange<int>(0, 60));
+        HighlightSecondsAfterClose = Bind(file, sync, "Controls", "HighlightSecondsAfterClose", HighlightLinger.DefaultSeconds, Message.Of("prilero_setting_controls_highlightsecondsafterclose").With("setting", "ChestArrivalEffect"), sharedChanged, new AcceptableValueRange<int>(0, HighlightLinger.MaximumSeconds));
         ChestArrivalEffect = Bind(file, sync, "Controls", "ChestArrivalEffect", PRILERO.Core.Interface.ChestArrivalEffect.Highlight, Message.Of("prilero_setting_controls_chestarrivaleffect"), sharedChanged);
         HoldsColor = Bind(file, sync, "Controls", "HoldsColor", new Color(1f, 0.78f, 0.25f), Message.Of("prilero_setting_controls_holdscolor"), sharedChanged);
         TakesColor = Bind(file, sync, "Controls", "TakesColor", new Color(0.5f, 0.72f, 1f), Message.Of("prilero_setting_controls_takescolor").With("button", Message.Of("prilero_search_takers")), sharedChanged);
@@ -93,7 +93,7 @@ internal sealed class PluginSettings
         MaximumChests = Bind(file, sync, "Server", "MaximumChests", 256, Message.Of("prilero_setting_server_maximumchests"), sharedChanged, new AcceptableValueRange<int>(16, 512), syncedByServer: true);
         MaximumSources = Bind(file, sync, "Server", "MaximumSources", 64, Message.Of("prilero_setting_server_maximumsources").With("setting", "MaximumChests"), sharedChanged, new AcceptableValueRange<int>(16, 256), syncedByServer: true);
         StoreAutomaticRules = Bind(file, sync, "Storehouse", "AutomaticRules", true, Message.Of("prilero_setting_storehouse_automaticrules"), sharedChanged, syncedByServer: true);
-        StoreDefaultPriority = Bind(file, sync, "Storehouse", "DefaultPriority", 4, Message.Of("prilero_setting_storehouse_defaultpriority").With("setting", "AutomaticRules"), sharedChanged, new AcceptableValueRange<int>(1, 10), syncedByServer: true);
+        StoreDefaultPriority = Bind(file, sync, "Storehouse", "DefaultPriority", 4, Message.Of("prilero_setting_storehouse_defaultpriority").With("setting", "AutomaticRules"), sharedChanged, new AcceptableValueRange<int>(ChestPriority.Highest, ChestPriority.Lowest), syncedByServer: true);
         CleanupRange = Bind(file, sync, "Cleanup", "Range", 10f, Message.Of("prilero_setting_cleanup_range").With("setting", "MaximumRange"), sharedChanged, new AcceptableValueRange<float>(1f, 100f));
         CleanupShortcut = Bind(file, sync, "Cleanup", "Shortcut", new KeyboardShortcut(KeyCode.Period, KeyCode.LeftControl),
             Message.Of("prilero_setting_cleanup_shortcut").With("button", Message.Of("prilero_cleanup_button")), sharedChanged);
@@ -135,9 +135,9 @@ internal sealed class PluginSettings
 
     public float EffectiveCleanupRange => Math.Max(1f, Math.Min(CleanupRange.Value, MaximumRange.Value));
 
-    public int EffectiveMaximumChests => Math.Max(1, Math.Min(MaximumChests.Value, 512));
+    public int EffectiveMaximumChests => Math.Max(1, Math.Min(MaximumChests.Value, PRILERO.Core.Transfers.CleanupPlanner.MaximumChests));
 
-    public int EffectiveMaximumSources => Math.Max(1, Math.Min(MaximumSources.Value, 256));
+    public int EffectiveMaximumSources => Math.Max(1, Math.Min(MaximumSources.Value, PRILERO.Core.Transfers.CleanupPlanner.MaximumSources));
 
     public ConfigEntryBase[] SharedEntries => sharedEntries.ToArray();
 

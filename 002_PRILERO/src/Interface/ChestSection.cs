@@ -49,7 +49,7 @@ namespace PRILERO.Interface
             bar = bandRow.gameObject.AddComponent<CanvasGroup>();
             barFlag = Flag(bandRow);
 
-            for (int level = 1; level <= 10; level++)
+            for (int level = ChestPriority.Highest; level <= ChestPriority.Lowest; level++)
             {
                 // The for loop shares one variable across iterations, so each click handler and
                 // tip takes its own copy.

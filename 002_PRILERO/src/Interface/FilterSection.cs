@@ -35,7 +35,7 @@ namespace PRILERO.Interface
         internal override void Build(JotunnWidgets ui, RuleControls rule)
         {
             this.ui = ui;
-            list = ui.ScrollList(Root, 332f);
+            list = ui.ScrollList(Root, PickerSection.BodyHeight);
         }
 
         protected override void Refresh(RuleControls rule, RulePanelMode mode, bool structural)
