@@ -416,9 +416,9 @@ public sealed class Plugin : BaseUnityPlugin
         {
             // A fresh taxonomy is built only when a different effective policy object appears.
             // Until the policy is ready, the default taxonomy is used.
-            CategoryPolicy state = policy.State.PolicyReady ? policy.State.Effective : null;
-            if (state == null) return defaultTaxonomy;
-            if (!ReferenceEquals(state, taxonomyPolicy)) { taxonomyPolicy = state; policyTaxonomy = defaultTaxonomy.WithPolicy(state); }
+            CategoryPolicy effective = policy.State.PolicyReady ? policy.State.Effective : null;
+            if (effective == null) return defaultTaxonomy;
+            if (!ReferenceEquals(effective, taxonomyPolicy)) { taxonomyPolicy = effective; policyTaxonomy = defaultTaxonomy.WithPolicy(effective); }
             return policyTaxonomy;
         }
     }

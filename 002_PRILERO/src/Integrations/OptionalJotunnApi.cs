@@ -110,10 +110,10 @@ internal sealed class OptionalJotunnApi {
     // null, so only the exact loaded instance gains an owner.
     if (Faulted || name is null || loaded is null) return null;
     try {
-      var mods = manager.Instance.GetValue(null);
-      if (mods is null) return null;
+      var managerInstance = manager.Instance.GetValue(null);
+      if (managerInstance is null) return null;
       argument[0] = name;
-      var entity = manager.Get.Invoke(mods, argument);
+      var entity = manager.Get.Invoke(managerInstance, argument);
       argument[0] = null;
       if (entity is null || !ReferenceEquals(manager.Prefab.GetValue(entity), loaded)) return null;
       var source = sourceMod.GetValue(entity);

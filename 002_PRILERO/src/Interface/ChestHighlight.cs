@@ -8,7 +8,6 @@ using PRILERO.Core.Interface;
 using PRILERO.Core.Messages;
 using PRILERO.Integrations;
 using PRILERO.Transfers;
-using BepEx = BepInEx;
 
 namespace PRILERO.Interface;
 
@@ -46,7 +45,7 @@ internal sealed class ChestHighlight
     /// PaintArrival's caller.
     /// </summary>
     internal enum Kind { Holds, Takes, Stays, Arrived }
-    private readonly BepEx.Logging.ManualLogSource log;
+    private readonly BepInEx.Logging.ManualLogSource log;
     private readonly List<Container> queue = new();
     /// <summary>
     /// The wearer is stored beside the chest so it can still be reset after the chest itself is
@@ -85,7 +84,7 @@ internal sealed class ChestHighlight
     internal readonly List<(Container Chest, Kind Kind)> Found = new();
     // Reused every frame so a heavy chest refresh does not churn a temporary list.
     private readonly List<(Container, Kind)> glowing = new();
-    internal ChestHighlight(BepEx.Logging.ManualLogSource log) { this.log = log; ThroughWalls = new ChestThroughWalls(log); }
+    internal ChestHighlight(BepInEx.Logging.ManualLogSource log) { this.log = log; ThroughWalls = new ChestThroughWalls(log); }
     internal ChestThroughWalls ThroughWalls { get; }
     internal bool Supported
     {
@@ -401,9 +400,9 @@ internal sealed class ChestHighlight
     }
     private Message Takes(Plugin plugin, Container chest)
     {
-        (string signature, ContainerFilter filter) = plugin.RuleOf(chest);
-        // An empty signature is a chest with no rule, which never takes anything.
-        if (signature.Length == 0) return null;
+        (string payload, ContainerFilter filter) = plugin.RuleOf(chest);
+        // An empty payload is a chest with no rule, which never takes anything.
+        if (payload.Length == 0) return null;
         ClassificationTaxonomy taxonomy = plugin.RuleTaxonomy; ICategoryAnswers answers = plugin.CategoryAnswers;
         // With a held-by category the reason names the dragged subject, not individual prefabs.
         Message named = holdsCategory.Length == 0 ? null : HighlightText.Accepts(HighlightText.Names(new[] { subject }, 2));
@@ -415,7 +414,7 @@ internal sealed class ChestHighlight
             // than the old signature heuristic pointing wood at all metals.
             List<string> accepted = null;
             foreach (string prefab in items)
-                if (!ContainerFilter.Refuses(filter, prefab) && plugin.RuleEvaluator.CouldAccept(signature, prefab, taxonomy, answers))
+                if (!ContainerFilter.Refuses(filter, prefab) && plugin.RuleEvaluator.CouldAccept(payload, prefab, taxonomy, answers))
                 {
                     // With a subject to name, the first accepted prefab settles the answer.
                     if (named != null) return named;
@@ -425,7 +424,7 @@ internal sealed class ChestHighlight
         }
         // With no names or no registry, the fallback asks whether the rule's text covers the
         // request category.
-        return RuleText.TakesCategory(plugin.RuleEvaluator.Read(signature, taxonomy).Rules, taxonomy, category)
+        return RuleText.TakesCategory(plugin.RuleEvaluator.Read(payload, taxonomy).Rules, taxonomy, category)
             ? named ?? HighlightText.Accepts(HighlightText.Names(new[] { subject }, 2)) : null;
     }
     // Lets the arrival tracker drive this SAME material swap for a wearer it watches, without

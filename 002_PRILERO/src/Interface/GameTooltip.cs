@@ -15,12 +15,12 @@ internal static class GameTooltip
         var prefab = InventoryGui.instance && InventoryGui.instance.m_playerGrid && InventoryGui.instance.m_playerGrid.m_elementPrefab
             ? InventoryGui.instance.m_playerGrid.m_elementPrefab.GetComponent<UITooltip>()?.m_tooltipPrefab
             : null;
-        var fill1 = go.GetComponent<TipFill>() ?? go.AddComponent<TipFill>();
+        var tipFill = go.GetComponent<TipFill>() ?? go.AddComponent<TipFill>();
         if (!prefab) return null;
         var tip = go.AddComponent<UITooltip>();
         tip.m_tooltipPrefab = prefab;
         // Replaces any callback this object's TipFill already held.
-        fill1.Fill = () =>
+        tipFill.Fill = () =>
         {
             // A null result leaves whatever the tooltip showed last.
             if (fill() is var (title, text)) tip.Set(title, text, null, default);

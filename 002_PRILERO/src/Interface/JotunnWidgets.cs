@@ -120,10 +120,10 @@ internal sealed class JotunnWidgets
 			Grain(tr, art);
 		}
 
-		VerticalLayoutGroup column_ = root.GetComponent<VerticalLayoutGroup>();
-		column_.padding = new RectOffset(14, 14, 12, 12);
-		column_.spacing = 6f;
-		Controls(column_);
+		VerticalLayoutGroup layout = root.GetComponent<VerticalLayoutGroup>();
+		layout.padding = new RectOffset(14, 14, 12, 12);
+		layout.spacing = 6f;
+		Controls(layout);
 		root.GetComponent<ContentSizeFitter>().verticalFit = ContentSizeFitter.FitMode.PreferredSize;
 
 		// The panel's own canvas lets it use pixel-perfect drawing whatever its parent canvas

@@ -22,12 +22,10 @@ internal sealed class SearchBox
     /// <summary>Re-checks whether there's something to clear; true when the button's visibility changed.</summary>
     internal bool Refresh()
     {
-        // Despite its name, true when the field holds text, which is when the clear button should
-        // show.
-        var empty = !string.IsNullOrEmpty(Field.text);
+        var hasText = !string.IsNullOrEmpty(Field.text);
         // Already in step: the button is left alone and no change is reported.
-        if (clear.activeSelf == empty) return false;
-        clear.SetActive(empty);
+        if (clear.activeSelf == hasText) return false;
+        clear.SetActive(hasText);
         return true;
     }
 }

@@ -22,7 +22,6 @@ namespace PRILERO.Interface
         static readonly Color DetailBack = new Color(0.0f, 0.0f, 0.0f, 0.25f);
         static readonly Color Warning = new Color(0.95f, 0.76f, 0.31f);
 
-        const float Pad = 6f;
         const float RowGap = 2f;
 
         JotunnWidgets ui;
@@ -87,14 +86,14 @@ namespace PRILERO.Interface
             // Height reserved for the detail block at its fullest: a name line, two
             // detail lines and a missing line, with every button row and the
             // confirmation holding the same slot. Built empty just to measure.
-            var probeName = ui.Label(Root, "", 15, null, true);
-            var probeFilters = ui.Label(Root, "", 16, null, true);
+            var probeDetail = ui.Label(Root, "", 15, null, true);
+            var probeTitle = ui.Label(Root, "", 16, null, true);
             // The 16-point probe measures the title line and the 15-point probe the detail and
             // missing lines, matching the labels built in the block below.
-            var nameLines = JotunnWidgets.LinesHeight(probeFilters, 1);
-            var detailLines = JotunnWidgets.LinesHeight(probeName, 2);
-            var missingLines = JotunnWidgets.LinesHeight(probeName, 1);
-            foreach (var probe in new[] { probeName, probeFilters })
+            var nameLines = JotunnWidgets.LinesHeight(probeTitle, 1);
+            var detailLines = JotunnWidgets.LinesHeight(probeDetail, 2);
+            var missingLines = JotunnWidgets.LinesHeight(probeDetail, 1);
+            foreach (var probe in new[] { probeDetail, probeTitle })
             {
                 var probeObject = (Component)probe;
                 // Destroy takes effect only at the end of the frame. Deactivating first takes the
