@@ -1,5 +1,5 @@
 // Stand-in for ServerSync's CustomSyncedValueBase, written from the plug-in's calls (and the vendored
-// CustomSyncedValue<T> in 002_PRILERO/src/ServerSync/SynchronizedConfig.cs that derives from it).
+// CustomSyncedValue<T> in PRILERO/src/ServerSync/SynchronizedConfig.cs that derives from it).
 using System;
 using JetBrains.Annotations;
 

@@ -9,7 +9,7 @@ using Xunit;
 public class TextsTests
 {
     static readonly string Root = Up(AppContext.BaseDirectory);
-    static readonly Dictionary<string, string> English = FlatJson.Parse(File.ReadAllText(Path.Combine(Root, "002_PRILERO", "Translations", "English", "prilero.json")));
+    static readonly Dictionary<string, string> English = FlatJson.Parse(File.ReadAllText(Path.Combine(Root, "PRILERO", "Translations", "English", "prilero.json")));
 
     static string Up(string folder) => File.Exists(Path.Combine(folder, "PRILERO.sln")) ? folder : Up(Path.GetDirectoryName(folder)!);
 
@@ -41,7 +41,7 @@ public class TextsTests
     [Fact]
     public void EveryKeyTheBuiltFilesUseHasItsEnglish()
     {
-        var literals = Built("001_PRILEROCore/PRILERO.Core.csproj").Concat(Built("002_PRILERO/PRILERO.csproj"))
+        var literals = Built("PRILERO.Core/PRILERO.Core.csproj").Concat(Built("PRILERO/PRILERO.csproj"))
             .SelectMany(x => Regex.Matches(File.ReadAllText(x), "\"(prilero_[a-z0-9_]*)\"").Select(m => m.Groups[1].Value)).ToHashSet();
         // A literal ending in "_" starts a key built at run time; each such family is drawn below from the code that builds it.
         Assert.Equal(["prilero_category_", "prilero_mark_display_", "prilero_mark_muc_copy_"], literals.Where(x => x.EndsWith('_')).Order());
