@@ -90,16 +90,17 @@ internal class ConfigSync
     // While the lock's value is true, only admins change synchronized values.
     private bool IsLocked => lockingConfig != null && Convert.ToBoolean(lockingConfig.BaseConfig.BoxedValue);
 
-    /// <summary>Synchronizes the entry. The first entry added this way is the lock: while its value is true, only admins
-    /// change synchronized values; later ones are synchronized entries only.</summary>
+    /// <summary>Synchronizes the entry as the lock: while its value is true, only admins change synchronized values. A
+    /// ConfigSync has one lock; a second is refused.</summary>
     public SyncedConfigEntry<T> AddLockingConfigEntry<T>(ConfigEntry<T> lockingConfig)
     {
+        if (this.lockingConfig != null) throw new InvalidOperationException($"{Name} already has a locking entry.");
         SyncedConfigEntry<T> synced = AddConfigEntry(lockingConfig);
-        this.lockingConfig ??= synced;
+        this.lockingConfig = synced;
         return synced;
     }
 
-    private SyncedConfigEntry<T> AddConfigEntry<T>(ConfigEntry<T> configEntry)
+    public SyncedConfigEntry<T> AddConfigEntry<T>(ConfigEntry<T> configEntry)
     {
         var synced = new SyncedConfigEntry<T>(configEntry);
         // The entry's description tags carry its OwnConfigEntryBase. Tags are read-only, so the entry gets a copy of

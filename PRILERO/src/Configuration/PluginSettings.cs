@@ -167,7 +167,7 @@ internal sealed class PluginSettings
         var entry = file.Bind(section, key, value, Describe(description, acceptable, syncedByServer, disabled));
         if (syncedByServer)
         {
-            sync.AddLockingConfigEntry(entry).SynchronizedConfig = true;
+            sync.AddConfigEntry(entry).SynchronizedConfig = true;
             sharedEntries.Add(entry);
             entry.SettingChanged += (_, _) => sharedChanged();
         }
